@@ -1,0 +1,28 @@
+using System.Windows.Forms;
+
+namespace Valvilio
+{
+    /// <summary>
+    /// Adds no state of its own; slomo cloning and construction only pass through to Thing.
+    /// </summary>
+    public class COGThing : Thing
+    {
+        public COGThing(JKL _jkl, int _ID, int _UniqueID) :
+            base(_jkl, _ID, _UniqueID)
+        {
+        }
+
+        protected override void _CloneForSlomo(Thing _r, bool allowPuppet)
+        {
+            base._CloneForSlomo(_r, allowPuppet);
+            COGThing r = (COGThing)_r;
+        }
+
+        public COGThing(Thing parent, JKL jkl, int _ID, int _SectorId,
+            Vec3 pos, Orient orient, bool ignoreTemplateOrient,
+            Template t, Renderer r) :
+            base(parent, jkl, _ID, _SectorId, pos, orient, ignoreTemplateOrient, t, r)
+        {
+        }
+    }
+}

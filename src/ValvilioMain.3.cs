@@ -1,0 +1,478 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Windows.Forms;
+using Valvilio.GUI;
+using Valvilio.NED;
+
+namespace Valvilio
+{
+	public class ValvilioMain : BaseForm
+	{
+		private JKL forceKeepOriginalJKLLol;
+		private IContainer components;
+		public CheckBox textureUpscale;
+		private TextBox executeCogText;
+
+		/// <summary>
+		/// Exports the loaded level and visible things into a folder holding an OBJ, its MTL, one
+		/// TGA per material, and a Blender script that imports the OBJ and adds a camera and point
+		/// lights. It returns without writing anything if no level is loaded or either dialog is
+		/// cancelled.
+		/// </summary>
+		private unsafe void generateOBJ_Click(object sender, EventArgs e)
+		{
+			if (Game.Level == null)
+			{
+				return;
+			}
+			ExportOBJOptions exportOBJOptions = new ExportOBJOptions();
+			if (exportOBJOptions.ShowDialog() != DialogResult.OK)
+			{
+				return;
+			}
+			SaveFileDialog saveFileDialog = new SaveFileDialog();
+			saveFileDialog.Filter = "Project File|*.*";
+			saveFileDialog.Title = "Save project";
+			if (saveFileDialog.ShowDialog() != DialogResult.OK)
+			{
+				return;
+			}
+			string directoryName = Path.GetDirectoryName(saveFileDialog.FileName);
+			string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(saveFileDialog.FileName);
+			// All output goes into a folder named after the chosen file without its extension. For
+			// example, choosing C:\out\lvl.prj produces C:\out\lvl\lvl.obj, lvl.mtl and lvl.py.
+			string text = Path.Combine(directoryName, fileNameWithoutExtension);
+			// The folder is cleared and recreated only when the path has a drive letter. Any
+			// existing folder there is removed together with everything in it.
+			if (!string.IsNullOrEmpty(text) && text[1] == ':')
+			{
+				try
+				{
+					if (Directory.Exists(text))
+					{
+						Directory.Delete(text, true);
+					}
+				}
+				catch
+				{
+				}
+				Directory.CreateDirectory(text);
+			}
+			string text2 = fileNameWithoutExtension + ".obj";
+			string text3 = fileNameWithoutExtension + ".mtl";
+			string text4 = fileNameWithoutExtension + ".py";
+			JKL level = Game.Level;
+			ValvilioMain.ExportOBJBuilder exportOBJBuilder = new ValvilioMain.ExportOBJBuilder();
+			ProgressPopup progressPopup = new ProgressPopup("(1/3) Collecting level geometry...", Game.Level.Surfaces.Count);
+			// Every push has a matching pop, including the one for each thing, so every thing
+			// matrix sits on top of the export transform.
+			exportOBJBuilder.PushMatrix();
+			// Scaling is applied first, then rotation about X, Y and Z. Reordering these factors
+			// changes the result.
+			Mat4 mat = Mat4.Scaling(ExportOBJOptions.ScaleVal) * Mat4.RotationX(MathLib.ToRad(ExportOBJOptions.RotX)) * Mat4.RotationY(MathLib.ToRad(ExportOBJOptions.RotY)) * Mat4.RotationZ(MathLib.ToRad(ExportOBJOptions.RotZ));
+			exportOBJBuilder.MultMatrix(mat);
+			bool singleSidedAdjoins = ExportOBJOptions.SingleSidedAdjoins;
+			using (List<Surface>.Enumerator enumerator = Game.Level.Surfaces.GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					Surface i = enumerator.Current;
+					progressPopup.ProgressTick();
+					// Surfaces with GeoMode 0 are skipped, as are those flagged Horizon or
+					// Ceiling.
+					if ((int)i.GeoMode != 0 && (i.Flags & (Surface.Flag.Horizon | Surface.Flag.Ceiling)) == 0)
+					{
+						if (singleSidedAdjoins && i.AdjoinId >= 0 && i.AdjoinId < level.Adjoins.Count)
+						{
+							Adjoin adjoin = level.Adjoins[i.AdjoinId];
+							bool flag = true;
+							using (List<Surface>.Enumerator enumerator2 = level.Surfaces.GetEnumerator())
+							{
+								while (enumerator2.MoveNext())
+								{
+									Surface current = enumerator2.Current;
+									// Of two surfaces joined by mirrored adjoins, only the lower
+									// ID is kept. For example, if surfaces 10 and 42 mirror each
+									// other, 42 is skipped and 10 is exported.
+									if (current.AdjoinId == adjoin.MirrorAdjoinId && i.ID > current.ID)
+									{
+										flag = false;
+										break;
+									}
+								}
+							}
+							if (!flag)
+							{
+								continue;
+							}
+						}
+						List<Vec3> list = new List<Vec3>();
+						List<Vec3> list2 = new List<Vec3>();
+						List<Vec2> list3 = new List<Vec2>();
+						foreach (Surface.Vertex vertex in i.Vertices)
+						{
+							list.Add(Game.Level.Vertices[vertex.VertexId]);
+							list2.Add(i.Normal);
+							if (vertex.TexVertexId == -1)
+							{
+								// Vec2.Infinity is passed when a vertex has no texture vertex.
+								list3.Add(Vec2.Infinity);
+							}
+							else
+							{
+								list3.Add(Game.Level.TextureVertices[vertex.TexVertexId]);
+							}
+						}
+						// This alpha is written to the MTL as "d", so transparent faces get 0.5.
+						double num = (i.FaceFlags & Surface.FaceFlag.Transparent) != 0 ? 0.5 : 1.0;
+						exportOBJBuilder.AddPolygon(list, list2, list3, true, "LEVEL", string.Format("Sector{0}", i.Sector.ID), i.MaterialName, i.Sector.ColormapName, i.Cel, num);
+					}
+				}
+			}
+			progressPopup.Dispose();
+			progressPopup = new ProgressPopup("(2/3) Collecting thing geometry...", Game.Level.Things.Length);
+			Thing[] things = Game.Level.Things;
+			foreach (Thing thing in things)
+			{
+				progressPopup.ProgressTick();
+				if ((int)thing.Geo != 0 && (thing.Flags & Thing.Flag.Invisible) == 0 && !thing.Disabled)
+				{
+					Model model = thing.Model;
+					ModelState modelState = thing.ModelState;
+					if (model != null && modelState != null)
+					{
+						Model.Node dummyNode = model.DummyNode;
+						if (dummyNode != null)
+						{
+							exportOBJBuilder.PushMatrix();
+							exportOBJBuilder.MultMatrix(thing.ThingMat(false));
+							model.ExportNode(exportOBJBuilder, string.Format("{0}{1}", thing.Name, thing.ID), thing.Alpha, thing.ColormapName, dummyNode, modelState);
+							exportOBJBuilder.PopMatrix();
+						}
+					}
+				}
+			}
+			exportOBJBuilder.PopMatrix();
+			progressPopup.Dispose();
+			progressPopup = new ProgressPopup("(3/3) Exporting data...", exportOBJBuilder.Materials.Count);
+			bool combineLevelAndThings = ExportOBJOptions.CombineLevelAndThings;
+			try
+			{
+				using (StreamWriter streamWriter = File.CreateText(Path.Combine(text, text3)))
+				{
+					streamWriter.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
+					Colormap colormap = null;
+					using (List<ValvilioMain.ExportOBJBuilder.MaterialEntry>.Enumerator enumerator5 = exportOBJBuilder.Materials.GetEnumerator())
+					{
+						while (enumerator5.MoveNext())
+						{
+							ValvilioMain.ExportOBJBuilder.MaterialEntry materialEntry = enumerator5.Current;
+							progressPopup.ProgressTick();
+							// Consecutive materials sharing a colormap reuse it. The name
+							// comparison ignores case.
+							if (colormap == null || !colormap.Name.Equals(materialEntry.ColormapName, StringComparison.InvariantCultureIgnoreCase))
+							{
+								colormap = Resource.GetColormap(materialEntry.ColormapName);
+							}
+							Material material = Resource.GetMaterial(materialEntry.MaterialName);
+							if (material != null)
+							{
+								material.GenerateBitmap(out var bitmap, out var _, colormap, materialEntry.CelIndex);
+								if (bitmap != null)
+								{
+									if (Program.MainForm.textureUpscale.Checked)
+									{
+										// The filter scales by three. If it returns null, the
+										// unscaled bitmap is kept.
+										bitmap = (xBR.Filter(bitmap, 3) ?? bitmap);
+									}
+									string text5 = materialEntry.MTLName + ".tga";
+									ZipUtil_File zipUtil_File = new ZipUtil_File(Path.Combine(text, text5), ZipUtil_File.Mode.Create);
+									int width = bitmap.Width;
+									int height = bitmap.Height;
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(2);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									zipUtil_File.WriteByte(0);
+									// Width and height are written as 16-bit little-endian values.
+									// For example, a width of 640 becomes the bytes 0x80 and 0x02,
+									// so sizes above 65535 do not fit.
+									zipUtil_File.WriteByte((byte)(width & 0xFF));
+									zipUtil_File.WriteByte((byte)((width & 0xFF00) / 256));
+									zipUtil_File.WriteByte((byte)(height & 0xFF));
+									zipUtil_File.WriteByte((byte)((height & 0xFF00) / 256));
+									zipUtil_File.WriteByte(32);
+									zipUtil_File.WriteByte(0);
+									BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+									byte[] array = new byte[width * height * 4];
+									fixed (byte* value = array)
+									{
+										int* ptr = (int*)value;
+										for (int j = 0; j < height; j++)
+										{
+											// Source rows are read from the last row upward, so
+											// the image is stored bottom-up. Each row start comes
+											// from Stride rather than from width times four.
+											int* ptr2 = (int*)(void*)(bitmapData.Scan0 + bitmapData.Stride * (height - j - 1));
+											for (int k = 0; k < width; k++)
+											{
+												*(ptr++) = *(ptr2++);
+											}
+										}
+									}
+									bitmap.UnlockBits(bitmapData);
+									zipUtil_File.WriteBuffer(array);
+									zipUtil_File.Close();
+									streamWriter.WriteLine("newmtl " + materialEntry.MTLName);
+									streamWriter.WriteLine(string.Format("\td {0}", materialEntry.Alpha));
+									streamWriter.WriteLine("\tmap_Kd " + text5);
+									streamWriter.WriteLine();
+								}
+							}
+						}
+					}
+				}
+				using (StreamWriter streamWriter2 = File.CreateText(Path.Combine(text, text2)))
+				{
+					streamWriter2.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
+					// Six decimal places are used for positions, texture coordinates and normals.
+					int num2 = 6;
+					streamWriter2.WriteLine("mtllib " + text3);
+					foreach (Vec3 uniqueVertex in exportOBJBuilder.UniqueVertices)
+					{
+						streamWriter2.WriteLine("v " + Utils.ostr(uniqueVertex.x, num2) + " " + Utils.ostr(uniqueVertex.y, num2) + " " + Utils.ostr(uniqueVertex.z, num2));
+					}
+					foreach (Vec2 uniqueTexVertex in exportOBJBuilder.UniqueTexVertices)
+					{
+						streamWriter2.WriteLine("vt " + Utils.ostr(uniqueTexVertex.x, num2) + " " + Utils.ostr(uniqueTexVertex.y, num2));
+					}
+					foreach (Vec3 uniqueNormal in exportOBJBuilder.UniqueNormals)
+					{
+						streamWriter2.WriteLine("vn " + Utils.ostr(uniqueNormal.x, num2) + " " + Utils.ostr(uniqueNormal.y, num2) + " " + Utils.ostr(uniqueNormal.z, num2));
+					}
+					// In combined mode there is a single object and no per-object or per-group
+					// lines, so all faces belong to one object.
+					if (combineLevelAndThings)
+					{
+						streamWriter2.WriteLine("o Everything");
+					}
+					foreach (string objectName in exportOBJBuilder.PolyEntries.ObjectNames)
+					{
+						ValvilioMain.ExportOBJBuilder.PolyEntryList polyEntryList = exportOBJBuilder.PolyEntries.ExtractObject(objectName);
+						if (!combineLevelAndThings)
+						{
+							streamWriter2.WriteLine("o " + objectName);
+						}
+						foreach (string groupName in polyEntryList.GroupNames)
+						{
+							ValvilioMain.ExportOBJBuilder.PolyEntryList polyEntryList2 = polyEntryList.ExtractGroup(groupName);
+							if (!combineLevelAndThings)
+							{
+								streamWriter2.WriteLine("g " + groupName);
+							}
+							foreach (string mTLName in polyEntryList2.MTLNames)
+							{
+								streamWriter2.WriteLine("usemtl " + mTLName);
+								foreach (ValvilioMain.ExportOBJBuilder.PolyEntry item in polyEntryList2.ExtractMTL(mTLName))
+								{
+									string str = "f ";
+									for (int j = 0; j < item.PolyVerts.Length; j++)
+									{
+										int num3 = item.PolyVerts[j];
+										int num4 = item.PolyTex[j];
+										int num5 = item.PolyNorms[j];
+										// The builder's indices are zero-based, but OBJ indices
+										// start at 1. For example, vertex 0, texture 0 and normal
+										// 0 are written as "1/1/1".
+										str += string.Format("{0}/{1}/{2}", num3 + 1, num4 + 1, num5 + 1);
+										if (j < item.PolyVerts.Length - 1)
+										{
+											str += " ";
+										}
+									}
+									streamWriter2.WriteLine(str);
+								}
+							}
+						}
+					}
+				}
+				using (StreamWriter streamWriter3 = File.CreateText(Path.Combine(text, text4)))
+				{
+					streamWriter3.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
+					streamWriter3.WriteLine("import bpy");
+					streamWriter3.WriteLine();
+					// The generated script removes any object named Camera and then deletes
+					// everything selected, leaving an empty scene before the import.
+					string[] array2 = new string[7] { "# unlink existing camera;  so the new one we make will be legit default", "origCam = bpy.data.objects['Camera']", "if origCam:", "    bpy.data.objects.remove(origCam, do_unlink=True)", "", "# delete default stuff", "bpy.ops.object.select_all(action = 'SELECT')" };
+					foreach (string value2 in array2)
+					{
+						streamWriter3.WriteLine(value2);
+					}
+					streamWriter3.WriteLine("bpy.ops.object.delete()");
+					streamWriter3.WriteLine();
+					streamWriter3.WriteLine("# import OBJ");
+					// Backslashes become forward slashes so Windows paths are not read as escapes
+					// inside the Python string.
+					streamWriter3.WriteLine("bpy.ops.import_scene.obj(filepath = '" + Path.Combine(text, text2).Replace('\\', '/') + "', filter_glob = '*.obj;*.mtl', use_edges = True, use_smooth_groups = True, use_split_objects = True, use_split_groups = False, use_groups_as_vgroups = False, use_image_search = True, split_mode = 'ON', global_clamp_size = 0.0, axis_forward = '-Z', axis_up = 'Y')");
+					streamWriter3.WriteLine();
+					Vec3 position = Game.WorldRenderer.Camera.Position;
+					// The camera and lights receive only the export scale, not the rotation
+					// options applied to the geometry.
+					Vec3 vec = position.Transformed(Mat4.Scaling(ExportOBJOptions.ScaleVal));
+					Orient orientation = Game.WorldRenderer.Camera.Orientation;
+					streamWriter3.WriteLine("# create camera");
+					streamWriter3.WriteLine("camdat = bpy.data.cameras.new(name= 'Camera')");
+					streamWriter3.WriteLine("cam = bpy.data.objects.new ('Camera', camdat)");
+					streamWriter3.WriteLine("bpy.context.scene.collection.objects.link(cam)");
+					streamWriter3.WriteLine(string.Format("cam.location = [{0},{1},{2}]", vec.x, vec.y, vec.z));
+					// Pitch is offset by 90 degrees because a Blender camera at zero rotation
+					// looks straight down. For example, a pitch of 0 becomes about 1.5708 radians,
+					// which looks toward the horizon.
+					streamWriter3.WriteLine(string.Format("cam.rotation_euler = [{0},{1},{2}]", MathLib.ToRad(orientation.pitch + 90.0), MathLib.ToRad(orientation.roll), MathLib.ToRad(orientation.yaw)));
+					streamWriter3.WriteLine("cam.data.lens = 13");
+					streamWriter3.WriteLine();
+					streamWriter3.WriteLine("# create lights");
+					// Energy is the light value times 100 times the scale, truncated to an
+					// integer. For example, a value of 0.5 at scale 0.1 gives 5.
+					double num6 = 100.0 * ExportOBJOptions.ScaleVal;
+					List<WorldRenderer.LightInstance> list2 = Game.WorldRenderer.DetermineLights();
+					int num7 = 0;
+					foreach (WorldRenderer.LightInstance item2 in list2)
+					{
+						Vec3 vec2 = item2.Position.Transformed(Mat4.Scaling(ExportOBJOptions.ScaleVal));
+						string value = string.Format("light{0}", num7++);
+						streamWriter3.WriteLine("lightdata = bpy.data.lights.new(name='" + value + "-data', type='POINT')");
+						streamWriter3.WriteLine(string.Format("lightdata.energy = {0}", (int)(item2.Value * num6)));
+						streamWriter3.WriteLine(string.Format("lightdata.color = [{0},{1},{2}]", item2.Color.r, item2.Color.g, item2.Color.b));
+						streamWriter3.WriteLine("light = bpy.data.objects.new(name='" + value + "', object_data=lightdata)");
+						streamWriter3.WriteLine("bpy.context.collection.objects.link(light)");
+						streamWriter3.WriteLine(string.Format("light.location = [{0},{1},{2}]", vec2.x, vec2.y, vec2.z));
+						streamWriter3.WriteLine();
+					}
+					streamWriter3.WriteLine();
+					if (ExportOBJOptions.EnableBackfaceCulling)
+					{
+						streamWriter3.WriteLine("# enable level backface culling  (thanks JaneDoe)");
+						List<string> list3 = new List<string>();
+						foreach (ValvilioMain.ExportOBJBuilder.MaterialEntry material2 in exportOBJBuilder.Materials)
+						{
+							// Only level materials are collected for backface culling. Thing
+							// materials are left double-sided.
+							if (material2.IsLevel)
+							{
+								list3.Add(material2.MTLName);
+							}
+						}
+						string text6 = "matnames = [";
+						for (int j = 0; j < list3.Count; j++)
+						{
+							text6 = text6 + "'" + list3[j] + "'";
+							if (j < list3.Count - 1)
+							{
+								text6 += ",";
+								// The list breaks onto a new line after every third name.
+								if (j % 3 == 2)
+								{
+									text6 += "\n            ";
+								}
+								else
+								{
+									text6 += " ";
+								}
+							}
+						}
+						text6 += "]";
+						streamWriter3.WriteLine(text6);
+						streamWriter3.WriteLine();
+						string[] array3 = new string[39]
+						{
+							"for matname in matnames:", "    mat = bpy.data.materials.get(matname)", "    ", "    # eevee single sided material", "    mat.use_backface_culling = True", "    ", "    # cycles single sided material", "    # skip materials that aren't using nodes", "    if mat.use_nodes is False:", "        continue", "    ",
+							"    nt = mat.node_tree", "    # materials can have multiple out nodes for eevee and cycles", "    out_nodes = [node for node in nt.nodes if node.type == \"OUTPUT_MATERIAL\"]", "    for out in out_nodes:", "        mx_node = nt.nodes.new(type=\"ShaderNodeMixShader\")", "        mx_node.location = out.location", "        ", "        tp_node = nt.nodes.new(type=\"ShaderNodeBsdfTransparent\")", "        tp_node.location = (out.location[0] - 200, out.location[1] + 100)",
+							"        ", "        gm_node = nt.nodes.new(type=\"ShaderNodeNewGeometry\")", "        gm_node.location = (out.location[0] - 200, out.location[1] + 400)", "        ", "        out.location = (out.location[0] + 200.0, out.location[1])", "        ", "        # get the original shader output and link it to the second input", "        # of the mix node", "        input = out.inputs[\"Surface\"]", "        for link in input.links:", "            nt.links.new(link.from_node.outputs[0], mx_node.inputs[1])",
+							"        ", "        # link the backfacing value from the geometry node as the factor", "        # of the new mix node", "        nt.links.new(gm_node.outputs[\"Backfacing\"], mx_node.inputs[0])", "        # link the transparent bsdf into the third input of the mix node", "        nt.links.new(tp_node.outputs[\"BSDF\"], mx_node.inputs[2])", "        # link the output of the mix node with the current material output", "        nt.links.new(mx_node.outputs[0], out.inputs[0])"
+						};
+						foreach (string value3 in array3)
+						{
+							streamWriter3.WriteLine(value3);
+						}
+						streamWriter3.WriteLine();
+					}
+				}
+			}
+			catch
+			{
+			}
+			progressPopup.Dispose();
+			progressPopup = null;
+			if (ExportOBJOptions.OpenFolderWhenDone)
+			{
+				Process.Start("explorer.exe", "\"" + text + "\"");
+			}
+		}
+
+		private void executeCogExecute_Click(object sender, EventArgs e)
+		{
+			string message = string.Empty;
+			Plugin.ExecuteCOG(executeCogText.Text, null, null, null, null, null, null, null, ref message);
+		}
+
+		private void simCloneWorld_Click(object sender, EventArgs e)
+		{
+			if (Game.WorldRenderer != null)
+			{
+				// The level from before the first clone is kept. Later clones do not replace it.
+				if (forceKeepOriginalJKLLol == null)
+				{
+					forceKeepOriginalJKLLol = Game.Level;
+				}
+				// The renderer is switched to the clone with simulation off, and the clone is
+				// marked as a sim clone.
+				Game.WorldRenderer.jkl = Game.Level.CloneForSlomo(Game.LocalPlayer, true);
+				Game.WorldRenderer.jkl.Simulation = false;
+				Game.WorldRenderer.jkl.SimCloneWorld = true;
+			}
+		}
+
+		private void transformMax_Click(object sender, EventArgs e)
+		{
+			Game.LocalPlayer.TransformInto("max", null);
+		}
+
+		private void transformActorList_SelectedIndexChanged(object sender, EventArgs e)
+		{
+			ListBox listBox = sender as ListBox;
+			// A SelectedIndex of -1 means nothing is selected.
+			if (listBox != null && listBox.SelectedIndex != -1)
+			{
+				string text = listBox.SelectedItem as string;
+				// The player is transformed only when a template with that name exists.
+				if (!string.IsNullOrEmpty(text) && JK.GetTemplate(text) != null)
+				{
+					Game.LocalPlayer.TransformInto(text, null);
+				}
+			}
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && components != null)
+			{
+				components.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+	}
+}
