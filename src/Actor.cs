@@ -1578,7 +1578,7 @@ namespace Valvilio
 							}
 							// Passable adjoins (no geometry or with cogs attached) are skipped so
 							// that scorch only lands on solid faces.
-							if( p.Surface != null && (p.Surface.AdjoinId != -1) && ( (p.Surface.GeoMode == Surface.Geo.None) || (p.Surface.CapturedCOGs.Count > 0) ) )
+							if( p.Surface != null && (p.Surface.AdjoinId != -1) && ( (p.Surface.GeoMode == Surface.GeoModeType.None) || (p.Surface.CapturedCOGs.Count > 0) ) )
 							{
 								//no scorch on adjoins
 								continue;
@@ -2026,7 +2026,7 @@ namespace Valvilio
 			return this.SithPuppet.PlayMode( this , index , null );
 		}
 
-		public void Fire( double error , bool secondary , WeaponThing.FireProjectileFlag flags )
+		public void Fire( double error , bool secondary , WeaponThing.FireProjectileFlag flags = 0 )
 		{
 			// Default submodes are 8 for primary and 18 for secondary; a deferred re-fire uses
 			// submode 0 instead and clears the defer flag so the projectile really fires.

@@ -14,6 +14,7 @@ namespace Valvilio
             AllowsSound = 4u,
             ImpassibleForAI = 8u,
             ImpassibleForPlayer = 16u,
+            Mirror = 0x40000000u,
             BlocksLight = 2147483648u,
         }
 

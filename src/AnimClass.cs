@@ -135,6 +135,11 @@ namespace Valvilio
             IndyFire2 = 4,
             IndyAim1 = 5,
             IndyAim2 = 6,
+            PrimaryWeaponFire = IndyFire1,
+            SecondaryWeaponFire = IndyFire2,
+            // joint numbers of the turret joints in .pup files are not settled
+            TurretPitch = 7,
+            TurretYaw = 8,
         }
 
         public Dictionary<JointType, int> Joints = new Dictionary<JointType, int>();

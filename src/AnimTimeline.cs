@@ -1004,7 +1004,7 @@ namespace Valvilio {
 						// one exactly at the start time does not fire again. After a loop newTime
 						// is 0 and no marker is crossed.
 						if (this.ReferenceTime < k.Time && newTime >= k.Time) {
-							if (k.MarkerId != Animation.MarkerType.Nothing) {
+							if (k.MarkerId != Animation.MarkerType.None) {
 								ModelState.TriggerMarker(this.Thing, k.MarkerId);
 							}
 						}
@@ -1758,16 +1758,16 @@ namespace Valvilio {
 			format.LineAlignment = StringAlignment.Center;
 			format.Alignment = StringAlignment.Near;
 			for (int trackIndex = 0; trackIndex < this.NumTracks; trackIndex++) {
-				Box2 labelRC = this.TrackLabelRC(trackIndex);
+				Box2 trackLabelRC = this.TrackLabelRC(trackIndex);
 				Box2 track = this.TrackRC(trackIndex);
 				var trackData = this.Tracks[trackIndex];
 
 				bool even = trackIndex % 2 != 0;
 
-				r.FillRectangle(new SolidBrush(trackData.Locked ? (even ? Color.FromArgb(80, 20, 20) : Color.FromArgb(90, 30, 30)) : (even ? Color.FromArgb(60, 60, 60) : Color.FromArgb(70, 70, 70))), labelRC);
+				r.FillRectangle(new SolidBrush(trackData.Locked ? (even ? Color.FromArgb(80, 20, 20) : Color.FromArgb(90, 30, 30)) : (even ? Color.FromArgb(60, 60, 60) : Color.FromArgb(70, 70, 70))), trackLabelRC);
 				r.FillRectangle(new SolidBrush(trackData.Locked ? (even ? Color.FromArgb(40, 10, 10) : Color.FromArgb(50, 20, 20)) : (even ? Color.FromArgb(30, 30, 30) : Color.FromArgb(40, 40, 40))), track);
 
-				r.DrawString(trackData.Name, new Font("Verdana", (float)(labelRC.Height * 0.8), FontStyle.Regular, GraphicsUnit.Pixel), new SolidBrush((trackData.Locked) ? Color.Red : ((trackIndex == this.SelectedTrackIndex) ? Color.Yellow : Color.White)), labelRC, format);
+				r.DrawString(trackData.Name, new Font("Verdana", (float)(trackLabelRC.Height * 0.8), FontStyle.Regular, GraphicsUnit.Pixel), new SolidBrush((trackData.Locked) ? Color.Red : ((trackIndex == this.SelectedTrackIndex) ? Color.Yellow : Color.White)), trackLabelRC, format);
 			}
 
 			r.SetClip(this.WorkspaceIncludingRulerRC);

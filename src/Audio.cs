@@ -339,7 +339,7 @@ namespace Valvilio
 		/// <summary>
 		/// Loads a sound file by name from the resources
 		/// </summary>
-		public static Sound GetSound( string name, DimensionMode is3d, bool looping )
+		public static Sound GetSound( string name, DimensionMode is3d, bool looping = false )
 		{
 			// The cache key is the lower-cased file name without a directory. A request through a
 			// different path still reuses the same Sound, as long as the dimension mode and
@@ -505,7 +505,7 @@ namespace Valvilio
 
 		#region Playing sounds
 
-		public static Channel PlaySound( string name, DimensionMode is3d, bool looping, bool paused = false, int channelID = -1 )
+		public static Channel PlaySound( string name, DimensionMode is3d, bool looping = false, bool paused = false, int channelID = -1 )
 		{
 			Sound snd = GetSound( name, is3d, looping );
 			if ( snd == null )

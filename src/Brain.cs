@@ -111,7 +111,7 @@ namespace Valvilio
             }
         }
 
-        public void SetMoveTarget(Thing thing, bool alsoLook)
+        public void SetMoveTarget(Thing thing, bool alsoLook = true)
         {
             if (thing == null || thing.Destroyed)
             {
@@ -129,7 +129,7 @@ namespace Valvilio
         /// The override replaces the stop distance that Process computes from the radius and follow
         /// distance. It is cleared once the destination is reached.
         /// </summary>
-        public void SetMoveTarget(Vec3 pos, bool alsoLook, double? followDistOverride = null)
+        public void SetMoveTarget(Vec3 pos, bool alsoLook = true, double? followDistOverride = null)
         {
             if (alsoLook)
                 SetLookTarget(pos);

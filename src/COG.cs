@@ -4794,7 +4794,7 @@ namespace Valvilio
             Name = n;
         }
 
-        public COG(string n, Stream s, COG.Flag defaultFlags, Flex[] inputSymbolValues)
+        public COG(string n, Stream s, COG.Flag defaultFlags = 0, Flex[] inputSymbolValues = null)
         {
             Name = n;
             Flags = defaultFlags;
@@ -4900,7 +4900,7 @@ namespace Valvilio
                                 symbol.Description = attr[1];
                         }
 
-                        if (!symbol.Type.Equals("message", StringComparison.InvariantCultureIgnoreCase) && !symbol.Local && inputIndex < inputSymbolValues.Length)
+                        if (!symbol.Type.Equals("message", StringComparison.InvariantCultureIgnoreCase) && !symbol.Local && inputSymbolValues != null && inputIndex < inputSymbolValues.Length)
                         {
                             symbol.Value = inputSymbolValues[inputIndex];
                             inputIndex++;

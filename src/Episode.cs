@@ -50,12 +50,10 @@ namespace Valvilio
 
             Title = tok.ReadLine().Trim(new char[] { '"' });
 
-            tok.EatToken(Tokenizer.TokenType.Whitespace);
-
+            tok.EatToken();
             Type = (EpisodeType)tok.ReadInt();
 
-            tok.EatToken(Tokenizer.TokenType.Whitespace);
-
+            tok.EatToken();
             // Read only to move past it; the loop below is bounded by the "end" token, not by this
             // count.
             int num = tok.ReadInt();

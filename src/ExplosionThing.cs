@@ -300,27 +300,27 @@ namespace Valvilio
 
                 Vec3 v = rpi.Camera.Orientation.Forward;
 
-                Vec3 right = Vec3.AxisZ ^ v;
+                Vec3 right = Vec3.PosZ ^ v;
 
                 Vec3 pos = Position + e.Offset.Transformed(rpi.Camera.Orientation.Matrix);
 
-                const OpenGL.AttribMask flags = OpenGL.AttribMask.ColorBufferBit | OpenGL.AttribMask.EnableBit | OpenGL.AttribMask.LightingBit | OpenGL.AttribMask.PolygonBit;
+                const uint flags = gl.COLOR_BUFFER_BIT | gl.ENABLE_BIT | gl.LIGHTING_BIT | gl.POLYGON_BIT;
                 // Saves the blend, enable, lighting and polygon state that the code below changes;
                 // PopAttrib restores it.
                 gl.PushAttrib(flags);
 
                 r.BindTexture(tex.ID);
-                gl.Disable(OpenGL.EnableCap.CullFace);
+                gl.Disable(gl.CULL_FACE);
 
                 if (WorldRenderer.ColorExtensions)
                 {
                     // Additive blending with colour extensions, so black texels add nothing;
                     // otherwise normal alpha blending.
-                    gl.BlendFunc(OpenGL.BlendFuncParam.One, OpenGL.BlendFuncParam.One);
+                    gl.BlendFunc(gl.ONE, gl.ONE);
                 }
                 else
                 {
-                    gl.BlendFunc(OpenGL.BlendFuncParam.SrcAlpha, OpenGL.BlendFuncParam.OneMinusSrcAlpha);
+                    gl.BlendFunc(gl.SRC_ALPHA, gl.ONE_MINUS_SRC_ALPHA);
                 }
                 r.PushModelMatrix();
                 // Camera orientation times translation keeps the quad, built in the XZ plane,
@@ -328,7 +328,7 @@ namespace Valvilio
                 r.MultModelMatrix(rpi.Camera.Orientation.Matrix * Mat4.Translation(pos));
 
                 gl.Color(Color4.white());
-                gl.Begin(OpenGL.Primitives.Polygon);
+                gl.Begin(gl.POLYGON);
 
                 gl.TexCoord(new Vec2(0, 0));
                 gl.Normal(-v);
@@ -350,8 +350,8 @@ namespace Valvilio
 
                 r.PopModelMatrix();
 
-                gl.BlendFunc(OpenGL.BlendFuncParam.SrcAlpha, OpenGL.BlendFuncParam.OneMinusSrcAlpha);
-                gl.Enable(OpenGL.EnableCap.CullFace);
+                gl.BlendFunc(gl.SRC_ALPHA, gl.ONE_MINUS_SRC_ALPHA);
+                gl.Enable(gl.CULL_FACE);
 
                 gl.PopAttrib();
             }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Common;
-using OpenTK.Graphics.OpenGL;
-using OpenTK;
 
 namespace Valvilio
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Common;
-using OpenTK.Graphics.OpenGL;
-using OpenTK;
 using System.Runtime.InteropServices;
 
 namespace Valvilio
@@ -163,9 +160,9 @@ namespace Valvilio
                 // whole store at the new size.
                 if (bufferID == 0)
                     unsafe { uint buf; gl.GenBuffers(1, (IntPtr)(&buf), "VBOHelper:" + who); bufferID = buf; }
-                gl.BindBuffer(BufferTarget.ArrayBuffer, bufferID);
-                gl.BufferData(BufferTarget.ArrayBuffer, (IntPtr)bytes, pData, BufferUsageHint.DynamicDraw);
-                gl.BindBuffer(BufferTarget.ArrayBuffer, 0);
+                gl.BindBuffer(gl.ARRAY_BUFFER, bufferID);
+                gl.BufferData(gl.ARRAY_BUFFER, bytes, pData, gl.DYNAMIC_DRAW);
+                gl.BindBuffer(gl.ARRAY_BUFFER, 0);
             }
             // BufferData copies the data, so the host copy can be freed right after the upload.
             Marshal.FreeHGlobal(pData);
@@ -199,9 +196,9 @@ namespace Valvilio
             // Source blocks are sized by numVert and destination blocks by TotalVerts. Example:
             // with TotalVerts 100, startVert 10 and numVert 5, UVs are read from source offset 120
             // and written at 2400 + 160 = 2560.
-            gl.BufferSubData(BufferTarget.ArrayBuffer, (IntPtr)(actualSizeUV + startVert * sizeof(float) * 4),
+            gl.BufferSubData(gl.ARRAY_BUFFER, (int)(actualSizeUV + startVert * sizeof(float) * 4),
                 numVert * 4 * sizeof(float), pData + sizeUV);
-            gl.BufferSubData(BufferTarget.ArrayBuffer, (IntPtr)(actualSizeClr + startVert * sizeof(float) * 4),
+            gl.BufferSubData(gl.ARRAY_BUFFER, (int)(actualSizeClr + startVert * sizeof(float) * 4),
                 numVert * 4 * sizeof(float), pData + sizeClr);
 
             Marshal.FreeHGlobal(pData);

@@ -12,6 +12,9 @@ namespace Valvilio
     /// </summary>
     public class InventoryBinSet : List<InventoryBin>
     {
+        public int Length => Count;
+        public static implicit operator InventoryBin[](InventoryBinSet s) => s.ToArray();
+
         public InventoryBin this[Flex bin]
         {
             get
@@ -103,7 +106,7 @@ namespace Valvilio
                     e.Args = new Flex[numArgs];
                     for (int i = 0; i < numArgs; ++i)
                     {
-                        e.Args[i] = Flex.From(parts[5 + i]);
+                        e.Args[i] = Flex.From(parts[5 + i], Flex.NativeType.Auto);
                     }
 
                     // The starting amount is Min when Min is positive; otherwise it stays 0.

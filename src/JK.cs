@@ -39,6 +39,11 @@ namespace Valvilio
 			ACTIVATE29, ACTIVATE30, ACTIVATE31, MAXFUNCTIONS
 		}
 
+		public enum InventoryBin
+		{
+			Fists = 1, Blaster, StormtrooperRifle, ThermalDetonator, Crossbow, Repeater, RailDetonator, ConcussionCharge, ConcussionRifle, Lightsaber
+		}
+
 		/// <summary>
 		/// Example: 10 world units per metre, so a 2-unit distance is 0.2 m.
 		/// </summary>

@@ -711,6 +711,7 @@ namespace Valvilio
 		public static Vec3 operator&(Mat4 m, Vec3 v)		{ return v.Transformed(m); }
 
 		public double Magnitude						{ get { return Math.Sqrt(x*x + y*y + z*z); } }
+		public double DistanceTo(Vec3 v)			{ return (this - v).Magnitude; }
 		public Vec3 Unit
 		{
 			get

@@ -87,6 +87,118 @@ namespace Valvilio
                 return Search(Encoding.UTF8.GetBytes(text), offset, maxOffset);
             }
 
+            const uint MEM_COMMIT = 0x1000;
+            const uint PAGE_GUARD = 0x100;
+            const uint PAGE_NOACCESS = 0x01;
+
+            /// <summary>
+            /// Address of the first copy of pattern at or after offset, or 0 when none. Committed,
+            /// readable regions are walked with VirtualQueryEx up to maxOffset (0 means the whole
+            /// 32-bit address space); a match may not start at or past maxOffset.
+            /// </summary>
+            public ulong Search(byte[] pattern, ulong offset, ulong maxOffset)
+            {
+                if (pattern == null || pattern.Length == 0)
+                    return 0;
+                ulong end = (maxOffset == 0 || maxOffset > uint.MaxValue) ? uint.MaxValue : maxOffset;
+                int mbiSize = Marshal.SizeOf(typeof(MEMORY_BASIC_INFORMATION));
+                IntPtr mbiPtr = Marshal.AllocHGlobal(mbiSize);
+                try
+                {
+                    ulong address = offset;
+                    while (address < end)
+                    {
+                        if (VirtualQueryEx(hProcess, (uint)address, mbiPtr, (uint)mbiSize) == 0)
+                            return 0;
+                        MEMORY_BASIC_INFORMATION mbi = (MEMORY_BASIC_INFORMATION)Marshal.PtrToStructure(mbiPtr, typeof(MEMORY_BASIC_INFORMATION));
+                        ulong regionEnd = (ulong)mbi.BaseAddress + mbi.RegionSize;
+                        if (mbi.RegionSize == 0 || regionEnd <= address)
+                            return 0;
+                        if (mbi.State == MEM_COMMIT && (mbi.Protect & (PAGE_GUARD | PAGE_NOACCESS)) == 0)
+                        {
+                            // The region is read in chunks of at most 1 MB that overlap by one
+                            // pattern length, so a match across a chunk border is still found.
+                            ulong readEnd = Math.Min(regionEnd, end - 1 + (ulong)pattern.Length);
+                            for (ulong chunk = address; chunk < readEnd && chunk < end; chunk += 0x100000)
+                            {
+                                ulong chunkEnd = Math.Min(readEnd, chunk + 0x100000 + (ulong)pattern.Length - 1);
+                                byte[] data = ReadBytes(chunk, (int)(chunkEnd - chunk));
+                                if (data == null)
+                                    break;
+                                for (int i = 0; i + pattern.Length <= data.Length && chunk + (ulong)i < end; i++)
+                                {
+                                    int j = 0;
+                                    while (j < pattern.Length && data[i + j] == pattern[j])
+                                        j++;
+                                    if (j == pattern.Length)
+                                        return chunk + (ulong)i;
+                                }
+                            }
+                        }
+                        address = regionEnd;
+                    }
+                    return 0;
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(mbiPtr);
+                }
+            }
+
+            /// <summary>
+            /// count bytes of the other process's memory at address, or null when they can't be
+            /// read.
+            /// </summary>
+            byte[] ReadBytes(ulong address, int count)
+            {
+                if (count <= 0)
+                    return new byte[0];
+                IntPtr buffer = Marshal.AllocHGlobal(count);
+                try
+                {
+                    int read = 0;
+                    if (ReadProcessMemory(hProcess, (int)(uint)address, buffer, count, ref read) == 0 || read <= 0)
+                        return null;
+                    byte[] data = new byte[read];
+                    Marshal.Copy(buffer, data, 0, read);
+                    return data;
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(buffer);
+                }
+            }
+
+            /// <summary>
+            /// The double stored at address, or 0 when it can't be read.
+            /// </summary>
+            public double ReadDouble(ulong address)
+            {
+                byte[] data = ReadBytes(address, 8);
+                if (data == null || data.Length < 8)
+                    return 0;
+                return BitConverter.ToDouble(data, 0);
+            }
+
+            /// <summary>
+            /// Writes value as 8 bytes at address; a failed write is ignored.
+            /// </summary>
+            public void SetDouble(ulong address, double value)
+            {
+                byte[] data = BitConverter.GetBytes(value);
+                IntPtr buffer = Marshal.AllocHGlobal(data.Length);
+                try
+                {
+                    Marshal.Copy(data, 0, buffer, data.Length);
+                    int written = 0;
+                    WriteProcessMemory(hProcess, (int)(uint)address, buffer, data.Length, ref written);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(buffer);
+                }
+            }
+
             public static MemHaxer CreateFromProcessName(IEnumerable<string> names)
             {
                 // Names are tried in order, and the first one that both runs and opens wins. An

@@ -343,7 +343,7 @@ namespace Valvilio
 			public void Render(string modelname, Renderer r, bool allowBumpMap, double light,
 				Thing.GeoMode geoMode, double alpha, RenderPassInfo rpi)
 			{
-				if (geoMode == Thing.GeoMode.NotVisible)
+				if (geoMode == Thing.GeoMode.DontDraw)
 				{
 					return;
 				}
@@ -648,6 +648,7 @@ namespace Valvilio
 		[Flags]
 		public enum NodeType : uint
 		{
+			Unknown = 0,
 			Torso = (1 << 0),
 			LeftArm = (1 << 1),
 			RightArm = (1 << 2),
@@ -933,7 +934,7 @@ namespace Valvilio
 
 		public void RenderNodePOV(Renderer r, bool allowBumpMap, double light, GeoMode geoMode, double alpha, string colormapName,
 			Node node, ModelState modelState, 
-			Mat4[] hierarchyMatrices, bool[] amputated, RenderPassInfo rpi, int geosetIndex)
+			Mat4[] hierarchyMatrices, bool[] amputated, RenderPassInfo rpi, int geosetIndex = 0)
 		{
 			Geoset curGeoset = null;
 			RenderNodePOVInternal(r, allowBumpMap, light, geoMode, alpha, colormapName, node, modelState,

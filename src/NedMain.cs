@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Forms = System.Windows.Forms;
-using Valvilio.IO;
 using Valvilio.GUI;
 using System.Linq;
 

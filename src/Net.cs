@@ -363,14 +363,14 @@ namespace Valvilio
                     Syscall = null;
                     return;
                 }
-                Syscall = new COG.SyscallStruct();
+                Syscall = new COG.SyscallStruct(null);
                 Syscall.syscall = syscall;
                 Syscall.expression = null;
                 int argc = zip.ReadInt();
                 List<Flex> args = new List<Flex>();
                 for (int i = 0; i < argc; i++)
                 {
-                    args.Add(Flex.From(zip.ReadString()));
+                    args.Add(Flex.From(zip.ReadString(), Flex.NativeType.Auto));
                 }
                 Syscall.args = args.ToArray();
             }
@@ -523,7 +523,7 @@ namespace Valvilio
             {
                 System.IO.MemoryStream memstream = new System.IO.MemoryStream();
                 ZipUtil zip = new ZipUtil_Stream(memstream);
-                playerThing._SerializeTo(zip);
+                playerThing._SerializeTo(zip, false);
                 zip.Close();
 
                 Buffer = new byte[memstream.Length];
@@ -542,7 +542,7 @@ namespace Valvilio
                 {
                     System.IO.MemoryStream memstream = new System.IO.MemoryStream(Buffer);
                     ZipUtil zip = new ZipUtil_Stream(memstream);
-                    thing._SerializeFrom(zip);
+                    thing._SerializeFrom(zip, false);
                     zip.Close();
                 }
             }

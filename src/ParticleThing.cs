@@ -229,11 +229,11 @@ namespace Valvilio {
 				uint newBufferID;
 				gl.GenBuffers(1, (System.IntPtr)(&newBufferID), "ParticleThing");
 				bufferID = newBufferID;
-				gl.BindBuffer(PFNGLBINDBUFFERPROC.GL_ARRAY_BUFFER, bufferID);
-				gl.BufferData(PFNGLBUFFERDATAPROC.GL_ARRAY_BUFFER, size, data, PFNGLBUFFERDATAPROC.GL_DYNAMIC_DRAW);
+				gl.BindBuffer(gl.ARRAY_BUFFER, bufferID);
+				gl.BufferData(gl.ARRAY_BUFFER, size, data, gl.DYNAMIC_DRAW);
 			} else {
-				gl.BindBuffer(PFNGLBINDBUFFERPROC.GL_ARRAY_BUFFER, bufferID);
-				gl.BufferSubData(PFNGLBUFFERSUBDATAPROC.GL_ARRAY_BUFFER, 0, size, data);
+				gl.BindBuffer(gl.ARRAY_BUFFER, bufferID);
+				gl.BufferSubData(gl.ARRAY_BUFFER, 0, size, data);
 			}
 			// The GL upload calls above copy the data, so the native block can be freed once they
 			// return.
@@ -243,17 +243,17 @@ namespace Valvilio {
 				r.CurrentShader.SetupVertexBuffer("ParticleThing", bufferID, elementCount);
 				var sh = r.CurrentShader as Renderer.Particles;
 				sh.SetExtraMatrices(rpi.Camera.Orientation.Matrix, m);
-				gl.PushAttrib(PFNGLPUSHATTRIBPROC.GL_COLOR_BUFFER_BIT);
-				gl.BlendFunc(PFNGLBLENDFUNCPROC.GL_SRC_ALPHA, PFNGLBLENDFUNCPROC.GL_ONE_MINUS_SRC_ALPHA);
-				gl.DrawArrays(PFNGLDRAWARRAYSPROC.GL_TRIANGLES, 0, elementCount);
+				gl.PushAttrib(gl.COLOR_BUFFER_BIT);
+				gl.BlendFunc(gl.SRC_ALPHA, gl.ONE_MINUS_SRC_ALPHA);
+				gl.DrawArrays(gl.TRIANGLES, 0, elementCount);
 				gl.PopAttrib();
 				r.CurrentShader.FinishVertexBuffer();
 				r.PopShader(rpi);
 			} else {
-				gl.PushAttrib(PFNGLPUSHATTRIBPROC.GL_TEXTURE_BIT | PFNGLPUSHATTRIBPROC.GL_COLOR_BUFFER_BIT | PFNGLPUSHATTRIBPROC.GL_ENABLE_BIT | PFNGLPUSHATTRIBPROC.GL_POLYGON_BIT);
-				gl.Disable(PFNGLDISABLEPROC.GL_CULL_FACE);
-				gl.BlendFunc(PFNGLBLENDFUNCPROC.GL_SRC_ALPHA, PFNGLBLENDFUNCPROC.GL_ONE_MINUS_SRC_ALPHA);
-				gl.Disable(PFNGLDISABLEPROC.GL_TEXTURE_2D);
+				gl.PushAttrib(gl.TEXTURE_BIT | gl.COLOR_BUFFER_BIT | gl.ENABLE_BIT | gl.POLYGON_BIT);
+				gl.Disable(gl.CULL_FACE);
+				gl.BlendFunc(gl.SRC_ALPHA, gl.ONE_MINUS_SRC_ALPHA);
+				gl.Disable(gl.TEXTURE_2D);
 				var expand = Box3.Expandable;
 				foreach(var p in Particles) {
 					int cel = (int)System.Math.Round(System.Math.Min(p.CelTime, InitialTimer) / InitialTimer * (NumMatCels - 1));
@@ -264,7 +264,7 @@ namespace Valvilio {
 					// Aligns the quad with the camera orientation at the particle's world
 					// position.
 					r.MultModelMatrix(rpi.Camera.Orientation.Matrix * Mat4.Translation(pos));
-					gl.Begin(PFNGLBEGINPROC.GL_POLYGON);
+					gl.Begin(gl.POLYGON);
 					gl.TexCoord(new Vec2(0, 0));
 					gl.Normal(-camdir);
 					gl.Vertex(new Vec3(-ElementSize / 2, 0, ElementSize / 2));

@@ -864,6 +864,8 @@ namespace Valvilio
         public enum QueryResult : int
         {
             BadPlugin = 0,
+            // QueryDLL reports every rejected DLL as BadPlugin, so "not a plug-in" is the same value
+            NotAPluginDLL = BadPlugin,
 
             // probably ok, but not from a trusted author
             SelfSigned = 1,

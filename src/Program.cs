@@ -18,6 +18,7 @@ namespace Valvilio
 	static class Program
 	{
 		public const int Version = 300;
+		public const int ValvilioVersion = Version;
 	
 		[System.Runtime.InteropServices.DllImport( "user32.dll" )]
 		private static extern uint PeekMessage( ref MSG lpMsg, System.IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMessage );
@@ -83,6 +84,7 @@ namespace Valvilio
 		public static string ExecutableFilePath { get { return Path.Combine( ExecutableDirectory, "valvilio.exe" ); } }
 		
 		public static bool Quit = false;
+		public static bool DumpDebug = false;
 		
 		public static bool StressTest = false;
 		public static bool StressTestPause = false;
@@ -154,6 +156,7 @@ namespace Valvilio
 		}
 
 		public static bool useSplashScreen = false;
+		static readonly bool IsMono = Type.GetType( "Mono.Runtime" ) != null;
 
 		/// <summary>
 		/// Drains every queued message in the range [start, end]; 0x0001 removes each one as it is
@@ -161,6 +164,12 @@ namespace Valvilio
 		/// </summary>
 		public static void ProcessAllMessages( uint start, uint end )
 		{
+			// Mono has no Win32 queue: its WinForms queue is pumped once per frame instead.
+			if( IsMono )
+			{
+				if( start == 0 ) Application.DoEvents();
+				return;
+			}
 			MSG mess = new MSG();
 			while( PeekMessage( ref mess, System.IntPtr.Zero, start, end, 0x0001 ) != 0 )
 			{
@@ -174,6 +183,8 @@ namespace Valvilio
 		/// </summary>
 		private static void ProcessSingleMessages( uint start, uint end )
 		{
+			if( IsMono )
+				return;
 			MSG mess = new MSG();
 			if( PeekMessage( ref mess, System.IntPtr.Zero, start, end, 0x0001 ) != 0 )
 			{

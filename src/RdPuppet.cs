@@ -27,6 +27,7 @@ namespace Valvilio
             return rdPuppet;
         }
 
+        public const int MaxTracks = 4;
         public RdPuppet.Track[] tracks = new Track[4];
 
         private RdPuppet()

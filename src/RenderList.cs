@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Atvaark;
 
 namespace Valvilio
 {
@@ -45,7 +44,7 @@ namespace Valvilio
             
 			public override void Render( Renderer r, double dt, WorldRenderer.RenderListMode mode, WorldRenderer.RenderPassInfo rpi )
 			{
-				// Sector entries draw only in Sectors mode and thing entries only in Normal mode,
+				// Sector entries draw only in Sectors mode and thing entries only in Things mode,
 				// so one list serves both passes.
 				if ( mode != WorldRenderer.RenderListMode.Sectors )
 					return;
@@ -74,7 +73,7 @@ namespace Valvilio
 
 			public override void Render( Renderer r, double dt, WorldRenderer.RenderListMode mode, WorldRenderer.RenderPassInfo rpi )
 			{
-				if ( mode != WorldRenderer.RenderListMode.Normal )
+				if ( mode != WorldRenderer.RenderListMode.Things )
 					return;
 
 				if ( Program.MainForm.renderThings.Checked )
@@ -95,7 +94,7 @@ namespace Valvilio
 							/* render it: */
 							Thing.RenderWorld(r, rpi);
 							/* if we're doing a special 3rd person camera, don't render the Thing that the camera is constrained to */
-							if ( Game.WorldRenderer.DoingSloMoCam || Game.WorldRenderer.CameraMode != WorldRenderer.CameraModes.ThirdPerson
+							if ( Game.WorldRenderer.DoingSloMoCam || Game.WorldRenderer.CameraMode != WorldRenderer.CameraModeType.ThirdPerson
 							     || ((Thing != rpi.CameraThing || Game.WorldRenderer.CameraFocusOverride_FirstPerson != null) && Thing != Game.WorldRenderer.CameraFocusOverride_FirstPerson) )
 							    Thing.Render(r, rpi);
                         }
@@ -106,7 +105,7 @@ namespace Valvilio
             
             public override void RenderDebug( Renderer r, double dt, WorldRenderer.RenderListMode mode, WorldRenderer.RenderPassInfo rpi )
 			{
-				if ( mode != WorldRenderer.RenderListMode.Normal )
+				if ( mode != WorldRenderer.RenderListMode.Things )
 					return;
 				
 				if ( Program.MainForm.renderThings.Checked )
@@ -114,7 +113,7 @@ namespace Valvilio
 					gl.Disable(0x0B44/*CULL_FACE*/);
 					if ( ((Thing.Flags & Thing.Flag.Invisible) == 0 && !Thing.Disabled) || rpi.Pass == WorldRenderer.RenderPass.SpecialEffect )
 					{
-						if ( Game.WorldRenderer.CameraMode != WorldRenderer.CameraModes.ThirdPerson
+						if ( Game.WorldRenderer.CameraMode != WorldRenderer.CameraModeType.ThirdPerson
 						     || ((Thing != rpi.CameraThing || Game.WorldRenderer.CameraFocusOverride_FirstPerson != null) && Thing != Game.WorldRenderer.CameraFocusOverride_FirstPerson) )
 						{
 							/* draw overlapping pre-collision solid states when overlap resolution is just calculated: */

@@ -1,4 +1,4 @@
-using JKL; using System; using System.Collections.Generic; using System.Drawing; using System.Drawing.Imaging; using System.IO; using System.Runtime.InteropServices; using System.Threading; using System.Windows.Forms;
+using static Valvilio.JKL; using System; using System.Collections.Generic; using System.Drawing; using System.Drawing.Imaging; using System.IO; using System.Runtime.InteropServices; using System.Threading; using System.Windows.Forms;
 namespace Valvilio {
 	public class Renderer : RendererBase {
 		public class BumpmappableShader : Renderer.Shader {
@@ -766,7 +766,7 @@ namespace Valvilio {
 			BindTexture(texID);
 			// Anything other than 24bpp is uploaded as 4-byte BGRA, so other formats are only
 			// correct if they are 32bpp.
-			int depth = bmp.PixelFormat == PixelFormat.Format24bppRgb ? 24 : 32;
+			int depth = bmp.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb ? 24 : 32;
 			BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, bmp.PixelFormat);
 			gl.TexImage2D(gl.TEXTURE_2D, 0, depth / 8, bmp.Width, bmp.Height, 0, (uint)(depth == 24 ? gl.BGR : gl.BGRA), gl.UNSIGNED_BYTE, data.Scan0);
 			bmp.UnlockBits(data);
@@ -1119,7 +1119,7 @@ namespace Valvilio {
 			Bitmap normalMap = ImageUtils.GenerateNormalMap(diffuse);
 			return GenerateTexture(diffuseFilename, String.Empty, ident.Cel, false, null, diffuse, emissiveBmp, normalMap, allowUpscale);
 		}
-		public TextureEntry GetTexture(string materialName, string colormapName, int cel, bool finalCel, bool allowUpscale = true) {
+		public TextureEntry GetTexture(string materialName, string colormapName, int cel, bool finalCel = false, bool allowUpscale = true) {
 			if (String.IsNullOrEmpty(materialName)) {
 				return null;
 			}
@@ -1159,7 +1159,7 @@ namespace Valvilio {
 			return GenerateTexture(bmp);
 		}
 		public uint GenerateTexture(Bitmap bmp) {
-			int depth = bmp.PixelFormat == PixelFormat.Format24bppRgb ? 24 : 32;
+			int depth = bmp.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb ? 24 : 32;
 			BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, bmp.PixelFormat);
 			IntPtr pixels;
 			if (data.Stride < 0) {

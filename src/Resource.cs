@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
-using Yeti;
 
 namespace Valvilio
 {
@@ -112,12 +111,13 @@ namespace Valvilio
 
         static public void AddDirectory(string dir, bool warnIfNotExist = true)
         {
-            // Directories are stored in lower case so that the Contains check removes duplicates
-            // that differ only by case. Folders that do not exist are skipped without a message.
-            dir = dir.ToLowerInvariant();
+            // Directories keep their case (file systems may be case-sensitive); the check below
+            // removes duplicates that differ only by case. '\' in names such as "misc\cmp" becomes
+            // the platform's separator. Folders that do not exist are skipped without a message.
+            dir = dir.Replace('\\', Path.DirectorySeparatorChar);
             if (!Directory.Exists(dir)) return;
 
-            if (!Directories.Contains(dir)) Directories.Add(dir);
+            if (!Directories.Exists(d => d.Equals(dir, StringComparison.InvariantCultureIgnoreCase))) Directories.Add(dir);
         }
 
         static public GOB AddGOB(string gobpath, bool level, string reason, bool warnIfNotExist = true)
@@ -126,9 +126,9 @@ namespace Valvilio
         }
         static private GOB _AddGOB(string gobpath, bool level, bool warnIfNotExist)
         {
-            // An absolute path with a drive letter is opened directly. gobpath must be at least
-            // two characters long, or this index throws.
-            if (gobpath[1] == ':')
+            // An absolute path is opened directly; it must not reach Directory.GetFiles below as a
+            // pattern.
+            if (IsAbsolutePath(gobpath))
             {
                 if (!File.Exists(gobpath) || new FileInfo(gobpath).Length <= 0)
                 {
@@ -153,6 +153,10 @@ namespace Valvilio
                 // single match is accepted; zero or several matches fall through to the next
                 // folder.
                 var files = Directory.GetFiles(path, gobpath);
+                // Patterns match case-sensitively on some file systems; a plain name is then
+                // matched ignoring case.
+                if (files.Length == 0 && gobpath.IndexOfAny(new char[] { '*', '?' }) == -1)
+                    files = Array.FindAll(Directory.GetFiles(path), f => Path.GetFileName(f).Equals(gobpath, StringComparison.InvariantCultureIgnoreCase));
                 if (files.Length == 1)
                 {
                     try
@@ -192,15 +196,16 @@ namespace Valvilio
 
         static public string LocateDiskFile(string name)
         {
-            // A name with a drive letter is treated as already located and returned as-is, without
-            // checking that it exists.
-            if (!string.IsNullOrEmpty(name) && name.Length >= 2 && name[1] == ':')
+            // An absolute path that exists is returned as-is; a missing one is looked up by its
+            // file name like any other name.
+            if (!string.IsNullOrEmpty(name) && IsAbsolutePath(name) && File.Exists(name))
             {
                 return name;
             }
             try
             {
-                name = Path.GetFileName(name);
+                // Splits on '\' and '/' on every platform.
+                name = GOB.GetFileName(name);
             }
             catch (Exception e)
             {
@@ -216,6 +221,21 @@ namespace Valvilio
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Rooted paths on any platform; false for names that are no valid path at all.
+        /// </summary>
+        static bool IsAbsolutePath(string name)
+        {
+            try
+            {
+                return Path.IsPathRooted(name);
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         static public Stream GetFile(string name)
@@ -238,13 +258,12 @@ namespace Valvilio
             for (int i = GOBs.Count - 1; i >= 0; i--)
             {
                 var gob = GOBs[i];
-                foreach (var gobname in gob)
+                // Matched by file name, ignoring case and the folders on either side.
+                var gobname = gob.FindFile(name);
+                if (gobname != null)
                 {
-                    if (Path.GetFileName(gobname).Equals(name, StringComparison.InvariantCultureIgnoreCase))
-                    {
-                        sourceGob = gob;
-                        return gob[gobname];
-                    }
+                    sourceGob = gob;
+                    return gob[gobname];
                 }
             }
 
@@ -268,13 +287,11 @@ namespace Valvilio
 
             // The program's own asset archive is the last fallback, after all level and core
             // archives.
-            foreach (var entry in Program.valvilioAssetsGOB)
+            var entry = Program.valvilioAssetsGOB?.FindFile(name);
+            if (entry != null)
             {
-                if (Path.GetFileName(entry).Equals(name, StringComparison.InvariantCultureIgnoreCase))
-                {
-                    sourceGob = Program.valvilioAssetsGOB;
-                    return Program.valvilioAssetsGOB[entry];
-                }
+                sourceGob = Program.valvilioAssetsGOB;
+                return Program.valvilioAssetsGOB[entry];
             }
 
             return null;
@@ -849,8 +866,8 @@ namespace Valvilio
             var realname = name;
             bool hasdifficulty = false;
             // Difficulty picks a suffixed file first. For example, "foo.ai" is looked up as
-            // "foo.ai0" on Normal and "foo.ai2" on Hard. Any other difficulty uses the plain name.
-            if (difficulty == Game.DifficultyType.Normal)
+            // "foo.ai0" on Easy and "foo.ai2" on Hard. Any other difficulty uses the plain name.
+            if (difficulty == Game.DifficultyType.Easy)
             {
                 realname += "0";
                 hasdifficulty = true;

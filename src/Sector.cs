@@ -347,8 +347,8 @@ namespace Valvilio
                     continue;
                 bool isHorizon = (srf.Flags & Surface.Flag.Horizon) != 0;
                 bool isCeiling = (srf.Flags & Surface.Flag.Ceiling) != 0;
-                // Sky surfaces are drawn only in the Geometry pass.
-                if ((isHorizon || isCeiling) && rpi.Pass != WorldRenderer.RenderPass.Geometry)
+                // Sky surfaces are drawn only in the BaseGeometry pass.
+                if ((isHorizon || isCeiling) && rpi.Pass != WorldRenderer.RenderPass.BaseGeometry)
                     continue;
                 if (rpi.Pass == WorldRenderer.RenderPass.SpecialEffect)
                     continue;

@@ -241,6 +241,28 @@ namespace Valvilio
             stopvideo = true;
         }
 
+        /// <summary>
+        /// Pulled by the audio stream: maxlen bytes of the cutscene's sound, filled by the plug-in
+        /// while a cutscene is loaded, silence otherwise.
+        /// </summary>
+        static byte[] GetStreamSamples(int maxlen)
+        {
+            byte[] samples = new byte[Math.Max(0, maxlen)];
+            if (smush != IntPtr.Zero && samples.Length > 0)
+            {
+                System.Runtime.InteropServices.GCHandle pin = System.Runtime.InteropServices.GCHandle.Alloc(samples, System.Runtime.InteropServices.GCHandleType.Pinned);
+                try
+                {
+                    GetAudio(smush, pin.AddrOfPinnedObject(), samples.Length);
+                }
+                finally
+                {
+                    pin.Free();
+                }
+            }
+            return samples;
+        }
+
         private static void write(BinaryWriter bw, string w)
         {
             byte[] raw = Encoding.UTF8.GetBytes(w);

@@ -1197,7 +1197,6 @@ public class StartupSplash : Valvilio.GUI.BaseForm
 		this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 		this.ClientSize = new System.Drawing.Size(455, 396);
 		this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-		this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 		this.MaximizeBox = false;
 		this.Name = "StartupSplash";
 		this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;

@@ -764,7 +764,9 @@ namespace Valvilio
             Wireframe,
             SolidColor,
             Textured,
-            Dunno
+            Dunno,
+            None = NotRendered,
+            NoGeometry = NotRendered
         }
 
         public enum LightModeType

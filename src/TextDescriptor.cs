@@ -13,7 +13,7 @@ namespace Valvilio
         public double DropShadowMM;
         public bool Keep;
 
-        public TextDescriptor( string _Text, string _Font, FontStyle _Style, StringAlignment _Alignment, double _CharacterHeightMM, double _DropShadowMM, bool _Keep )
+        public TextDescriptor( string _Text, string _Font, FontStyle _Style, StringAlignment _Alignment, double _CharacterHeightMM, double _DropShadowMM = 0.5, bool _Keep = false )
         {
             Text = _Text;
             Font = _Font;

@@ -414,7 +414,7 @@ namespace Valvilio
 		}
 
 
-		public static Thing Create(Thing parent, JKL jkl, int sectorId, Vec3 pos, Orient orient, string templateName, Renderer r, bool blockNetwork, bool blockCreated, bool isPlayer, bool ignoreTemplateOrient)
+		public static Thing Create(Thing parent, JKL jkl, int sectorId, Vec3 pos, Orient orient, string templateName, Renderer r, bool blockNetwork = false, bool blockCreated = false, bool isPlayer = false, bool ignoreTemplateOrient = false)
 		{
 
 			var templ = JK.GetTemplate(templateName);
@@ -1888,7 +1888,7 @@ namespace Valvilio
 		/// True when the closest hit along the line is the target. A sphere-collide target also
 		/// counts when sphere things are left out of the cast and nothing was hit at all.
 		/// </summary>
-		public bool HasLOS(Thing target, bool detectSphereThings)
+		public bool HasLOS(Thing target, bool detectSphereThings = false)
 		{
 			if (target == null || target.Destroyed || target.Disabled)
 				return false;
@@ -2459,7 +2459,7 @@ namespace Valvilio
 		/// The spawn point is pulled back towards the shooter when the offset would pass through
 		/// geometry; the pull-back is 5% of the template's forward speed, or 0.005 with no speed.
 		/// </summary>
-		public Thing FireProjectile(string weaponTemplate, string fireSound, bool altFire, int subMode, Vec3 offset, Orient error, double flex, WeaponThing.FireProjectileFlag flags, double autoAim0, double autoAim1, bool suppressNetSend = false, bool treatOffsetAsCreatePos = false)
+		public Thing FireProjectile(string weaponTemplate, string fireSound, bool altFire, int subMode, Vec3 offset, Orient error, double flex, WeaponThing.FireProjectileFlag flags = 0, double autoAim0 = 0, double autoAim1 = 0, bool suppressNetSend = false, bool treatOffsetAsCreatePos = false)
 		{
 			if (jkl.Simulation)
 				return null;
@@ -2927,7 +2927,7 @@ namespace Valvilio
 			string cmpName = ColormapName;
 			int lod = jkl.DetermineLOD((Position - rpi.Camera.Position).Magnitude);
 
-			if (rpi.Pass == WorldRenderer.RenderPass.Normal && Geo != GeoMode.DontDraw) {
+			if (rpi.Pass == WorldRenderer.RenderPass.BaseGeometry && Geo != GeoMode.DontDraw) {
 				if (Model == null) {
 					Template templ = Template;
 					if (templ == null)
@@ -3283,7 +3283,7 @@ namespace Valvilio
 		/// A time of zero or less sets the light at once and cancels any running fade; otherwise
 		/// the fade starts from the current light.
 		/// </summary>
-		public void SetLight(double light, Color4 clr, double time)
+		public void SetLight(double light, Color4 clr, double time = 0)
 		{
 			if (time <= 0) {
 				this._Light = light;
@@ -3733,6 +3733,7 @@ namespace Valvilio
 			DestroyedInWater = 0x8000000,
 			DestroyedInAir = 0x10000000,
 			GeneratesSplash = 0x20000000,
+			PlayerThePlayer = 0x40000000,
 		}
 
 		public enum GeoMode

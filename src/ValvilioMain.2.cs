@@ -5,11 +5,6 @@ namespace Valvilio {
 	using System.Linq;
 	using System.Windows.Forms;
 	using Valvilio.GUI;
-	using Utility;
-	using Valvilio.GUI.ValvilioScript;
-	using JKAudio;
-	using Flags = Geoset.Flags;
-	using Flex = Utility.Flex;
 
 
 
@@ -432,7 +427,7 @@ namespace Valvilio {
 					GOB gob = Resource.GetGOB(gobName, true, "InitJK_episodes");
 					if (gob != null) {
 						foreach (string levelPath in gob.GetFilesWithExtension(".jkl")) {
-							string levelName = Path.GetFileName(levelPath);
+							string levelName = GOB.GetFileName(levelPath);
 							Episode.Entry entry = new Episode.Entry();
 							entry.File = levelName;
 							entry.Type = Episode.EntryType.Level;
@@ -516,7 +511,7 @@ namespace Valvilio {
 							foreach (string file in gob) {
 								// static.jkl is excluded, so an archive that holds only static.jkl
 								// adds no entries.
-								if (file.EndsWith(".jkl", StringComparison.InvariantCultureIgnoreCase) && !Path.GetFileName(file).Equals("static.jkl", StringComparison.InvariantCultureIgnoreCase)) {
+								if (file.EndsWith(".jkl", StringComparison.InvariantCultureIgnoreCase) && !GOB.GetFileName(file).Equals("static.jkl", StringComparison.InvariantCultureIgnoreCase)) {
 									levelFiles.Add(file);
 								}
 							}
@@ -530,7 +525,7 @@ namespace Valvilio {
 								// Constructed entries are numbered by their position in the list,
 								// starting at 0.
 								entry.Level = levelFiles.IndexOf(levelFile);
-								entry.File = Path.GetFileName(levelFile);
+								entry.File = GOB.GetFileName(levelFile);
 								entry.LightPow = 0;
 								entry.DarkPow = 0;
 								entry.GotoA = -1;
@@ -572,9 +567,10 @@ namespace Valvilio {
 						}
 					}
 				}
-			} catch (Exception) {
-				// Any failure during initialization ends it silently after whatever was already
-				// registered.
+			} catch (Exception ex) {
+				// Any failure during initialization ends it after whatever was already registered;
+				// it is only logged.
+				Log.Error(ex);
 				return;
 			} finally {
 				this.browseJKPath.Enabled = true;

@@ -11,12 +11,8 @@ using Valvilio.NED;
 
 namespace Valvilio
 {
-	public class ValvilioMain : BaseForm
+	public partial class ValvilioMain : BaseForm
 	{
-		private JKL forceKeepOriginalJKLLol;
-		private IContainer components;
-		public CheckBox textureUpscale;
-		private TextBox executeCogText;
 
 		/// <summary>
 		/// Exports the loaded level and visible things into a folder holding an OBJ, its MTL, one

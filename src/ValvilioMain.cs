@@ -327,7 +327,8 @@ namespace Valvilio
             updatingControls = true;
             // Audio.MasterVolume is scaled by 100 to fit the integer slider range, so a volume of
             // 0.75 shows as 75; the cast truncates, so 0.755 becomes 75.
-            masterVolumeSlider.Value = (int)(Audio.MasterVolume * 100.0);
+            // The slider only reaches 100, so a louder -vol shows as 100 without changing the volume.
+            masterVolumeSlider.Value = Math.Max(0, Math.Min(100, (int)(Audio.MasterVolume * 100.0)));
             updatingControls = false;
         }
 

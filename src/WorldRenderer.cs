@@ -488,7 +488,7 @@ namespace Valvilio
 						for (int i = 0; i < bins.Length; i++)
 						{
 							InventoryBin bin = bins[i];
-							COG.Symbol symbol = bin.COG;
+							COG symbol = bin.COG;
 						}
 					}
 				}
@@ -1827,7 +1827,7 @@ namespace Valvilio
 						if (t == Game.LocalPlayer) continue;
 						if (t.Destroyed) continue;
 						if (t.Disabled) continue;
-						if (t.CollideType == Thing.CollideTypeType.NotCollidable) continue;
+						if (t.CollideType == Thing.Collide.None) continue;
 						{
 							Vec3 diff = t.Position - pos;
 							if (diff.Magnitude < 0.9)
@@ -3019,7 +3019,7 @@ namespace Valvilio
 								{
 									prefix += "-  ";
 								}
-								if (cur.status == RdPuppet.Track.Status.Dead)
+								if (cur.status == 0)
 								{
 									info.Add(prefix + "status:0");
 								}
@@ -3413,7 +3413,7 @@ namespace Valvilio
 							if (GUIResource.FontHealthNums != null)
 								GUIResource.FontHealthNums.DrawText(renderer, Game.LocalPlayer == null ? "000" : Game.LocalPlayer.CurrentHealthText, leftbox, Color4.white(0.9), top_adjust * uiscale, 1.0, visCam.ClientRectangle, 12.15, 35, 5.125);
 							{
-								SFont usefont = (Game.LocalPlayer.SuperFlags & PlayerSuperFlag.UseAltArmorFont) != 0 ? GUIResource.FontArmorNumsSuper : GUIResource.FontArmorNums;
+								SFont usefont = (Game.LocalPlayer.SuperFlags & Actor.SuperFlag.ShieldSupercharge) != 0 ? GUIResource.FontArmorNumsSuper : GUIResource.FontArmorNums;
 								if (usefont != null)
 									usefont.DrawText(renderer, Game.LocalPlayer == null ? "000" : Game.LocalPlayer.CurrentArmorText, leftbox, Color4.white(0.9), top_adjust * uiscale, 1.0, visCam.ClientRectangle, 22.375, 43.25, 5.125);
 							}
@@ -3421,7 +3421,7 @@ namespace Valvilio
 							double gun_power_max = Game.LocalPlayer == null ? 0 : Game.LocalPlayer.GetInventoryMax(Flex.From(14)).AsDouble;
 							int r_gun_power_amount = (int)Math.Floor((gun_power_amount / gun_power_max) * 15.0);
 							r_gun_power_amount = 15 - r_gun_power_amount;
-							bool isSuperStamina = (Game.LocalPlayer.SuperFlags & PlayerSuperFlag.FrcInfinite) != 0;
+							bool isSuperStamina = (Game.LocalPlayer.SuperFlags & Actor.SuperFlag.ForceBoost) != 0;
 							Renderer.BMTextureEntry gun_region = renderer.GetBMTexture(isSuperStamina ? "stfrcsuper16.bm" : "stfrc16.bm", isSuperStamina ? 0 : r_gun_power_amount);
 							if (gun_region != null)
 							{
@@ -3443,7 +3443,7 @@ namespace Valvilio
 									renderer.DrawImage(fieldtextureentry.ID, shield_box);
 								}
 							}
-							SFont usefont2 = (Game.LocalPlayer.SuperFlags & PlayerSuperFlag.UseAltAmmoFont) != 0 ? GUIResource.FontAmmoNumsSuper : GUIResource.FontAmmoNums;
+							SFont usefont2 = (Game.LocalPlayer.SuperFlags & Actor.SuperFlag.WeaponSupercharge) != 0 ? GUIResource.FontAmmoNumsSuper : GUIResource.FontAmmoNums;
 							if (usefont2 != null)
 							{
 								usefont2.DrawText(renderer, Game.LocalPlayer.CurrentAmmoText,  rightbox, Color4.white(0.9), bottom_adjust * uiscale, 1.0, visCam.ClientRectangle, 12.675, 19, 12.35);
@@ -3653,7 +3653,7 @@ namespace Valvilio
 												// before it reaches the shader. A zero tint is
 												// treated as white.
 												average = MathLib.Clamp(average, 0.0f, 1.0f);
-												RendererBase.BaseGeoShader bg = renderer.CurrentShader as RendererBase.BaseGeoShader;
+												Renderer.BaseGeoShader bg = renderer.CurrentShader as Renderer.BaseGeoShader;
 												if (bg != null)
 												{
 													Color4 trish = t;
@@ -3682,7 +3682,7 @@ namespace Valvilio
 													{
 														rpi.Light = instance;
 														SetupRenderPass(camsec, RenderListMode.Things, rpi);
-														RendererBase.BaseGeoShader bg = renderer.CurrentShader as RendererBase.BaseGeoShader;
+														Renderer.BaseGeoShader bg = renderer.CurrentShader as Renderer.BaseGeoShader;
 														if (bg != null)
 														{
 															Color4 trish = t;

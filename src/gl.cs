@@ -25,6 +25,11 @@ namespace Valvilio
 
         public const uint BGR_EXT = 32992;
         public const uint BGRA_EXT = 32993;
+        public const uint BGR = BGR_EXT, BGRA = BGRA_EXT;
+        // GL_-prefixed names used by some callers; each equals the unprefixed constant.
+        public const uint GL_ONE = ONE, GL_SRC_COLOR = SRC_COLOR, GL_ONE_MINUS_SRC_COLOR = ONE_MINUS_SRC_COLOR, GL_SRC_ALPHA = SRC_ALPHA, GL_ONE_MINUS_SRC_ALPHA = ONE_MINUS_SRC_ALPHA;
+        public const uint GL_TEXTURE_2D = TEXTURE_2D, GL_DEPTH_TEST = DEPTH_TEST, GL_LINE_SMOOTH = LINE_SMOOTH, GL_POINT_SMOOTH = POINT_SMOOTH, GL_POLYGON_SMOOTH = POLYGON_SMOOTH;
+        public const uint GL_COLOR_BUFFER_BIT = COLOR_BUFFER_BIT, GL_DEPTH_BUFFER_BIT = DEPTH_BUFFER_BIT, GL_PROJECTION = PROJECTION, GL_MODELVIEW = MODELVIEW;
 
         public const uint COLOR_TABLE_FORMAT_EXT = 32984;
         public const uint COLOR_TABLE_WIDTH_EXT = 32985;
@@ -2652,6 +2657,10 @@ namespace Valvilio
         public static void TexEnvi(uint target, uint pname, uint param)
         {
             TexEnvi(target, pname, (int)param);
+        }
+        public static void TexParameteri(uint target, uint pname, uint param)
+        {
+            TexParameteri(target, pname, (int)param);
         }
         public static void Translate(Vec3 v)
         {

@@ -59,7 +59,7 @@ namespace Valvilio.NED
 		public static string ProjectGob
 		{
 			get {
-				if(String.IsNullOrEmpty(NedMain.LevelFile))
+				if(String.IsNullOrEmpty(NedMain?.LevelFile))
 					return null;
 				int pos = NedMain.LevelFile.IndexOf('>');
 				if(pos == -1)

@@ -281,7 +281,7 @@ namespace Valvilio.NED
 			}
 			// Every change of geo mode goes through SetGeo, so it is recorded in geoChanges along
 			// with who made it.
-			if(surf.geo != Surface.GeoModeType.None)
+			if(surf.geo != Surface.GeoModeType.NotRendered)
 			{
 				SetGeo("Assign", surf.geo);
 			}
@@ -350,7 +350,7 @@ namespace Valvilio.NED
 			zip.WriteVec2(texScale);
 			zip.WriteInt(vertices.Count);
 		}
-		public void SerializeValFrom(ZipUtil zip)
+		public int SerializeValFrom(ZipUtil zip)
 		{
 			int sectornum = zip.ReadInt();
 			int num = zip.ReadInt();
@@ -372,10 +372,9 @@ namespace Valvilio.NED
 			tex = (Surface.TextureModeType)zip.ReadInt();
 			extraLight = zip.ReadDouble();
 			texScale = zip.ReadVec2();
-			// The vertex count is read only to keep the stream position in step with
-			// SerializeValTo; the vertex list must already be sized before SerializeVerticesFrom
-			// runs.
-			int count = zip.ReadInt();
+			// Returns the vertex count; the caller sizes the vertex list with it before
+			// SerializeVerticesFrom runs.
+			return zip.ReadInt();
 		}
 
 		public int NextVX(int n)
@@ -706,7 +705,7 @@ namespace Valvilio.NED
 			zip.WriteInt(vertices.Count);
 			zip.WriteInt(surfaces.Count);
 		}
-		public void SerializeValFrom(ZipUtil zip)
+		public void SerializeValFrom(ZipUtil zip, out int cvx, out int csf)
 		{
 			flags = (Sector.Flag)zip.ReadUInt();
 			ambient = zip.ReadDouble();
@@ -716,8 +715,8 @@ namespace Valvilio.NED
 			sound = zip.ReadString();
 			snd_vol = zip.ReadDouble();
 			layer = zip.ReadInt();
-			int cvx = zip.ReadInt();
-			int csf = zip.ReadInt();
+			cvx = zip.ReadInt();
+			csf = zip.ReadInt();
 		}
 		public JKVertex NewVertex()
 		{
@@ -742,7 +741,7 @@ namespace Valvilio.NED
 		{
 			return new JKSurface(this);
 		}
-		public JKVertex[] GetVertices(IEnumerable<int> indices)
+		public JKVertex[] GetVertices(params int[] indices)
 		{
 			List<JKVertex> verts = new List<JKVertex>();
 			foreach(int n in indices)

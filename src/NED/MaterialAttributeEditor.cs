@@ -127,7 +127,7 @@ namespace Valvilio.NED
                     }
                     if (fname.EndsWith(".cmp", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string n = Path.GetFileName(fname).ToLower();
+                        string n = GOB.GetFileName(fname).ToLower();
                         if (!allcmps.Contains(n))
                             allcmps.Add(n);
                     }

@@ -176,29 +176,29 @@ namespace Valvilio.NED {
             using (renderer.Context) {
                 bool Enhanced = true;
                 if (Enhanced) {
-                    gl.Enable(gl.GL_LINE_SMOOTH);
-                    gl.Enable(gl.GL_POINT_SMOOTH);
-                    gl.Enable(gl.GL_POLYGON_SMOOTH);
+                    gl.Enable(gl.LINE_SMOOTH);
+                    gl.Enable(gl.POINT_SMOOTH);
+                    gl.Enable(gl.POLYGON_SMOOTH);
                 }
                 else {
-                    gl.Disable(gl.GL_LINE_SMOOTH);
-                    gl.Disable(gl.GL_POINT_SMOOTH);
-                    gl.Disable(gl.GL_POLYGON_SMOOTH);
+                    gl.Disable(gl.LINE_SMOOTH);
+                    gl.Disable(gl.POINT_SMOOTH);
+                    gl.Disable(gl.POLYGON_SMOOTH);
                 }
                 // With Enhanced set, the framebuffer is created with 4 samples, and with 1 sample
                 // otherwise.
                 renderer.PushFBO(renderer.fbo, renderer, Width, Height, Enhanced ? 4 : 1);
                 renderer.SetViewport(renderControl1.ClientRectangle.Width, renderControl1.ClientRectangle.Height);
                 gl.ClearColor(GlobalVars.clMapBack);
-                gl.Clear(gl.GL_COLOR_BUFFER_BIT | gl.GL_DEPTH_BUFFER_BIT);
+                gl.Clear(gl.COLOR_BUFFER_BIT | gl.DEPTH_BUFFER_BIT);
 
                 renderer.PushStencil(RendererBase.Stencil.Off);
                 renderer.PushBlend(RendererBase.Blend.Normal);
                 renderer.PushTextureEnable(true);
                 // Depth testing is off, so later draws always paint over earlier ones. The order
                 // of DrawInternal therefore decides what appears on top.
-                gl.Disable(gl.GL_DEPTH_TEST);
-                gl.BlendFunc(gl.GL_SRC_ALPHA, gl.GL_ONE_MINUS_SRC_ALPHA);
+                gl.Disable(gl.DEPTH_TEST);
+                gl.BlendFunc(gl.SRC_ALPHA, gl.ONE_MINUS_SRC_ALPHA);
 
                 renderer.BeginScene();
                 DrawInternal();
@@ -206,9 +206,9 @@ namespace Valvilio.NED {
 
                 // The GUI overlay is drawn in window pixel coordinates through an orthographic
                 // projection, after the 3D scene.
-                gl.MatrixMode(gl.GL_PROJECTION);
-                gl.LoadMatrixd(Mat4.Ortho(new Box2(this.renderControl1.ClientRectangle)));
-                gl.MatrixMode(gl.GL_MODELVIEW);
+                gl.MatrixMode(gl.PROJECTION);
+                gl.LoadMatrixd((double[])Mat4.Ortho(new Box2(this.renderControl1.ClientRectangle)));
+                gl.MatrixMode(gl.MODELVIEW);
                 gl.LoadIdentity();
                 DrawGUI();
 
@@ -568,8 +568,10 @@ namespace Valvilio.NED {
 
             // A 0.2-unit local +Y vector is rotated by the orientation to draw a heading marker
             // from the position.
+            // Roll turns about this forward vector and leaves it alone, so only pitch (about X)
+            // and yaw (about Z, the second slot) are applied.
             Vec3 p2 = new Vec3(0, 0.2, 0);
-            Utils.RotateVector(ref p2, orient.pitch, orient.yaw, orient.roll);
+            Utils.RotateVector(ref p2, orient.pitch, orient.yaw, 0);
             renderer.DrawLine(pos, pos + p2);
         }
 
@@ -578,7 +580,7 @@ namespace Valvilio.NED {
             DrawThing(thing);
 
             Vec3 p2 = new Vec3(0, 0.2, 0);
-            Utils.RotateVector(ref p2, thing.orient.pitch, thing.orient.yaw, thing.orient.roll);
+            Utils.RotateVector(ref p2, thing.orient.pitch, thing.orient.yaw, 0);
             renderer.DrawLine(thing.pos, thing.pos + p2);
         }
 

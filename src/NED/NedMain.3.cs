@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using Valvilio.GUI;
-using Xide;
 
 namespace Valvilio.NED {
 public partial class NedMain : BaseForm {

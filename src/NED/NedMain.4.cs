@@ -1,4 +1,3 @@
-using Valvilio.Base;
 using Valvilio.GUI;
 using System;
 using System.Collections.Generic;
@@ -627,7 +626,7 @@ namespace Valvilio.NED
                     // GridPos (0,0,2), flen is 2.
                     double flen = renderer.GridNormal * renderer.GridPos;
                     Vec3 intsect;
-                    Valvilio.Utils.PlaneLineXn(renderer.GridNormal, flen, r + d, r + d + renderer.GridNormal, out intsect);
+                    Utils.PlaneLineXn(renderer.GridNormal, flen, r + d, r + d + renderer.GridNormal, out intsect);
                     Vec3 nest = intsect;
                     renderer.GetNearestGrid(ref nest);
                     d = nest - intsect + d;
@@ -649,7 +648,7 @@ namespace Valvilio.NED
             {
                 double flen = renderer.GridNormal * renderer.GridPos;
                 Vec3 intsect;
-                Valvilio.Utils.PlaneLineXn(renderer.GridNormal, flen, r + d, r + d + renderer.GridNormal, out intsect);
+                Utils.PlaneLineXn(renderer.GridNormal, flen, r + d, r + d + renderer.GridNormal, out intsect);
                 Vec3 nest = intsect;
                 renderer.GetNearestGrid(ref nest);
                 d = nest - intsect + d;

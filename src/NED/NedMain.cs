@@ -5,10 +5,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
-using Controls3D;
 using Valvilio.GUI;
 using Environment = System.Environment;
 namespace Valvilio.NED;
@@ -36,27 +34,8 @@ public partial class NedMain : BaseForm
     public string ExtraObjsName = string.Empty;
     public delegate void NotifyEvent();
     public NotifyEvent OnExtraSelect;
-    public delegate void ExtraMoveEvent(Vec3 offset);
+    public delegate void ExtraMoveEvent(object ex, bool continued);
     public ExtraMoveEvent OnExtraMove;
-    public enum MapMode
-    {
-        Sector,
-        Surface,
-        Vertex,
-        Edge,
-        Thing,
-        Frame,
-        Light
-    }
-
-    public enum MultiselectMode
-    {
-        Off,
-        Add,
-        Subtract,
-        Toggle
-    }
-
     public MapMode map_mode;
     public MultiselectMode msel_mode;
     public Orient camOrient = Orient.Zero;

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
 
-using JKModel;
+using static Valvilio.NED.JKModel;
 
 namespace Valvilio.NED
 {

@@ -82,11 +82,12 @@ namespace Valvilio.Properties {
 
         /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Icon similar to (Icon).
+        ///   It is stored as the bytes of the .ico file, since the SDK build embeds only strings and bytes.
         /// </summary>
         internal static System.Drawing.Icon valvilio {
             get {
                 object obj = ResourceManager.GetObject("valvilio", resourceCulture);
-                return ((System.Drawing.Icon)(obj));
+                return new System.Drawing.Icon(new System.IO.MemoryStream((byte[])(obj)));
             }
         }
     }

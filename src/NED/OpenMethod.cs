@@ -1,0 +1,7 @@
+namespace Valvilio.NED
+{
+	public enum OpenMethod
+	{
+		Open, Revert
+	}
+}

@@ -1,0 +1,7 @@
+namespace Valvilio.NED
+{
+	public enum RaiseObjectType
+	{
+		Up, Down
+	}
+}

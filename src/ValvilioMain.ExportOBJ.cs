@@ -1,0 +1,9 @@
+namespace Valvilio
+{
+	public partial class ValvilioMain
+	{
+		public class ExportOBJBuilder : Valvilio.ExportOBJBuilder
+		{
+		}
+	}
+}
