@@ -425,6 +425,8 @@ namespace Valvilio
 				Lexer.Cycle();
 				return new LabelStatement() { Name = t.Text };
 			}
+			if (Is(Lexer.TokenType.Control, "}"))
+				throw new ParseException("'}' without '{'");
 			if (t.Type == Lexer.TokenType.Keyword)
 				return ParseKeywordStatement(t.Text.ToLowerInvariant());
 

@@ -833,19 +833,36 @@ namespace Valvilio
 		}
 
 		/// <summary>
-		/// Stores the chosen thing's current pose as keyframes at the reference time.
+		/// Keys the pose shown at the reference time on every unlocked node track, so it stays
+		/// when other keyframes move.
 		/// </summary>
 		private void animSnapshot_Click(object sender, EventArgs e)
 		{
-			throw new NotImplementedException();
+			foreach (AnimTimeline.Track track in animTimeline1.Tracks)
+			{
+				if (track.ModelNodeId < 0 || track.Locked)
+					continue;
+				track.GetOrCreate(animTimeline1.ReferenceTime);
+			}
+			animTimeline1.Invalidate();
 		}
 
 		/// <summary>
-		/// Mirrors every keyframe in time, so the animation plays backwards.
+		/// Mirrors every keyframe of the unlocked tracks in time (t becomes Duration - t), so the
+		/// animation plays backwards.
 		/// </summary>
 		private void animReverse_Click(object sender, EventArgs e)
 		{
-			throw new NotImplementedException();
+			double duration = animTimeline1.Duration;
+			foreach (AnimTimeline.Track track in animTimeline1.Tracks)
+			{
+				if (track.Locked)
+					continue;
+				foreach (AnimTimeline.Keyframe k in track)
+					k.Time = duration - k.Time;
+				track.Sort((a, b) => a.Time.CompareTo(b.Time));
+			}
+			animTimeline1.Invalidate();
 		}
 
 		private void animDuration_ValueChanged(object sender, EventArgs e)

@@ -525,6 +525,8 @@ namespace Valvilio
 			this.audioDoppler = NewCheck(page, "audioDoppler", "Doppler effect", 6, 146, true);
 
 			this.youTubeButton2 = Place(page, new YouTubeButton(), "youTubeButton2", 6, 176, 42, 30);
+			// Clicking opens URL, and no video address is set, so the button stays hidden until one is.
+			this.youTubeButton2.Visible = this.youTubeButton2.URL.Length != 0;
 			this.masterVolumeSlider_ValueChanged(this, EventArgs.Empty);
 		}
 

@@ -398,6 +398,7 @@ namespace Valvilio
             // unloaded.
             worldRenderer1.Invalidate();
             episodeList.Items.Clear();
+            hiddenEpisodeItems.Clear();
             pluginList.Items.Clear();
         }
 

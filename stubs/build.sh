@@ -8,6 +8,6 @@ here=$(cd "$(dirname "$0")" && pwd)
 out=${1:-$here}
 mkdir -p "$out"
 CFLAGS="-shared -fPIC -O2 -Wall"
-gcc $CFLAGS -o "$out/libwgl2glx.so" "$here/wgl2glx.c" -lGL -lX11 -ldl
+gcc $CFLAGS -o "$out/libwgl2glx.so" "$here/wgl2glx.c" -lGL -lX11
 gcc $CFLAGS -o "$out/libcpstub.so" "$here/cpstub.c"
 gcc $CFLAGS -o "$out/libkernel32stub.so" "$here/kernel32stub.c" -ldl

@@ -1,24 +1,22 @@
 /*
  * Stand-in for the Windows libraries opengl32.dll (its wgl* calls), gdi32.dll (pixel formats,
- * SwapBuffers) and user32.dll (GetDC/ReleaseDC/IsWindow and the message pump) on Linux: the
- * same calls done with GLX on the X server that Mono's Windows Forms uses. The program reaches
- * it through <dllmap> lines in valvilio.exe.config (App.config); the gl* calls themselves go to
+ * SwapBuffers) and user32.dll (GetDC/ReleaseDC/IsWindow) on Linux: the same calls done with GLX
+ * on the X server that Mono's Windows Forms uses. Mono has no Win32 message queue, so there is no
+ * PeekMessage here: Program pumps Windows Forms with Application.DoEvents() instead. The program
+ * reaches it through <dllmap> lines in valvilio.exe.config (App.config); the gl* calls themselves go to
  * Mesa's libGL.so.1.
  *
  * Handles: HWND == HDC == the X11 window id (Mono's Control.Handle); HGLRC == GLXContext.
  * A pixel format is a 1-based index into the GLX framebuffer configs that match the window's
  * visual (RGBA, window drawable).
  *
- * Build: see build.sh (gcc -shared -fPIC -O2 -o libwgl2glx.so wgl2glx.c -lGL -lX11 -ldl).
+ * Build: see build.sh (gcc -shared -fPIC -O2 -o libwgl2glx.so wgl2glx.c -lGL -lX11).
  */
-#define _GNU_SOURCE
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <GL/glx.h>
 #include <GL/glxext.h>
-#include <dlfcn.h>
 #include <stdint.h>
-#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -400,110 +398,6 @@ EXPORT void *wglGetProcAddress(const char *name)
 	if (!strncmp(name, "wgl", 3))
 		return NULL;
 	return (void *)glXGetProcAddressARB((const GLubyte *)name);
-}
-
-/* ---- user32 message pump ----
- * Mono has no Win32 message queue. PeekMessage instead runs
- * System.Windows.Forms.Application.DoEvents() through the Mono embedding API once per frame
- * (on the call whose range starts at 0) and always reports an empty queue.
- */
-
-typedef void *(*mono_image_loaded_fn)(const char *);
-typedef void *(*mono_class_from_name_fn)(void *, const char *, const char *);
-typedef void *(*mono_class_get_method_from_name_fn)(void *, const char *, int);
-typedef void *(*mono_runtime_invoke_fn)(void *, void *, void **, void **);
-typedef void *(*mono_object_to_string_fn)(void *, void **);
-typedef char *(*mono_string_to_utf8_fn)(void *);
-typedef void (*mono_free_fn)(void *);
-
-static void *do_events_method = NULL;
-static mono_runtime_invoke_fn runtime_invoke = NULL;
-static int do_events_lookup_done = 0;
-
-static void find_do_events(void)
-{
-	mono_image_loaded_fn image_loaded;
-	mono_class_from_name_fn class_from_name;
-	mono_class_get_method_from_name_fn get_method;
-	void *image, *klass;
-	do_events_lookup_done = 1;
-	image_loaded = (mono_image_loaded_fn)dlsym(RTLD_DEFAULT, "mono_image_loaded");
-	class_from_name = (mono_class_from_name_fn)dlsym(RTLD_DEFAULT, "mono_class_from_name");
-	get_method = (mono_class_get_method_from_name_fn)dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
-	runtime_invoke = (mono_runtime_invoke_fn)dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
-	if (!image_loaded || !class_from_name || !get_method || !runtime_invoke) {
-		fprintf(stderr, "wgl2glx: Mono embedding API not found; PeekMessage will not pump Windows Forms\n");
-		return;
-	}
-	image = image_loaded("System.Windows.Forms");
-	if (!image) {
-		do_events_lookup_done = 0; /* not loaded yet: try again next time */
-		return;
-	}
-	klass = class_from_name(image, "System.Windows.Forms", "Application");
-	if (klass)
-		do_events_method = get_method(klass, "DoEvents", 0);
-	if (!do_events_method)
-		fprintf(stderr, "wgl2glx: Application.DoEvents not found\n");
-}
-
-static void log_managed_exception(void *exc)
-{
-	mono_object_to_string_fn to_string = (mono_object_to_string_fn)dlsym(RTLD_DEFAULT, "mono_object_to_string");
-	mono_string_to_utf8_fn to_utf8 = (mono_string_to_utf8_fn)dlsym(RTLD_DEFAULT, "mono_string_to_utf8");
-	mono_free_fn mfree = (mono_free_fn)dlsym(RTLD_DEFAULT, "mono_free");
-	void *inner = NULL, *str;
-	char *text;
-	if (!to_string || !to_utf8) {
-		fprintf(stderr, "wgl2glx: exception in Application.DoEvents\n");
-		return;
-	}
-	str = to_string(exc, &inner);
-	if (!str || inner) {
-		fprintf(stderr, "wgl2glx: exception in Application.DoEvents\n");
-		return;
-	}
-	text = to_utf8(str);
-	fprintf(stderr, "wgl2glx: exception in Application.DoEvents: %s\n", text ? text : "?");
-	if (text && mfree)
-		mfree(text);
-}
-
-EXPORT uint32_t PeekMessage(void *msg, void *hwnd, uint32_t filter_min, uint32_t filter_max, uint32_t remove)
-{
-	(void)msg;
-	(void)hwnd;
-	(void)filter_max;
-	(void)remove;
-	if (filter_min != 0)
-		return 0;
-	if (!do_events_lookup_done)
-		find_do_events();
-	if (do_events_method && runtime_invoke) {
-		void *exc = NULL;
-		runtime_invoke(do_events_method, NULL, NULL, &exc);
-		if (exc)
-			log_managed_exception(exc);
-	}
-	return 0;
-}
-
-EXPORT uint32_t TranslateMessage(const void *msg)
-{
-	(void)msg;
-	return 0;
-}
-
-EXPORT uint32_t DispatchMessage(const void *msg)
-{
-	(void)msg;
-	return 0;
-}
-
-EXPORT uint32_t GetQueueStatus(uint32_t flags)
-{
-	(void)flags;
-	return 0;
 }
 
 /* ---- other user32 calls the code declares; no Windows window exists to act on ---- */

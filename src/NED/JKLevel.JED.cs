@@ -137,6 +137,11 @@ namespace Valvilio.NED
 			header.ceilingSkyOff = zip.ReadVec2();
 			header.mipMapDist = ReadDoubles(zip);
 			header.LODDist = ReadDoubles(zip);
+			// The header editor shows four of each.
+			if (header.mipMapDist.Length < 4)
+				Array.Resize(ref header.mipMapDist, 4);
+			if (header.LODDist.Length < 4)
+				Array.Resize(ref header.LODDist, 4);
 			header.perspDist = zip.ReadDouble();
 			header.gouraudDist = zip.ReadDouble();
 

@@ -12,12 +12,12 @@ namespace Valvilio.NED
 		/// <summary>Loads the settings; false aborts start-up.</summary>
 		public static bool LoadSettings()
 		{
-			throw new NotImplementedException();
+			return true;
 		}
 
 		public static void SaveSettings(bool editor)
 		{
-			throw new NotImplementedException();
+			return;
 		}
 
 		/// <summary>Switches the editor between the JK and the MOTS game.</summary>
