@@ -1379,7 +1379,7 @@ namespace Valvilio
 			if( !this.Destroyed && !this.Killed )
 			{
 				//the brain also runs for the player if player AI is enabled
-				bool iHateJediAcademy = (this != Game.LocalPlayer) || (Program.MainForm.enablePlayerAI.Checked && !Game.LocalPlayer.Neo);
+				bool iHateJediAcademy = (this != Game.LocalPlayer) || (Program.MainForm?.enablePlayerAI.Checked == true && !Game.LocalPlayer.Neo);
 				if( iHateJediAcademy )
 				{
 					if( this.Brain != null )
@@ -1525,7 +1525,7 @@ namespace Valvilio
 				this.CurSaberLen = 0.0d;
 			}
 
-			bool firstPerson = this == Game.LocalPlayer && Game.WorldRenderer.CameraMode == WorldRenderer.CameraModeType.FirstPerson;
+			bool firstPerson = this == Game.LocalPlayer && Game.WorldRenderer?.CameraMode == WorldRenderer.CameraModeType.FirstPerson;
 
 			// Trail entries age by dt and are removed once time reaches decaytime, which keeps
 			// alphaScalar (1 - time/decaytime) in the range (0,1].

@@ -671,6 +671,50 @@ namespace Valvilio {
 			}
 			this.Tracks.Add(markersTrack);
 		}
+		/// <summary>
+		/// The reverse of Import: an animation of one frame per TimeSnap step, Duration long. Each
+		/// node track becomes a node whose entries are its keyframes in time order, each with the
+		/// per-frame change up to the next keyframe (orientation the closest way round, as
+		/// DetermineTransform plays it). A keyframe at the end (frame NumFrames) gets no entry of
+		/// its own: the change of the entry before reaches it, and Import rebuilds it from that.
+		/// Keyframes on the same frame keep the first. Markers come from every track.
+		/// </summary>
+		public Animation Export(string name) {
+			var anim = new Animation();
+			anim.Name = name;
+			anim.FPS = 1.0 / this.TimeSnap;
+			anim.NumFrames = (int)Math.Round(this.Duration * anim.FPS);
+			anim.Flags = Program.MainForm.animLooping.Checked ? (Animation.Flag.SpeedFromVelocity | Animation.Flag.NotLooping) : Animation.Flag.Looping;
+			// Every body part, so nodes of any type are posed.
+			anim.Type = Model.NodeType.UpperBodyMask | Model.NodeType.LowerBodyMask;
+
+			foreach (var track in this.Tracks) {
+				var keyframes = new List<Keyframe>(track);
+				keyframes.Sort((a, b) => a.Time.CompareTo(b.Time));
+				foreach (var k in keyframes) {
+					if (k.MarkerId != Animation.MarkerType.None) anim.Markers.Add(new Animation.Marker { Frame = k.Time * anim.FPS, Type = k.MarkerId });
+				}
+				if (track.ModelNodeId < 0) continue;
+
+				var node = new Animation.Node { ModelNodeId = track.ModelNodeId, Name = track.Name };
+				Animation.Entry prior = null;
+				foreach (var k in keyframes) {
+					double frame = Math.Round(k.Time * anim.FPS);
+					if (prior != null) {
+						if (frame == prior.Frame) continue;
+						prior.DeltaPosition = (k.Position - prior.Position) / (frame - prior.Frame);
+						prior.DeltaOrientation = (k.Orientation - prior.Orientation) / (frame - prior.Frame);
+						prior.Flags = (prior.DeltaPosition != Vec3.Zero ? Animation.Entry.Flag.PositionChanges : 0) | (prior.DeltaOrientation != Orient.Zero ? Animation.Entry.Flag.OrientationChanges : 0);
+					}
+					if (frame >= anim.NumFrames) break;
+					prior = new Animation.Entry { Frame = frame, Position = k.Position, Orientation = k.Orientation };
+					node.Entries.Add(prior);
+				}
+				anim.Nodes.Add(node);
+			}
+			anim.Markers.Sort((a, b) => a.Frame.CompareTo(b.Frame));
+			return anim;
+		}
 
 		public void Init() {
 			this.Reset();

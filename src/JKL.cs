@@ -278,8 +278,9 @@ namespace Valvilio
 		}
 
 		/// <summary>
-		/// Order: header, material list, geometry, sectors, templates, things, cogs (then linked to
-		/// their things, sectors and surfaces), then the values the file does not give.
+		/// Order: header, material list, geometry, sectors, templates, cogs, things, then the cogs
+		/// are linked to their things, sectors and surfaces; the values the file does not give come
+		/// with the geometry.
 		/// </summary>
 		void Parse(Stream stream, Renderer renderer)
 		{
@@ -291,8 +292,10 @@ namespace Valvilio
 			ParseSectors(text.Get("sectors"));
 			ComputeDerivedGeometry();
 			ParseTemplates(text.Get("templates"));
+			var linkCounts = ParseCOGs(text.Get("cogs"));
 			ParseThings(text.Get("things"), renderer);
-			ParseCOGs(text.Get("cogs"));
+			for (int i = 0; i < linkCounts.Count; i++)
+				LinkCOG(COGs[i], linkCounts[i]);
 
 			sectorBVH = new SectorBVH(this);
 			thingBVH.Refit();
@@ -790,13 +793,15 @@ namespace Valvilio
 
 		/// <summary>
 		/// "World cogs N", then "idx: script.cog value value ..." lines until "end". A missing
-		/// script still takes its slot, so COG ids stay the file's indices. Each cog is then
-		/// linked to the things, sectors and surfaces its symbols name.
+		/// script still takes its slot, so COG ids stay the file's indices: the cogs are read before
+		/// the things, whose own cogs come after them. Returns each cog's number of values, for
+		/// LinkCOG once the things exist.
 		/// </summary>
-		void ParseCOGs(List<string> lines)
+		List<int> ParseCOGs(List<string> lines)
 		{
+			var linkCounts = new List<int>();
 			if (lines == null)
-				return;
+				return linkCounts;
 			for (int i = 0; i < lines.Count; i++)
 			{
 				string[] parts = SplitWords(lines[i]);
@@ -829,8 +834,9 @@ namespace Valvilio
 				if (cog == null)
 					cog = new COG(file);
 				COGs.Add(cog);
-				LinkCOG(cog, values.Length);
+				linkCounts.Add(values.Length);
 			}
+			return linkCounts;
 		}
 
 		/// <summary>
@@ -973,29 +979,386 @@ namespace Valvilio
 			return null;
 		}
 
+		/// <summary>
+		/// The things within maxdist of pos, inside the cone of fov degrees (the full angle) around
+		/// forward, whose type is in typeMask; nearest first. Destroyed and disabled things are left
+		/// out. Line of sight is the callers' own check (HasLOS).
+		/// </summary>
 		public Thing[] GetThingsInView(Vec3 pos, Vec3 forward, double fov, double maxdist, Thing.ThingTypeFlag typeMask)
 		{
-			throw new NotImplementedException();
+			double minCos = Math.Cos(MathLib.ToRad(Math.Min(fov, 360.0) / 2));
+			Vec3 fwd = forward.Unit;
+			var result = new List<Thing>();
+			foreach (var t in _Things)
+			{
+				if (t == null || t.Destroyed || t.Disabled || (t.ThingTypeFlags & typeMask) == 0)
+					continue;
+				Vec3 d = t.Position - pos;
+				double dist = d.Magnitude;
+				if (dist <= maxdist && (dist < 1e-9 || (d / dist) * fwd >= minCos))
+					result.Add(t);
+			}
+			result.Sort((a, b) => (a.Position - pos).Magnitude.CompareTo((b.Position - pos).Magnitude));
+			return result.ToArray();
 		}
 
+		#region Simulation
+
+		/// <summary>
+		/// How far a moving sphere is kept off the surfaces it meets.
+		/// </summary>
+		const double Skin = 1e-4;
+
+		/// <summary>
+		/// One step of the level. Clocks first; sectors and their surfaces (light fades, material
+		/// animation, scrolling); then every live thing is prepared (PrepareForUpdate,
+		/// StorePrecollisionState), moved by its own Process, collided (CollideThing), lets actors
+		/// touch items, and is finalized (FinalizeUpdate: sector tracking with its entered, exited and
+		/// crossed messages); last the thing boxes are refitted. While a recording plays back the
+		/// things keep the state SerializeFrom restored and TotalTime the recorded time. A slomo
+		/// clone leaves the shared sectors and surfaces alone.
+		/// </summary>
 		public void Process(Renderer r, double dt, double truedt)
 		{
-			throw new NotImplementedException();
+			bool playback = Game.IsPlayingRecording && !Simulation;
+			if (!playback)
+				TotalTime += dt;
+			TotalTrueTime += truedt;
+			FrameCount++;
+			if (!Simulation)
+				foreach (var sector in Sectors)
+					sector.Process(r, dt);
+			if (playback)
+				return;
+
+			Collisions.Clear();
+			var things = new List<Thing>();
+			foreach (var t in _Things)
+				if (t != null && !t.Destroyed)
+					things.Add(t);
+			foreach (var t in things)
+			{
+				t.PrepareForUpdate();
+				t.StorePrecollisionState();
+				t.OverlapResolutions.Clear();
+			}
+			foreach (var t in things)
+				if (!t.Destroyed)
+					t.Process(dt, truedt);
+			foreach (var t in things)
+				if (!t.Destroyed)
+					CollideThing(t, r);
+			foreach (var t in things)
+				if (t is Actor && !t.Destroyed && !t.Killed)
+					foreach (var item in GetRoughThingsByBox(t.StaticCollideBox, 0, true, true, true, t))
+						if (item is ItemThing && !item.Disabled && (item.Position - t.Position).Magnitude < item.Radius + t.Radius)
+							((ItemThing)item).Touched((Actor)t);
+			foreach (var t in things)
+				t.FinalizeUpdate();
+			thingBVH.Refit();
 		}
 
+		/// <summary>
+		/// Collision of one physics thing for this step, which runs from its precollision position
+		/// to where Thing.Process put it. A projectile hits the first solid surface or thing on that
+		/// path (WeaponImpact). Anything else is swept as a sphere of its move size: at the first
+		/// solid surface it stops and slides along it (bounces, with BounceOffSurface), at most four
+		/// times; then it is pushed out of solid things and surfaces it still overlaps. Passable
+		/// adjoins let it through. A falling thing that reaches a floor (or a CanStandOn thing) lands:
+		/// it rests InsertOffsetZ above it and attaches to it.
+		/// </summary>
+		void CollideThing(Thing t, Renderer r)
+		{
+			if (t.Move != Thing.MoveType.Physics || t.Neo || t.Disabled || t.CollideType == Thing.Collide.None || t is ParticleThing || t is GhostThing)
+				return;
+			Vec3 start = t.PrecollisionPosition, end = t.Position;
+			WeaponThing weapon = t as WeaponThing;
+			if (weapon != null && (weapon.WeaponFlags & WeaponThing.WeaponFlag.InstantImpact) == 0 && start != end)
+			{
+				foreach (var hit in CastLine(null, start, end, false, false, false, false, true, true, true, false, true, true, weapon))
+					if (!(hit.Thing is WeaponThing || hit.Thing is ItemThing || hit.Thing is ExplosionThing || hit.Thing is ParticleThing || hit.Thing is GhostThing))
+					{
+						WeaponImpact(weapon, hit, end - start, r);
+						return;
+					}
+			}
+
+			double radius = t.MoveSize > 0 ? t.MoveSize : Math.Max(t.Radius, Skin);
+			Box3 box = Box3.Around(start, Vec3.One * 2 * radius).Expanded(Box3.Around(end, Vec3.One * 2 * radius));
+			var surfaces = new List<Surface>();
+			foreach (var s in GetRoughSurfacesByBox(box))
+				if (BlocksThing(s, t))
+					surfaces.Add(s);
+
+			Vec3 p = SweepSphere(t, start, end, radius, surfaces);
+			if (!(t is ItemThing) && weapon == null)
+				foreach (var o in GetRoughThingsByBox(Box3.Around(p, Vec3.One * 2 * radius), 0, true, true, false, t))
+				{
+					if (o.Disabled || o.Killed || o == t.AttachedTo || o is ItemThing || o is WeaponThing || o is ExplosionThing || o is ParticleThing || o is GhostThing)
+						continue;
+					if (o.CollideType == Thing.Collide.Face)
+					{
+						if (o.StaticMeshCollisionSurfaces != null)
+							foreach (var cs in o.StaticMeshCollisionSurfaces)
+								p = PushOut(t, p, t.Radius, o, cs);
+						continue;
+					}
+					Vec3 d = p - o.Position;
+					double dist = d.Magnitude, overlap = t.Radius + o.Radius - dist;
+					if (overlap <= 0)
+						continue;
+					Vec3 dir = dist > 1e-9 ? d / dist : Vec3.PosZ;
+					p += dir * overlap;
+					Resolve(t, o, dir, dir * overlap);
+					Collisions.Add(new CollisionInstance { a = new CollisionCapsule { Capsule = t.DynamicCapsule(0) }, b = new CollisionCapsule { Capsule = o.DynamicCapsule(0) } });
+				}
+			bool onSurface = t.AttachedTo is Surface;
+			foreach (var s in surfaces)
+				if (s != t.AttachedTo && !(onSurface && Surface.CheckFloorAngle(s.Normal)))
+					p = PushOut(t, p, radius, s, s.CollisionSurface);
+			t.Position = p;
+
+			Sector sector = GetSectorByPoint(p) ?? t.Sector;
+			if (t.AttachedTo == null && t.Velocity.z <= 0 && sector != null && (sector.Flags & Sector.Flag.Underwater) == 0
+				&& (t.PhysicsFlags & (Thing.PhysicsFlag.Gravity | Thing.PhysicsFlag.PartialGravity)) != 0 && (t.PhysicsFlags & Thing.PhysicsFlag.CanFly) == 0)
+			{
+				RaycastResult floor = CastLineClosest(sector, p, p - Vec3.PosZ * (Math.Max(t.InsertOffsetZ, radius) + 2 * Skin), true, false, false, false, false, true, false, false, true, false, t);
+				if (floor != null && floor.CollisionSurface != null && Surface.CheckFloorAngle(floor.CollisionSurface.Plane.n))
+				{
+					t.Position = floor.IntersectionPoint + Vec3.PosZ * t.InsertOffsetZ;
+					Resolve(t, null, floor.CollisionSurface.Plane.n, Vec3.Zero);
+					t.Attach(floor.Surface != null ? (object)floor.Surface : floor.Thing);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Whether a level surface stops the thing: one without an adjoin, an adjoin that is not
+		/// passable or whose surface is Impassible, or one closed to players or to AI.
+		/// </summary>
+		bool BlocksThing(Surface s, Thing t)
+		{
+			if (s.AdjoinId < 0 || s.AdjoinId >= Adjoins.Count || (s.Flags & Surface.Flag.Impassible) != 0)
+				return true;
+			Adjoin.Flag flags = Adjoins[s.AdjoinId].Flags;
+			return (flags & Adjoin.Flag.Passable) == 0
+				|| (t is Player && (flags & Adjoin.Flag.ImpassibleForPlayer) != 0)
+				|| (t is Actor && !(t is Player) && (flags & Adjoin.Flag.ImpassibleForAI) != 0);
+		}
+
+		/// <summary>
+		/// Moves a sphere from a to b and returns where it ends. At the first surface whose front it
+		/// meets, the sphere stops Skin off it and the rest of the move (and the thing's velocity)
+		/// loses its part into the surface, or is mirrored for a BounceOffSurface thing. The thing's
+		/// own floor is passed: staying on it is Thing.Process's work.
+		/// </summary>
+		Vec3 SweepSphere(Thing t, Vec3 a, Vec3 b, double radius, List<Surface> surfaces)
+		{
+			bool bounce = (t.PhysicsFlags & Thing.PhysicsFlag.BounceOffSurface) != 0;
+			for (int iteration = 0; iteration < 4 && a != b; iteration++)
+			{
+				Surface first = null;
+				double firstTime = 2;
+				foreach (var s in surfaces)
+				{
+					if (s == t.AttachedTo)
+						continue;
+					CollisionSurface cs = s.CollisionSurface;
+					double h0 = cs.Plane.Halfspace(a), h1 = cs.Plane.Halfspace(b);
+					if (h0 < -Skin || h1 >= radius || h1 >= h0)
+						continue;
+					double time = Math.Max(0, (h0 - radius) / (h0 - h1));
+					if (time < firstTime && cs.Polygon.HitTest(cs.Plane.NearestPointToPoint(a + (b - a) * time), 1e-6))
+					{
+						first = s;
+						firstTime = time;
+					}
+				}
+				if (first == null)
+					break;
+				Vec3 n = first.CollisionSurface.Plane.n;
+				Vec3 contact = a + (b - a) * firstTime + n * Skin;
+				Collisions.Add(new CollisionInstance { a = new CollisionCapsule { Capsule = new Cap3(a, contact, radius) }, b = first.CollisionSurface });
+				Vec3 rest = b - contact;
+				rest -= n * ((bounce ? 2 : 1) * Math.Min(0, rest * n));
+				Resolve(t, null, n, Vec3.Zero);
+				a = contact;
+				b = contact + rest;
+			}
+			return b;
+		}
+
+		/// <summary>
+		/// Pushes a sphere at p out of one polygon it overlaps from the front and returns the new
+		/// centre; the push is recorded as an overlap resolution from source.
+		/// </summary>
+		Vec3 PushOut(Thing t, Vec3 p, double radius, object source, CollisionSurface cs)
+		{
+			double h = cs.Plane.Halfspace(p);
+			if (h < -Skin || h >= radius)
+				return p;
+			Vec3 d = p - cs.Polygon.ClosestPointToPoint(p);
+			double dist = d.Magnitude;
+			if (dist >= radius)
+				return p;
+			Vec3 dir = dist > 1e-9 ? d / dist : cs.Plane.n;
+			Vec3 push = dir * (radius - dist + Skin);
+			Resolve(t, source, dir, push);
+			Collisions.Add(new CollisionInstance { a = new CollisionCapsule { Capsule = new Cap3(p, p + push, radius) }, b = cs });
+			return p + push;
+		}
+
+		/// <summary>
+		/// Takes from the thing's velocity its part against n (all of it mirrored, for a
+		/// BounceOffSurface thing) and records a non-zero push from source.
+		/// </summary>
+		static void Resolve(Thing t, object source, Vec3 n, Vec3 push)
+		{
+			double vn = t.Velocity * n;
+			if (vn < 0)
+				t.Velocity -= n * (((t.PhysicsFlags & Thing.PhysicsFlag.BounceOffSurface) != 0 ? 2 : 1) * vn);
+			if (push != Vec3.Zero)
+				t.OverlapResolutions.Add(new Thing.OverlapResolution(source, push));
+		}
+
+		/// <summary>
+		/// A projectile meets a surface or a thing. A thing takes the weapon's damage, credited to
+		/// the weapon's owner. Then the projectile sticks (SticksToWalls, SticksToThings), bounces
+		/// (ReflectsOnSurfaces on a surface, or BounceOffSurface without the matching
+		/// explodes-when-hit flag), or ends: its FleshHitTemplate (for a hit actor that is no droid)
+		/// or ExplodeThingTemplate is created at the hit point, and the projectile is destroyed.
+		/// </summary>
+		void WeaponImpact(WeaponThing w, RaycastResult hit, Vec3 move, Renderer r)
+		{
+			Vec3 n = hit.CollisionSurface != null ? hit.CollisionSurface.Plane.n : (hit.IntersectionPoint - hit.Thing.Position).Unit;
+			Vec3 at = hit.IntersectionPoint - move.Unit * Skin;
+			Collisions.Add(new CollisionInstance { a = new CollisionCapsule { Capsule = new Cap3(w.PrecollisionPosition, at, w.Radius) }, b = (CollisionObject)hit.CollisionSurface ?? new CollisionCapsule { Capsule = hit.Thing.DynamicCapsule(0) } });
+			if (hit.Thing != null && w.Damage != 0)
+				hit.Thing.Damage(new DamageInfo(w.Owner, w.Damage, w.DamageClass, TotalTime));
+			WeaponThing.WeaponFlag f = w.WeaponFlags;
+			bool bounce = (w.PhysicsFlags & Thing.PhysicsFlag.BounceOffSurface) != 0;
+			if ((f & (hit.Thing == null ? WeaponThing.WeaponFlag.SticksToWalls : WeaponThing.WeaponFlag.SticksToThings)) != 0)
+			{
+				w.Position = at;
+				w.Velocity = Vec3.Zero;
+				w.Attach(hit.Thing ?? (object)hit.Surface);
+			}
+			else if (hit.Thing == null ? (f & WeaponThing.WeaponFlag.ReflectsOnSurfaces) != 0 || (bounce && (f & WeaponThing.WeaponFlag.ExplodesWhenHitSurfaceOrMaybeDebris) == 0)
+				: bounce && (f & WeaponThing.WeaponFlag.ExplodesWhenHitsThingOrMaybeDebris) == 0)
+			{
+				w.Position = at;
+				w.Velocity -= n * (2 * Math.Min(0, w.Velocity * n));
+			}
+			else
+			{
+				Actor actor = hit.Thing as Actor;
+				string template = actor != null && (actor.ActorFlags & Actor.ActorFlag.Droid) == 0 && !string.IsNullOrEmpty(w.FleshHitTemplate) ? w.FleshHitTemplate : w.ExplodeThingTemplate;
+				if (!string.IsNullOrEmpty(template) && !template.Equals("none", StringComparison.InvariantCultureIgnoreCase))
+				{
+					Sector sector = GetSectorByPoint(at) ?? w.Sector;
+					w.explosionThing = Thing.Create(w.Owner, this, sector == null ? w.SectorId : sector.ID, at, w.Orientation, template, r, Simulation, false, false, false);
+				}
+				w.Destroy();
+			}
+		}
+
+		#endregion
+
+		/// <summary>
+		/// A copy of the level for the slow-motion camera's look ahead. It shares the geometry
+		/// lists, so sector and surface ids resolve alike against it while it is
+		/// Game.SimulationOverrideJKL, and holds a copy of every thing with the same ID and UniqueID,
+		/// so the thing to follow (keep) is found by GetThingByIndex(keep.ID). Simulation is set:
+		/// COG messages, sounds and new projectiles are off, and kills are collected in
+		/// SimulatedDamages. Puppets are copied with allowPuppet, for things that have them.
+		/// </summary>
 		public JKL CloneForSlomo(Thing keep, bool allowPuppet)
 		{
-			throw new NotImplementedException();
+			var clone = (JKL)MemberwiseClone();
+			clone.Simulation = true;
+			clone.SimCloneWorld = false;
+			clone._Things = new List<Thing>();
+			clone.thingsCache = null;
+			clone.thingBVH = new ThingBVH { dt = thingBVH.dt };
+			clone.COGs = new List<COG>(COGs);
+			clone.SimulatedDamages = new List<DamageInfo>();
+			clone.Collisions = new List<CollisionInstance>();
+			clone.DebugDrawables = new List<DebugDrawableBase>();
+			foreach (var t in _Things)
+				clone._Things.Add(t.CloneForSlomo(clone, allowPuppet && t.RdPuppet != null && t.SithPuppet != null));
+			// Thing.CloneForSlomo leaves out attachments to things (they point into this level).
+			foreach (var t in _Things)
+			{
+				Thing target = t.AttachedTo as Thing;
+				if (target != null && target.ID < clone._Things.Count)
+				{
+					clone._Things[t.ID].AttachedTo = clone._Things[target.ID];
+					clone._Things[target.ID].AttachedThings.Add(clone._Things[t.ID]);
+				}
+			}
+			if (keep != null && clone.GetThingByIndex(keep.ID) == null)
+				Log.Warning("CloneForSlomo: thing " + keep.ID + " is not in the level");
+			clone.thingBVH.Refit();
+			return clone;
 		}
 
+		/// <summary>
+		/// One frame of a recording: the adjoin, surface and sector state, then every thing
+		/// (Thing.SerializeTo: its header, then its state; frameRecord adds the precollision state
+		/// and overlap resolutions).
+		/// </summary>
 		public void SerializeTo(ZipUtil zip, bool frameRecord)
 		{
-			throw new NotImplementedException();
+			zip.WriteInt(Adjoins.Count);
+			foreach (var a in Adjoins)
+				a.SerializeTo(zip);
+			zip.WriteInt(Surfaces.Count);
+			foreach (var s in Surfaces)
+				s.SerializeTo(zip);
+			zip.WriteInt(Sectors.Count);
+			foreach (var s in Sectors)
+				s.SerializeTo(zip);
+			zip.WriteInt(_Things.Count);
+			foreach (var t in _Things)
+				t.SerializeTo(zip, frameRecord);
 		}
 
+		/// <summary>
+		/// Reads what SerializeTo wrote into this level, which must have the same geometry. A thing
+		/// missing here is created from the header's template at its ID; things the frame did not
+		/// have yet are marked destroyed for that frame.
+		/// </summary>
 		public void SerializeFrom(ZipUtil zip, bool frameRecord)
 		{
-			throw new NotImplementedException();
+			int count = zip.ReadInt();
+			for (int i = 0; i < count; i++)
+				(i < Adjoins.Count ? Adjoins[i] : new Adjoin()).SerializeFrom(zip);
+			count = zip.ReadInt();
+			for (int i = 0; i < count; i++)
+				(i < Surfaces.Count ? Surfaces[i] : new Surface(this)).SerializeFrom(zip);
+			count = zip.ReadInt();
+			for (int i = 0; i < count; i++)
+				(i < Sectors.Count ? Sectors[i] : new Sector()).SerializeFrom(zip);
+			count = zip.ReadInt();
+			for (int i = 0; i < count; i++)
+			{
+				string template = zip.ReadString();
+				int id = zip.ReadInt();
+				int sectorId = zip.ReadInt();
+				Vec3 pos = zip.ReadVec3();
+				Orient orient = zip.ReadOrient();
+				Thing t = GetThingByIndex(id);
+				if (t == null)
+				{
+					t = Thing._Create(null, this, id, sectorId, pos, orient, false, JK.GetTemplate(template), Game.Renderer);
+					if (id == _Things.Count)
+						FulfillThingId(t);
+				}
+				t._SerializeFrom(zip, frameRecord);
+			}
+			for (int i = count; i < _Things.Count; i++)
+				_Things[i].Flags |= Thing.Flag.Destroyed;
+			thingBVH.DirtyThings.UnionWith(_Things);
 		}
 
 		/// <summary>
@@ -1011,24 +1374,137 @@ namespace Valvilio
 			public double Distance;
 		}
 
-		public RaycastResult CastRay(Sector s, Vec3 start, Vec3 dir, bool b1, bool b2, bool b3, bool b4, bool b5, bool b6, bool b7, bool b8, bool b9, Thing skip = null)
+		/// <summary>
+		/// A ray from start along dir, as far as the level reaches (RayLength); the flags are
+		/// CastLine's from noCollideThings on (a ray never asks for standableOnly).
+		/// </summary>
+		public RaycastResult CastRay(Sector s, Vec3 start, Vec3 dir, bool noCollideThings, bool anyThingByModel, bool backFaces, bool sphereThings, bool solidSurfaces, bool faceThings, bool portals, bool standableThings, bool skipOwned, Thing skip = null)
 		{
-			throw new NotImplementedException();
+			return CastLineClosest(s, start, start + dir.Unit * RayLength, false, noCollideThings, anyThingByModel, backFaces, sphereThings, solidSurfaces, faceThings, portals, standableThings, skipOwned, skip);
 		}
 
-		public List<RaycastResult> CastLine(Sector s, Vec3 start, Vec3 end, bool b1, bool b2, bool b3, bool b4, bool b5, bool b6, bool b7, bool b8, bool b9, bool b10, Thing skip = null)
+		/// <summary>
+		/// The length of CastRay's ray, in world units (10 units are 1 m).
+		/// </summary>
+		public const double RayLength = 10000;
+
+		/// <summary>
+		/// Every hit on the segment from start to end, nearest first. Surfaces are looked for in the
+		/// sectors the segment reaches through adjoins from s (from the sector holding start when s
+		/// is null, in every sector when no sector holds it); things anywhere. skip, destroyed and
+		/// disabled things are never hit. The flags, as the callers use them, say what is a hit:
+		/// standableOnly: only Floor surfaces and CanStandOn things (staying on the ground);
+		/// noCollideThings: things that do not collide too, as spheres of their size (mouse pick);
+		/// anyThingByModel: every thing, as a sphere of its model's radius (choosing a thing to animate);
+		/// backFaces: surfaces and mesh faces are hit from behind as well (no caller sets it);
+		/// sphereThings: things with sphere collision, as spheres of their size;
+		/// solidSurfaces: surfaces that stop movement: no adjoin, or an adjoin that is not passable;
+		/// faceThings: things with face collision, on their mesh faces;
+		/// portals: adjoin surfaces, passable or not, crossed from their front (sector tracking);
+		/// standableThings: face things that are ground (CanStandOn or PartOfWorldGeometry: lifts,
+		/// doors, platforms), also without faceThings;
+		/// skipOwned: skip's owner and the things skip owns are passed too (a shot, a shooter's view).
+		/// </summary>
+		public List<RaycastResult> CastLine(Sector s, Vec3 start, Vec3 end, bool standableOnly, bool noCollideThings, bool anyThingByModel, bool backFaces, bool sphereThings, bool solidSurfaces, bool faceThings, bool portals, bool standableThings, bool skipOwned, Thing skip = null)
 		{
-			throw new NotImplementedException();
+			var hits = new List<RaycastResult>();
+			Vec3 hit = Vec3.Zero;
+			if (solidSurfaces || portals)
+				foreach (var sector in SectorsOnLine(s, start, end))
+					for (int i = 0; i < sector.NumSurfaces; i++)
+					{
+						Surface surface = Surfaces[sector.SurfaceStart + i];
+						bool adjoin = surface.AdjoinId >= 0 && surface.AdjoinId < Adjoins.Count;
+						bool solid = !adjoin || (Adjoins[surface.AdjoinId].Flags & Adjoin.Flag.Passable) == 0;
+						if (!((solid && solidSurfaces) || (adjoin && portals)) || (standableOnly && (surface.Flags & Surface.Flag.Floor) == 0))
+							continue;
+						if (surface.CollisionSurface.IntersectLine(start, end, ref hit, backFaces))
+							hits.Add(new RaycastResult { Surface = surface, CollisionSurface = surface.CollisionSurface, StartPoint = start, IntersectionPoint = hit, Distance = (hit - start).Magnitude });
+					}
+
+			Vec3 line = end - start;
+			double length = line.Magnitude;
+			Thing skipOwner = skipOwned && skip != null ? skip.Owner : null;
+			foreach (var t in _Things)
+			{
+				if (t == null || t == skip || t.Destroyed || t.Disabled || (standableOnly && (t.Flags & Thing.Flag.CanStandOn) == 0))
+					continue;
+				RaycastResult result = null;
+				double radius = anyThingByModel ? (t.Model != null && t.Model.Radius > 0 ? t.Model.Radius : t.Radius)
+					: (t.CollideType == Thing.Collide.Sphere && sphereThings) || (t.CollideType == Thing.Collide.None && noCollideThings) ? t.Radius : -1;
+				if (radius > 0 && length > 1e-12)
+				{
+					double time;
+					Vec3 q;
+					if (RTCD.IntersectRaySphere(start, line / length, new RTCD.Sphere { c = t.Position, r = radius }, out time, out q) && time <= length)
+						result = new RaycastResult { Thing = t, StartPoint = start, IntersectionPoint = q, Distance = time };
+				}
+				else if (radius < 0 && t.CollideType == Thing.Collide.Face && (faceThings || (standableThings && (t.Flags & (Thing.Flag.CanStandOn | Thing.Flag.PartOfWorldGeometry)) != 0))
+					&& (t.Model == null || t.Model.Radius <= 0 || (MathLib.ClosestPointOnLineToPoint(t.Position, start, end) - t.Position).Magnitude <= 2 * t.Model.Radius + t.Radius)
+					&& t.StaticMeshCollisionSurfaces != null)
+				{
+					foreach (var cs in t.StaticMeshCollisionSurfaces)
+						if (cs.IntersectLine(start, end, ref hit, backFaces) && (result == null || (hit - start).Magnitude < result.Distance))
+							result = new RaycastResult { Thing = t, CollisionSurface = cs, StartPoint = start, IntersectionPoint = hit, Distance = (hit - start).Magnitude };
+				}
+				if (result != null && !(skipOwned && skip != null && (t == skipOwner || t.Owner == skip)))
+					hits.Add(result);
+			}
+			hits.Sort((a, b) => a.Distance.CompareTo(b.Distance));
+			return hits;
 		}
 
-		public RaycastResult CastLineClosest(Sector s, Vec3 start, Vec3 end, bool b1, bool b2, bool b3, bool b4, bool b5, bool b6, bool b7, bool b8, bool b9, bool b10, Thing skip = null)
+		/// <summary>
+		/// The nearest of CastLine's hits, or null.
+		/// </summary>
+		public RaycastResult CastLineClosest(Sector s, Vec3 start, Vec3 end, bool standableOnly, bool noCollideThings, bool anyThingByModel, bool backFaces, bool sphereThings, bool solidSurfaces, bool faceThings, bool portals, bool standableThings, bool skipOwned, Thing skip = null)
 		{
-			throw new NotImplementedException();
+			List<RaycastResult> hits = CastLine(s, start, end, standableOnly, noCollideThings, anyThingByModel, backFaces, sphereThings, solidSurfaces, faceThings, portals, standableThings, skipOwned, skip);
+			return hits.Count == 0 ? null : hits[0];
 		}
 
-		public Thing[] GetRoughThingsByBox(Box3 box, double pad, bool b1, bool b2, bool b3, Thing skip = null)
+		/// <summary>
+		/// The sectors a segment reaches: the first one, then through every adjoin the segment
+		/// crosses into the sector behind it.
+		/// </summary>
+		List<Sector> SectorsOnLine(Sector s, Vec3 start, Vec3 end)
 		{
-			throw new NotImplementedException();
+			Sector first = s ?? GetSectorByPoint(start);
+			if (first == null)
+				return Sectors;
+			var reached = new List<Sector> { first };
+			Vec3 hit = Vec3.Zero;
+			for (int k = 0; k < reached.Count; k++)
+				for (int i = 0; i < reached[k].NumSurfaces; i++)
+				{
+					Surface surface = Surfaces[reached[k].SurfaceStart + i];
+					if (surface.AdjoinId < 0 || surface.AdjoinId >= Adjoins.Count)
+						continue;
+					int mirror = Adjoins[surface.AdjoinId].MirrorAdjoinId;
+					Sector next = mirror >= 0 && mirror < Adjoins.Count ? GetSectorByIndex(Adjoins[mirror].SectorId) : null;
+					if (next != null && !reached.Contains(next) && surface.CollisionSurface.IntersectLine(start, end, ref hit, true))
+						reached.Add(next);
+				}
+			return reached;
+		}
+
+		/// <summary>
+		/// The live things whose box, swept over dt (DynamicCollideBox), touches the box: those with
+		/// sphere collision if sphereThings, with face collision if faceThings, the others (no
+		/// collision) if otherThings. skip is left out.
+		/// </summary>
+		public Thing[] GetRoughThingsByBox(Box3 box, double dt, bool sphereThings, bool faceThings, bool otherThings, Thing skip = null)
+		{
+			var result = new List<Thing>();
+			foreach (var t in _Things)
+			{
+				if (t == null || t == skip || t.Destroyed)
+					continue;
+				bool wanted = t.CollideType == Thing.Collide.Sphere ? sphereThings : t.CollideType == Thing.Collide.Face ? faceThings : otherThings;
+				if (wanted && t.DynamicCollideBox(dt).Intersect(box))
+					result.Add(t);
+			}
+			return result.ToArray();
 		}
 
 		/// <summary>

@@ -612,7 +612,7 @@ namespace Valvilio
             Materials.Clear();
             Animations.Clear();
             // Models hold resources that must be disposed. The other caches are only dropped.
-            foreach (Model model in Models.Values) model.Dispose();
+            foreach (Model model in Models.Values) model?.Dispose();
             Models.Clear();
             AnimClasses.Clear();
             SoundClasses.Clear();

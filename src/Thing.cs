@@ -1545,7 +1545,7 @@ namespace Valvilio
 
 			// The thing being edited in the animation timeline is posed by the editor, so its
 			// puppet is not ticked here.
-			if (this != Program.MainForm.animTimeline1.Thing) {
+			if (this != Program.MainForm?.animTimeline1.Thing) {
 
 				if (this.SithPuppet != null)
 					this.SithPuppet.Tick(this, dt);
@@ -2337,7 +2337,7 @@ namespace Valvilio
 
 				// A check by point that corrects any sector the raycast tracking missed. Fast or
 				// short-lived things are corrected without the warning.
-				if (!Program.MainForm.engineRaycastStartingSector.Checked) {
+				if (Program.MainForm?.engineRaycastStartingSector.Checked != true) {
 					Sector sc = jkl.GetSectorByPoint(this.Position, 0);
 					if (sc != this.Sector && sc!=null) {
 
@@ -2358,7 +2358,7 @@ namespace Valvilio
 		{
 			get
 			{
-				if (Program.MainForm.animTimeline1.Thing == this)
+				if (Program.MainForm?.animTimeline1.Thing == this)
 					return false;
 	
 				if (RdPuppet == null)

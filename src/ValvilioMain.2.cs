@@ -79,7 +79,12 @@ namespace Valvilio {
 							EpisodeChoice last = LastLevelChoice;
 							// With no remembered level, the flag does nothing.
 							if (last == null) break;
+							// As with -mots, the game type is switched here without its handler,
+							// which would start a second InitJK.
+							this.changingGameType = true;
 							this.gametype.SelectedIndex = LastGameTypeIndex;
+							JK.GameType = (GameType)LastGameTypeIndex;
+							this.changingGameType = false;
 							path = last.GOBFilename;
 							jkl = last.EpisodeEntry.File;
 							break;

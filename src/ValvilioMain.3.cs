@@ -43,9 +43,9 @@ namespace Valvilio
 			// All output goes into a folder named after the chosen file without its extension. For
 			// example, choosing C:\out\lvl.prj produces C:\out\lvl\lvl.obj, lvl.mtl and lvl.py.
 			string text = Path.Combine(directoryName, fileNameWithoutExtension);
-			// The folder is cleared and recreated only when the path has a drive letter. Any
-			// existing folder there is removed together with everything in it.
-			if (!string.IsNullOrEmpty(text) && text[1] == ':')
+			// The folder is cleared and recreated only when the path is rooted (a drive letter on
+			// Windows). Any existing folder there is removed together with everything in it.
+			if (!string.IsNullOrEmpty(text) && Path.IsPathRooted(text))
 			{
 				try
 				{

@@ -50,26 +50,42 @@ namespace Valvilio
 			}
 		}
 
-		static EpisodeChoice _LastLevelChoice = null;
-		static int _LastGameTypeIndex = 0;
-
 		/// <summary>
-		/// The level LoadLevel last loaded in this process, or null; the Last Level button and
-		/// -lastlevel reload it.
+		/// The level LoadLevel last loaded, or null; the Last Level button and -lastlevel reload
+		/// it. It is kept in the user settings, so it lasts across runs.
 		/// </summary>
 		public EpisodeChoice LastLevelChoice
 		{
-			get { return _LastLevelChoice; }
-			set { _LastLevelChoice = value; }
+			get
+			{
+				Valvilio.Properties.Settings settings = Valvilio.Properties.Settings.Default;
+				if (string.IsNullOrEmpty(settings.LastLevelJKL))
+					return null;
+				EpisodeChoice last = new EpisodeChoice();
+				last.GOBFilename = string.IsNullOrEmpty(settings.LastLevelGOB) ? null : settings.LastLevelGOB;
+				last.Episode = new Episode(Path.GetFileNameWithoutExtension(settings.LastLevelJKL), (Episode.EpisodeType)settings.LastLevelEpisodeType);
+				last.EpisodeEntry = new Episode.Entry();
+				last.EpisodeEntry.File = settings.LastLevelJKL;
+				last.EpisodeEntry.Type = Episode.EntryType.Level;
+				return last;
+			}
+			set
+			{
+				Valvilio.Properties.Settings settings = Valvilio.Properties.Settings.Default;
+				settings.LastLevelGOB = value != null && value.GOBFilename != null ? value.GOBFilename : string.Empty;
+				settings.LastLevelJKL = value != null ? value.EpisodeEntry.File : string.Empty;
+				settings.LastLevelEpisodeType = value != null && value.Episode != null ? (int)value.Episode.Type : (int)Episode.EpisodeType.Singleplayer;
+			}
 		}
 
 		/// <summary>
-		/// The game type combo index that was selected when LastLevelChoice was loaded.
+		/// The game type combo index that was selected when LastLevelChoice was loaded (kept in
+		/// the user settings too).
 		/// </summary>
 		public int LastGameTypeIndex
 		{
-			get { return _LastGameTypeIndex; }
-			set { _LastGameTypeIndex = value; }
+			get { return Valvilio.Properties.Settings.Default.LastGameType; }
+			set { Valvilio.Properties.Settings.Default.LastGameType = value; }
 		}
 
 		/// <summary>
@@ -188,7 +204,6 @@ namespace Valvilio
 				last.Episode = new Episode(Path.GetFileNameWithoutExtension(jklfile), episodeType);
 				last.EpisodeEntry = new Episode.Entry();
 				last.EpisodeEntry.File = jklfile;
-				last.EpisodeEntry.Type = Episode.EntryType.Level;
 				LastLevelChoice = last;
 				LastGameTypeIndex = gametype.SelectedIndex < 0 ? 0 : gametype.SelectedIndex;
 				lastlevelButton.Enabled = true;
@@ -345,11 +360,36 @@ namespace Valvilio
 		}
 
 		/// <summary>
-		/// Opens the loaded level in the editor.
+		/// Opens the loaded level in the editor, starting the editor if it is not running (the
+		/// game loop then runs it alongside), and shuts the level down in the game. A loose level
+		/// opens from disk; a level inside a GOB opens as "archive&gt;inner path", the editor's own
+		/// form for a file in a container, so nothing is extracted.
 		/// </summary>
 		private void openlevelinNED_Click(object sender, EventArgs e)
 		{
-			throw new NotImplementedException();
+			EpisodeChoice last = LastLevelChoice;
+			if (Game.Level == null || last == null)
+				return;
+			string file = Resource.LocateDiskFile(last.EpisodeEntry.File);
+			if (file == null)
+			{
+				GOB gob;
+				using (Stream s = Resource.GetFile(last.EpisodeEntry.File, out gob)) { }
+				if (gob == null)
+				{
+					Log.Error("Can't find " + last.EpisodeEntry.File + " to open in the editor");
+					return;
+				}
+				file = Path.GetFullPath(gob.path) + ">" + gob.FindFile(last.EpisodeEntry.File);
+			}
+			Valvilio.NED.GlobalVars.CreateNED();
+			if (!Valvilio.NED.GlobalVars.NedMain.AskSave())
+				return;
+			// The editor reloads the shared resources (Resource.Cleanup disposes the loaded
+			// models), so the game's level is shut down first.
+			shutdownlevelbutton_Click(sender, e);
+			Valvilio.NED.Options.SetMOTS(JK.GameType == GameType.MOTS);
+			Valvilio.NED.GlobalVars.NedMain.performopen(file);
 		}
 
 		private void loglevelcombo_SelectedIndexChanged(object sender, EventArgs e)
@@ -825,11 +865,19 @@ namespace Valvilio
 		}
 
 		/// <summary>
-		/// Saves the timeline as a KEY file; needs the timeline to Animation conversion.
+		/// Saves the timeline as a KEY file, with the chosen thing's puppet for the joint count.
 		/// </summary>
 		private void animSaveKey_Click(object sender, EventArgs e)
 		{
-			throw new NotImplementedException();
+			using (SaveFileDialog sfd = new SaveFileDialog())
+			{
+				sfd.Filter = "Keyframe files (*.key)|*.key|All files (*.*)|*.*";
+				sfd.DefaultExt = "key";
+				if (sfd.ShowDialog(this) != DialogResult.OK)
+					return;
+				Thing thing = animTimeline1.Thing;
+				animTimeline1.Export(Path.GetFileName(sfd.FileName)).Save(sfd.FileName, thing?.Model, thing?.AnimClass);
+			}
 		}
 
 		/// <summary>

@@ -524,7 +524,7 @@ namespace Valvilio
 		void _DetermineReverb(out FMOD.REVERB_PROPERTIES reverb, out string audioEnvironment)
 			{
 			// A script handler for "queryenvironment" that returns true forces reverb off.
-			if (Program.MainForm.autoexec.HasMessage("queryenvironment"))
+			if (Program.MainForm.autoexec != null && Program.MainForm.autoexec.HasMessage("queryenvironment"))
 				{
 				reverb = FMOD.PRESET.OFF();
 				audioEnvironment = "Off";

@@ -70,8 +70,9 @@ namespace Valvilio.Tests
 		[Fact]
 		public void MatAndCmpBecomeBitmapsOfThePaletteColours()
 		{
-			// Index 5 keeps its colour in darkness, so it glows; every other index goes black.
-			Colormap cmp = new Colormap("test.cmp", new MemoryStream(TestData.Cmp(light: (l, i) => l == 0 && i != 5 ? (byte)0 : (byte)i)));
+			// Only full light (level 63) shows the palette; index 5 keeps its colour in darkness too,
+			// so it glows.
+			Colormap cmp = new Colormap("test.cmp", new MemoryStream(TestData.Cmp(light: (l, i) => l == 63 || i == 5 ? (byte)i : (byte)0)));
 			byte[] cel0 = { 1, 1, 1, 1, 1, 1, 1, 1 }, cel1 = { 0, 9, 200, 5, 255, 3, 4, 6 };
 			// Two mipmap levels: the second cel is read right only if the first one's mipmap is skipped.
 			Material mat = new Material("wall.mat", new MemoryStream(TestData.Mat(4, 2, true, 2, cel0, cel1)), false);

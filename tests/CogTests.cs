@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Valvilio.Tests
@@ -123,8 +122,9 @@ namespace Valvilio.Tests
 			Console.SetOut(log);
 			try
 			{
-				Task load = Task.Run(() => cog = Load("bad.cog", text));
-				Assert.True(load.Wait(TimeSpan.FromSeconds(10)), "the cog did not finish loading");
+				Thread load = new Thread(() => cog = Load("bad.cog", text)) { IsBackground = true };
+				load.Start();
+				Assert.True(load.Join(TimeSpan.FromSeconds(10)), "the cog did not finish loading");
 			}
 			finally
 			{

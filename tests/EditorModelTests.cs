@@ -32,6 +32,8 @@ namespace Valvilio.Tests
 			"flex speed=1.0\n" +
 			"sector room\n" +
 			"int count=0 local\n" +
+			"material doormat=door.mat local\n" +
+			"sound creak=creak.wav local\n" +
 			"end\n" +
 			"code\n" +
 			"startup:\n" +
@@ -49,6 +51,20 @@ namespace Valvilio.Tests
 			Templates.AddFromString("+boom none type=explosion");
 			Templates.AddFromString("crate none type=cog model3d=crate.3do");
 			TestData.WriteFile(dir, "door.cog", Encoding.ASCII.GetBytes(DoorCog));
+		}
+
+		/// <summary>
+		/// The resources the templates name, in the project folder, each holding its own name
+		/// (the models, sound class and puppet in the forms their readers take).
+		/// </summary>
+		void WriteTemplateResources()
+		{
+			TestData.WriteFile(dir, "3do/ky.3do", Encoding.ASCII.GetBytes("SECTION: MODELRESOURCE\nMATERIALS 1\n0: ky.mat\n"));
+			TestData.WriteFile(dir, "crate.3do", Encoding.ASCII.GetBytes("SECTION: MODELRESOURCE\nMATERIALS 0\n"));
+			TestData.WriteFile(dir, "ky.snd", Encoding.ASCII.GetBytes("# sounds\nstep ky_step.wav 0x0 1 4 1\n"));
+			TestData.WriteFile(dir, "ky.pup", Encoding.ASCII.GetBytes("# puppet\nmode 0\n\tstand\tky_stand.key 0x0 1 1\nend\n"));
+			foreach (string f in new[] { "mat/ky.mat", "ky_step.wav", "ky_stand.key" })
+				TestData.WriteFile(dir, f, Encoding.ASCII.GetBytes(Path.GetFileName(f)));
 		}
 
 		public void Dispose()
@@ -119,6 +135,13 @@ namespace Valvilio.Tests
 			b.snd_vol = 0.5;
 			b.layer = 1;
 			b.flags = (Sector.Flag)0x4;
+			b.ambient = 2;
+			b.extra = 0.5;
+			b.tint = new Color4(0.25, 0.5, 0.75);
+			b.surfaces[4].adjoinFlags = Adjoin.Flag.RenderPastAdjoin | Adjoin.Flag.ImpassibleForAI;
+			b.surfaces[5].faceFlags = Surface.FaceFlag.TwoSided;
+			b.surfaces[5].extraLight = 0.75;
+			b.surfaces[5].light = Surface.LightModeType.Diffuse;
 
 			JKThing player = level.NewThing();
 			level.things.Add(player);
@@ -192,6 +215,7 @@ namespace Valvilio.Tests
 				Assert.Equal(x.sound, y.sound);
 				Assert.Equal(x.snd_vol, y.snd_vol, 6);
 				Assert.Equal(x.flags, y.flags);
+				Assert.Equal(new[] { x.ambient, x.extra, x.tint.r, x.tint.g, x.tint.b }, new[] { y.ambient, y.extra, y.tint.r, y.tint.g, y.tint.b });
 				for (int v = 0; v < x.vertices.Count; v++)
 					Near(x.vertices[v].v, y.vertices[v].v);
 				for (int s = 0; s < x.surfaces.Count; s++)
@@ -209,6 +233,10 @@ namespace Valvilio.Tests
 						Assert.Same(b.sectors[p.adjoin.sector.num].surfaces[p.adjoin.num], q.adjoin);
 					Assert.Equal(p.material ?? "", q.material ?? "");
 					Assert.Equal(p.surfaceFlags, q.surfaceFlags);
+					Assert.Equal(p.faceFlags, q.faceFlags);
+					Assert.Equal(p.extraLight, q.extraLight, 6);
+					if (p.adjoin != null)
+						Assert.Equal(p.adjoinFlags, q.adjoinFlags);
 					Assert.Equal(p.geo, q.geo);
 					Assert.Equal(p.light, q.light);
 					Assert.Equal(p.tex, q.tex);
@@ -240,7 +268,8 @@ namespace Valvilio.Tests
 		public void JedProjectRoundTripKeepsLevelLayersLightsAndHierarchy()
 		{
 			JKLevel level = MakeLevel();
-			level.AddLayer("Doors");
+			Assert.Equal(2, level.AddLayer("Doors"));
+			Assert.Equal(0, level.AddLayer("DEFAULT"));
 			string path = Path.Combine(dir, "t.jed");
 			level.SaveToJED(path);
 
@@ -278,6 +307,225 @@ namespace Valvilio.Tests
 			string again = Path.Combine(dir, "t2.jkl");
 			back.SaveToJKL(again, false);
 			Assert.Equal(File.ReadAllText(path), File.ReadAllText(again));
+		}
+
+		[Fact]
+		public void GameLoaderReadsTheEditorsJkl()
+		{
+			JKLevel level = MakeLevel();
+			string path = Path.Combine(dir, "t.jkl");
+			level.SaveToJKL(path, false);
+
+			JKL game;
+			using (FileStream s = File.OpenRead(path))
+				game = new JKL("t.jkl", s, null, null, null);
+
+			Assert.Equal(2, game.Sectors.Count);
+			Assert.Equal(12, game.Surfaces.Count);
+			Assert.Equal(16, game.Vertices.Count);
+			Assert.Equal(3.5, game.Gravity, 6);
+			Assert.Equal(2, game.Adjoins.Count);
+			Surface door = game.Surfaces[2], back = game.Surfaces[6 + 4];
+			Assert.Same(game.Sectors[0], door.Sector);
+			Assert.Same(game.Sectors[1], back.Sector);
+			Assert.Equal(back.AdjoinId, game.Adjoins[door.AdjoinId].MirrorAdjoinId);
+			Assert.Equal(door.AdjoinId, game.Adjoins[back.AdjoinId].MirrorAdjoinId);
+			Assert.Equal(0, game.Adjoins[door.AdjoinId].SectorId);
+			Assert.Equal(1, game.Adjoins[back.AdjoinId].SectorId);
+			Assert.Equal(-1, game.Surfaces[0].AdjoinId);
+			Assert.Equal("master.cmp", game.ColormapNames[0]);
+			Assert.Equal("dflt.cmp", game.Sectors[0].ColormapName);
+			Assert.Equal("other.cmp", game.Sectors[1].ColormapName);
+			Assert.Equal("wind.wav", game.Sectors[1].SoundName);
+			Assert.Equal("ceil.mat", game.MaterialNames[game.Surfaces[7].TextureId]);
+			Assert.Equal(0.25, game.Surfaces[9].Intensities[1].Light, 6);
+			Near(new Vec3(-1, 0, 0), game.Surfaces[2].Normal);
+			Assert.Equal(2, game.Things.Length);
+			Assert.Same(game.Sectors[1], game.Things[1].Sector);
+			Assert.Equal("crate", game.Things[1].Template.Name);
+			Near(new Vec3(2, 0.5, 0.5), game.Things[1].Position);
+			Assert.Single(game.COGs);
+		}
+
+		[Fact]
+		public void SavedModelLoadsInTheGamesModelAndBack()
+		{
+			JKModel model = new JKModel();
+			model.mats.Add("wall.mat");
+			Vec3[] pts = { new Vec3(0, 0, 0), new Vec3(1, 0, 0), new Vec3(1, 1, 0), new Vec3(0, 1, 0) };
+			foreach (string name in new[] { "box", "lid" })
+			{
+				JKModel.Mesh mesh = new JKModel.Mesh();
+				mesh.name = name;
+				model.meshes.Add(mesh);
+				JKModel.Face f = new JKModel.Face();
+				for (int i = 0; i < (name == "box" ? 4 : 3); i++)
+				{
+					int n = f.AddVertex(mesh.vertices[mesh.AddVertex(pts[i])]);
+					f.texvertices[n].v = new Vec2(i * 10, i * 5);
+				}
+				mesh.faces.Add(f);
+			}
+			Assert.Equal(0, model.meshes[0].AddVertex(pts[0]));
+			string[] names = { "$$DUMMY", "box", "lid", "spare" };
+			int[] parents = { -1, 0, 1, 0 };
+			for (int i = 0; i < names.Length; i++)
+			{
+				JKModel.HNode node = new JKModel.HNode();
+				node.nodename = names[i];
+				node.nmesh = i == 1 || i == 2 ? i - 1 : -1;
+				node.parent = parents[i];
+				model.hnodes.Add(node);
+			}
+			model.hnodes[2].pos = new Vec3(0, 0, 2);
+			string path = Path.Combine(dir, "t.3do");
+			model.SaveTo3DO(path);
+
+			Model game;
+			using (FileStream s = File.OpenRead(path))
+				game = new Model("t.3do", s);
+			Assert.Equal(new[] { "wall.mat" }, game.MaterialNames);
+			Assert.Equal(new[] { "box", "lid" }, game.Geosets[0].Meshes.Select(m => m.Name));
+			Model.Mesh.Face face = Assert.Single(game.Geosets[0].Meshes[0].Faces);
+			Assert.Equal(4, face.Vertices.Length);
+			Near(pts[2], face.Vertices[2].v);
+			Assert.Equal(new Vec2(20, 10), face.Vertices[2].tv);
+			Assert.Equal(names, game.Nodes.Select(n => n.Name));
+			Assert.Equal(parents, game.Nodes.Select(n => n.ParentIndex));
+			Assert.Equal(new[] { 1, 2, -1, -1 }, game.Nodes.Select(n => n.ChildIndex));
+			Assert.Equal(new[] { -1, 3, -1, -1 }, game.Nodes.Select(n => n.SiblingIndex));
+			Assert.Equal(new[] { 2, 1, 0, 0 }, game.Nodes.Select(n => n.NumChildren));
+			Assert.Equal(new[] { -1, 0, 1, -1 }, game.Nodes.Select(n => n.MeshIndex));
+			Near(new Vec3(0, 0, 2), game.Nodes[2].Position);
+
+			JKModel back = new JKModel(path);
+			Assert.Equal(2, back.meshes.Count);
+			Assert.Equal(4, back.meshes[0].vertices.Count);
+			JKModel.Face bf = (JKModel.Face)Assert.Single(back.meshes[0].faces);
+			Assert.Equal("wall.mat", back.GetMat(bf.imat));
+			Assert.Same(back.meshes[0].vertices[2], bf.vertices[2]);
+			Assert.Equal(new Vec2(20, 10), bf.texvertices[2].v);
+			Assert.Equal(names, back.hnodes.Select(n => n.nodename));
+			Near(new Vec3(0, 0, 2), back.hnodes[2].pos);
+			Assert.Equal(1, back.hnodes[2].parent);
+			Assert.Null(JKModel.Load3DO(Path.Combine(dir, "missing.3do")));
+		}
+	
+		[Fact]
+		public void ModGobHoldsTheLevelAndEveryResourceItUses()
+		{
+			WriteTemplateResources();
+			foreach (string f in new[] { "dflt.mat", "ceil.mat", "door.mat", "creak.wav", "wind.wav", "master.cmp", "dflt.cmp", "other.cmp" })
+				TestData.WriteFile(dir, f, Encoding.ASCII.GetBytes(f));
+			JKLevel level = MakeLevel();
+
+			// As Tools > Generate mod GOB does it.
+			var ulm = new JKLevel.ClassSaveToJKL.UsedListMatrix(true);
+			ulm.staticJKLPath = Path.Combine(dir, "level.jkl");
+			using (StreamWriter writer = File.CreateText(ulm.staticJKLPath))
+				new JKLevel.ClassSaveToJKL(level, writer).Save(false, true, ulm);
+			ulm.Finish(true);
+			string gobPath = Path.Combine(dir, "mod.gob");
+			ulm.SaveGOB(gobPath);
+
+			Assert.Equal(new[] { "_actor", "walkplayer", "+boom", "crate" }, ulm.templates);
+			using (GOB gob = new GOB(false, gobPath))
+			{
+				string[] expected =
+				{
+					@"jkl\static.jkl", @"mat\dflt.mat", @"mat\ceil.mat", @"misc\cmp\master.cmp", @"misc\cmp\dflt.cmp", @"misc\cmp\other.cmp",
+					@"3do\ky.3do", @"3do\crate.3do", @"misc\snd\ky.snd", @"misc\pup\ky.pup", @"cog\door.cog", @"sound\wind.wav",
+					@"mat\ky.mat", @"sound\ky_step.wav", @"3do\key\ky_stand.key", @"mat\door.mat", @"sound\creak.wav",
+				};
+				Assert.Equal(expected.OrderBy(n => n), gob.OrderBy(n => n));
+				Assert.Equal(File.ReadAllBytes(ulm.staticJKLPath), gob[@"jkl\static.jkl"].ToArray());
+				Assert.Equal("ky_stand.key", Encoding.ASCII.GetString(gob[@"3do\key\ky_stand.key"].ToArray()));
+			}
+		}
+
+		[Fact]
+		public void TemplateExportGobCarriesItsChainInAStaticJkl()
+		{
+			WriteTemplateResources();
+
+			// As the template picker's Export does it.
+			var ulm = Templates.Get(Templates.IndexOfName("walkplayer")).BuildUsedListMatrix(true);
+			string gobPath = Path.Combine(dir, "tpl.gob");
+			ulm.SaveGOB(gobPath);
+
+			using (GOB gob = new GOB(false, gobPath))
+			{
+				Assert.Equal(new[] { @"jkl\static.jkl", @"3do\ky.3do", @"misc\snd\ky.snd", @"misc\pup\ky.pup", @"mat\ky.mat", @"sound\ky_step.wav", @"3do\key\ky_stand.key" }.OrderBy(n => n),
+					gob.OrderBy(n => n));
+				JKL level = new JKL("static.jkl", gob[@"jkl\static.jkl"], null, null, null);
+				Template player = JK.GetTemplate("walkplayer");
+				Assert.Equal("_actor", player.Parent.Name);
+				Assert.NotNull(JK.GetTemplate("+boom"));
+			}
+		}
+	
+		[Fact]
+		public void SavingAfterASectorIsDeletedRenumbersEveryReference()
+		{
+			JKLevel level = MakeLevel();
+			// What deleting sector 0 leaves: its thing and the adjoin into it gone, numbers stale.
+			JKSector b = level.sectors[1];
+			level.sectors.RemoveAt(0);
+			level.things.RemoveAt(0);
+			b.surfaces[4].adjoin = null;
+			Assert.Equal(1, b.num);
+			Assert.Equal(3, level.GetGlobalSFN(0, 3));
+			Assert.Same(b.surfaces[3], level.GetSurfaceN(3));
+			Assert.Null(level.GetSurfaceN(6));
+			Assert.Equal(-1, level.GetGlobalSFN(1, 0));
+
+			string jkl = Path.Combine(dir, "t.jkl"), jed = Path.Combine(dir, "t.jed");
+			level.SaveToJKL(jkl, false);
+			level.SaveToJED(jed);
+			Assert.Equal(0, b.num);
+			Assert.Equal(0, level.things[0].num);
+			foreach (string path in new[] { jkl, jed })
+			{
+				JKLevel back = new JKLevel();
+				if (path == jkl)
+					back.LoadFromJKL(path);
+				else
+					back.LoadFromJED(path);
+				back.JKLPostLoad();
+				JKSector sec = Assert.Single(back.sectors);
+				Assert.Equal("other.cmp", sec.colormap);
+				Assert.Same(sec, Assert.Single(back.things).sec);
+				Assert.All(sec.surfaces, s => Assert.Null(s.adjoin));
+				COGValues vals = back.cogs[0].vals;
+				Assert.Same(back.things[0], vals[vals.IndexOfName("door")].obj);
+				Assert.Same(sec.surfaces[3], vals[vals.IndexOfName("surf")].obj);
+				Assert.Same(sec, vals[vals.IndexOfName("room")].obj);
+			}
+		}
+
+		[Fact]
+		public void PackedSelectionNumbersRoundTripAndSortInLevelOrder()
+		{
+			// Deleting walks a sorted selection from its end, so each packed number must give
+			// back its parts and sort in level order; frame -1 stands for the thing itself.
+			AssertPacked(new[] { new[] { 32767, 65535 }, new[] { 1, 8 }, new[] { 0, 65535 }, new[] { 1, 7 }, new[] { 2, 0 } },
+				new SFMultiSel(), (m, i) => ((SFMultiSel)m).AddSF(i[0], i[1]), (m, n) => { int a, b; ((SFMultiSel)m).GetSCSF(n, out a, out b); return new[] { a, b }; });
+			AssertPacked(new[] { new[] { 32767, 65535 }, new[] { 1, 8 }, new[] { 0, 65535 }, new[] { 1, 7 }, new[] { 2, 0 } },
+				new VXMultiSel(), (m, i) => ((VXMultiSel)m).AddVX(i[0], i[1]), (m, n) => { int a, b; ((VXMultiSel)m).GetSCVX(n, out a, out b); return new[] { a, b }; });
+			AssertPacked(new[] { new[] { 8191, 2047, 127 }, new[] { 2, 0, 5 }, new[] { 1, 7, 0 }, new[] { 2, 0, 4 }, new[] { 0, 2047, 127 }, new[] { 2, 1, 0 } },
+				new EDMultiSel(), (m, i) => ((EDMultiSel)m).AddED(i[0], i[1], i[2]), (m, n) => { int a, b, c; ((EDMultiSel)m).GetSCSFED(n, out a, out b, out c); return new[] { a, b, c }; });
+			AssertPacked(new[] { new[] { 7, 0 }, new[] { 7, -1 }, new[] { 3, 12 }, new[] { 0, -1 }, new[] { 32767, 65534 } },
+				new FRMultiSel(), (m, i) => ((FRMultiSel)m).AddFR(i[0], i[1]), (m, n) => { int a, b; ((FRMultiSel)m).GetTHFR(n, out a, out b); return new[] { a, b }; });
+		}
+
+		static void AssertPacked(int[][] items, MultiSel sel, Func<MultiSel, int[], int> add, Func<MultiSel, int, int[]> get)
+		{
+			foreach (int[] item in items)
+				Assert.Equal(sel.Count, add(sel, item));
+			Assert.Equal(MultiSel.NBit | 1, add(sel, items[1]));
+			sel.Sort();
+			int[][] expected = items.OrderBy(i => i[0]).ThenBy(i => i[1]).ThenBy(i => i.Length > 2 ? i[2] : 0).ToArray();
+			Assert.Equal(expected, Enumerable.Range(0, sel.Count).Select(n => get(sel, n)));
 		}
 	}
 }

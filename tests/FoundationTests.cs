@@ -2,6 +2,9 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
 using Valvilio.Properties;
 using Xunit;
 
@@ -136,6 +139,7 @@ namespace Valvilio.Tests
 			string path = Path.Combine(Path.GetTempPath(), "valvilio-test-" + Guid.NewGuid().ToString("N") + ".tga");
 			try
 			{
+				File.WriteAllBytes(path, new byte[64]);
 				ZipUtil_File w = new ZipUtil_File(path, ZipUtil_File.Mode.Create);
 				Assert.True(w.IsValid);
 				w.WriteByte(0); w.WriteByte(2); w.WriteBuffer(new byte[] { 1, 2, 3 });
@@ -187,34 +191,80 @@ namespace Valvilio.Tests
 			}
 		}
 
+		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+		[DllImport("libX11.so.6")] static extern int XKeysymToKeycode(IntPtr display, IntPtr keysym);
+		[DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr eventMask, byte[] xevent);
+		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
+
+		/// <summary>
+		/// Sends an X KeyPress or KeyRelease for a keysym to the form, then pumps messages as the
+		/// game loop does under Mono.
+		/// </summary>
+		static void XKey(IntPtr display, Form form, int keysym, bool down)
+		{
+			// XKeyEvent (64-bit): type, serial, send_event, display, window, root, subwindow, time,
+			// x, y, x_root, y_root, state, keycode at 84, same_screen at 88.
+			byte[] e = new byte[192];
+			BitConverter.GetBytes(down ? 2 : 3).CopyTo(e, 0);
+			BitConverter.GetBytes(display.ToInt64()).CopyTo(e, 24);
+			BitConverter.GetBytes(form.Handle.ToInt64()).CopyTo(e, 32);
+			BitConverter.GetBytes(XKeysymToKeycode(display, (IntPtr)keysym)).CopyTo(e, 84);
+			BitConverter.GetBytes(1).CopyTo(e, 88);
+			XSendEvent(display, form.Handle, true, (IntPtr)3, e);
+			XFlush(display);
+			Pump();
+		}
+
+		static void Pump()
+		{
+			for (int i = 0; i < 20; i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(5);
+			}
+		}
+
 		[Fact]
 		public void InputReportsKeyTransitionsOncePerFrame()
 		{
-			Input.JKKey w = Input.VK_to_JK((Input.VirtualKey)'W'), shift = Input.VK_to_JK((Input.VirtualKey)'\u00A0');
+			const int XK_w = 0x77, XK_Shift_R = 0xFFE2;
+			Input.JKKey w = Input.VK_to_JK((Input.VirtualKey)'W'), rshift = Input.JKKey.DIK_RSHIFT;
 			Assert.Equal(Input.JKKey.DIK_W, w);
-			Assert.Equal(Input.JKKey.DIK_LSHIFT, shift);
+			Assert.Equal(Input.JKKey.DIK_LSHIFT, Input.VK_to_JK((Input.VirtualKey)'\u00A0'));
 			Assert.Equal(Input.JKKey.DIK_NUMPAD6, Input.VK_to_JK((Input.VirtualKey)'f'));
 			Assert.Equal(Input.JKKey.DIK_ADD, Input.VK_to_JK((Input.VirtualKey)'k'));
-			Input.Process(0, 0);
 
-			Input.KeyEvent(w, true);
-			Input.Process(0.01, 0.01);
-			Assert.True(Input.IsKeyDown(w) && Input.WasKeyPressed(w) && !Input.WasKeyReleased(w));
-			// Held with auto-repeat: down, but no new press.
-			Input.KeyEvent(w, true);
-			Input.Process(0.01, 0.01);
-			Assert.True(Input.IsKeyDown(w) && !Input.WasKeyPressed(w));
-			Input.KeyEvent(w, false);
-			Input.Process(0.01, 0.01);
-			Assert.True(!Input.IsKeyDown(w) && Input.WasKeyReleased(w));
+			Input.Init();
+			IntPtr display = XOpenDisplay(IntPtr.Zero);
+			using (Form form = new Form())
+			{
+				form.Show();
+				Pump();
+				Input.Process(0, 0);
 
-			// A tap between two frames still counts as down, pressed and released in the next one.
-			Input.KeyEvent(shift, true);
-			Input.KeyEvent(shift, false);
-			Input.Process(0.01, 0.01);
-			Assert.True(Input.IsKeyDown(shift) && Input.WasKeyPressed(shift) && Input.WasKeyReleased(shift));
-			Input.Process(0.01, 0.01);
-			Assert.False(Input.IsKeyDown(shift) || Input.WasKeyPressed(shift) || Input.WasKeyReleased(shift) || Input.WasKeyReleased(w));
+				XKey(display, form, XK_w, true);
+				Input.Process(0.01, 0.01);
+				Assert.True(Input.IsKeyDown(w) && Input.WasKeyPressed(w) && !Input.WasKeyReleased(w));
+				// Held with auto-repeat: down, but no new press.
+				XKey(display, form, XK_w, true);
+				Input.Process(0.01, 0.01);
+				Assert.True(Input.IsKeyDown(w) && !Input.WasKeyPressed(w));
+				XKey(display, form, XK_w, false);
+				Input.Process(0.01, 0.01);
+				Assert.True(!Input.IsKeyDown(w) && Input.WasKeyReleased(w));
+
+				// A tap between two frames counts as down, pressed and released in the next one; the
+				// right Shift key keeps its own scan code.
+				XKey(display, form, XK_Shift_R, true);
+				XKey(display, form, XK_Shift_R, false);
+				Input.Process(0.01, 0.01);
+				Assert.True(Input.IsKeyDown(rshift) && Input.WasKeyPressed(rshift) && Input.WasKeyReleased(rshift));
+				Assert.False(Input.IsKeyDown(Input.JKKey.DIK_LSHIFT));
+				Input.Process(0.01, 0.01);
+				Assert.False(Input.IsKeyDown(rshift) || Input.WasKeyPressed(rshift) || Input.WasKeyReleased(rshift) || Input.WasKeyReleased(w));
+			}
+			XCloseDisplay(display);
 		}
 	}
 }

@@ -694,8 +694,17 @@ namespace Valvilio.NED
             return coggroups.Items[i] as CogGroup;
         }
 
+        /// <summary>
+        /// Adds a cog group of that name to the level, unless the name is empty or taken.
+        /// </summary>
         void AddGroup(string nm)
         {
+            nm = (nm ?? string.Empty).Trim();
+            if (nm.Length == 0 || GlobalVars.Level.coggroups.GetGroup(nm) != null)
+                return;
+            GlobalVars.Level.coggroups.Add(new CogGroup(nm));
+            RefreshList();
+            SelectGroup(nm);
         }
 
         void RefreshGroups()

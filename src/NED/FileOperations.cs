@@ -41,9 +41,74 @@ namespace Valvilio.NED
         /// Replacing '&gt;' lets the Path functions look inside archives: "res.gob&gt;mat\a.mat"
         /// gives ".mat".
         /// </summary>
+        /// <summary>
+        /// A path with '\' separators (the editor's and the game's own form) as a path of this
+        /// system: on Linux '\' becomes '/'. Unchanged on Windows.
+        /// </summary>
+        public static string SysPath(string path)
+        {
+            if (string.IsNullOrEmpty(path) || Path.DirectorySeparatorChar == '\\')
+                return path;
+            return path.Replace('\\', Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>
+        /// A disk path as it exists here: SysPath, then, where a part is not there as spelled, the
+        /// entry of that folder whose name differs only by case (Linux file systems are
+        /// case-sensitive, game and project folders come from Windows). A path that does not
+        /// exist is returned in its SysPath form.
+        /// </summary>
+        public static string LocalPath(string path)
+        {
+            path = SysPath(path);
+            if (string.IsNullOrEmpty(path) || Path.DirectorySeparatorChar == '\\' || File.Exists(path) || Directory.Exists(path))
+                return path;
+            char sep = Path.DirectorySeparatorChar;
+            string[] parts = path.Split(sep);
+            string cur = parts[0].Length == 0 ? sep.ToString() : parts[0];
+            if (parts[0].Length != 0 && !Directory.Exists(cur))
+            {
+                string found = FindEntry(".", cur);
+                if (found == null)
+                    return path;
+                cur = found;
+            }
+            for (int i = 1; i < parts.Length; i++)
+            {
+                if (parts[i].Length == 0)
+                    continue;
+                string next = Path.Combine(cur, parts[i]);
+                if (!File.Exists(next) && !Directory.Exists(next))
+                {
+                    string found = FindEntry(cur, parts[i]);
+                    if (found == null)
+                        return path;
+                    next = found;
+                }
+                cur = next;
+            }
+            return cur;
+        }
+
+        static string FindEntry(string dir, string name)
+        {
+            try
+            {
+                if (!Directory.Exists(dir))
+                    return null;
+                foreach (string e in Directory.GetFileSystemEntries(dir))
+                    if (Path.GetFileName(e).Equals(name, StringComparison.InvariantCultureIgnoreCase))
+                        return dir == "." ? Path.GetFileName(e) : e;
+            }
+            catch (Exception)
+            {
+            }
+            return null;
+        }
+
         public static string ExtractExt(string path)
         {
-            return Path.GetExtension(path.Replace('>', '\\'));
+            return Path.GetExtension(SysPath(path.Replace('>', '\\')));
         }
 
         /// <summary>
@@ -53,17 +118,17 @@ namespace Valvilio.NED
         {
             if (string.IsNullOrEmpty(path))
                 return path;
-            return Path.GetDirectoryName(path.Replace('>', '\\'));
+            return Path.GetDirectoryName(SysPath(path.Replace('>', '\\')));
         }
 
         public static string ExtractName(string path)
         {
-            return Path.GetFileName(path.Replace('>', '\\'));
+            return Path.GetFileName(SysPath(path.Replace('>', '\\')));
         }
 
         public static string ExtractNameWithoutExtension(string path)
         {
-            return Path.GetFileNameWithoutExtension(path.Replace('>', '\\'));
+            return Path.GetFileNameWithoutExtension(SysPath(path.Replace('>', '\\')));
         }
 
         /// <summary>
@@ -164,7 +229,7 @@ namespace Valvilio.NED
         /// </summary>
         public static BaseFile TryProjectFile(string subdir, string name)
         {
-            string fn = Path.Combine(Path.Combine(GlobalVars.ProjectDir, subdir), name);
+            string fn = LocalPath(Path.Combine(Path.Combine(GlobalVars.ProjectDir, subdir), name));
             if (File.Exists(fn))
                 return FileOperations.OpenFileRead(fn);
             return null;
@@ -178,7 +243,7 @@ namespace Valvilio.NED
         {
             int ppos = path.IndexOf('>');
             if (ppos == -1)
-                return DiskFile.OpenRead(path);
+                return DiskFile.OpenRead(LocalPath(path));
             else
             {
                 string gob = path.Substring(0, ppos);
@@ -394,7 +459,7 @@ namespace Valvilio.NED
             string jk_dir = GlobalVars.ProjectDir;
             string gob = GlobalVars.ProjectGob;
 
-            string full_name = Path.Combine(jk_dir, name);
+            string full_name = LocalPath(Path.Combine(jk_dir, name));
             if (File.Exists(full_name))
                 return FileOperations.OpenFileRead(full_name);
 
@@ -410,7 +475,7 @@ namespace Valvilio.NED
                 case ".3DO":
                     return (TryProjectFile("3do", name) ?? TryGOBFile(gob, "3do", name) ?? TryGOBFile(GlobalVars.res2_gob, "3do", name));
                 case ".KEY":
-                    return (TryProjectFile(@"3do\key", name) ?? TryGOBFile(gob, @"edo\key", name) ?? TryGOBFile(GlobalVars.res2_gob, @"3do\key", name));
+                    return (TryProjectFile(@"3do\key", name) ?? TryGOBFile(gob, @"3do\key", name) ?? TryGOBFile(GlobalVars.res2_gob, @"3do\key", name));
                 case ".AI0":
                 case ".AI2":
                 case ".AI":

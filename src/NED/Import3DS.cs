@@ -145,7 +145,7 @@ namespace Valvilio.NED
 			this.Controls.Add(this.browseOutputDirButton);
 			this.Controls.Add(this.outputdir);
 			this.Controls.Add(this.label1);
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Icon = Valvilio.Properties.Resources.valvilio;
 			this.Name = "Import3DS";
 			this.Text = "Import Autodesk 3DS";
 			((System.ComponentModel.ISupportInitialize)(this.scale)).EndInit();

@@ -44,7 +44,7 @@ namespace Valvilio.NED
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(491, 397);
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Icon = Valvilio.Properties.Resources.valvilio;
 			this.Name = "ImportToMAT";
 			this.Text = "Import image to MAT";
 			this.ResumeLayout(false);

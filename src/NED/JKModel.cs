@@ -437,7 +437,7 @@ namespace Valvilio.NED
 		/// The model-space matrix of each node (its rotation, then its position, then its
 		/// parent's), as the game places the hierarchy; identity for a node in a parent loop.
 		/// </summary>
-		Mat4[] NodeMatrices()
+		public Mat4[] NodeMatrices()
 		{
 			Mat4[] m = new Mat4[hnodes.Count];
 			bool[] done = new bool[hnodes.Count];

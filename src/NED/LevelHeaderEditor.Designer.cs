@@ -370,7 +370,7 @@ namespace Valvilio.NED
             this.Controls.Add(this.label2);
             this.Controls.Add(this.EBGravity);
             this.Controls.Add(this.label1);
-            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.Icon = Valvilio.Properties.Resources.valvilio;
             this.Name = "LevelHeaderEditor";
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;

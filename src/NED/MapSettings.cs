@@ -487,6 +487,7 @@ namespace Valvilio.NED
 			BNDel.TabIndex = 6;
 			BNDel.Text = "Delete Unused";
 			BNDel.UseVisualStyleBackColor = true;
+			BNDel.Click += BNDel_Click;
 			//
 			// MapSettings
 			//
@@ -700,6 +701,53 @@ namespace Valvilio.NED
 		public void Show()
 		{
 			if( GlobalVars.NedMain != null ) GlobalVars.NedMain.tabControl1.SelectedTab = GlobalVars.NedMain.tabMapSettings;
+		}
+
+		/// <summary>
+		/// Removes the layers no sector, thing or light is on (one layer always stays) and
+		/// renumbers the layers of the objects; the shown/hidden state goes with each layer.
+		/// Returns how many were removed.
+		/// </summary>
+		public int DeleteUnusedLayers()
+		{
+			JKLevel level = GlobalVars.Level;
+			int n = level.layers.Count;
+			bool[] used = new bool[n];
+			foreach( JKSector sec in level.sectors ) if( sec.layer >= 0 && sec.layer < n ) used[sec.layer] = true;
+			foreach( JKThing th in level.things ) if( th.layer >= 0 && th.layer < n ) used[th.layer] = true;
+			foreach( JedLight lt in level.lights ) if( lt.layer >= 0 && lt.layer < n ) used[lt.layer] = true;
+			int[] map = new int[n];
+			var names = new System.Collections.Generic.List<string>();
+			var vis = new System.Collections.Generic.List<bool>();
+			for( int i = 0; i < n; i++ )
+			{
+				// The last layer stays when none is used, so the level keeps one.
+				if( !used[i] && !(names.Count == 0 && i == n - 1) )
+				{
+					map[i] = -1;
+					continue;
+				}
+				map[i] = names.Count;
+				names.Add( level.layers[i] );
+				vis.Add( i < lvis.Length ? lvis[i] : true );
+			}
+			int removed = n - names.Count;
+			if( removed == 0 ) return 0;
+			foreach( JKSector sec in level.sectors ) if( sec.layer >= 0 && sec.layer < n ) sec.layer = map[sec.layer];
+			foreach( JKThing th in level.things ) if( th.layer >= 0 && th.layer < n ) th.layer = map[th.layer];
+			foreach( JedLight lt in level.lights ) if( lt.layer >= 0 && lt.layer < n ) lt.layer = map[lt.layer];
+			level.layers.Clear();
+			level.layers.AddRange( names );
+			for( int i = 0; i < vis.Count; i++ ) lvis[i] = vis[i];
+			RefreshLayers( false );
+			return removed;
+		}
+
+		private void BNDel_Click( object sender, EventArgs e )
+		{
+			int removed = DeleteUnusedLayers();
+			Utils.PanMessage( Utils.MessageType.Info, removed + " unused layer(s) deleted" );
+			if( removed > 0 && GlobalVars.NedMain != null ) GlobalVars.NedMain.LevelChanged( false );
 		}
 
 		public void UpdatePrefabs()

@@ -587,7 +587,7 @@ namespace Valvilio.NED
             this.Controls.Add(this.label5);
             this.Controls.Add(this.matgroup);
             this.Controls.Add(this.matlist);
-            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.Icon = Valvilio.Properties.Resources.valvilio;
             this.Name = "MaterialAttributeEditor";
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;

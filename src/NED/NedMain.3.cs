@@ -21,6 +21,9 @@ public partial class NedMain : BaseForm {
 		// An unknown mode changes nothing, including msel_mode.
 		default: return;
 		}
+		miToggle.Checked = mode == MultiselectMode.Toggle;
+		miAdd.Checked = mode == MultiselectMode.Add;
+		miSubtract.Checked = mode == MultiselectMode.Subtract;
 		msel_mode = mode;
 		PMsel.ToolTipText = "Current multiselction mode is " + str + " Click to change";
 	}
@@ -253,20 +256,21 @@ public partial class NedMain : BaseForm {
 
 		if (ext == ".JKL") {
 			LevelFile = fname;
+			// A level opened from inside a container must be saved under a new name.
+			AskSaveAs = Utils.IsInContainer(fname);
+			// The project folder is set before the load, which finds the level's cogs there.
+			SetLevelName();
 			Level.LoadFromJKL(fname);
 
 			NewLevel = false;
-			// A level opened from inside a container must be saved under a new name.
-			AskSaveAs = Utils.IsInContainer(fname);
-			SetLevelName();
 		}
 		else if (ext == ".JED") {
 			LevelFile = fname;
+			AskSaveAs = Utils.IsInContainer(fname);
+			SetLevelName();
 			Level.LoadFromJED(fname);
 
 			NewLevel = false;
-			AskSaveAs = Utils.IsInContainer(fname);
-			SetLevelName();
 		}
 
 		// The MOTS setting follows the loaded level, so templates are chosen to match.

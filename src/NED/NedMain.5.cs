@@ -360,6 +360,7 @@ namespace Valvilio.NED
             NedRunning = true;
             if(!GlobalVars.MWinPos.IsEmpty) Bounds = GlobalVars.MWinPos;
             WindowState = GlobalVars.MWMaxed ? FormWindowState.Maximized : FormWindowState.Normal;
+            FitToScreen();
         }
 
         public static bool NedFocused
@@ -893,7 +894,7 @@ namespace Valvilio.NED
         {
             Resource.Cleanup(true, true, true, "NED LoadGOBResources");
             Resource.AddDirectory(GlobalVars.JKDir, true);
-            Resource.AddDirectory(Path.Combine(GlobalVars.JKDir, "Resource"), true);
+            Resource.AddDirectory(FileOperations.LocalPath(Path.Combine(GlobalVars.JKDir, "Resource")), true);
             Resource.AddDirectory(GlobalVars.DWDir, true);
             if (JK.GameType == GameType.DW)
             {

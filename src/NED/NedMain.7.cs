@@ -1042,7 +1042,6 @@ namespace Valvilio.NED {
 			this.BNSC.Checked = true;
 			this.BNSC.CheckState = System.Windows.Forms.CheckState.Checked;
 			this.BNSC.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNSC.Image = ((System.Drawing.Image)(resources.GetObject("BNSC.Image")));
 			this.BNSC.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNSC.Name = "BNSC";
 			this.BNSC.Size = new System.Drawing.Size(23, 22);
@@ -1053,7 +1052,6 @@ namespace Valvilio.NED {
 			// BNSF
 			// 
 			this.BNSF.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNSF.Image = ((System.Drawing.Image)(resources.GetObject("BNSF.Image")));
 			this.BNSF.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNSF.Name = "BNSF";
 			this.BNSF.Size = new System.Drawing.Size(23, 22);
@@ -1064,7 +1062,6 @@ namespace Valvilio.NED {
 			// BNVX
 			// 
 			this.BNVX.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNVX.Image = ((System.Drawing.Image)(resources.GetObject("BNVX.Image")));
 			this.BNVX.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNVX.Name = "BNVX";
 			this.BNVX.Size = new System.Drawing.Size(23, 22);
@@ -1075,7 +1072,6 @@ namespace Valvilio.NED {
 			// BNED
 			// 
 			this.BNED.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNED.Image = ((System.Drawing.Image)(resources.GetObject("BNED.Image")));
 			this.BNED.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNED.Name = "BNED";
 			this.BNED.Size = new System.Drawing.Size(23, 22);
@@ -1086,7 +1082,6 @@ namespace Valvilio.NED {
 			// BNTH
 			// 
 			this.BNTH.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNTH.Image = ((System.Drawing.Image)(resources.GetObject("BNTH.Image")));
 			this.BNTH.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNTH.Name = "BNTH";
 			this.BNTH.Size = new System.Drawing.Size(23, 22);
@@ -1097,7 +1092,6 @@ namespace Valvilio.NED {
 			// BNLT
 			// 
 			this.BNLT.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNLT.Image = ((System.Drawing.Image)(resources.GetObject("BNLT.Image")));
 			this.BNLT.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNLT.Name = "BNLT";
 			this.BNLT.Size = new System.Drawing.Size(23, 22);
@@ -1108,7 +1102,6 @@ namespace Valvilio.NED {
 			// BNFR
 			// 
 			this.BNFR.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNFR.Image = ((System.Drawing.Image)(resources.GetObject("BNFR.Image")));
 			this.BNFR.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNFR.Name = "BNFR";
 			this.BNFR.Size = new System.Drawing.Size(23, 22);
@@ -1119,7 +1112,6 @@ namespace Valvilio.NED {
 			// BNEX
 			// 
 			this.BNEX.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.BNEX.Image = ((System.Drawing.Image)(resources.GetObject("BNEX.Image")));
 			this.BNEX.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.BNEX.Name = "BNEX";
 			this.BNEX.Size = new System.Drawing.Size(23, 22);
@@ -1136,7 +1128,6 @@ namespace Valvilio.NED {
 			// 
 			this.PNProjType.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Text;
 			this.PNProjType.DoubleClickEnabled = true;
-			this.PNProjType.Image = ((System.Drawing.Image)(resources.GetObject("PNProjType.Image")));
 			this.PNProjType.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.PNProjType.Name = "PNProjType";
 			this.PNProjType.Size = new System.Drawing.Size(23, 22);
@@ -1156,7 +1147,7 @@ namespace Valvilio.NED {
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(1196, 603);
 			this.Controls.Add(this.toolStripContainer);
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Icon = Valvilio.Properties.Resources.valvilio;
 			this.MainMenuStrip = this.mainMenu;
 			this.Name = "NedMain";
 			this.Text = "NedMain";

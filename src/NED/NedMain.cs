@@ -226,10 +226,10 @@ public partial class NedMain : BaseForm
             {
                 case "-path":
                     var temPath = cmdargs[i++];
-                    // Only values whose second character is a colon are accepted, so a path must
-                    // start with a drive letter such as "C:"; anything else is silently ignored
-                    // and no level is opened.
-                    if (string.IsNullOrEmpty(temPath) || temPath.Length < 2 || temPath[1] != ':')
+                    // Only full paths are accepted: a drive letter such as "C:" on Windows, a
+                    // path from the root elsewhere; anything else is silently ignored and no
+                    // level is opened.
+                    if (string.IsNullOrEmpty(temPath) || (temPath.Length < 2 || temPath[1] != ':') && !System.IO.Path.IsPathRooted(temPath))
                     {
                         break;
                     }
@@ -262,8 +262,8 @@ public partial class NedMain : BaseForm
     public NedMain()
     {
         // The starter level is built before InitializeComponent, so Level is already filled when
-        // the controls are created. GlobalVars.NedMain may not point at this form yet, which is
-        // why NewProject resumes light calculation through a null-conditional call.
+        // the controls are created. GlobalVars.NedMain does not point at this form yet, so
+        // NewProject halts and resumes the light calculation on this form itself.
         NewProject();
         InitializeComponent();
         BNSC.Image = ImportGlyph(Program.LoadAssetImage("BNSC.bmp"));
@@ -274,6 +274,8 @@ public partial class NedMain : BaseForm
         BNFR.Image = ImportGlyph(Program.LoadAssetImage("BNFR.bmp"));
         BNLT.Image = ImportGlyph(Program.LoadAssetImage("BNLT.bmp"));
         BNEX.Image = ImportGlyph(Program.LoadAssetImage("BNEX.bmp"));
+        FitLayout();
+        WireControls();
     }
 
     /// <summary>
@@ -796,7 +798,7 @@ public partial class NedMain : BaseForm
         Level.masterCMP = string.Empty;
         Level.mots = isMots;
         lightsDirty = false;
-        GlobalVars.NedMain?.ResumeLightCalc();
+        ResumeLightCalc();
     }
 
     private void ResettingEditor()
@@ -817,15 +819,14 @@ public partial class NedMain : BaseForm
         }
         //fuck this hack below
         string projectdir;
-        // A .jkl file kept in a "jkl" folder uses the parent folder as the project directory. The
-        // check matches the trailing "jkl\\", so ProjectDir is expected to end with a backslash.
+        // A .jkl file kept in a "jkl" folder uses the parent folder as the project directory.
         if (FileOperations.ExtractExt(LevelFile)
             .Equals(".jkl", StringComparison.InvariantCultureIgnoreCase))
         {
-            int len = GlobalVars.ProjectDir.Length;
-            if (len >= 4 && GlobalVars.ProjectDir.Substring(len - 4).Equals("jkl\\", StringComparison.InvariantCultureIgnoreCase))
+            string dir = GlobalVars.ProjectDir.TrimEnd('\\', '/');
+            if (System.IO.Path.GetFileName(dir).Equals("jkl", StringComparison.InvariantCultureIgnoreCase))
             {
-                GlobalVars.ProjectDir = GlobalVars.ProjectDir.Substring(0, len - 4);
+                GlobalVars.ProjectDir = System.IO.Path.GetDirectoryName(dir) ?? string.Empty;
             }
         }
         projectdir = GlobalVars.ProjectDir;

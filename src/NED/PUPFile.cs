@@ -9,7 +9,7 @@ namespace Valvilio.NED
         public List<string> keys = new List<string>();
 
         /// <summary>
-        /// Keeps the first token of each line when its extension is .key, in any case; stops at the
+        /// Keeps the second token of each line when its extension is .key, in any case; stops at the
         /// first empty line.
         /// </summary>
         public void Load(string fname)
@@ -34,14 +34,10 @@ namespace Valvilio.NED
                 string str = tok.ReadLine();
                 if (string.IsNullOrEmpty(str))
                     break;
-                int ia = str.IndexOfAny(new char[] { ' ', '\t' });
-                // A line with no space or tab is skipped, even if it is a bare key name.
-                if (ia != -1)
-                {
-                    string down = str.Substring(0, ia);
-                    if (FileOperations.ExtractExt(down).Equals(".key", StringComparison.InvariantCultureIgnoreCase))
-                        keys.Add(down);
-                }
+                // An entry line is "name keyfile flags lowpri highpri", as Puppet reads it.
+                string[] parts = str.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length >= 2 && FileOperations.ExtractExt(parts[1]).Equals(".key", StringComparison.InvariantCultureIgnoreCase))
+                    keys.Add(parts[1]);
             }
         }
     }

@@ -1859,7 +1859,7 @@ public class ResPicker : BaseForm
 		this.Controls.Add(this.LBDetails);
 		this.Controls.Add(this.TVGroups);
 		this.FormBorderStyle = FormBorderStyle.FixedToolWindow;
-		this.Icon = (Icon)resources.GetObject("$this.Icon");
+		this.Icon = Valvilio.Properties.Resources.valvilio;
 		this.Name = "ResPicker";
 		this.Text = "Resource Picker";
 		this.FormClosing += new FormClosingEventHandler(this.ResPicker_FormClosing);

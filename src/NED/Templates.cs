@@ -257,7 +257,14 @@ namespace Valvilio.NED
             string desc = string.Empty;
             Box3 box = Box3.Empty;
 
-            using (StreamReader file = new StreamReader(Jeddata.GetFile(name)))
+            System.IO.Stream st = Jeddata.GetFile(name);
+            if (st == null)
+            {
+                // No templates file (none beside the program or in the project): the list stays empty.
+                Utils.PanMessage(Utils.MessageType.Warning, "Templates file " + name + " not found");
+                return;
+            }
+            using (StreamReader file = new StreamReader(st))
             {
                 while (!file.EndOfStream)
                 {

@@ -39,5 +39,14 @@ namespace Valvilio.Properties
 		public bool SloMoCam { get { return (bool)this["SloMoCam"]; } set { this["SloMoCam"] = value; } }
 		[UserScopedSetting, DefaultSettingValue("False")]
 		public bool AutoBadass { get { return (bool)this["AutoBadass"]; } set { this["AutoBadass"] = value; } }
+		// The level LoadLevel last loaded, for -lastlevel and the Last Level button.
+		[UserScopedSetting, DefaultSettingValue("")]
+		public string LastLevelGOB { get { return (string)this["LastLevelGOB"]; } set { this["LastLevelGOB"] = value; } }
+		[UserScopedSetting, DefaultSettingValue("")]
+		public string LastLevelJKL { get { return (string)this["LastLevelJKL"]; } set { this["LastLevelJKL"] = value; } }
+		[UserScopedSetting, DefaultSettingValue("0")]
+		public int LastLevelEpisodeType { get { return (int)this["LastLevelEpisodeType"]; } set { this["LastLevelEpisodeType"] = value; } }
+		[UserScopedSetting, DefaultSettingValue("0")]
+		public int LastGameType { get { return (int)this["LastGameType"]; } set { this["LastGameType"] = value; } }
 	}
 }
