@@ -249,7 +249,7 @@ namespace Valvilio
 				{
 					// In COG mode, a ';' right after another ';' token is dropped with a warning.
 					// Spaces between them don't count.
-					if (isCog && curTok.Text == ";" && Tokens.Count > 0 && Tokens[Tokens.Count - 1].Text == ";")
+					if (isCog && curTok.Text == ";" && Tokens.Count > 0 && Tokens[Tokens.Count - 1].Text == ";" && Tokens[Tokens.Count - 1].Type == TokenType.Control)
 						Log.Warning("Skipping duplicate ; in script " + name);
 					else
 						Tokens.Add(curTok);

@@ -148,13 +148,14 @@ namespace Valvilio.Tests
 				"a = 1 + 2 * 3; b = (1 + 2) * 3; c = 10 - 3 - 2; d = 4 | 2 & 1; e = 1 || 0 && 0;\n" +
 				"f = 2 < 3 == 1; g = -2 * -3; h = !0 + !5;\n" +
 				"0 && (s1 = 1); 1 || (s2 = 1); 1 && (s3 = 1);\n" +
-				"k = 1, 2; m = (1, 2); p = q = 4;");
+				"k = 1, 2; m = (1, 2); p = q = 4; t = \";\"; u = 5;");
 			Assert.Equal(new int[] { 7, 9, 5, 4, 1, 1, 6, 1 },
 				new int[] { Int(cog, "a"), Int(cog, "b"), Int(cog, "c"), Int(cog, "d"), Int(cog, "e"), Int(cog, "f"), Int(cog, "g"), Int(cog, "h") });
 			Assert.Null(cog.GetIdentifierSymbol("s1"));
 			Assert.Null(cog.GetIdentifierSymbol("s2"));
 			Assert.Equal(1, Int(cog, "s3"));
 			Assert.Equal(new int[] { 1, 2, 4, 4 }, new int[] { Int(cog, "k"), Int(cog, "m"), Int(cog, "p"), Int(cog, "q") });
+			Assert.Equal(5, Int(cog, "u"));
 		}
 
 		[Fact]
