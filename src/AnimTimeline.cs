@@ -703,7 +703,7 @@ namespace Valvilio {
 					if (prior != null) {
 						if (frame == prior.Frame) continue;
 						prior.DeltaPosition = (k.Position - prior.Position) / (frame - prior.Frame);
-						prior.DeltaOrientation = (k.Orientation - prior.Orientation) / (frame - prior.Frame);
+						prior.DeltaOrientation = Orient.SubtractClosest(k.Orientation, prior.Orientation) / (frame - prior.Frame);
 						prior.Flags = (prior.DeltaPosition != Vec3.Zero ? Animation.Entry.Flag.PositionChanges : 0) | (prior.DeltaOrientation != Orient.Zero ? Animation.Entry.Flag.OrientationChanges : 0);
 					}
 					if (frame >= anim.NumFrames) break;

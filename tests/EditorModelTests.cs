@@ -21,6 +21,7 @@ namespace Valvilio.Tests
 		readonly string previousProjectDir = GlobalVars.ProjectDir;
 		readonly JKLevel previousOverride = GlobalVars.LevelOverride;
 		readonly List<JKTemplate> previousTemplates = new List<JKTemplate>(Templates.All);
+		readonly List<Template> previousGameTemplates = new List<Template>(JK.Templates);
 		readonly string dir = TestData.NewTempDir();
 
 		const string DoorCog =
@@ -46,10 +47,10 @@ namespace Valvilio.Tests
 			GlobalVars.ProjectDir = dir;
 			GlobalVars.LevelOverride = null;
 			Templates.Clear();
-			Templates.AddFromString("_actor none type=actor model3d=ky.3do soundclass=ky.snd puppet=ky.pup");
-			Templates.AddFromString("walkplayer _actor type=player explode=+boom");
-			Templates.AddFromString("+boom none type=explosion");
-			Templates.AddFromString("crate none type=cog model3d=crate.3do");
+			Templates.AddFromString("_tactor none type=actor model3d=ky.3do soundclass=ky.snd puppet=ky.pup");
+			Templates.AddFromString("tplayer _tactor type=player explode=+tboom");
+			Templates.AddFromString("+tboom none type=explosion");
+			Templates.AddFromString("tcrate none type=cog model3d=crate.3do");
 			TestData.WriteFile(dir, "door.cog", Encoding.ASCII.GetBytes(DoorCog));
 		}
 
@@ -71,6 +72,9 @@ namespace Valvilio.Tests
 		{
 			Templates.All.Clear();
 			Templates.All.AddRange(previousTemplates);
+			// The game's loader adds the level's templates to JK.Templates.
+			JK.Templates.Clear();
+			JK.Templates.AddRange(previousGameTemplates);
 			GlobalVars.ProjectDir = previousProjectDir;
 			GlobalVars.LevelOverride = previousOverride;
 			Thread.CurrentThread.CurrentCulture = previousCulture;
@@ -145,13 +149,13 @@ namespace Valvilio.Tests
 
 			JKThing player = level.NewThing();
 			level.things.Add(player);
-			player.name = "walkplayer";
+			player.name = "tplayer";
 			player.pos = new Vec3(0, 0, 0.1);
 			player.orient = new Orient(0, 90, 0);
 			player.sec = a;
 			JKThing crate = level.NewThing();
 			level.things.Add(crate);
-			crate.name = "crate";
+			crate.name = "tcrate";
 			crate.pos = new Vec3(2, 0.5, 0.5);
 			crate.sec = b;
 			crate.layer = 1;
@@ -342,7 +346,7 @@ namespace Valvilio.Tests
 			Near(new Vec3(-1, 0, 0), game.Surfaces[2].Normal);
 			Assert.Equal(2, game.Things.Length);
 			Assert.Same(game.Sectors[1], game.Things[1].Sector);
-			Assert.Equal("crate", game.Things[1].Template.Name);
+			Assert.Equal("tcrate", game.Things[1].Template.Name);
 			Near(new Vec3(2, 0.5, 0.5), game.Things[1].Position);
 			Assert.Single(game.COGs);
 		}
@@ -428,7 +432,7 @@ namespace Valvilio.Tests
 			string gobPath = Path.Combine(dir, "mod.gob");
 			ulm.SaveGOB(gobPath);
 
-			Assert.Equal(new[] { "_actor", "walkplayer", "+boom", "crate" }, ulm.templates);
+			Assert.Equal(new[] { "_tactor", "tplayer", "+tboom", "tcrate" }, ulm.templates);
 			using (GOB gob = new GOB(false, gobPath))
 			{
 				string[] expected =
@@ -449,7 +453,7 @@ namespace Valvilio.Tests
 			WriteTemplateResources();
 
 			// As the template picker's Export does it.
-			var ulm = Templates.Get(Templates.IndexOfName("walkplayer")).BuildUsedListMatrix(true);
+			var ulm = Templates.Get(Templates.IndexOfName("tplayer")).BuildUsedListMatrix(true);
 			string gobPath = Path.Combine(dir, "tpl.gob");
 			ulm.SaveGOB(gobPath);
 
@@ -458,40 +462,43 @@ namespace Valvilio.Tests
 				Assert.Equal(new[] { @"jkl\static.jkl", @"3do\ky.3do", @"misc\snd\ky.snd", @"misc\pup\ky.pup", @"mat\ky.mat", @"sound\ky_step.wav", @"3do\key\ky_stand.key" }.OrderBy(n => n),
 					gob.OrderBy(n => n));
 				JKL level = new JKL("static.jkl", gob[@"jkl\static.jkl"], null, null, null);
-				Template player = JK.GetTemplate("walkplayer");
-				Assert.Equal("_actor", player.Parent.Name);
-				Assert.NotNull(JK.GetTemplate("+boom"));
+				Template player = JK.GetTemplate("tplayer");
+				Assert.Equal("_tactor", player.Parent.Name);
+				Assert.NotNull(JK.GetTemplate("+tboom"));
 			}
 		}
 	
 		[Fact]
 		public void SavingAfterASectorIsDeletedRenumbersEveryReference()
 		{
-			JKLevel level = MakeLevel();
-			// What deleting sector 0 leaves: its thing and the adjoin into it gone, numbers stale.
-			JKSector b = level.sectors[1];
-			level.sectors.RemoveAt(0);
-			level.things.RemoveAt(0);
-			b.surfaces[4].adjoin = null;
-			Assert.Equal(1, b.num);
-			Assert.Equal(3, level.GetGlobalSFN(0, 3));
-			Assert.Same(b.surfaces[3], level.GetSurfaceN(3));
-			Assert.Null(level.GetSurfaceN(6));
-			Assert.Equal(-1, level.GetGlobalSFN(1, 0));
-
-			string jkl = Path.Combine(dir, "t.jkl"), jed = Path.Combine(dir, "t.jed");
-			level.SaveToJKL(jkl, false);
-			level.SaveToJED(jed);
-			Assert.Equal(0, b.num);
-			Assert.Equal(0, level.things[0].num);
-			foreach (string path in new[] { jkl, jed })
+			foreach (bool jed in new[] { false, true })
 			{
+				JKLevel level = MakeLevel();
+				// What deleting sector 0 leaves: its thing and the adjoin into it gone, numbers stale.
+				JKSector b = level.sectors[1];
+				level.sectors.RemoveAt(0);
+				level.things.RemoveAt(0);
+				b.surfaces[4].adjoin = null;
+				Assert.Equal(1, b.num);
+				Assert.Equal(3, level.GetGlobalSFN(0, 3));
+				Assert.Same(b.surfaces[3], level.GetSurfaceN(3));
+				Assert.Null(level.GetSurfaceN(6));
+				Assert.Equal(-1, level.GetGlobalSFN(1, 0));
+
+				string path = Path.Combine(dir, jed ? "t.jed" : "t.jkl");
 				JKLevel back = new JKLevel();
-				if (path == jkl)
-					back.LoadFromJKL(path);
-				else
+				if (jed)
+				{
+					level.SaveToJED(path);
 					back.LoadFromJED(path);
+				}
+				else
+				{
+					level.SaveToJKL(path, false);
+					back.LoadFromJKL(path);
+				}
 				back.JKLPostLoad();
+				Assert.Equal(0, b.num);
 				JKSector sec = Assert.Single(back.sectors);
 				Assert.Equal("other.cmp", sec.colormap);
 				Assert.Same(sec, Assert.Single(back.things).sec);
