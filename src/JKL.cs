@@ -1126,7 +1126,8 @@ namespace Valvilio
 				if (floor != null && floor.CollisionSurface != null && Surface.CheckFloorAngle(floor.CollisionSurface.Plane.n))
 				{
 					t.Position = floor.IntersectionPoint + Vec3.PosZ * t.InsertOffsetZ;
-					Resolve(t, null, floor.CollisionSurface.Plane.n, Vec3.Zero);
+					Vec3 up = floor.CollisionSurface.Plane.n;
+					t.Velocity -= up * Math.Min(0, t.Velocity * up);
 					t.Attach(floor.Surface != null ? (object)floor.Surface : floor.Thing);
 				}
 			}
@@ -1149,12 +1150,11 @@ namespace Valvilio
 		/// <summary>
 		/// Moves a sphere from a to b and returns where it ends. At the first surface whose front it
 		/// meets, the sphere stops Skin off it and the rest of the move (and the thing's velocity)
-		/// loses its part into the surface, or is mirrored for a BounceOffSurface thing. The thing's
-		/// own floor is passed: staying on it is Thing.Process's work.
+		/// loses its part into the surface, or bounces (Rebound). The thing's own floor is passed:
+		/// staying on it is Thing.Process's work.
 		/// </summary>
 		Vec3 SweepSphere(Thing t, Vec3 a, Vec3 b, double radius, List<Surface> surfaces)
 		{
-			bool bounce = (t.PhysicsFlags & Thing.PhysicsFlag.BounceOffSurface) != 0;
 			for (int iteration = 0; iteration < 4 && a != b; iteration++)
 			{
 				Surface first = null;
@@ -1180,7 +1180,7 @@ namespace Valvilio
 				Vec3 contact = a + (b - a) * firstTime + n * Skin;
 				Collisions.Add(new CollisionInstance { a = new CollisionCapsule { Capsule = new Cap3(a, contact, radius) }, b = first.CollisionSurface });
 				Vec3 rest = b - contact;
-				rest -= n * ((bounce ? 2 : 1) * Math.Min(0, rest * n));
+				rest -= n * (Rebound(t, t.Velocity * n) * Math.Min(0, rest * n));
 				Resolve(t, null, n, Vec3.Zero);
 				a = contact;
 				b = contact + rest;
@@ -1209,14 +1209,24 @@ namespace Valvilio
 		}
 
 		/// <summary>
-		/// Takes from the thing's velocity its part against n (all of it mirrored, for a
-		/// BounceOffSurface thing) and records a non-zero push from source.
+		/// How much of a velocity part vn against a surface is taken away: 1 slides along it; a
+		/// BounceOffSurface thing faster than 0.2 units a second into it bounces back at half that
+		/// speed (1.5), so it comes to rest and can land.
+		/// </summary>
+		static double Rebound(Thing t, double vn)
+		{
+			return (t.PhysicsFlags & Thing.PhysicsFlag.BounceOffSurface) != 0 && vn < -0.2 ? 1.5 : 1;
+		}
+
+		/// <summary>
+		/// Takes from the thing's velocity its part against n (Rebound) and records a non-zero push
+		/// from source.
 		/// </summary>
 		static void Resolve(Thing t, object source, Vec3 n, Vec3 push)
 		{
 			double vn = t.Velocity * n;
 			if (vn < 0)
-				t.Velocity -= n * (((t.PhysicsFlags & Thing.PhysicsFlag.BounceOffSurface) != 0 ? 2 : 1) * vn);
+				t.Velocity -= n * (Rebound(t, vn) * vn);
 			if (push != Vec3.Zero)
 				t.OverlapResolutions.Add(new Thing.OverlapResolution(source, push));
 		}

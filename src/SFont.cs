@@ -17,10 +17,11 @@ namespace Valvilio
         /// <summary>
         /// Positions are in a 640x480 virtual space, scaled by uiscale and the client size. For
         /// example, on a 1280-wide client with uiscale 1, x 10 maps to 20 pixels. Any character not
-        /// in the chosen table throws.
+        /// in the chosen table throws. An empty font (its file was missing) draws nothing.
         /// </summary>
         public void DrawText(Renderer r, string txt, Box2 rc, Color4 clr, Vec2 uiscale, double inflatescale, System.Drawing.Rectangle clientRectangle, double xOffset, double yOffset, double fixedSpacing = -1, int charTableIndex = 0)
         {
+            if (Image == null || charTableIndex >= CharTables.Count) return;
             var tbl = CharTables[charTableIndex];
             var img = r.GetBMTexture(Image, 0);
             double l = xOffset;

@@ -315,7 +315,7 @@ namespace Valvilio
                             int secondIndex;
                             int arrayLen = (int)numVertices - 1;
                             int nextIndex = 1;
-                            for (int i = 0; i <= loopEnd; i++)
+                            for (int i = 0; i < loopEnd; i++)
                             {
                                 secondIndex = nextIndex;
                                 *(pIndex++) = arrayLen;

@@ -187,6 +187,55 @@ namespace Valvilio.Tests
 			Assert.Single(ned.Level.sectors);
 		}
 
+		static void AssertFacesIn(JKSector sec)
+		{
+			Vec3 c = Utils.FindCenter(sec);
+			foreach (JKSurface s in sec.surfaces)
+				Assert.True(s.normal * (c - s.vertices[0].v) > 0, "surface " + s.num + " faces out");
+		}
+
+		[Fact]
+		public void ToolsPanelTurnsFlipsAndScalesTheSelection()
+		{
+			OpenEditor();
+			JKSector sec = ned.Level.sectors[0];
+			JKThing thing = ned.Level.things[0];
+			ned.SetMapMode(NedMain.MapMode.Sector);
+
+			// About Z through the sector's middle (0, 0, 0.5): (-1, 1, 0) goes to (-1, -1, 0).
+			ned.RotateObject(90, NedMain.ToolAxis.Z);
+			Assert.True((sec.vertices[0].v - new Vec3(-1, -1, 0)).Magnitude < 1e-9);
+			Assert.True((sec.surfaces[0].normal - Vec3.PosZ).Magnitude < 1e-9);
+
+			// A mirrored sector keeps its surfaces facing in.
+			ned.FlipObject(NedMain.ToolAxis.X);
+			Assert.True((sec.vertices[0].v - new Vec3(1, -1, 0)).Magnitude < 1e-9);
+			AssertFacesIn(sec);
+
+			// Along Y only, about the middle.
+			ned.ScaleObject(2, NedMain.ToolAxis.Y);
+			Box3 bb = Utils.FindBBox(sec);
+			Assert.Equal(4.0, bb.Front - bb.Back, 9);
+			Assert.Equal(2.0, bb.Right - bb.Left, 9);
+			AssertFacesIn(sec);
+
+			ned.TranslateObject(new Vec3(0, 0, 1));
+			Assert.Equal(1.0, Utils.FindBBox(sec).Bottom, 9);
+
+			// Things turn about the axis and with it.
+			ned.SetMapMode(NedMain.MapMode.Thing);
+			ned.SetCurTH(0);
+			thing.pos = new Vec3(0.5, 0, 1.1);
+			ned.RotateObject(90, NedMain.ToolAxis.Grid);
+			Assert.Equal(90.0, thing.orient.yaw, 6);
+			Assert.True((thing.pos - new Vec3(0, 0.5, 1.1)).Magnitude < 1e-9);
+
+			// Each tool makes one undo step.
+			for (int i = 0; i < 4; i++)
+				Undo.ApplyUndo();
+			Assert.True((sec.vertices[0].v - new Vec3(-1, -1, 0)).Magnitude < 1e-9);
+		}
+
 		[Fact]
 		public void ASectorSavedAsAShapeIsReadBackAfterTheCube()
 		{

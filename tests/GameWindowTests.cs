@@ -37,6 +37,7 @@ namespace Valvilio.Tests
 			}
 			Resource.Cleanup(true, true, true, "GameWindowTests");
 			Program.MainForm = previousMainForm;
+			ValvilioMain.ValvilioRunning = false;
 			GlobalVars.JKDir = previousJKDir;
 			JK.GameType = previousGameType;
 			Settings s = Settings.Default;
@@ -191,6 +192,41 @@ namespace Valvilio.Tests
 			Start(again);
 			Assert.NotNull(Game.Level);
 			Assert.Equal("test.gob : test.jkl", Get<TextBox>(again, "currentLevelFile").Text);
+		}
+
+		/// <summary>
+		/// Open in NED starts the editor with the level the game has loaded, read straight from
+		/// its GOB ("archive&gt;inner path", the editor's container form), and shuts the level
+		/// down in the game.
+		/// </summary>
+		[Fact]
+		public void OpenInEditorOpensTheLoadedLevelFromItsGob()
+		{
+			string gob = WriteGameFolder();
+			ValvilioMain form = NewForm();
+			Start(form);
+			ClickFirstEpisode(form);
+			try
+			{
+				typeof(ValvilioMain).GetMethod("openlevelinNED_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { form, EventArgs.Empty });
+				NedMain ned = GlobalVars.NedMain;
+				Assert.NotNull(ned);
+				Assert.Equal(gob + ">jkl\\test.jkl", ned.LevelFile);
+				Assert.Equal(2, GlobalVars.Level.sectors.Count);
+				Assert.Null(Game.Level);
+				Assert.Equal(string.Empty, Get<TextBox>(form, "currentLevelFile").Text);
+			}
+			finally
+			{
+				if (GlobalVars.NedMain != null)
+				{
+					GlobalVars.NedMain.changed = false;
+					GlobalVars.NedMain.Close();
+					GlobalVars.DestroyNED();
+					NedMain.NedRunning = false;
+				}
+				FileOperations.Containers.Clear();
+			}
 		}
 
 		/// <summary>

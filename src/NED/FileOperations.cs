@@ -206,19 +206,24 @@ namespace Valvilio.NED
         }
 
         /// <summary>
-        /// mask holds ';'-separated patterns, each passed to Directory.GetFiles separately, so a
-        /// file matching two patterns is listed twice. A missing directory gives an empty list.
-        /// Returns bare file names.
+        /// mask holds ';'-separated patterns, each matched separately, so a file matching two
+        /// patterns is listed twice. The patterns ignore case (Directory.GetFiles does not on
+        /// Linux), and the folder is found as LocalPath finds it. A missing directory gives an
+        /// empty list. Returns bare file names.
         /// </summary>
         public static List<string> ListDirMask(string path, string mask)
         {
             List<string> files = new List<string>();
+            path = LocalPath(path);
             if (Directory.Exists(path))
             {
+                string[] all = Directory.GetFiles(path);
                 foreach (string m in mask.Split(new char [] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    foreach (string s in Directory.GetFiles(path, m))
-                        files.Add(Path.GetFileName(s));
+                    WildCardMask wm = new WildCardMask(m);
+                    foreach (string s in all)
+                        if (wm.Match(Path.GetFileName(s)))
+                            files.Add(Path.GetFileName(s));
                 }
             }
             return files;
@@ -290,7 +295,7 @@ namespace Valvilio.NED
 
         public static bool IsInGOB(string gob, string subdir, string file)
         {
-            return IsInGOB(gob, Path.Combine(subdir, file));
+            return IsInGOB(gob, subdir + "\\" + file);
         }
 
         public enum ContainerType { Unknown, GOB, GOB2, GOO, WAD, LAB, LFD, NotFound };

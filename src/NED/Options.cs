@@ -338,7 +338,10 @@ namespace Valvilio.NED
 			ned.isMots = mots;
 			GlobalVars.Level.mots = mots;
 			ned.SetMotsIndicator();
-			ned.LoadGOBResources();
+			// While the game runs inside the editor the resources are the game's; the editor
+			// takes its own again when the game ends (SaveJKLGOBandTestValvilio1_Click).
+			if (!ValvilioMain.ValvilioRunning)
+				ned.LoadGOBResources();
 			ned.LoadTemplates();
 		}
 
@@ -617,7 +620,7 @@ namespace Valvilio.NED
 			SuspendLayout();
 			tabs = new TabControl();
 			tabs.Location = new Point(8, 8);
-			tabs.Size = new Size(424, 340);
+			tabs.Size = new Size(424, 420);
 			tabs.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
 			// Game folders
@@ -686,7 +689,7 @@ namespace Valvilio.NED
 				tp.Controls.Add(p);
 				colors[name] = p;
 				y += 26;
-				if (y > 270)
+				if (y > 360)
 				{
 					y = 8;
 					x += 200;
@@ -695,18 +698,18 @@ namespace Valvilio.NED
 
 			BNOK = new Button();
 			BNOK.Text = "OK";
-			BNOK.Location = new Point(270, 356);
+			BNOK.Location = new Point(270, 436);
 			BNOK.Size = new Size(75, 23);
 			BNOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 			BNOK.Click += BNOK_Click;
 			BNCancel = new Button();
 			BNCancel.Text = "Cancel";
 			BNCancel.DialogResult = DialogResult.Cancel;
-			BNCancel.Location = new Point(352, 356);
+			BNCancel.Location = new Point(352, 436);
 			BNCancel.Size = new Size(75, 23);
 			BNCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 
-			ClientSize = new Size(440, 388);
+			ClientSize = new Size(440, 468);
 			Controls.Add(tabs);
 			Controls.Add(BNOK);
 			Controls.Add(BNCancel);

@@ -44,7 +44,7 @@ namespace Valvilio.Properties
 		public string LastLevelGOB { get { return (string)this["LastLevelGOB"]; } set { this["LastLevelGOB"] = value; } }
 		[UserScopedSetting, DefaultSettingValue("")]
 		public string LastLevelJKL { get { return (string)this["LastLevelJKL"]; } set { this["LastLevelJKL"] = value; } }
-		[UserScopedSetting, DefaultSettingValue("0")]
+		[UserScopedSetting, DefaultSettingValue("1")]
 		public int LastLevelEpisodeType { get { return (int)this["LastLevelEpisodeType"]; } set { this["LastLevelEpisodeType"] = value; } }
 		[UserScopedSetting, DefaultSettingValue("0")]
 		public int LastGameType { get { return (int)this["LastGameType"]; } set { this["LastGameType"] = value; } }
