@@ -173,12 +173,6 @@ namespace FMOD
 			return RESULT.OK;
 		}
 
-		public RESULT getVolume( out float volume )
-		{
-			volume = this.volume;
-			return RESULT.OK;
-		}
-
 		public RESULT set3DMinMaxDistance( float mindistance, float maxdistance )
 		{
 			if ( mindistance < 0 || maxdistance < mindistance )

@@ -27,14 +27,6 @@ namespace FMOD
 			return RESULT.OK;
 		}
 
-		public RESULT getWetDryMix( out float prewet, out float postwet, out float dry )
-		{
-			prewet = this.prewet;
-			postwet = this.postwet;
-			dry = this.dry;
-			return RESULT.OK;
-		}
-
 		/// <summary>
 		/// Points at one shared, zeroed block as large as a DSP_PARAMETER_FFT, so an FFT reads
 		/// as having no channels and no length.
