@@ -142,7 +142,7 @@ namespace Valvilio
 		/// The level text cut into sections: each section's lines with comments and blank lines
 		/// removed, read front to back.
 		/// </summary>
-		class LevelText
+		internal class LevelText
 		{
 			public readonly Dictionary<string, List<string>> Sections = new Dictionary<string, List<string>>(StringComparer.InvariantCultureIgnoreCase);
 
@@ -204,17 +204,17 @@ namespace Valvilio
 		static readonly char[] GeometrySeparators = new char[] { ' ', '\t', ',' };
 		static readonly char[] WordSeparators = new char[] { ' ', '\t' };
 
-		static string[] SplitGeometry(string line)
+		internal static string[] SplitGeometry(string line)
 		{
 			return line.Split(GeometrySeparators, StringSplitOptions.RemoveEmptyEntries);
 		}
 
-		static string[] SplitWords(string line)
+		internal static string[] SplitWords(string line)
 		{
 			return line.Split(WordSeparators, StringSplitOptions.RemoveEmptyEntries);
 		}
 
-		static double ParseDouble(string s)
+		internal static double ParseDouble(string s)
 		{
 			if (s.EndsWith("f", StringComparison.InvariantCultureIgnoreCase))
 				s = s.Substring(0, s.Length - 1);
@@ -225,7 +225,7 @@ namespace Valvilio
 			return 0;
 		}
 
-		static int ParseInt(string s)
+		internal static int ParseInt(string s)
 		{
 			int i;
 			if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
@@ -238,7 +238,7 @@ namespace Valvilio
 		/// <summary>
 		/// Strips a trailing ':' from an index label such as "12:".
 		/// </summary>
-		static int ParseIndexLabel(string s)
+		internal static int ParseIndexLabel(string s)
 		{
 			return ParseInt(s.TrimEnd(':'));
 		}
@@ -246,7 +246,7 @@ namespace Valvilio
 		/// <summary>
 		/// The count at the end of a line such as "World vertices 8".
 		/// </summary>
-		static int ParseCountLine(string line)
+		internal static int ParseCountLine(string line)
 		{
 			string[] parts = SplitWords(line);
 			return parts.Length == 0 ? 0 : ParseInt(parts[parts.Length - 1]);
@@ -255,7 +255,7 @@ namespace Valvilio
 		/// <summary>
 		/// The numbers at the end of a header line, e.g. 0.3 0.6 0.9 1.2 from "LOD Distances 0.3 0.6 0.9 1.2".
 		/// </summary>
-		static double[] TrailingNumbers(string line)
+		internal static double[] TrailingNumbers(string line)
 		{
 			string[] parts = SplitWords(line);
 			var numbers = new List<double>();
@@ -272,7 +272,7 @@ namespace Valvilio
 			return numbers.ToArray();
 		}
 
-		static bool StartsWithWords(string line, string words)
+		internal static bool StartsWithWords(string line, string words)
 		{
 			return string.Join(" ", SplitWords(line)).StartsWith(words, StringComparison.InvariantCultureIgnoreCase);
 		}

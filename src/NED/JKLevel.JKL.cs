@@ -29,127 +29,11 @@ namespace Valvilio.NED
 	public partial class JKLevel
 	{
 		/// <summary>
-		/// The level text cut into sections (name, case ignored → lines without comments and blank lines).
+		/// A section of the level text; an empty list when the file has no such section.
 		/// </summary>
-		internal class JKLText
+		static List<string> JKLSection(JKL.LevelText text, string name)
 		{
-			public readonly Dictionary<string, List<string>> Sections = new Dictionary<string, List<string>>(StringComparer.InvariantCultureIgnoreCase);
-
-			public JKLText(TextReader reader)
-			{
-				List<string> current = null;
-				string raw;
-				while ((raw = reader.ReadLine()) != null)
-				{
-					int hash = raw.IndexOf('#');
-					string line = (hash == -1 ? raw : raw.Substring(0, hash)).Trim();
-					if (line.Length == 0)
-						continue;
-					if (line.StartsWith("section:", StringComparison.InvariantCultureIgnoreCase))
-					{
-						string name = line.Substring("section:".Length).Trim();
-						if (!Sections.TryGetValue(name, out current))
-						{
-							current = new List<string>();
-							Sections[name] = current;
-						}
-						continue;
-					}
-					if (current != null)
-						current.Add(line);
-				}
-			}
-
-			/// <summary>
-			/// The section's lines; an empty list when the file has no such section.
-			/// </summary>
-			public List<string> Get(string name)
-			{
-				List<string> lines;
-				if (Sections.TryGetValue(name, out lines))
-					return lines;
-				return new List<string>();
-			}
-		}
-
-		static readonly char[] JKLGeometrySeparators = new char[] { ' ', '\t', ',' };
-		static readonly char[] JKLWordSeparators = new char[] { ' ', '\t' };
-
-		internal static string[] JKLSplitGeometry(string line)
-		{
-			return line.Split(JKLGeometrySeparators, StringSplitOptions.RemoveEmptyEntries);
-		}
-
-		internal static string[] JKLSplitWords(string line)
-		{
-			return line.Split(JKLWordSeparators, StringSplitOptions.RemoveEmptyEntries);
-		}
-
-		internal static double JKLDouble(string s)
-		{
-			if (s.EndsWith("f", StringComparison.InvariantCultureIgnoreCase))
-				s = s.Substring(0, s.Length - 1);
-			double d;
-			if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
-				return d;
-			throw new FormatException("JKL: expected a number, found \"" + s + "\"");
-		}
-
-		internal static int JKLInt(string s)
-		{
-			int i;
-			if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
-				return i;
-			if (s.StartsWith("0x", StringComparison.InvariantCultureIgnoreCase))
-				return (int)JK.ParseFlags(s);
-			return (int)JKLDouble(s);
-		}
-
-		internal static uint JKLFlags(string s)
-		{
-			return JK.ParseFlags(s);
-		}
-
-		/// <summary>
-		/// "12:" gives 12.
-		/// </summary>
-		internal static int JKLIndexLabel(string s)
-		{
-			return JKLInt(s.TrimEnd(':'));
-		}
-
-		/// <summary>
-		/// The count at the end of a line such as "World vertices 8".
-		/// </summary>
-		internal static int JKLCount(string line)
-		{
-			string[] parts = JKLSplitWords(line);
-			return parts.Length == 0 ? 0 : JKLInt(parts[parts.Length - 1]);
-		}
-
-		/// <summary>
-		/// The numbers at the end of a line, e.g. 0.3 0.6 0.9 1.2 from "LOD Distances 0.3 0.6 0.9 1.2".
-		/// </summary>
-		internal static double[] JKLTrailingNumbers(string line)
-		{
-			string[] parts = JKLSplitWords(line);
-			List<double> numbers = new List<double>();
-			for (int i = parts.Length - 1; i >= 0; i--)
-			{
-				double d;
-				string p = parts[i];
-				if (p.EndsWith("f", StringComparison.InvariantCultureIgnoreCase))
-					p = p.Substring(0, p.Length - 1);
-				if (!double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
-					break;
-				numbers.Insert(0, d);
-			}
-			return numbers.ToArray();
-		}
-
-		internal static bool JKLStartsWithWords(string line, string words)
-		{
-			return string.Join(" ", JKLSplitWords(line)).StartsWith(words, StringComparison.InvariantCultureIgnoreCase);
+			return text.Get(name) ?? new List<string>();
 		}
 
 		static bool JKLIsEnd(string line)
@@ -198,34 +82,33 @@ namespace Valvilio.NED
 		/// </summary>
 		public void LoadFromJKL(string name)
 		{
-			JKLText text;
+			JKL.LevelText text;
 			using (BaseFile f = FileOperations.OpenFileRead(name))
-			using (StreamReader reader = new StreamReader(new MemoryStream(f.Read(f.Length))))
-				text = new JKLText(reader);
+				text = new JKL.LevelText(new MemoryStream(f.Read(f.Length)));
 			LoadFromJKLText(text);
 		}
 
-		internal void LoadFromJKLText(JKLText text)
+		internal void LoadFromJKLText(JKL.LevelText text)
 		{
 			Clear();
 			mots = GlobalVars.IsMOTS;
 
-			JKLReadHeader(text.Get("header"));
-			List<string> materials = JKLReadMaterials(text.Get("materials"));
+			JKLReadHeader(JKLSection(text, "header"));
+			List<string> materials = JKLReadMaterials(JKLSection(text, "materials"));
 
 			List<string> colormaps = new List<string>();
 			List<Vec3> vertices = new List<Vec3>();
 			List<Vec2> texVertices = new List<Vec2>();
 			List<JKLAdjoinLine> adjoins = new List<JKLAdjoinLine>();
 			List<JKLSurfaceLine> surfaces = new List<JKLSurfaceLine>();
-			JKLReadGeoresource(text.Get("georesource"), colormaps, vertices, texVertices, adjoins, surfaces);
+			JKLReadGeoresource(JKLSection(text, "georesource"), colormaps, vertices, texVertices, adjoins, surfaces);
 			if (colormaps.Count > 0)
 				masterCMP = colormaps[0];
 
 			// Surface (global number) of each adjoin, to resolve mirrors.
 			JKSurface[] surfaceOfAdjoin = new JKSurface[adjoins.Count];
 			JKSurface[] globalSurfaces = new JKSurface[surfaces.Count];
-			JKLReadSectors(text.Get("sectors"), materials, colormaps, vertices, texVertices, surfaces, surfaceOfAdjoin, globalSurfaces);
+			JKLReadSectors(JKLSection(text, "sectors"), materials, colormaps, vertices, texVertices, surfaces, surfaceOfAdjoin, globalSurfaces);
 
 			for (int i = 0; i < globalSurfaces.Length; i++)
 			{
@@ -241,9 +124,9 @@ namespace Valvilio.NED
 					surf.adjoin = surfaceOfAdjoin[mirror];
 			}
 
-			JKLReadTemplates(text.Get("templates"));
-			JKLReadThings(text.Get("things"));
-			JKLReadCOGs(text.Get("cogs"));
+			JKLReadTemplates(JKLSection(text, "templates"));
+			JKLReadThings(JKLSection(text, "things"));
+			JKLReadCOGs(JKLSection(text, "cogs"));
 			cogsNeedResolve = true;
 			RenumSecs();
 			RenumThings();
@@ -253,30 +136,30 @@ namespace Valvilio.NED
 		{
 			foreach (string line in lines)
 			{
-				double[] n = JKLTrailingNumbers(line);
+				double[] n = JKL.TrailingNumbers(line);
 				if (n.Length == 0)
 					continue;
-				if (JKLStartsWithWords(line, "Version"))
+				if (JKL.StartsWithWords(line, "Version"))
 					header.version = (int)n[0];
-				else if (JKLStartsWithWords(line, "World Gravity"))
+				else if (JKL.StartsWithWords(line, "World Gravity"))
 					header.gravity = n[0];
-				else if (JKLStartsWithWords(line, "Ceiling Sky Z"))
+				else if (JKL.StartsWithWords(line, "Ceiling Sky Z"))
 					header.ceilingskyZ = n[0];
-				else if (JKLStartsWithWords(line, "Horizon Distance"))
+				else if (JKL.StartsWithWords(line, "Horizon Distance"))
 					header.horDistance = n[0];
-				else if (JKLStartsWithWords(line, "Horizon Pixels per Rev"))
+				else if (JKL.StartsWithWords(line, "Horizon Pixels per Rev"))
 					header.horPixelsPerRev = n[0];
-				else if (JKLStartsWithWords(line, "Horizon Sky Offset") && n.Length >= 2)
+				else if (JKL.StartsWithWords(line, "Horizon Sky Offset") && n.Length >= 2)
 					header.horSkyOff = new Vec2(n[n.Length - 2], n[n.Length - 1]);
-				else if (JKLStartsWithWords(line, "Ceiling Sky Offset") && n.Length >= 2)
+				else if (JKL.StartsWithWords(line, "Ceiling Sky Offset") && n.Length >= 2)
 					header.ceilingSkyOff = new Vec2(n[n.Length - 2], n[n.Length - 1]);
-				else if (JKLStartsWithWords(line, "MipMap Distances") && n.Length >= 4)
+				else if (JKL.StartsWithWords(line, "MipMap Distances") && n.Length >= 4)
 					header.mipMapDist = new double[] { n[n.Length - 4], n[n.Length - 3], n[n.Length - 2], n[n.Length - 1] };
-				else if (JKLStartsWithWords(line, "LOD Distances") && n.Length >= 4)
+				else if (JKL.StartsWithWords(line, "LOD Distances") && n.Length >= 4)
 					header.LODDist = new double[] { n[n.Length - 4], n[n.Length - 3], n[n.Length - 2], n[n.Length - 1] };
-				else if (JKLStartsWithWords(line, "Perspective distance"))
+				else if (JKL.StartsWithWords(line, "Perspective distance"))
 					header.perspDist = n[0];
-				else if (JKLStartsWithWords(line, "Gouraud distance"))
+				else if (JKL.StartsWithWords(line, "Gouraud distance"))
 					header.gouraudDist = n[0];
 			}
 		}
@@ -290,12 +173,12 @@ namespace Valvilio.NED
 					break;
 				if (JKLIsWorldLine(line))
 					continue;
-				string[] parts = JKLSplitWords(line);
+				string[] parts = JKL.SplitWords(line);
 				int index;
 				string mat;
 				if (parts.Length >= 2)
 				{
-					index = JKLIndexLabel(parts[0]);
+					index = JKL.ParseIndexLabel(parts[0]);
 					mat = parts[1];
 				}
 				else
@@ -319,59 +202,59 @@ namespace Valvilio.NED
 			while (i < lines.Count)
 			{
 				string line = lines[i++];
-				if (JKLStartsWithWords(line, "World Colormaps"))
+				if (JKL.StartsWithWords(line, "World Colormaps"))
 				{
-					int count = JKLCount(line);
+					int count = JKL.ParseCountLine(line);
 					for (int c = 0; c < count && i < lines.Count; c++)
 					{
-						string[] parts = JKLSplitWords(lines[i++]);
+						string[] parts = JKL.SplitWords(lines[i++]);
 						colormaps.Add(parts[parts.Length - 1]);
 					}
 				}
-				else if (JKLStartsWithWords(line, "World vertices"))
+				else if (JKL.StartsWithWords(line, "World vertices"))
 				{
-					int count = JKLCount(line);
+					int count = JKL.ParseCountLine(line);
 					for (int c = 0; c < count && i < lines.Count; c++)
 					{
-						string[] parts = JKLSplitGeometry(lines[i++]);
-						vertices.Add(new Vec3(JKLDouble(parts[1]), JKLDouble(parts[2]), JKLDouble(parts[3])));
+						string[] parts = JKL.SplitGeometry(lines[i++]);
+						vertices.Add(new Vec3(JKL.ParseDouble(parts[1]), JKL.ParseDouble(parts[2]), JKL.ParseDouble(parts[3])));
 					}
 				}
-				else if (JKLStartsWithWords(line, "World texture vertices"))
+				else if (JKL.StartsWithWords(line, "World texture vertices"))
 				{
-					int count = JKLCount(line);
+					int count = JKL.ParseCountLine(line);
 					for (int c = 0; c < count && i < lines.Count; c++)
 					{
-						string[] parts = JKLSplitGeometry(lines[i++]);
-						texVertices.Add(new Vec2(JKLDouble(parts[1]), JKLDouble(parts[2])));
+						string[] parts = JKL.SplitGeometry(lines[i++]);
+						texVertices.Add(new Vec2(JKL.ParseDouble(parts[1]), JKL.ParseDouble(parts[2])));
 					}
 				}
-				else if (JKLStartsWithWords(line, "World adjoins"))
+				else if (JKL.StartsWithWords(line, "World adjoins"))
 				{
-					int count = JKLCount(line);
+					int count = JKL.ParseCountLine(line);
 					for (int c = 0; c < count && i < lines.Count; c++)
 					{
-						string[] parts = JKLSplitGeometry(lines[i++]);
+						string[] parts = JKL.SplitGeometry(lines[i++]);
 						JKLAdjoinLine adjoin = new JKLAdjoinLine();
-						adjoin.flags = JKLFlags(parts[1]);
-						adjoin.mirror = JKLInt(parts[2]);
+						adjoin.flags = JK.ParseFlags(parts[1]);
+						adjoin.mirror = JKL.ParseInt(parts[2]);
 						adjoins.Add(adjoin);
 					}
 				}
-				else if (JKLStartsWithWords(line, "World surfaces"))
+				else if (JKL.StartsWithWords(line, "World surfaces"))
 				{
-					int count = JKLCount(line);
+					int count = JKL.ParseCountLine(line);
 					for (int c = 0; c < count && i < lines.Count; c++)
 						surfaces.Add(JKLReadSurface(lines[i++]));
 					for (int c = 0; c < count && i < lines.Count; c++)
 					{
-						string[] parts = JKLSplitGeometry(lines[i]);
+						string[] parts = JKL.SplitGeometry(lines[i]);
 						if (parts.Length < 4 || !parts[0].EndsWith(":"))
 							break;
 						i++;
-						int index = JKLIndexLabel(parts[0]);
+						int index = JKL.ParseIndexLabel(parts[0]);
 						if (index >= 0 && index < surfaces.Count)
-							surfaces[index].normal = new Vec3(JKLDouble(parts[1]), JKLDouble(parts[2]), JKLDouble(parts[3]));
+							surfaces[index].normal = new Vec3(JKL.ParseDouble(parts[1]), JKL.ParseDouble(parts[2]), JKL.ParseDouble(parts[3]));
 					}
 				}
 			}
@@ -379,17 +262,17 @@ namespace Valvilio.NED
 
 		static JKLSurfaceLine JKLReadSurface(string line)
 		{
-			string[] parts = JKLSplitGeometry(line);
+			string[] parts = JKL.SplitGeometry(line);
 			JKLSurfaceLine s = new JKLSurfaceLine();
-			s.mat = JKLInt(parts[1]);
-			s.surfaceFlags = JKLFlags(parts[2]);
-			s.faceFlags = JKLFlags(parts[3]);
-			s.geo = JKLInt(parts[4]);
-			s.light = JKLInt(parts[5]);
-			s.tex = JKLInt(parts[6]);
-			s.adjoin = JKLInt(parts[7]);
-			s.extraLight = JKLDouble(parts[8]);
-			int n = JKLInt(parts[9]);
+			s.mat = JKL.ParseInt(parts[1]);
+			s.surfaceFlags = JK.ParseFlags(parts[2]);
+			s.faceFlags = JK.ParseFlags(parts[3]);
+			s.geo = JKL.ParseInt(parts[4]);
+			s.light = JKL.ParseInt(parts[5]);
+			s.tex = JKL.ParseInt(parts[6]);
+			s.adjoin = JKL.ParseInt(parts[7]);
+			s.extraLight = JKL.ParseDouble(parts[8]);
+			int n = JKL.ParseInt(parts[9]);
 			int p = 10;
 			s.vx = new int[n];
 			s.tvx = new int[n];
@@ -399,22 +282,22 @@ namespace Valvilio.NED
 			s.b = new double[n];
 			for (int v = 0; v < n; v++)
 			{
-				s.vx[v] = JKLInt(parts[p++]);
-				s.tvx[v] = JKLInt(parts[p++]);
+				s.vx[v] = JKL.ParseInt(parts[p++]);
+				s.tvx[v] = JKL.ParseInt(parts[p++]);
 			}
 			bool colored = parts.Length - p >= n * 4;
 			for (int v = 0; v < n; v++)
 			{
 				if (colored)
 				{
-					s.intensity[v] = JKLDouble(parts[p++]);
-					s.r[v] = JKLDouble(parts[p++]);
-					s.g[v] = JKLDouble(parts[p++]);
-					s.b[v] = JKLDouble(parts[p++]);
+					s.intensity[v] = JKL.ParseDouble(parts[p++]);
+					s.r[v] = JKL.ParseDouble(parts[p++]);
+					s.g[v] = JKL.ParseDouble(parts[p++]);
+					s.b[v] = JKL.ParseDouble(parts[p++]);
 				}
 				else
 				{
-					double l = p < parts.Length ? JKLDouble(parts[p++]) : 0.0;
+					double l = p < parts.Length ? JKL.ParseDouble(parts[p++]) : 0.0;
 					s.intensity[v] = s.r[v] = s.g[v] = s.b[v] = l;
 				}
 			}
@@ -432,7 +315,7 @@ namespace Valvilio.NED
 			Dictionary<int, JKVertex> local = null;
 			for (int i = 0; i < lines.Count; i++)
 			{
-				string[] parts = JKLSplitWords(lines[i]);
+				string[] parts = JKL.SplitWords(lines[i]);
 				switch (parts[0].ToUpperInvariant())
 				{
 					case "WORLD":
@@ -444,45 +327,45 @@ namespace Valvilio.NED
 						break;
 					case "FLAGS":
 						if (sec != null && parts.Length >= 2)
-							sec.flags = (Sector.Flag)JKLFlags(parts[1]);
+							sec.flags = (Sector.Flag)JK.ParseFlags(parts[1]);
 						break;
 					case "AMBIENT":
 						if (sec != null)
-							sec.ambient = JKLDouble(parts[parts.Length - 1]);
+							sec.ambient = JKL.ParseDouble(parts[parts.Length - 1]);
 						break;
 					case "EXTRA":
 						if (sec != null)
-							sec.extra = JKLDouble(parts[parts.Length - 1]);
+							sec.extra = JKL.ParseDouble(parts[parts.Length - 1]);
 						break;
 					case "COLORMAP":
 						if (sec != null && parts.Length >= 2)
 						{
-							int cmp = JKLInt(parts[1]);
+							int cmp = JKL.ParseInt(parts[1]);
 							sec.colormap = cmp >= 0 && cmp < colormaps.Count ? colormaps[cmp] : GetMasterCMP();
 						}
 						break;
 					case "TINT":
 						if (sec != null && parts.Length >= 4)
-							sec.tint = new Color4(JKLDouble(parts[1]), JKLDouble(parts[2]), JKLDouble(parts[3]));
+							sec.tint = new Color4(JKL.ParseDouble(parts[1]), JKL.ParseDouble(parts[2]), JKL.ParseDouble(parts[3]));
 						break;
 					case "SOUND":
 						if (sec != null && parts.Length >= 2)
 						{
 							sec.sound = parts[1];
 							if (parts.Length >= 3)
-								sec.snd_vol = JKLDouble(parts[2]);
+								sec.snd_vol = JKL.ParseDouble(parts[2]);
 						}
 						break;
 					case "VERTICES":
 						{
-							int count = JKLInt(parts[1]);
+							int count = JKL.ParseInt(parts[1]);
 							for (int c = 0; c < count && i + 1 < lines.Count; c++)
 							{
-								string[] vparts = JKLSplitGeometry(lines[i + 1]);
+								string[] vparts = JKL.SplitGeometry(lines[i + 1]);
 								if (vparts.Length < 2 || !vparts[0].EndsWith(":"))
 									break;
 								i++;
-								int id = JKLInt(vparts[1]);
+								int id = JKL.ParseInt(vparts[1]);
 								if (sec != null && id >= 0 && id < vertices.Count && !local.ContainsKey(id))
 									local[id] = sec.NewVertex(vertices[id]);
 							}
@@ -491,8 +374,8 @@ namespace Valvilio.NED
 					case "SURFACES":
 						if (sec != null && parts.Length >= 3)
 						{
-							int start = JKLInt(parts[1]);
-							int count = JKLInt(parts[2]);
+							int start = JKL.ParseInt(parts[1]);
+							int count = JKL.ParseInt(parts[2]);
 							for (int n = start; n < start + count && n < surfaces.Count; n++)
 							{
 								if (n < 0 || globalSurfaces[n] != null)
@@ -569,7 +452,7 @@ namespace Valvilio.NED
 					break;
 				if (JKLIsWorldLine(line))
 					continue;
-				string[] parts = JKLSplitWords(line);
+				string[] parts = JKL.SplitWords(line);
 				if (parts.Length < 2 || Templates.IndexOfName(parts[0]) != -1)
 					continue;
 				Templates.AddFromString(line);
@@ -584,7 +467,7 @@ namespace Valvilio.NED
 					break;
 				if (JKLIsWorldLine(line))
 					continue;
-				string[] parts = JKLSplitWords(line);
+				string[] parts = JKL.SplitWords(line);
 				if (parts.Length < 10)
 				{
 					Utils.PanMessage(Utils.MessageType.Warning, "JKL: short thing line \"" + line + "\"");
@@ -593,9 +476,9 @@ namespace Valvilio.NED
 				JKThing thing = NewThing();
 				things.Add(thing);
 				thing.name = parts[1];
-				thing.pos = new Vec3(JKLDouble(parts[3]), JKLDouble(parts[4]), JKLDouble(parts[5]));
-				thing.orient = new Orient(JKLDouble(parts[6]), JKLDouble(parts[7]), JKLDouble(parts[8]));
-				thing.sec = GetSectorN(JKLInt(parts[9]));
+				thing.pos = new Vec3(JKL.ParseDouble(parts[3]), JKL.ParseDouble(parts[4]), JKL.ParseDouble(parts[5]));
+				thing.orient = new Orient(JKL.ParseDouble(parts[6]), JKL.ParseDouble(parts[7]), JKL.ParseDouble(parts[8]));
+				thing.sec = GetSectorN(JKL.ParseInt(parts[9]));
 				for (int a = 10; a < parts.Length; a++)
 				{
 					int eq = parts[a].IndexOf('=');
@@ -618,7 +501,7 @@ namespace Valvilio.NED
 					break;
 				if (JKLIsWorldLine(line))
 					continue;
-				string[] parts = JKLSplitWords(line);
+				string[] parts = JKL.SplitWords(line);
 				if (parts.Length < 2)
 					continue;
 				JKCOG cog = new JKCOG();
