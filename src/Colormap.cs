@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 
 namespace Valvilio
 {
@@ -67,11 +66,6 @@ namespace Valvilio
         /// </summary>
         public bool HasLightLevels { get; private set; }
 
-        public bool HasTransparency
-        {
-            get { return Transparency != null; }
-        }
-
         /// <summary>
         /// A null stream (BMImage asks for uicolormap.cmp whether or not it exists) gives a grey
         /// ramp palette with a warning; data that is not a colormap throws InvalidDataException.
@@ -120,16 +114,6 @@ namespace Valvilio
             }
         }
 
-        /// <summary>
-        /// A colormap built from a palette alone: white tint, identity light levels, no
-        /// transparency table.
-        /// </summary>
-        public Colormap(string name, RGB[] palette)
-        {
-            Name = name;
-            InitFromPalette(palette);
-        }
-
         void InitFromPalette(RGB[] palette)
         {
             Palette = new RGB[256];
@@ -168,43 +152,6 @@ namespace Valvilio
                 return false;
             RGB c = Palette[LightLevels[0][index]];
             return c.R != 0 || c.G != 0 || c.B != 0;
-        }
-
-        /// <summary>
-        /// The palette index for a translucent front index over a back index; without a table the
-        /// front index itself.
-        /// </summary>
-        public byte Blend(byte front, byte back)
-        {
-            if (Transparency == null)
-                return front;
-            return Transparency[front * 256 + back];
-        }
-
-        /// <summary>
-        /// Writes the colormap in the CMP layout (version 0x1E).
-        /// </summary>
-        public void Save(Stream s)
-        {
-            BinaryWriter bw = new BinaryWriter(s);
-            bw.Write(Encoding.ASCII.GetBytes("CMP "));
-            bw.Write((uint)0x1E);
-            bw.Write((uint)(Transparency != null ? 1 : 0));
-            bw.Write((float)Tint.r);
-            bw.Write((float)Tint.g);
-            bw.Write((float)Tint.b);
-            bw.Write(new byte[HeaderSize - 24]);
-            for (int i = 0; i < 256; i++)
-            {
-                bw.Write(Palette[i].R);
-                bw.Write(Palette[i].G);
-                bw.Write(Palette[i].B);
-            }
-            for (int l = 0; l < NumLightLevels; l++)
-                bw.Write(LightLevels[l]);
-            if (Transparency != null)
-                bw.Write(Transparency);
-            bw.Flush();
         }
 
         static RGB[] GreyPalette()

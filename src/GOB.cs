@@ -75,14 +75,6 @@ namespace Valvilio
         }
 
         /// <summary>
-        /// Number of distinct entries.
-        /// </summary>
-        public int Count
-        {
-            get { lock (sync) { Refresh(); return names.Length; } }
-        }
-
-        /// <summary>
         /// The entry's bytes in a new MemoryStream at position 0, or null when the archive has no
         /// such entry (or is disposed, or its file is gone).
         /// </summary>
@@ -94,20 +86,6 @@ namespace Valvilio
                 if (data == null)
                     return null;
                 return new MemoryStream(data, 0, data.Length, false, true);
-            }
-        }
-
-        /// <summary>
-        /// True when the archive has the entry; same name rules as the indexer.
-        /// </summary>
-        public bool Contains(string name)
-        {
-            if (string.IsNullOrEmpty(name))
-                return false;
-            lock (sync)
-            {
-                Refresh();
-                return entries.ContainsKey(NormalizeName(name));
             }
         }
 

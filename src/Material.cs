@@ -8,12 +8,11 @@ using System.Runtime.InteropServices;
 namespace Valvilio
 {
     /// <summary>
-    /// A MAT material: a 76-byte header ("MAT ", version, type, record count, texture count, colour
-    /// mode, bits per pixel, twelve channel fields), one record per cel (colour records of 24 bytes,
+    /// An 8-bit MAT material: a 76-byte header ("MAT ", version, type, record count, texture count,
+    /// colour mode, bits per pixel, twelve channel fields), one record per cel (colour records of 24 bytes,
     /// texture records of 40), then the textures, each a 24-byte header (width, height,
     /// transparent flag, two unused, mipmap count) and its mipmaps, each level halving. Only the
-    /// largest mipmap is kept. Palettized (8-bit) textures are coloured through a Colormap; 16-,
-    /// 24- and 32-bit ones carry their colours, decoded with the header's channel fields. A colour
+    /// largest mipmap is kept. Textures are palette indices, coloured through a Colormap. A colour
     /// cel is one palette index, shown as a small solid bitmap.
     /// </summary>
     public partial class Material
@@ -67,24 +66,13 @@ namespace Valvilio
             public bool Transparent;
             public int MipmapCount;
             /// <summary>
-            /// The largest mipmap, row by row from the top: one palette index a pixel for 8-bit
-            /// textures, else ARGB values already decoded.
+            /// The largest mipmap, row by row from the top: one palette index a pixel.
             /// </summary>
             public byte[] Indices;
-            public int[] Argb;
         }
 
         public List<Cel> Cels = new List<Cel>();
         public List<Texture> Textures = new List<Texture>();
-
-        /// <summary>
-        /// Bits per pixel of the textures: 8 (palettized), 16, 24 or 32.
-        /// </summary>
-        public int BitsPerPixel = 8;
-
-        // Channel fields of the header for direct-colour textures: bits, position in the pixel, and
-        // left shift that scales the channel up to 8 bits.
-        int redBits, greenBits, blueBits, redShl, greenShl, blueShl, redShr, greenShr, blueShr, alphaBits, alphaShl, alphaShr;
 
         public Material(string name, Stream s, bool isStock)
         {
@@ -101,20 +89,8 @@ namespace Valvilio
             int recordCount = BitConverter.ToInt32(h, 12);
             int textureCount = BitConverter.ToInt32(h, 16);
             int bpp = BitConverter.ToInt32(h, 24);
-            if (bpp == 0)
-                bpp = 8;
-            if (bpp != 8 && bpp != 16 && bpp != 24 && bpp != 32)
+            if (bpp != 0 && bpp != 8)
                 throw new InvalidDataException(name + ": unsupported bits per pixel " + bpp);
-            BitsPerPixel = bpp;
-            int[] ch = new int[12];
-            for (int i = 0; i < 12; i++)
-                ch[i] = BitConverter.ToInt32(h, 28 + i * 4);
-            redBits = ch[0]; greenBits = ch[1]; blueBits = ch[2];
-            redShl = ch[3]; greenShl = ch[4]; blueShl = ch[5];
-            redShr = ch[6]; greenShr = ch[7]; blueShr = ch[8];
-            alphaBits = ch[9]; alphaShl = ch[10]; alphaShr = ch[11];
-            if (bpp != 8 && redBits == 0 && greenBits == 0 && blueBits == 0)
-                SetDefaultChannels(bpp);
 
             if (recordCount < 0 || textureCount < 0 || recordCount > 65536 || textureCount > 65536)
                 throw new InvalidDataException(name + ": bad record or texture count");
@@ -180,27 +156,6 @@ namespace Valvilio
             }
         }
 
-        void SetDefaultChannels(int bpp)
-        {
-            if (bpp == 16)
-            {
-                // RGB 5-6-5
-                redBits = 5; greenBits = 6; blueBits = 5;
-                redShl = 11; greenShl = 5; blueShl = 0;
-                redShr = 3; greenShr = 2; blueShr = 3;
-            }
-            else
-            {
-                redBits = greenBits = blueBits = 8;
-                redShl = 16; greenShl = 8; blueShl = 0;
-                redShr = greenShr = blueShr = 0;
-                if (bpp == 32)
-                {
-                    alphaBits = 8; alphaShl = 24; alphaShr = 0;
-                }
-            }
-        }
-
         Texture ReadTexture(BinaryReader br)
         {
             byte[] th = ReadExactly(br, TextureHeaderSize, "texture header");
@@ -216,59 +171,16 @@ namespace Valvilio
             if (tex.MipmapCount > 16)
                 throw new InvalidDataException(Name + ": bad mipmap count " + tex.MipmapCount);
 
-            int bytesPerPixel = BitsPerPixel / 8;
-            byte[] level0 = ReadExactly(br, tex.Width * tex.Height * bytesPerPixel, "texture data");
-            if (BitsPerPixel == 8)
-                tex.Indices = level0;
-            else
-                tex.Argb = DecodeDirect(level0, tex.Width * tex.Height, bytesPerPixel, tex.Transparent);
+            tex.Indices = ReadExactly(br, tex.Width * tex.Height, "texture data");
 
             int w = tex.Width, hgt = tex.Height;
             for (int m = 1; m < tex.MipmapCount; m++)
             {
                 w = Math.Max(1, w / 2);
                 hgt = Math.Max(1, hgt / 2);
-                ReadExactly(br, w * hgt * bytesPerPixel, "mipmap data");
+                ReadExactly(br, w * hgt, "mipmap data");
             }
             return tex;
-        }
-
-        int[] DecodeDirect(byte[] data, int count, int bytesPerPixel, bool transparent)
-        {
-            int[] argb = new int[count];
-            for (int i = 0; i < count; i++)
-            {
-                uint v = 0;
-                for (int b = 0; b < bytesPerPixel; b++)
-                    v |= (uint)data[i * bytesPerPixel + b] << (8 * b);
-                int r = Channel(v, redBits, redShl, redShr);
-                int g = Channel(v, greenBits, greenShl, greenShr);
-                int bl = Channel(v, blueBits, blueShl, blueShr);
-                int a = 255;
-                if (alphaBits > 0)
-                {
-                    a = Channel(v, alphaBits, alphaShl, alphaShr);
-                    // A one-bit alpha gives 0 or 1 << shr; any set bit means opaque.
-                    if (alphaBits == 1)
-                        a = a != 0 ? 255 : 0;
-                }
-                else if (transparent && r == 0 && g == 0 && bl == 0)
-                    a = 0;
-                argb[i] = (a << 24) | (r << 16) | (g << 8) | bl;
-            }
-            return argb;
-        }
-
-        static int Channel(uint v, int bits, int shl, int shr)
-        {
-            if (bits <= 0)
-                return 0;
-            int c = (int)((v >> shl) & ((1u << bits) - 1));
-            c <<= shr;
-            // Fill the low bits so the largest value becomes 255, not 248.
-            if (bits + shr >= 8 || bits == 0)
-                return Math.Min(255, c);
-            return Math.Min(255, c | (c >> bits));
         }
 
         int ClampCel(int cel)
@@ -366,12 +278,6 @@ namespace Valvilio
 
             Texture tex = Textures[c.TextureIndex];
             int n = tex.Width * tex.Height;
-            if (tex.Argb != null)
-            {
-                bmp = MakeBitmap(tex.Argb, tex.Width, tex.Height);
-                return;
-            }
-
             int[] lit = new int[256];
             int[] glow = new int[256];
             bool anyGlowColor = false;
