@@ -3733,7 +3733,8 @@ namespace Valvilio
 			DestroyedInWater = 0x8000000,
 			DestroyedInAir = 0x10000000,
 			GeneratesSplash = 0x20000000,
-			PlayerThePlayer = 0x40000000,
+			// The bit Load sets on every player thing; Respawn clears it on the local player.
+			PlayerThePlayer = Disabled,
 		}
 
 		public enum GeoMode

@@ -942,7 +942,11 @@ namespace Valvilio
 		}
 		public static void FinishMouseLook(Control ctrl)
 		{
-			Cursor.Position = ctrl.PointToScreen(new Point(ctrl.ClientRectangle.Left + ctrl.ClientRectangle.Width / 2, ctrl.ClientRectangle.Top + ctrl.ClientRectangle.Height / 2));
+			// A cursor already in the middle is left alone: under X11 every warp is followed by a
+			// mouse move, which would warp again without end.
+			Point middle = ctrl.PointToScreen(new Point(ctrl.ClientRectangle.Left + ctrl.ClientRectangle.Width / 2, ctrl.ClientRectangle.Top + ctrl.ClientRectangle.Height / 2));
+			if (Cursor.Position != middle)
+				Cursor.Position = middle;
 		}
 
 		protected override void OnMouseMove(MouseEventArgs e)

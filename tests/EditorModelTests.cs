@@ -342,7 +342,8 @@ namespace Valvilio.Tests
 			Assert.Equal("other.cmp", game.Sectors[1].ColormapName);
 			Assert.Equal("wind.wav", game.Sectors[1].SoundName);
 			Assert.Equal("ceil.mat", game.MaterialNames[game.Surfaces[7].TextureId]);
-			Assert.Equal(0.25, game.Surfaces[9].Intensities[1].Light, 6);
+			// the level text lists a surface's vertices the other way round: editor vertex 1 of 4 is 2
+			Assert.Equal(0.25, game.Surfaces[9].Intensities[2].Light, 6);
 			Near(new Vec3(-1, 0, 0), game.Surfaces[2].Normal);
 			Assert.Equal(2, game.Things.Length);
 			Assert.Same(game.Sectors[1], game.Things[1].Sector);

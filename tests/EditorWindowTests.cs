@@ -24,6 +24,8 @@ namespace Valvilio.Tests
 		readonly string previousProjectDir = GlobalVars.ProjectDir;
 		readonly List<JKTemplate> previousTemplates = new List<JKTemplate>(Templates.All);
 		readonly string dir = TestData.NewTempDir();
+		// A saved or opened level makes its folder the current one.
+		readonly string previousCurrentDir = Directory.GetCurrentDirectory();
 		NedMain ned;
 
 		public EditorWindowTests()
@@ -45,6 +47,7 @@ namespace Valvilio.Tests
 			Templates.All.Clear();
 			Templates.All.AddRange(previousTemplates);
 			FileOperations.Containers.Clear();
+			Directory.SetCurrentDirectory(previousCurrentDir);
 			try
 			{
 				Directory.Delete(dir, true);
@@ -93,6 +96,8 @@ namespace Valvilio.Tests
 			Assert.Equal(6, ned.Level.sectors[0].surfaces.Count);
 			Assert.Single(ned.Level.things);
 			Assert.Single(ned.Level.lights);
+			// Its light reaches the walls, so the 3D preview does not start black.
+			Assert.All(ned.Level.sectors[0].surfaces, s => Assert.True(s.texvertices.Max(tv => tv.intensity) > 0));
 			Assert.Equal(NedMain.MapMode.Sector, ned.map_mode);
 			Assert.True(ned.IsSelValid);
 			// The loop loaded the current sector into the item editor.
@@ -185,6 +190,43 @@ namespace Valvilio.Tests
 
 			Undo.ApplyUndo();
 			Assert.Single(ned.Level.sectors);
+		}
+
+		[Fact]
+		public void ALevelMadeInTheEditorIsSavedAsJklAndJedAndBothReopenAsMade()
+		{
+			OpenEditor();
+			Valvilio.NED.Renderer r = ned.renderer;
+			// A cube from the shape list, cleaved in two by the editor's cleave command.
+			ned.Do_StartCreateSC(r.ProjectPoint(new Vec3(3, 0, 0)), false);
+			ned.Do_EndCreateSC(r.ProjectPoint(new Vec3(5, 0, 0)), false);
+			Vec3 middle = Utils.FindCenter(ned.Level.sectors[1]);
+			ned.CleaveBy(Vec3.PosX, middle);
+			Assert.Equal(3, ned.Level.sectors.Count);
+			// A copy of the player start, put down in one half.
+			ned.SetMapMode(NedMain.MapMode.Thing);
+			ned.SetCurTH(0);
+			ned.AddThingsAt(r.ProjectPoint(middle + new Vec3(0.5, 0, 0)));
+			Assert.Equal(2, ned.Level.things.Count);
+			Assert.Contains(ned.Level.things[1].sec, ned.Level.sectors.Skip(1));
+
+			string made = Describe(ned.Level);
+			string jed = Path.Combine(dir, "made.jed");
+			ned.SaveJEDTo(jed);
+			Assert.True(ned.DoSaveJKL());
+			foreach (string file in new[] { Path.Combine(dir, "jkl", "made.jkl"), jed })
+			{
+				ned.performopen(file);
+				Assert.Equal(made, Describe(ned.Level));
+			}
+		}
+
+		/// <summary>Each sector's vertex and adjoin count, each thing's template, sector and place.</summary>
+		static string Describe(JKLevel level)
+		{
+			return string.Join(" ", level.sectors.Select(s => s.vertices.Count + "v" + s.surfaces.Count(f => f.adjoin != null) + "a")) + " | " +
+				string.Join(" ", level.things.Select(t => string.Format(System.Globalization.CultureInfo.InvariantCulture,
+					"{0}@{1} {2:0.###},{3:0.###},{4:0.###}", t.name, t.sec == null ? -1 : t.sec.num, t.pos.x, t.pos.y, t.pos.z)));
 		}
 
 		static void AssertFacesIn(JKSector sec)

@@ -337,12 +337,13 @@ namespace Valvilio.NED
 							.Append('\t').Append(adj.ToString(inv))
 							.Append('\t').Append(F(surf.extraLight))
 							.Append('\t').Append(surf.vertices.Count.ToString(inv));
-						for (int v = 0; v < surf.vertices.Count; v++)
+						// Written backwards: clockwise seen from the front, as the level text keeps them.
+						for (int v = surf.vertices.Count - 1; v >= 0; v--)
 						{
 							int vx = firstVertex + surf.vertices[v].num;
 							sb.Append('\t').Append(vx.ToString(inv)).Append(',').Append(tvIndex[surf.texvertices[v].v].ToString(inv));
 						}
-						foreach (TexVertex tv in surf.texvertices)
+						foreach (TexVertex tv in System.Linq.Enumerable.Reverse(surf.texvertices))
 						{
 							sb.Append('\t').Append(F(tv.intensity));
 							if (level.mots)

@@ -415,7 +415,9 @@ namespace Valvilio.NED
 			surf.tex = (Surface.TextureModeType)s.tex;
 			surf.extraLight = s.extraLight;
 			surf.adjoin = null;
-			for (int v = 0; v < s.vx.Length; v++)
+			// The level text lists a surface's vertices clockwise seen from its front (the order
+			// the game draws); the editor keeps them counter-clockwise, so they are read backwards.
+			for (int v = s.vx.Length - 1; v >= 0; v--)
 			{
 				int id = s.vx[v];
 				JKVertex vx;

@@ -221,6 +221,27 @@ public partial class NedMain : BaseForm {
 		miAdd.Click += (s, e) => SetMSelMode(MultiselectMode.Add);
 		miSubtract.Click += (s, e) => SetMSelMode(MultiselectMode.Subtract);
 		PMsel.Click += (s, e) => SetMSelMode(NextMSelMode(msel_mode));
+		if (!keyFilterAdded && Type.GetType("Mono.Runtime") != null) {
+			keyFilterAdded = true;
+			Application.AddMessageFilter(new KeyPreProcessFilter());
+		}
+	}
+
+	static bool keyFilterAdded;
+
+	/// <summary>
+	/// Mono's Application.DoEvents, which pumps the editor's loop, dispatches key messages without
+	/// the pre-processing that .NET's DoEvents gives them, so the menu shortcuts (F3, Ctrl+S, ...),
+	/// PreviewKeyDown and dialog keys never act. This gives the editor's key messages that step.
+	/// </summary>
+	sealed class KeyPreProcessFilter : IMessageFilter {
+		public bool PreFilterMessage(ref Message m) {
+			if (m.Msg != 0x100 && m.Msg != 0x104) // WM_KEYDOWN, WM_SYSKEYDOWN
+				return false;
+			Control c = Control.FromChildHandle(m.HWnd);
+			return c != null && GlobalVars.NedMain != null && c.TopLevelControl == GlobalVars.NedMain
+				&& c.PreProcessControlMessage(ref m) == PreProcessControlState.MessageProcessed;
+		}
 	}
 
 	/// <summary>The mode a click on the status bar field goes to: Toggle, Add, Subtract, Toggle...</summary>

@@ -798,6 +798,10 @@ public partial class NedMain : BaseForm
         Level.masterCMP = string.Empty;
         Level.mots = isMots;
         lightsDirty = false;
+        // The starter level has no light values yet (a loaded level brings its own): light it here.
+        SCMultiSel starter = new SCMultiSel();
+        starter.AddSC(0);
+        if (GlobalVars.NewLightCalc) Utils.CalcLightingNew(Level, starter, false); else Utils.CalcLighting(Level, starter, false);
         ResumeLightCalc();
     }
 

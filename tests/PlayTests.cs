@@ -1,0 +1,271 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Valvilio.NED;
+using Valvilio.Properties;
+using Xunit;
+
+namespace Valvilio.Tests
+{
+	/// <summary>
+	/// One level played as the program plays it: the game window started with -valvilio -path,
+	/// its frames driven as Program.RunValvilio drives them (messages, then WorldRenderer.Process).
+	/// </summary>
+	public class PlayTests : IDisposable
+	{
+		/// <summary>
+		/// The level cog of the tiny level, doing what a level script does: a timer armed at
+		/// startup and re-armed until ticks is 3; on "entered" a printed message, sector 1's light
+		/// raised to 1 and a sound played at the sector's centre (its channel kept in chan).
+		/// </summary>
+		const string EnterCog = "symbols\nmessage startup\nmessage entered\nmessage timer\nsector room linkid=1\n" +
+			"sound hum=hum.wav local\nint entries=0 local\nint ticks=0 local\nint chan=-1 local\nend\n" +
+			"code\nstartup:\n\tSetTimer(0.5);\n\treturn;\n" +
+			"entered:\n\tentries = entries + 1;\n\tPrint(\"Entered the second room\");\n\tSetSectorLight(room, 1.0, 0.0);\n" +
+			"\tchan = PlaySoundPos(hum, GetSectorCenter(room), 1.0, 0.5, 2.0, 0);\n\treturn;\n" +
+			"timer:\n\tticks = ticks + 1;\n\tif (ticks < 3) SetTimer(0.5);\n\treturn;\nend\n";
+
+		readonly string dir = TestData.NewTempDir();
+		readonly ValvilioMain previousMainForm = Program.MainForm;
+		readonly string previousJKDir = GlobalVars.JKDir;
+		readonly GameType previousGameType = JK.GameType;
+		readonly string previousLastGOB = Settings.Default.LastLevelGOB, previousLastJKL = Settings.Default.LastLevelJKL;
+		readonly int previousLastEpisodeType = Settings.Default.LastLevelEpisodeType, previousLastGameType = Settings.Default.LastGameType;
+		ValvilioMain form;
+
+		public void Dispose()
+		{
+			if (Game.WorldRenderer != null)
+				Game.WorldRenderer.Shutdown();
+			if (form != null)
+				form.Dispose();
+			Resource.Cleanup(true, true, true, "PlayTests");
+			Program.MainForm = previousMainForm;
+			ValvilioMain.ValvilioRunning = false;
+			GlobalVars.JKDir = previousJKDir;
+			JK.GameType = previousGameType;
+			JK.InitPlayerConfigs(dir);
+			Settings s = Settings.Default;
+			s.LastLevelGOB = previousLastGOB;
+			s.LastLevelJKL = previousLastJKL;
+			s.LastLevelEpisodeType = previousLastEpisodeType;
+			s.LastGameType = previousLastGameType;
+			s.Save();
+			Directory.Delete(dir, true);
+		}
+
+		/// <summary>
+		/// Writes the tiny level with EnterCog into dir\data, boots what Program.Main boots and
+		/// shows the game window started with args, pumping until the level is loaded.
+		/// </summary>
+		string WriteData()
+		{
+			string data = Path.Combine(dir, "data");
+			TestData.WriteLevelFolder(data);
+			TestData.WriteFile(data, "cog\\enter.cog", System.Text.Encoding.ASCII.GetBytes(EnterCog));
+			GlobalVars.JKDir = dir;
+			JK.GameType = GameType.JK;
+			return data;
+		}
+
+		void Start(params string[] args)
+		{
+			if (Program.valvilioAssetsGOB == null)
+				Program.valvilioAssetsGOB = new GOB(true, Program.AssetsGOBPath);
+			cp.Init();
+			TextGenerator.Initialize();
+			if (Audio.fmod == null)
+				Audio.Init();
+			Input.Init();
+			form = new ValvilioMain(new[] { "valvilio.exe", "-valvilio" }.Concat(args).ToArray());
+			Program.MainForm = form;
+			form.Show();
+			Stopwatch sw = Stopwatch.StartNew();
+			while ((Game.Level == null || !form.JKInitialized) && sw.Elapsed.TotalSeconds < 20)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(5);
+			}
+			Assert.NotNull(Game.Level);
+			// The software renderer under Xvfb needs half a second a frame for the bloom passes.
+			form.renderBloom.Checked = false;
+		}
+
+		T Get<T>(string field)
+		{
+			return (T)typeof(ValvilioMain).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(form);
+		}
+
+		/// <summary>
+		/// One pass of the program's main loop.
+		/// </summary>
+		static void Frame()
+		{
+			Application.DoEvents();
+			WorldRenderer wr = Game.WorldRenderer;
+			if (wr != null && wr.Initialized)
+				wr.Process();
+		}
+
+		static int FramesUntil(Func<bool> done, int max)
+		{
+			for (int i = 0; i < max; i++)
+			{
+				if (done())
+					return i;
+				Frame();
+			}
+			return max;
+		}
+
+		/// <summary>
+		/// The level packed into a GOB, started with -path x.gob -jkl, and played with the keys
+		/// of the player's bindings (kyle.plr in the game folder) in the mouse-look mode that F5
+		/// turns on: the mouse turns the player, the jump key lifts it off the floor and it lands
+		/// again, the slide key carries it through the adjoin into the second sector (where the
+		/// level cog's "entered" prints, lights the sector and plays a positioned sound, and the
+		/// sector's own sound starts), onto the item (picked up) and against the far wall. The
+		/// cog's startup timer fires three times. Shutting the level down stops the sounds.
+		/// </summary>
+		[Fact]
+		public void PlayerWalksThroughTheAdjoinIntoTheCogsSectorAndPicksUpTheItem()
+		{
+			string data = WriteData();
+			// bind function key flags: SLIDE (2) on D, JUMP (4) on Space, FORWARD (0) on W
+			TestData.WriteFile(dir, "player\\kyle\\kyle.plr", System.Text.Encoding.ASCII.GetBytes(
+				"version 1\nbind 2 32 0x2\nbind 4 57 0x2\nbind 0 17 0x2\nend\n"));
+			var files = Directory.GetFiles(data, "*", SearchOption.AllDirectories)
+				.Select(f => (f.Substring(data.Length + 1).Replace('/', '\\'), File.ReadAllBytes(f))).ToArray();
+			string gob = Path.Combine(dir, "test.gob");
+			TestData.WriteGob(gob, true, files);
+			Directory.Delete(data, true);
+			Start("-path", gob, "-jkl", "test.jkl");
+
+			JKL level = Game.Level;
+			Actor player = Game.LocalPlayer;
+			COG cog = level.COGs[0];
+			Thing item = level.Things[2];
+			Assert.Same(level.Things[0], player);
+			Assert.Same(level.Sectors[0], player.Sector);
+			Frame();
+			Frame();
+			Assert.Same(level.Surfaces[0], player.AttachedTo);
+
+			// F5 turns on mouse look; a mouse movement to the right turns the player right.
+			WorldRenderer wr = form.worldRenderer1;
+			wr.Focus();
+			typeof(WorldRenderer).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+				.Invoke(wr, new object[] { new KeyEventArgs(Keys.F5) });
+			Assert.True(wr.FPSMouse);
+			double yaw = player.Orientation.yaw;
+			Cursor.Position = wr.CapMouseTarget + new Size(100, 0);
+			FramesUntil(() => player.Orientation.yaw != yaw, 20);
+			Assert.Equal(yaw - 10, player.Orientation.yaw, 3);
+			player.SetAimYaw(0);
+
+			// Jump and land.
+			Input.KeyEvent(Input.JKKey.DIK_SPACE, true);
+			Frame();
+			Input.KeyEvent(Input.JKKey.DIK_SPACE, false);
+			Assert.True(FramesUntil(() => player.Position.z > 0.1, 20) < 20, "no jump");
+			Assert.Null(player.AttachedTo);
+			Assert.True(FramesUntil(() => player.AttachedTo != null, 60) < 60, "did not land");
+			Assert.Same(level.Surfaces[0], player.AttachedTo);
+			Assert.Equal(0.07, player.Position.z, 2);
+
+			// Slide right (+x) through the adjoin at x = 2, over the item at x = 3, to the wall.
+			Assert.Equal(0, cog.GetIdentifierSymbol("entries").Value.AsInt);
+			Input.KeyEvent(Input.JKKey.DIK_D, true);
+			int frames = FramesUntil(() => player.Sector == level.Sectors[1], 300);
+			Assert.Same(level.Sectors[1], player.Sector);
+			Frame();
+			Assert.Equal(1, cog.GetIdentifierSymbol("entries").Value.AsInt);
+			Assert.Contains(wr.HUDMessages, m => m.Message.Contains("Entered the second room"));
+			Assert.Equal(1.0, level.Sectors[1].ExtraLight, 6);
+			Audio.Channel cogSound = Audio.GetChannelById(cog.GetIdentifierSymbol("chan").Value.AsInt);
+			Assert.True(cogSound != null && cogSound.IsPlaying, "the cog's sound does not play");
+			Vec3 at, velocity;
+			cogSound.GetPosition(out at, out velocity);
+			Assert.Equal(new Vec3(3, 1, 0.5), at);
+
+			Assert.True(FramesUntil(() => item.Destroyed, 300) < 300, "the item was not picked up");
+			FramesUntil(() => false, 40);
+			Input.KeyEvent(Input.JKKey.DIK_D, false);
+			// the +x wall at x = 4 stops the player one move size short of it
+			Assert.InRange(player.Position.x, 3.9, 4.0 - 0.06);
+			Assert.Same(level.Sectors[1], player.Sector);
+			Assert.Same(level.Surfaces[6], player.AttachedTo);
+
+			// the startup timer: fired, re-armed, fired again until ticks is 3, then no more
+			FramesUntil(() => level.TotalTime > 2.0, 400);
+			Assert.Equal(3, cog.GetIdentifierSymbol("ticks").Value.AsInt);
+
+			Audio.Channel sectorSound = (Audio.Channel)typeof(WorldRenderer).GetField("lastSectorSound", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(wr);
+			Assert.True(sectorSound != null && sectorSound.IsPlaying, "the sector's sound does not play");
+			Assert.Equal("hum.wav", sectorSound.Sound.Name);
+
+			Get<Button>("shutdownlevelbutton").PerformClick();
+			Frame();
+			Assert.Null(Game.Level);
+			Assert.False(sectorSound.IsPlaying);
+			Assert.True(frames > 5);
+		}
+
+		/// <summary>
+		/// A frame of the level rendered through the program's renderer into an off-screen
+		/// framebuffer: the middle shows the wall's material colour through the colormap at full
+		/// light; the half-lit second sector shows it at half until the cog's sector light raises
+		/// it; a thing with a model and an explosion's sprite in front of the wall are drawn.
+		/// </summary>
+		[Fact]
+		public void RenderedFrameShowsTheWallsMaterialColourLitAndTheThingsInFront()
+		{
+			string data = WriteData();
+			Start("-path", data);
+			JKL level = Game.Level;
+			Frame();
+			Frame();
+			WorldRenderer wr = Game.WorldRenderer;
+			Color wall = TestData.PaletteColor(40);
+			Func<Vec3, Orient, Color> middle = (pos, ori) =>
+			{
+				Camera cam = new Camera(pos, ori, 64, 48, 70, 0.01, 1000.0);
+				using (Bitmap b = wr.RenderWorldBitmap(1, null, cam, level.GetSectorByPoint(pos, 0), 0.05, 0.05))
+					return b.GetPixel(32, 24);
+			};
+			Action<Color, Color, int> near = (expected, actual, tolerance) =>
+				Assert.True(Math.Abs(expected.R - actual.R) <= tolerance && Math.Abs(expected.G - actual.G) <= tolerance && Math.Abs(expected.B - actual.B) <= tolerance,
+					"expected " + expected + ", got " + actual);
+
+			// from the first sector's middle towards its +y wall
+			Vec3 eye = new Vec3(1, 1, 0.5);
+			Color c = middle(eye, Orient.Zero);
+			near(wall, c, 1);
+
+			// through the adjoin into the second sector, at its +x wall: half light until the cog
+			// raises the sector's light
+			Orient east = new Orient(0, -90, 0);
+			near(Color.FromArgb(wall.R / 2, wall.G / 2, wall.B / 2), middle(eye, east), 2);
+			level.Sectors[1].SetLight(1.0, 0);
+			near(wall, middle(eye, east), 1);
+
+			// a thing with a model in front of the wall
+			Thing crate = Thing.Create(null, level, 0, new Vec3(1, 1.5, 0.5), Orient.Zero, "crate", wr.renderer);
+			Assert.NotNull(crate.Model);
+			Frame();
+			c = middle(eye, Orient.Zero);
+			Assert.True(c.R > c.G && c.R > c.B, "the crate is not drawn: " + c);
+			crate.Destroy();
+
+			// an explosion's sprite adds its material's colour
+			Thing boom = Thing.Create(null, level, 0, new Vec3(1, 1.5, 0.5), Orient.Zero, "+boom", wr.renderer);
+			Assert.NotNull(boom.Sprite);
+			Frame();
+			c = middle(eye, Orient.Zero);
+			Assert.True(c.R > wall.R + 50, "the sprite is not drawn: " + c);
+		}
+	}
+}
