@@ -610,7 +610,8 @@ namespace Valvilio {
 
 			this.mouseInverted = Valvilio.Properties.Settings.Default.MouseInverted;
 			this.allowCutscenes = Valvilio.Properties.Settings.Default.AllowCutscenes;
-			Audio.AllowMusic = Valvilio.Properties.Settings.Default.AllowMusic;
+			// -nomusic has already turned music off (Program.Main); the setting does not turn it back on.
+			Audio.AllowMusic = Audio.AllowMusic && Valvilio.Properties.Settings.Default.AllowMusic;
 			this.vsync = Valvilio.Properties.Settings.Default.VSync;
 			this.isHintBubbles = Valvilio.Properties.Settings.Default.HintBubbles;
 			this.isTutorial = Valvilio.Properties.Settings.Default.Tutorial;

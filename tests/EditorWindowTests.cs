@@ -229,6 +229,18 @@ namespace Valvilio.Tests
 					"{0}@{1} {2:0.###},{3:0.###},{4:0.###}", t.name, t.sec == null ? -1 : t.sec.num, t.pos.x, t.pos.y, t.pos.z)));
 		}
 
+		[Fact]
+		public void MenuShortcutKeysOnTheMapReachTheirMenuItems()
+		{
+			OpenEditor();
+			// F3 (File > Test in Valvilio), as the editor's loop gets it on the map: a level never
+			// saved is not run.
+			Control map = ned.Controls.Find("renderControl1", true).Single();
+			Message key = Message.Create(map.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.F3, IntPtr.Zero);
+			Assert.True(Application.FilterMessage(ref key));
+			Assert.Equal("Project was never saved", ned.PMsg.Text);
+		}
+
 		static void AssertFacesIn(JKSector sec)
 		{
 			Vec3 c = Utils.FindCenter(sec);
