@@ -331,8 +331,9 @@ namespace Valvilio
                 }
             }
 
+            // The call has already run here; only the other peers run the copy.
             if (replicate)
-                Net.Broadcast(new Net.MsgSyscall(Net.LocalPeer, sc));
+                Net.Broadcast(new Net.MsgSyscall(Net.LocalPeer, sc), false);
 
             while (_RecentSyscalls.Count >= 100)
                 _RecentSyscalls.RemoveAt(0);

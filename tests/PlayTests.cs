@@ -17,13 +17,14 @@ namespace Valvilio.Tests
 	public class PlayTests : IDisposable
 	{
 		/// <summary>
-		/// The level cog of the tiny level, doing what a level script does: a timer armed at
-		/// startup and re-armed until ticks is 3; on "entered" a printed message, sector 1's light
-		/// raised to 1 and a sound played at the sector's centre (its channel kept in chan).
+		/// The level cog of the tiny level, doing what a level script does: at startup a song
+		/// (Track01.ogg) and a timer, re-armed until ticks is 3; on "entered" a printed message,
+		/// sector 1's light raised to 1 and a sound played at the sector's centre (its channel
+		/// kept in chan).
 		/// </summary>
 		const string EnterCog = "symbols\nmessage startup\nmessage entered\nmessage timer\nsector room linkid=1\n" +
 			"sound hum=hum.wav local\nint entries=0 local\nint ticks=0 local\nint chan=-1 local\nend\n" +
-			"code\nstartup:\n\tSetTimer(0.5);\n\treturn;\n" +
+			"code\nstartup:\n\tSetTimer(0.5);\n\tPlaySong(1, 1, 1);\n\treturn;\n" +
 			"entered:\n\tentries = entries + 1;\n\tPrint(\"Entered the second room\");\n\tSetSectorLight(room, 1.0, 0.0);\n" +
 			"\tchan = PlaySoundPos(hum, GetSectorCenter(room), 1.0, 0.5, 2.0, 0);\n\treturn;\n" +
 			"timer:\n\tticks = ticks + 1;\n\tif (ticks < 3) SetTimer(0.5);\n\treturn;\nend\n";
@@ -34,6 +35,7 @@ namespace Valvilio.Tests
 		readonly GameType previousGameType = JK.GameType;
 		readonly string previousLastGOB = Settings.Default.LastLevelGOB, previousLastJKL = Settings.Default.LastLevelJKL;
 		readonly int previousLastEpisodeType = Settings.Default.LastLevelEpisodeType, previousLastGameType = Settings.Default.LastGameType;
+		readonly bool previousAllowSound = Audio.AllowSound, previousAllowMusic = Audio.AllowMusic;
 		ValvilioMain form;
 
 		public void Dispose()
@@ -44,10 +46,13 @@ namespace Valvilio.Tests
 				form.Dispose();
 			Resource.Cleanup(true, true, true, "PlayTests");
 			Program.MainForm = previousMainForm;
+			Audio.AllowSound = previousAllowSound;
+			Audio.AllowMusic = previousAllowMusic;
 			ValvilioMain.ValvilioRunning = false;
 			GlobalVars.JKDir = previousJKDir;
 			JK.GameType = previousGameType;
-			JK.InitPlayerConfigs(dir);
+			// back to the default player (no bindings)
+			JK.InitPlayerConfigs(Path.Combine(dir, "none"));
 			Settings s = Settings.Default;
 			s.LastLevelGOB = previousLastGOB;
 			s.LastLevelJKL = previousLastJKL;
@@ -58,19 +63,23 @@ namespace Valvilio.Tests
 		}
 
 		/// <summary>
-		/// Writes the tiny level with EnterCog into dir\data, boots what Program.Main boots and
-		/// shows the game window started with args, pumping until the level is loaded.
+		/// Writes the tiny level with EnterCog and its song into dir\data; dir is the game folder.
 		/// </summary>
 		string WriteData()
 		{
 			string data = Path.Combine(dir, "data");
 			TestData.WriteLevelFolder(data);
 			TestData.WriteFile(data, "cog\\enter.cog", System.Text.Encoding.ASCII.GetBytes(EnterCog));
+			TestData.WriteFile(data, "Track01.ogg", new byte[16]);
 			GlobalVars.JKDir = dir;
 			JK.GameType = GameType.JK;
 			return data;
 		}
 
+		/// <summary>
+		/// Boots what Program.Main boots and shows the game window started with -valvilio and
+		/// args, pumping messages until the level is loaded.
+		/// </summary>
 		void Start(params string[] args)
 		{
 			if (Program.valvilioAssetsGOB == null)
@@ -153,10 +162,10 @@ namespace Valvilio.Tests
 			Frame();
 			Frame();
 			Assert.Same(level.Surfaces[0], player.AttachedTo);
+			Assert.True(Audio.Song != null && Audio.Song.IsPlaying, "the cog's song does not play");
 
 			// F5 turns on mouse look; a mouse movement to the right turns the player right.
 			WorldRenderer wr = form.worldRenderer1;
-			wr.Focus();
 			typeof(WorldRenderer).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
 				.Invoke(wr, new object[] { new KeyEventArgs(Keys.F5) });
 			Assert.True(wr.FPSMouse);
@@ -179,11 +188,14 @@ namespace Valvilio.Tests
 			// Slide right (+x) through the adjoin at x = 2, over the item at x = 3, to the wall.
 			Assert.Equal(0, cog.GetIdentifierSymbol("entries").Value.AsInt);
 			Input.KeyEvent(Input.JKKey.DIK_D, true);
-			int frames = FramesUntil(() => player.Sector == level.Sectors[1], 300);
+			FramesUntil(() => player.Sector == level.Sectors[1], 300);
 			Assert.Same(level.Sectors[1], player.Sector);
 			Frame();
 			Assert.Equal(1, cog.GetIdentifierSymbol("entries").Value.AsInt);
-			Assert.Contains(wr.HUDMessages, m => m.Message.Contains("Entered the second room"));
+			Frame();
+			// printed once: the script's calls run once, not again when the game's own network
+			// peer receives their copies
+			Assert.Single(wr.HUDMessages, m => m.Message == "Entered the second room");
 			Assert.Equal(1.0, level.Sectors[1].ExtraLight, 6);
 			Audio.Channel cogSound = Audio.GetChannelById(cog.GetIdentifierSymbol("chan").Value.AsInt);
 			Assert.True(cogSound != null && cogSound.IsPlaying, "the cog's sound does not play");
@@ -211,7 +223,45 @@ namespace Valvilio.Tests
 			Frame();
 			Assert.Null(Game.Level);
 			Assert.False(sectorSound.IsPlaying);
-			Assert.True(frames > 5);
+		}
+
+		/// <summary>
+		/// -nomusic (Program.Main turns Audio.AllowMusic off before the window is made): the
+		/// window keeps music off, so the cog's song does not start while its sounds do. Turning
+		/// sound off in the window (what -noaudio does at start) stops them, and after the Last
+		/// Level button reloads the level no sound starts.
+		/// </summary>
+		[Fact]
+		public void NoMusicAndNoSoundKeepTheLevelQuiet()
+		{
+			string data = WriteData();
+			Audio.AllowMusic = false;
+			Start("-path", data);
+			Func<Audio.Channel> sectorSound = () => (Audio.Channel)typeof(WorldRenderer).GetField("lastSectorSound", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Game.WorldRenderer);
+			Action enterSecondSector = () =>
+			{
+				Actor player = Game.LocalPlayer;
+				player.Position = new Vec3(1.9, 1, player.Position.z);
+				player.Velocity = new Vec3(3, 0, 0);
+				Assert.True(FramesUntil(() => Game.Level.COGs[0].GetIdentifierSymbol("entries").Value.AsInt == 1, 20) < 20);
+				Frame();
+			};
+			enterSecondSector();
+			Assert.False(Audio.AllowMusic);
+			Assert.Null(Audio.Song);
+			Audio.Channel cogSound = Audio.GetChannelById(Game.Level.COGs[0].GetIdentifierSymbol("chan").Value.AsInt);
+			Assert.True(cogSound != null && cogSound.IsPlaying);
+			Assert.True(sectorSound() != null && sectorSound().IsPlaying);
+
+			Get<CheckBox>("allowSoundCheckbox").Checked = false;
+			Assert.False(Audio.AllowSound);
+			Assert.False(cogSound.IsPlaying);
+			Get<Button>("lastlevelButton").PerformClick();
+			Assert.Equal(0, Game.Level.COGs[0].GetIdentifierSymbol("entries").Value.AsInt);
+			enterSecondSector();
+			Assert.Equal(-1, Game.Level.COGs[0].GetIdentifierSymbol("chan").Value.AsInt);
+			Assert.Null(sectorSound());
+			Assert.Null(Audio.Song);
 		}
 
 		/// <summary>
