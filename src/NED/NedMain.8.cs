@@ -747,43 +747,13 @@ public partial class NedMain : BaseForm {
 
 	/// <summary>Moves the current object and the selection by offset (the tools panel's Translate).</summary>
 	public void TranslateObject(Vec3 offset) {
-		switch (map_mode) {
-		case MapMode.Sector:
-			Undo.StartUndoRec("Translate sector(s)");
-			Utils.TranslateSectors(Level, scsel, Cur_SC, offset);
-			break;
-		case MapMode.Surface:
-			Undo.StartUndoRec("Translate surface(s)");
-			Utils.TranslateSurfaces(Level, sfsel, Cur_SC, Cur_SF, offset);
-			break;
-		case MapMode.Vertex:
-			Undo.StartUndoRec("Translate vertices");
-			Utils.TranslateVertices(Level, vxsel, Cur_SC, Cur_VX, offset);
-			break;
-		case MapMode.Edge:
-			Undo.StartUndoRec("Translate Edge(s)");
-			Utils.TranslateEdges(Level, edsel, Cur_SC, Cur_SF, Cur_ED, offset);
-			break;
-		case MapMode.Thing:
-			Undo.StartUndoRec("Translate thing(s)");
-			Utils.TranslateThings(Level, thsel, Cur_TH, offset, GlobalVars.MoveFrames);
-			break;
-		case MapMode.Frame:
-			Undo.StartUndoRec("Translate frame(s)");
-			Utils.TranslateFrames(Level, frsel, Cur_TH, Cur_FR, offset);
-			break;
-		case MapMode.Light:
-			Undo.StartUndoRec("Translate light(s)");
-			Utils.TranslateLights(Level, ltsel, Cur_LT, offset);
-			break;
-		case MapMode.Extra:
-			if (Cur_EX >= 0 && Cur_EX < ExtraObjs.Count) {
-				object o = ExtraObjs[Cur_EX];
-				if (o is Vertex) (o as Vertex).v += offset;
-				else if (o is ExtraLine) { (o as ExtraLine).v1 += offset; (o as ExtraLine).v2 += offset; }
-				FireOnExtraMove(o, false);
-			}
-			break;
+		if (map_mode != MapMode.Extra)
+			TranslateSelection(offset);
+		else if (Cur_EX >= 0 && Cur_EX < ExtraObjs.Count) {
+			object o = ExtraObjs[Cur_EX];
+			if (o is Vertex) (o as Vertex).v += offset;
+			else if (o is ExtraLine) { (o as ExtraLine).v1 += offset; (o as ExtraLine).v2 += offset; }
+			FireOnExtraMove(o, false);
 		}
 		UpdateItemEditor();
 		Invalidate();

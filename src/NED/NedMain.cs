@@ -317,7 +317,14 @@ public partial class NedMain : BaseForm
         {
             RaiseStep = -renderer.GridNormal * GlobalVars.PerpStep;
         }
+        TranslateSelection(RaiseStep);
+    }
 
+    /// <summary>
+    /// Moves the current object and the selection of the map mode by RaiseStep, in one undo record.
+    /// </summary>
+    void TranslateSelection(Vec3 RaiseStep)
+    {
         switch (map_mode)
         {
             case MapMode.Sector:
