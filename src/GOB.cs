@@ -13,8 +13,8 @@ namespace Valvilio
     /// "mat\wall.mat"; lookups ignore case and accept '/' as well. A missing file gives an empty
     /// archive instead of an exception, since Program opens assets.gob whether or not it exists; a
     /// file that is present but is not a GOB throws InvalidDataException.
-    /// The file is not kept open: each read opens it, and the index is read again if the file's
-    /// size or time stamp changed since the last read.
+    /// The index is read once, when the archive is made; the file is not kept open: each read
+    /// opens it.
     /// </summary>
     public partial class GOB : IDisposable, IEnumerable<string>
     {
@@ -51,14 +51,11 @@ namespace Valvilio
         /// </summary>
         public static readonly Encoding NameEncoding = Encoding.GetEncoding(28591);
 
-        // Replaced as a whole when the index is read, never changed in place, so an enumeration
-        // can go on while the archive is read again.
+        // Replaced as a whole, never changed in place, so an enumeration can go on while the
+        // archive is disposed.
         string[] names = new string[0];
         Dictionary<string, IndexEntry> entries = new Dictionary<string, IndexEntry>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> byFileName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        long indexedSize = -1;
-        DateTime indexedTime;
-        bool disposed;
         readonly object sync = new object();
 
         /// <summary>
@@ -101,7 +98,6 @@ namespace Valvilio
                 return null;
             lock (sync)
             {
-                Refresh();
                 string inner;
                 return byFileName.TryGetValue(fileName, out inner) ? inner : null;
             }
@@ -131,14 +127,13 @@ namespace Valvilio
 
         /// <summary>
         /// Enumerates the inner paths in index order, each name once. The enumeration runs over
-        /// the index as it was when it began, even if the archive is read again meanwhile.
+        /// the index as it was when it began, even if the archive is disposed meanwhile.
         /// </summary>
         public IEnumerator<string> GetEnumerator()
         {
             string[] snapshot;
             lock (sync)
             {
-                Refresh();
                 snapshot = names;
             }
             return ((IEnumerable<string>)snapshot).GetEnumerator();
@@ -152,10 +147,7 @@ namespace Valvilio
         public void Dispose()
         {
             lock (sync)
-            {
-                disposed = true;
                 ClearIndex();
-            }
         }
 
         /// <summary>
@@ -351,7 +343,6 @@ namespace Valvilio
                 return null;
             lock (sync)
             {
-                Refresh();
                 IndexEntry e;
                 if (!entries.TryGetValue(NormalizeName(name), out e))
                     return null;
@@ -390,40 +381,6 @@ namespace Valvilio
             return new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         }
 
-        /// <summary>
-        /// Reads the index again when the file changed on disk since the last read. A file that
-        /// became unreadable or invalid leaves the archive empty.
-        /// </summary>
-        void Refresh()
-        {
-            if (disposed || string.IsNullOrEmpty(path))
-                return;
-            FileInfo fi = new FileInfo(path);
-            if (!fi.Exists)
-            {
-                if (indexedSize != -1)
-                {
-                    ClearIndex();
-                    indexedSize = -1;
-                }
-                return;
-            }
-            if (fi.Length == indexedSize && fi.LastWriteTimeUtc == indexedTime)
-                return;
-            try
-            {
-                ReadIndexFromFile();
-            }
-            catch (Exception e)
-            {
-                Log.Warning("GOB " + path + " could not be read again: " + e.Message);
-                ClearIndex();
-                // Remembered so the broken file is not read again on every access.
-                indexedSize = fi.Length;
-                indexedTime = fi.LastWriteTimeUtc;
-            }
-        }
-
         void ClearIndex()
         {
             names = new string[0];
@@ -434,11 +391,9 @@ namespace Valvilio
         void ReadIndexFromFile()
         {
             ClearIndex();
-            indexedSize = -1;
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 return;
 
-            FileInfo fi = new FileInfo(path);
             List<IndexEntry> list;
             bool newForm;
             using (FileStream fs = OpenShared(path))
@@ -460,8 +415,6 @@ namespace Valvilio
                 entries[e.Name] = e;
             }
             names = order.ToArray();
-            indexedSize = fi.Length;
-            indexedTime = fi.LastWriteTimeUtc;
         }
     }
 }
