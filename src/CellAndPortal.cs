@@ -33,9 +33,19 @@ namespace Valvilio
 		readonly JKL jkl;
 
 		/// <summary>
-		/// The clipped portal polygons of the last Solve, with the depth each was passed at.
+		/// Why RenderDebug outlines a portal: the flood passed it, or dropped it because it faces
+		/// away, because the view narrowed by the portals before it clips it away, or because the
+		/// camera's own frustum does.
 		/// </summary>
-		readonly List<KeyValuePair<int, Poly3>> solvedPortals = new List<KeyValuePair<int, Poly3>>();
+		public enum PortalKind { Accepted, RejectedNormal, RejectedViewClip, RejectedFrustum }
+
+		/// <summary>
+		/// The portals of the last Solve with the depth each was met at: passed ones clipped,
+		/// dropped ones whole.
+		/// </summary>
+		readonly List<(int depth, Poly3 polygon, PortalKind kind)> solvedPortals = new List<(int, Poly3, PortalKind)>();
+
+		List<Plane3> frustum;
 
 		readonly Dictionary<Sector, int> expansions = new Dictionary<Sector, int>();
 
@@ -64,10 +74,10 @@ namespace Valvilio
 			}
 			else
 			{
-				var planes = new List<Plane3> { camera.LeftPlane, camera.RightPlane, camera.TopPlane, camera.BottomPlane };
+				frustum = new List<Plane3> { camera.LeftPlane, camera.RightPlane, camera.TopPlane, camera.BottomPlane };
 				var path = new HashSet<Sector> { start };
 				var visible = new HashSet<Sector>();
-				Flood(start, planes, 0, path, visible);
+				Flood(start, frustum, 0, path, visible);
 			}
 
 			foreach (var sector in VisibleSectors)
@@ -97,7 +107,10 @@ namespace Valvilio
 				// when it is on the normal's side.
 				double side = (camera.Position - portal.Vertex) * portal.Normal;
 				if (side < -PortalPlaneEpsilon)
+				{
+					solvedPortals.Add((depth, portal.Polygon, PortalKind.RejectedNormal));
 					continue;
+				}
 
 				List<Plane3> nextPlanes;
 				Poly3 clipped = portal.Polygon;
@@ -107,22 +120,32 @@ namespace Valvilio
 				}
 				else
 				{
-					foreach (var plane in planes)
-					{
-						clipped = plane.Clip(clipped);
-						if (clipped.Count < 3)
-							break;
-					}
+					clipped = Clip(clipped, planes);
 					if (clipped.Count < 3)
+					{
+						bool outsideFrustum = Clip(portal.Polygon, frustum).Count < 3;
+						solvedPortals.Add((depth, portal.Polygon, outsideFrustum ? PortalKind.RejectedFrustum : PortalKind.RejectedViewClip));
 						continue;
+					}
 					nextPlanes = PlanesThrough(clipped);
 				}
-				solvedPortals.Add(new KeyValuePair<int, Poly3>(depth, clipped));
+				solvedPortals.Add((depth, clipped, PortalKind.Accepted));
 
 				path.Add(next);
 				Flood(next, nextPlanes, depth + 1, path, visible);
 				path.Remove(next);
 			}
+		}
+
+		static Poly3 Clip(Poly3 polygon, List<Plane3> planes)
+		{
+			foreach (var plane in planes)
+			{
+				polygon = plane.Clip(polygon);
+				if (polygon.Count < 3)
+					break;
+			}
+			return polygon;
 		}
 
 		/// <summary>
@@ -147,16 +170,21 @@ namespace Valvilio
 		}
 
 		/// <summary>
-		/// Outlines the portals of the last Solve that were passed at depths start to end.
+		/// Outlines the portals of the last Solve met at depths start to end, of the kinds whose
+		/// Adjoins box is checked on the Cell &amp; Portal tab: passed ones shaded by depth, dropped
+		/// ones grey (facing away), yellow (view clip) or blue (frustum).
 		/// </summary>
 		public void RenderDebug(Camera cam, Renderer r, int start, int end)
 		{
+			ValvilioMain f = Program.MainForm;
+			bool[] shown = { f.adjoinAccepted.Checked, f.adjoinRejectedNormal.Checked, f.adjoinRejectedViewClip.Checked, f.adjoinRejectedFrustum.Checked };
+			Color4[] rejected = { new Color4(0.6, 0.6, 0.6, 0.8), Color4.yellow(0.8), Color4.blue(0.8) };
 			foreach (var portal in solvedPortals)
 			{
-				if (portal.Key < start || portal.Key > end)
+				if (portal.depth < start || portal.depth > end || !shown[(int)portal.kind])
 					continue;
-				double shade = 1.0 - Math.Min(portal.Key, 8) / 10.0;
-				r.DebugDrawPolygon(portal.Value, new Color4(shade, 1.0 - shade, 0.2, 0.8));
+				double shade = 1.0 - Math.Min(portal.depth, 8) / 10.0;
+				r.DebugDrawPolygon(portal.polygon, portal.kind == PortalKind.Accepted ? new Color4(shade, 1.0 - shade, 0.2, 0.8) : rejected[(int)portal.kind - 1]);
 			}
 		}
 	}

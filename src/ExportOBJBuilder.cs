@@ -86,11 +86,15 @@ namespace Valvilio
 		public void MultMatrix(Mat4 m) { current = m * current; }
 
 		/// <summary>
-		/// Adds one polygon. A texture vertex of Vec2.Infinity (none) is written as (0,0).
+		/// Adds one polygon. Texture vertices are in texels and are written as the renderer's UVs:
+		/// divided by the material's size, at most 256 a side (IJIF's pass as they are). A texture
+		/// vertex of Vec2.Infinity (none) is written as (0,0).
 		/// </summary>
 		public void AddPolygon(List<Vec3> verts, List<Vec3> normals, List<Vec2> uvs, bool isLevel, string objectName, string groupName, string materialName, string colormapName, int cel, double alpha)
 		{
 			Mat4 inv = current.Inverse;
+			Material mat = string.IsNullOrEmpty(materialName) ? null : Resource.GetMaterial(materialName);
+			Vec2 divby = mat == null || JK.GameType == GameType.IJIF ? Vec2.One : new Vec2(Math.Min(mat.Width, 256), Math.Min(mat.Height, 256));
 			PolyEntry p = new PolyEntry
 			{
 				PolyVerts = new int[verts.Count], PolyTex = new int[verts.Count], PolyNorms = new int[verts.Count],
@@ -104,7 +108,7 @@ namespace Valvilio
 				n = new Vec3(n.x * inv._11 + n.y * inv._12 + n.z * inv._13, n.x * inv._21 + n.y * inv._22 + n.z * inv._23, n.x * inv._31 + n.y * inv._32 + n.z * inv._33);
 				if (n.Magnitude > 0)
 					n = n / n.Magnitude;
-				Vec2 t = i < uvs.Count && uvs[i] != Vec2.Infinity ? uvs[i] : new Vec2(0.0, 0.0);
+				Vec2 t = i < uvs.Count && uvs[i] != Vec2.Infinity ? uvs[i].DivComps(divby) : new Vec2(0.0, 0.0);
 				p.PolyVerts[i] = vertices.Add(v, v.x, v.y, v.z);
 				p.PolyNorms[i] = this.normals.Add(n, n.x, n.y, n.z);
 				p.PolyTex[i] = texVertices.Add(t, t.x, t.y);

@@ -4,8 +4,9 @@ using System.IO;
 namespace Valvilio
 {
 	/// <summary>
-	/// Thread-safe log. Each line goes to the console and to valvilio_&lt;date&gt;_&lt;time&gt;_&lt;pid&gt;.log
-	/// next to the executable (opened on the first write; Program.CleanupLogFiles deletes old ones).
+	/// Thread-safe log. Each line goes to the console, to valvilio_&lt;date&gt;_&lt;time&gt;_&lt;pid&gt;.log
+	/// next to the executable (opened on the first write; Program.CleanupLogFiles deletes old ones)
+	/// and to the game window's log list.
 	/// Messages below LogLevel are dropped.
 	/// </summary>
 	public static class Log
@@ -52,6 +53,22 @@ namespace Valvilio
 					try { writer.WriteLine(line); } catch { }
 				}
 			}
+			ToLogList(line);
+		}
+
+		/// <summary>
+		/// Adds the line to the game window's log list (Main tab), on the window's own thread.
+		/// </summary>
+		static void ToLogList(string line)
+		{
+			System.Windows.Forms.ListBox list = Program.MainForm?.loglist;
+			if (list == null || list.IsDisposed || !list.IsHandleCreated)
+				return;
+			try
+			{
+				list.BeginInvoke((Action)delegate { list.Items.Add(line); });
+			}
+			catch (InvalidOperationException) { }
 		}
 	}
 }

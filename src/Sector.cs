@@ -83,11 +83,34 @@ namespace Valvilio
         public JKL jkl { get { return Game.Level == null ? null : Game.Level; } }
         public int ID { get { return jkl.Sectors.IndexOf(this); } }
         public Flex Flex { get { return Flex.From(this); } }
+        /// <summary>
+        /// The state cogs change while the level runs: flags, thrust, tint, extra light and a light
+        /// fade under way. Field order must match SerializeFrom.
+        /// </summary>
         public void SerializeTo(ZipUtil zip)
         {
+            zip.WriteUInt((uint)_Flags);
+            zip.WriteVec3(Thrust);
+            zip.WriteColor4(Tint);
+            zip.WriteDouble(ExtraLight);
+            zip.WriteDouble(StartLight);
+            zip.WriteDouble(TargetLight);
+            zip.WriteDouble(TargetLightTimer);
+            zip.WriteDouble(TargetLightDuration);
         }
+        /// <summary>
+        /// The flags are set without the adjoin side effects: the adjoins restore their own flags.
+        /// </summary>
         public void SerializeFrom(ZipUtil zip)
         {
+            _AssignFlags((Flag)zip.ReadUInt());
+            Thrust = zip.ReadVec3();
+            Tint = zip.ReadColor4();
+            ExtraLight = zip.ReadDouble();
+            StartLight = zip.ReadDouble();
+            TargetLight = zip.ReadDouble();
+            TargetLightTimer = zip.ReadDouble();
+            TargetLightDuration = zip.ReadDouble();
         }
         public static implicit operator Flex(Sector s)
         {

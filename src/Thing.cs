@@ -2818,7 +2818,8 @@ namespace Valvilio
 			Model.RenderNodeL33tHax(r, true, Model.DummyNode, ModelState, Color4.orange(), lod, GetHierarchyNodeMatrices(), amputatedJoints, IsDKGiblet, track.ModelNodeId, true);
 			r.PopModelMatrix();
 
-			if (!Program.MainForm.animatorFramePreview.Checked)
+			// A track without a model node (Markers) has no node to preview.
+			if (!Program.MainForm.animatorFramePreview.Checked || track.ModelNodeId < 0)
 				return;
 
 			// preview the selected node at every snapped time in the workspace
@@ -3632,6 +3633,8 @@ namespace Valvilio
 		/// </summary>
 		public virtual void _SerializeFrom(ZipUtil zip, bool frameRecord)
 		{
+			// The restored pose needs its joint matrices built again.
+			puppetDirty = true;
 			this.Position = zip.ReadVec3Float();
 			this.Velocity = zip.ReadVec3Float();
 			this.Orientation = zip.ReadOrientFloat();

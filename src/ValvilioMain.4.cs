@@ -469,12 +469,13 @@ namespace Valvilio
 		}
 
 		/// <summary>
-		/// Cached textures are dropped so they are rebuilt with the new filtering setting.
+		/// Cached textures are dropped so they are rebuilt with the new filtering setting; the
+		/// world renderer also drops the models' buffers that name the old textures.
 		/// </summary>
 		private void textureSettingChanged(object sender, EventArgs e)
 		{
-			if (Game.Renderer != null)
-				Game.Renderer.DeleteAllTextures();
+			if (Game.WorldRenderer != null)
+				Game.WorldRenderer.DeleteAllTextures();
 		}
 
 		private void gpuMipmaps_CheckedChanged(object sender, EventArgs e)

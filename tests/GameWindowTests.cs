@@ -293,10 +293,12 @@ namespace Valvilio.Tests
 		/// <summary>
 		/// Export OBJ writes name/name.obj (and its .mtl and Blender script) for the loaded level:
 		/// one vertex line per distinct level vertex the drawn surfaces use and one face line per
-		/// drawn surface (the adjoin pair has no geometry; the things have no model).
+		/// drawn surface (the adjoin pair has no geometry; the things have no model) and per face
+		/// of a crate's model; texture coordinates are the renderer's, texels over the texture
+		/// size (level: 64 / 8, model: 8 / 8).
 		/// </summary>
 		[Fact]
-		public void ObjExportWritesTheLevelsVerticesAndFaces()
+		public void ObjExportWritesTheLevelsAndModelsVerticesFacesAndUVs()
 		{
 			WriteGameFolder();
 			ValvilioMain form = NewForm();
@@ -307,6 +309,7 @@ namespace Valvilio.Tests
 			int vertices = drawn.SelectMany(s => s.Vertices.Select(v => v.VertexId)).Distinct().Count();
 			Assert.Equal(10, drawn.Count);
 			Assert.Equal(12, vertices);
+			Thing.Create(null, level, 0, new Vec3(1, 1.5, 0.5), Orient.Zero, "crate", form.worldRenderer1.renderer);
 
 			string target = Path.Combine(dir, "out", "level.prj");
 			Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -316,8 +319,10 @@ namespace Valvilio.Tests
 			string obj = Path.Combine(dir, "out", "level", "level.obj");
 			Assert.True(File.Exists(obj), "no " + obj);
 			string[] lines = File.ReadAllLines(obj);
-			Assert.Equal(vertices, lines.Count(l => l.StartsWith("v ")));
-			Assert.Equal(drawn.Count, lines.Count(l => l.StartsWith("f ")));
+			Assert.Equal(vertices + 8, lines.Count(l => l.StartsWith("v ")));
+			Assert.Equal(drawn.Count + 6, lines.Count(l => l.StartsWith("f ")));
+			IEnumerable<double> uv = lines.Where(l => l.StartsWith("vt ")).SelectMany(l => l.Split(' ').Skip(1).Select(n => double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)));
+			Assert.Equal(new[] { 0.0, 1.0, 8.0 }, uv.Distinct().OrderBy(n => n));
 			Assert.All(lines.Where(l => l.StartsWith("f ")), l => Assert.Equal(5, l.Split(' ').Length));
 			Assert.True(File.Exists(Path.Combine(dir, "out", "level", "level.mtl")));
 		}

@@ -40,6 +40,7 @@ namespace Valvilio.Tests
 
 		public void Dispose()
 		{
+			Game.ClearRecording();
 			if (Game.WorldRenderer != null)
 				Game.WorldRenderer.Shutdown();
 			if (form != null)
@@ -262,6 +263,43 @@ namespace Valvilio.Tests
 			Assert.Equal(-1, Game.Level.COGs[0].GetIdentifierSymbol("chan").Value.AsInt);
 			Assert.Null(sectorSound());
 			Assert.Null(Audio.Song);
+		}
+
+		/// <summary>
+		/// A recording played back with the track bar puts each frame back as it was: a crate
+		/// moved while recording has its model (the node matrices the renderer draws it with)
+		/// where the crate was, and a sector light set during the recording (what the cog verb
+		/// SetSectorLight calls) is off again at frame 0 and on at the last frame.
+		/// </summary>
+		[Fact]
+		public void PlaybackRestoresEachFramesModelPlaceAndSectorLight()
+		{
+			Start("-path", WriteData());
+			JKL level = Game.Level;
+			Thing crate = Thing.Create(null, level, 0, new Vec3(1, 1.5, 0.5), Orient.Zero, "crate", form.worldRenderer1.renderer);
+			Get<TabControl>("tabControl1").SelectedTab = Get<TabPage>("tabEngine");
+			Button record = Get<Button>("recordButton");
+			TrackBar bar = Get<TrackBar>("recordTrackBar");
+			Func<Vec3> modelAt = () => Vec3.Zero.Transformed(crate.GetHierarchyNodeMatrices()[0]);
+			Frame();
+			record.PerformClick();
+			Frame();
+			crate.Position = new Vec3(1.5, 1.5, 0.5);
+			level.Sectors[1].SetLight(1.0, 0);
+			Frame();
+			Frame();
+			record.PerformClick();
+			Assert.True(Game.IsPlayingRecording);
+
+			bar.Value = 0;
+			Frame();
+			Assert.Equal(1.0, crate.Position.x, 5);
+			Assert.Equal(1.0, modelAt().x, 5);
+			Assert.Equal(0.0, level.Sectors[1].ExtraLight, 6);
+			bar.Value = bar.Maximum - 1;
+			Frame();
+			Assert.Equal(1.5, modelAt().x, 5);
+			Assert.Equal(1.0, level.Sectors[1].ExtraLight, 6);
 		}
 
 		/// <summary>
