@@ -195,6 +195,33 @@ namespace Valvilio.Tests
 		}
 
 		/// <summary>
+		/// The Main tab's log list shows the lines the log keeps, written from any thread; below
+		/// the log level chosen in its combo none are kept.
+		/// </summary>
+		[Fact]
+		public void LogListShowsTheKeptLinesFromAnyThread()
+		{
+			ValvilioMain form = NewForm();
+			Start(form);
+			ListBox list = Get<ListBox>(form, "loglist");
+			ComboBox level = Get<ComboBox>(form, "loglevelcombo");
+			try
+			{
+				System.Threading.Tasks.Task.Run(() => Log.Warning("from a worker")).Wait();
+				Pump(() => list.Items.Cast<string>().Any(l => l.EndsWith("[Warning] from a worker")), 5);
+				Assert.Contains(list.Items.Cast<string>(), l => l.EndsWith("[Warning] from a worker"));
+				level.SelectedIndex = (int)Log.Type.Error;
+				Log.Warning("below the level");
+				Pump(() => false, 1);
+				Assert.DoesNotContain(list.Items.Cast<string>(), l => l.EndsWith("below the level"));
+			}
+			finally
+			{
+				level.SelectedIndex = (int)Log.Type.Info;
+			}
+		}
+
+		/// <summary>
 		/// Open in NED starts the editor with the level the game has loaded, read straight from
 		/// its GOB ("archive&gt;inner path", the editor's container form), and shuts the level
 		/// down in the game.

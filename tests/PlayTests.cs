@@ -303,10 +303,30 @@ namespace Valvilio.Tests
 		}
 
 		/// <summary>
+		/// The Thing Animator on a chosen thing with Frame preview on: the frames render with the
+		/// Markers track (no model node) selected.
+		/// </summary>
+		[Fact]
+		public void AnimatorFramePreviewRendersWithTheMarkersTrackSelected()
+		{
+			Start("-path", WriteData());
+			Thing crate = Thing.Create(null, Game.Level, 0, new Vec3(1, 1.5, 0.5), Orient.Zero, "crate", form.worldRenderer1.renderer);
+			AnimTimeline timeline = form.animTimeline1;
+			timeline.Thing = crate;
+			timeline.Reset(crate.Model);
+			timeline.SelectedTrackIndex = timeline.Tracks.FindIndex(t => t.Name == "Markers");
+			form.animatorFramePreview.Checked = true;
+			Frame();
+			Frame();
+			Assert.Equal(-1, timeline.SelectedTrack.ModelNodeId);
+		}
+
+		/// <summary>
 		/// A frame of the level rendered through the program's renderer into an off-screen
 		/// framebuffer: the middle shows the wall's material colour through the colormap at full
 		/// light; the half-lit second sector shows it at half until the cog's sector light raises
-		/// it; a thing with a model and an explosion's sprite in front of the wall are drawn.
+		/// it; a thing with a model and an explosion's sprite in front of the wall are drawn, the
+		/// model still textured after a texture setting changes.
 		/// </summary>
 		[Fact]
 		public void RenderedFrameShowsTheWallsMaterialColourLitAndTheThingsInFront()
@@ -346,6 +366,10 @@ namespace Valvilio.Tests
 			Frame();
 			c = middle(eye, Orient.Zero);
 			Assert.True(c.R > c.G && c.R > c.B, "the crate is not drawn: " + c);
+			form.bilinearFiltering.Checked = false;
+			Frame();
+			c = middle(eye, Orient.Zero);
+			Assert.True(c.R > c.G && c.R > c.B, "the crate lost its texture: " + c);
 			crate.Destroy();
 
 			// an explosion's sprite adds its material's colour
