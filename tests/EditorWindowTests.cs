@@ -221,6 +221,25 @@ namespace Valvilio.Tests
 			}
 		}
 
+		/// <summary>
+		/// A level opened from its JKL keeps its own templates (none is in master.tpl) through Save
+		/// JKL: the game loads the saved file with the player and the things where they were.
+		/// </summary>
+		[Fact]
+		public void ALevelOpenedFromJklKeepsItsTemplatesWhenSavedForTheGame()
+		{
+			OpenEditor();
+			string path = TestData.WriteLevelFolder(dir);
+			ned.performopen(path);
+			Assert.True(ned.DoSaveJKL());
+			JKL game;
+			using (FileStream s = File.OpenRead(path))
+				game = new JKL("test.jkl", s, null, null, null);
+			Assert.IsType<Player>(game.Things[0]);
+			Assert.Equal(new[] { "walkplayer 1,1,0.07", "ball 1,1.5,0.6", "powerup 3,1,0.05" }, game.Things.Select(t => string.Format(System.Globalization.CultureInfo.InvariantCulture,
+				"{0} {1:0.###},{2:0.###},{3:0.###}", t.Template.Name, t.Position.x, t.Position.y, t.Position.z)));
+		}
+
 		/// <summary>Each sector's vertex and adjoin count, each thing's template, sector and place.</summary>
 		static string Describe(JKLevel level)
 		{

@@ -260,6 +260,8 @@ public partial class NedMain : BaseForm {
 			AskSaveAs = Utils.IsInContainer(fname);
 			// The project folder is set before the load, which finds the level's cogs there.
 			SetLevelName();
+			// The MOTS setting picks the template file first, so the level's own templates add to it.
+			Options.SetMOTS(GlobalVars.IsMOTS);
 			Level.LoadFromJKL(fname);
 
 			NewLevel = false;
@@ -274,7 +276,8 @@ public partial class NedMain : BaseForm {
 		}
 
 		// The MOTS setting follows the loaded level, so templates are chosen to match.
-		Options.SetMOTS(Level.mots);
+		if (ext != ".JKL")
+			Options.SetMOTS(Level.mots);
 
 		Level.JKLPostLoad();
 
