@@ -352,6 +352,36 @@ namespace Valvilio.Tests
 			Assert.Single(game.COGs);
 		}
 
+		/// <summary>
+		/// A wall extruded in the editor is an opening the game lets things through; unadjoined, it
+		/// stops them again.
+		/// </summary>
+		[Fact]
+		public void ExtrudedOpeningIsPassableInTheGameAndAWallAgainWhenUnadjoined()
+		{
+			JKLevel level = new JKLevel();
+			level.Clear();
+			JKSurface wall = AddBox(level, 0).surfaces[2];
+			level.SetDefaultHeader();
+			string path = Path.Combine(dir, "t.jkl");
+			Func<Surface> saved = () =>
+			{
+				level.SaveToJKL(path, false);
+				using (FileStream s = File.OpenRead(path))
+					return new JKL("t.jkl", s, null, null, null).Surfaces[2];
+			};
+			Utils.ExtrudeSurface(wall, 1);
+			Surface opening = saved();
+			Assert.True(opening.AdjoinId >= 0);
+			Assert.Equal(0u, (uint)(opening.Flags & Surface.Flag.Impassible));
+			Assert.Equal(Surface.GeoModeType.NotRendered, opening.GeoMode);
+			Assert.True(Utils.Unadjoin(wall));
+			Surface again = saved();
+			Assert.Equal(-1, again.AdjoinId);
+			Assert.Equal(Surface.Flag.Impassible, again.Flags & Surface.Flag.Impassible);
+			Assert.Equal(Surface.GeoModeType.Textured, again.GeoMode);
+		}
+
 		[Fact]
 		public void SavedModelLoadsInTheGamesModelAndBack()
 		{

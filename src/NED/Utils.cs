@@ -496,7 +496,7 @@ namespace Valvilio.NED
 			return false;
 		}
 
-		/// <summary>Adjoins a and b to each other; a new opening (open) loses its materials.</summary>
+		/// <summary>Adjoins a and b to each other; a new opening (open) loses its materials, lets things pass and is not drawn.</summary>
 		static void Link(JKSurface a, JKSurface b, bool open)
 		{
 			a.adjoin = b;
@@ -505,10 +505,14 @@ namespace Valvilio.NED
 			{
 				a.material = string.Empty;
 				b.material = string.Empty;
+				a.surfaceFlags &= ~Surface.Flag.Impassible;
+				b.surfaceFlags &= ~Surface.Flag.Impassible;
+				a.SetGeo("Link", Surface.GeoModeType.NotRendered);
+				b.SetGeo("Link", Surface.GeoModeType.NotRendered);
 			}
 		}
 
-		/// <summary>Ends the surface's adjoin on both sides; an opening that becomes a wall gets a material again.</summary>
+		/// <summary>Ends the surface's adjoin on both sides; an opening that becomes a wall is made a wall again (GiveMaterial).</summary>
 		static void Unlink(JKSurface surf)
 		{
 			JKSurface other = surf.adjoin;
@@ -521,9 +525,15 @@ namespace Valvilio.NED
 			}
 		}
 
-		/// <summary>A surface without material takes the first material of its sector's walls, else dflt.mat.</summary>
+		/// <summary>
+		/// An opening made a wall again stops things and is drawn; without material it takes the
+		/// first material of its sector's walls, else dflt.mat.
+		/// </summary>
 		static void GiveMaterial(JKSurface surf)
 		{
+			surf.surfaceFlags |= Surface.Flag.Impassible;
+			if (surf.geo == Surface.GeoModeType.NotRendered)
+				surf.SetGeo("GiveMaterial", Surface.GeoModeType.Textured);
 			if (!string.IsNullOrEmpty(surf.material))
 				return;
 			JKSurface wall = surf.sector.surfaces.FirstOrDefault(s => s.adjoin == null && !string.IsNullOrEmpty(s.material));
