@@ -422,6 +422,8 @@ namespace NED
             #region Simple Ctrl combos
             if (ModifierKeys == Keys.Control)
             {
+                if (e.KeyCode == Keys.Insert)
+                    StartStitch();
                 return;
             }
             #endregion Simple Ctrl combos
