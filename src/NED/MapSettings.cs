@@ -806,7 +806,7 @@ namespace Valvilio.NED
 		private void CBScaleStep_TextChanged( object sender, EventArgs e ) { CBValDouble( sender, ref GlobalVars.TXScaleStep, 1.0, 8.0 ); }
 		private void CBPerpStep_TextChanged( object sender, EventArgs e ) { CBValDouble( sender, ref GlobalVars.PerpStep, 0.0, 1.0 ); }
 		private void CB3DPStep_TextChanged( object sender, EventArgs e ) { CBValDouble( sender, ref GlobalVars.P3DStep, 0.001, 5.0 ); }
-		private void CBGridSize_TextChanged( object sender, EventArgs e ) { CBValDouble( sender, ref GlobalVars.GridMoveStep, 1, 100 ); }
+		private void CBGridSize_TextChanged( object sender, EventArgs e ) { CBValDouble( sender, ref GlobalVars.GridSize, 1, 100 ); }
 		private void CBGridMove_TextChanged( object sender, EventArgs e ) { CBValDouble( sender, ref GlobalVars.GridMoveStep, 0.00001, 5.0 ); }
 
 		/// <summary>
