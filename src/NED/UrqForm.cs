@@ -400,6 +400,11 @@ namespace Valvilio.NED
 			hnode.nodename = e.Label;
 		}
 
+		private void TVNodes_AfterSelect(object sender, TreeViewEventArgs e)
+		{
+			LoadNode(e.Node);
+		}
+
 		private void CBParent_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			if (updating)
@@ -572,6 +577,7 @@ namespace Valvilio.NED
 			this.TVNodes.Size = new System.Drawing.Size(233, 304);
 			this.TVNodes.TabIndex = 0;
 			this.TVNodes.AfterLabelEdit += new System.Windows.Forms.NodeLabelEditEventHandler(this.TVNodes_AfterLabelEdit);
+			this.TVNodes.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.TVNodes_AfterSelect);
 			// 
 			// BNSave
 			// 
