@@ -8,11 +8,12 @@ using System.Runtime.InteropServices;
 namespace Valvilio
 {
     /// <summary>
-    /// An 8-bit MAT material: a 76-byte header ("MAT ", version, type, record count, texture count,
+    /// An 8- or 16-bit MAT material: a 76-byte header ("MAT ", version, type, record count, texture count,
     /// colour mode, bits per pixel, twelve channel fields), one record per cel (colour records of 24 bytes,
     /// texture records of 40), then the textures, each a 24-byte header (width, height,
     /// transparent flag, two unused, mipmap count) and its mipmaps, each level halving. Only the
-    /// largest mipmap is kept. Textures are palette indices, coloured through a Colormap. A colour
+    /// largest mipmap is kept. 8-bit textures are palette indices, coloured through a Colormap;
+    /// 16-bit ones carry their colours, decoded with the header's channel fields. A colour
     /// cel is one palette index, shown as a small solid bitmap.
     /// </summary>
     public partial class Material
@@ -66,13 +67,21 @@ namespace Valvilio
             public bool Transparent;
             public int MipmapCount;
             /// <summary>
-            /// The largest mipmap, row by row from the top: one palette index a pixel.
+            /// The largest mipmap, row by row from the top: one palette index a pixel for 8-bit
+            /// textures, else ARGB values already decoded.
             /// </summary>
             public byte[] Indices;
+            public int[] Argb;
         }
 
         public List<Cel> Cels = new List<Cel>();
         public List<Texture> Textures = new List<Texture>();
+
+        /// <summary>
+        /// The header's channel fields of a 16-bit material (null for 8-bit): red, green, blue bits,
+        /// red, green, blue bit positions, red, green, blue left shifts, alpha bits, position, shift.
+        /// </summary>
+        int[] channels;
 
         public Material(string name, Stream s, bool isStock)
         {
@@ -89,8 +98,14 @@ namespace Valvilio
             int recordCount = BitConverter.ToInt32(h, 12);
             int textureCount = BitConverter.ToInt32(h, 16);
             int bpp = BitConverter.ToInt32(h, 24);
-            if (bpp != 0 && bpp != 8)
+            if (bpp != 0 && bpp != 8 && bpp != 16)
                 throw new InvalidDataException(name + ": unsupported bits per pixel " + bpp);
+            if (bpp == 16)
+            {
+                channels = new int[12];
+                for (int i = 0; i < 12; i++)
+                    channels[i] = BitConverter.ToInt32(h, 28 + i * 4);
+            }
 
             if (recordCount < 0 || textureCount < 0 || recordCount > 65536 || textureCount > 65536)
                 throw new InvalidDataException(name + ": bad record or texture count");
@@ -171,16 +186,43 @@ namespace Valvilio
             if (tex.MipmapCount > 16)
                 throw new InvalidDataException(Name + ": bad mipmap count " + tex.MipmapCount);
 
-            tex.Indices = ReadExactly(br, tex.Width * tex.Height, "texture data");
+            int bytesPerPixel = channels != null ? 2 : 1;
+            byte[] level0 = ReadExactly(br, tex.Width * tex.Height * bytesPerPixel, "texture data");
+            if (channels == null)
+                tex.Indices = level0;
+            else
+                tex.Argb = Decode16(level0);
 
             int w = tex.Width, hgt = tex.Height;
             for (int m = 1; m < tex.MipmapCount; m++)
             {
                 w = Math.Max(1, w / 2);
                 hgt = Math.Max(1, hgt / 2);
-                ReadExactly(br, w * hgt, "mipmap data");
+                ReadExactly(br, w * hgt * bytesPerPixel, "mipmap data");
             }
             return tex;
+        }
+
+        /// <summary>
+        /// 16-bit pixels to ARGB; each channel is scaled by its bit count, so its largest value
+        /// gives 255. Without alpha bits a pixel is opaque.
+        /// </summary>
+        int[] Decode16(byte[] data)
+        {
+            int[] argb = new int[data.Length / 2];
+            for (int i = 0; i < argb.Length; i++)
+            {
+                int v = BitConverter.ToUInt16(data, i * 2);
+                int a = channels[9] > 0 ? Channel(v, channels[9], channels[10]) : 255;
+                argb[i] = (a << 24) | (Channel(v, channels[0], channels[3]) << 16) | (Channel(v, channels[1], channels[4]) << 8) | Channel(v, channels[2], channels[5]);
+            }
+            return argb;
+        }
+
+        static int Channel(int v, int bits, int position)
+        {
+            int max = (1 << bits) - 1;
+            return bits > 0 ? ((v >> position) & max) * 255 / max : 0;
         }
 
         int ClampCel(int cel)
@@ -277,6 +319,11 @@ namespace Valvilio
             }
 
             Texture tex = Textures[c.TextureIndex];
+            if (tex.Argb != null)
+            {
+                bmp = MakeBitmap(tex.Argb, tex.Width, tex.Height);
+                return;
+            }
             int n = tex.Width * tex.Height;
             int[] lit = new int[256];
             int[] glow = new int[256];

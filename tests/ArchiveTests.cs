@@ -101,6 +101,37 @@ namespace Valvilio.Tests
 			Assert.Equal(new Color4(7 / 255.0, (255 - 7) / 255.0, 21 / 255.0), solid.GetSolidColor(cmp, 0));
 		}
 
+		/// <summary>
+		/// Images imported by the material picker as 16-bit MATs read back with their colours:
+		/// packed 5-6-5 when all is opaque, 1-5-5-5 when a pixel is transparent, which stays so.
+		/// </summary>
+		[Fact]
+		public void ImportedImagesReadBackAsSixteenBitMats()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "valvilio-test-" + System.Guid.NewGuid().ToString("N") + ".mat");
+			try
+			{
+				foreach (Color corner in new[] { Color.Blue, Color.FromArgb(0) })
+				{
+					Color[] colours = { Color.Red, Color.Lime, Color.White, corner };
+					using (Bitmap image = new Bitmap(2, 2))
+					{
+						for (int i = 0; i < 4; i++)
+							image.SetPixel(i % 2, i / 2, colours[i]);
+						ResPicker.DOMAGICIMPORTBMPSHIT(new[] { image }, path, true);
+					}
+					Material mat = new Material("image.mat", new MemoryStream(File.ReadAllBytes(path)), false);
+					mat.GenerateBitmap(out Bitmap bmp, out Bitmap glow, null);
+					using (bmp)
+						Assert.Equal(colours.Select(c => c.ToArgb()), Enumerable.Range(0, 4).Select(i => bmp.GetPixel(i % 2, i / 2).ToArgb()));
+				}
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
 		[Fact]
 		public void ResourceFindsFilesInGobsAndLooseFilesInItsDirectories()
 		{

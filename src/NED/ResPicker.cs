@@ -1338,13 +1338,17 @@ public class ResPicker : BaseForm
 			// below: 5 with alpha, 6 without.
 			writer.Write(hasAlpha ? 5 : 6);
 			writer.Write(5);
-			writer.Write(11);
+			// Red sits at bit 10 in the 1-5-5-5 packing, at 11 in 5-6-5.
+			writer.Write(hasAlpha ? 10 : 11);
 			writer.Write(5);
 			writer.Write(0);
 			writer.Write(3);
 			writer.Write(2);
 			writer.Write(3);
-			writer.Write(new byte[12]);
+			// The 1-5-5-5 packing's alpha: one bit at bit 15.
+			writer.Write(hasAlpha ? 1 : 0);
+			writer.Write(hasAlpha ? 15 : 0);
+			writer.Write(hasAlpha ? 7 : 0);
 			
 			// One fixed-size record per cell. The last field is the cell index.
 			for (int i = 0; i < bmps.Length; i++)
