@@ -512,16 +512,16 @@ namespace Valvilio.NED
 			}
 		}
 
-		/// <summary>Ends the surface's adjoin on both sides; an opening that becomes a wall is made a wall again (GiveMaterial).</summary>
+		/// <summary>Ends the surface's adjoin on both sides; an opening that becomes a wall is made a wall again (MakeWall).</summary>
 		static void Unlink(JKSurface surf)
 		{
 			JKSurface other = surf.adjoin;
 			surf.adjoin = null;
-			GiveMaterial(surf);
+			MakeWall(surf);
 			if (other != null && other.adjoin == surf)
 			{
 				other.adjoin = null;
-				GiveMaterial(other);
+				MakeWall(other);
 			}
 		}
 
@@ -529,11 +529,11 @@ namespace Valvilio.NED
 		/// An opening made a wall again stops things and is drawn; without material it takes the
 		/// first material of its sector's walls, else dflt.mat.
 		/// </summary>
-		static void GiveMaterial(JKSurface surf)
+		static void MakeWall(JKSurface surf)
 		{
 			surf.surfaceFlags |= Surface.Flag.Impassible;
 			if (surf.geo == Surface.GeoModeType.NotRendered)
-				surf.SetGeo("GiveMaterial", Surface.GeoModeType.Textured);
+				surf.SetGeo("MakeWall", Surface.GeoModeType.Textured);
 			if (!string.IsNullOrEmpty(surf.material))
 				return;
 			JKSurface wall = surf.sector.surfaces.FirstOrDefault(s => s.adjoin == null && !string.IsNullOrEmpty(s.material));
@@ -1610,7 +1610,7 @@ namespace Valvilio.NED
 					{
 						Undo.SaveSecUndo(other, Undo.Change.Changed, Undo.SectorChange.Both);
 						s.adjoin = null;
-						GiveMaterial(s);
+						MakeWall(s);
 						Changed(other);
 					}
 			foreach (JKThing th in level.things)
