@@ -123,7 +123,8 @@ namespace Valvilio
 					clipped = Clip(clipped, planes);
 					if (clipped.Count < 3)
 					{
-						bool outsideFrustum = Clip(portal.Polygon, frustum).Count < 3;
+						// Clipped by the frustum itself, or else tried against it alone.
+						bool outsideFrustum = planes == frustum || Clip(portal.Polygon, frustum).Count < 3;
 						solvedPortals.Add((depth, portal.Polygon, outsideFrustum ? PortalKind.RejectedFrustum : PortalKind.RejectedViewClip));
 						continue;
 					}
