@@ -440,6 +440,43 @@ namespace Valvilio.Tests
 			Assert.Equal(2, checker.Problems.Count(p => p.Severity == ConsistencyChecker.Severity.Error));
 		}
 
+		/// <summary>
+		/// Tools > 3DO Hierarchy on a 3DO opened in the editor: selecting a node shows its parent,
+		/// place and angles, and a name edit ended without a new name keeps the node's name.
+		/// </summary>
+		[Fact]
+		public void HierarchyWindowShowsTheSelectedNodeAndKeepsANameNotRetyped()
+		{
+			OpenEditor();
+			JKModel model = new JKModel();
+			string[] names = { "base", "arm", "hand" };
+			for (int i = 0; i < names.Length; i++)
+			{
+				JKModel.HNode node = new JKModel.HNode();
+				node.nodename = names[i];
+				node.parent = i - 1;
+				node.pos = new Vec3(0, 0, i);
+				node.orient = new Orient(0, 30 * i, 0);
+				model.hnodes.Add(node);
+			}
+			string path = Path.Combine(dir, "arm.3do");
+			model.SaveTo3DO(path);
+			ned.performopen(path);
+			((ToolStripMenuItem)ned.MainMenuStrip.Items["Tools1"]).DropDownItems["N3DOHierarchy1"].PerformClick();
+			UrqForm urq = GlobalVars.UrqForm;
+			TreeView tree = (TreeView)urq.Controls.Find("TVNodes", true).Single();
+			TreeNode arm = tree.Nodes[0].Nodes[0];
+			tree.SelectedNode = arm;
+			Assert.Equal("base", urq.Controls.Find("CBParent", true).Single().Text);
+			Assert.Equal("0.000000 0.000000 1.000000", urq.Controls.Find("EBXYZ", true).Single().Text);
+			Assert.Equal("0.000000 30.000000 0.000000", urq.Controls.Find("EBPYR", true).Single().Text);
+
+			arm.BeginEdit();
+			arm.EndEdit(false);
+			Assert.Equal("arm", ned.Level.hnodes[1].nodename);
+			Assert.Equal("arm", arm.Text);
+		}
+
 		[Fact]
 		public void ALevelIsOpenedFromAGobThroughTheContainerBrowser()
 		{

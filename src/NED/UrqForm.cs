@@ -389,7 +389,8 @@ namespace Valvilio.NED
 
 		private void TVNodes_AfterLabelEdit(object sender, NodeLabelEditEventArgs e)
 		{
-			if (e.Node == null)
+			// An edit that ends with no new name (Esc, or a click away) hands a null label.
+			if (e.Node == null || e.Label == null)
 				return;
 
 			var hnode = e.Node.Tag as HNode;
