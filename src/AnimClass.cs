@@ -42,10 +42,10 @@ namespace Valvilio
                     "fallforward", "leapright", "leapleft", "climbtohang", "climbtoclimb", "reserved", "grabarms", "hit2", "hit", "victory", "walk2attack", "crawl2stand", "stand2crawl", "walk2stand", "stand2walk", "fire4", "fire3", "fire2", "holsterweapon", "aimweapon", "drawweapon", "activatehigh", "hitsider", "hitsidel", "hitheadr", "hitheadl", "land", "jumprollfwd", "jumprollback", "mount2mledge", "mount1mstep", "divefromsurface", "mountfromwater", "whipswing", "whipswingmount", "whipclimbdismount", "whipclimbright", "whipclimbleft", "whipclimbdown", "whipclimbup", "whipclimbidle", "whipclimbmount", "climbpullingup", "climbwallright", "climbwallleft", "climbwalldown", "climbwallup", "climbwallidle", "mountwall", "hangshimright", "hangshimleft", "hangledge", "grabledge", "mountledge", "pullitem", "pushitem", "pushpullready", "pickup", "fidget2", "fidget", "death2", "death", "fall", "rising", "jumpfwd", "jumpup", "jumpready", "leap", "slidedownback", "slidedownfwd", "turnright", "turnleft", "straferight", "strafeleft", "hopright", "hopleft", "hopback", "walkback", "run", "walk", "stand", "--RESERVED--",
                 };
                 // Indy sub-mode numbers count down from the end of the table, so index is length
-                // minus value. With 82 names, submode 1 maps to index 81 and submode 82 maps to
+                // minus one minus value. With 82 names, submode 0 maps to index 81 and submode 81 maps to
                 // index 0.
-                int neg = submodes.Length - submode;
-                // Values of 0 or below, or above the table length, fall outside the table and give
+                int neg = submodes.Length - 1 - submode;
+                // Values below 0, or at or above the table length, fall outside the table and give
                 // "invalid" instead of throwing.
                 if (neg < 0 || neg >= submodes.Length)
                     return "invalid";

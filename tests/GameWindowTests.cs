@@ -416,6 +416,17 @@ namespace Valvilio.Tests
 		}
 
 		/// <summary>
+		/// Indy's sub-mode numbers name the same animations as the JK numbers SithPuppet passes.
+		/// </summary>
+		[Fact]
+		public void IndySubModeNumbersNameTheAnimationsSithPuppetAsksFor()
+		{
+			JK.GameType = GameType.IJIF;
+			foreach (string name in new[] { "stand", "walk", "run", "walkback", "fall" })
+				Assert.Equal(name, AnimClass.SubModeFromInt(AnimClass.FindSubModeIndex(name)));
+		}
+
+		/// <summary>
 		/// Runs a handler, answering the dialogs it opens: the OBJ options are confirmed, a file
 		/// dialog gets fileName. Returns the dialogs answered, in order.
 		/// </summary>
