@@ -1857,6 +1857,7 @@ namespace Valvilio {
 				var marqueePen = new Pen(Color.Yellow, 1.5f);
 				marqueePen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
 				r.DrawRectangle(marqueePen, (Rectangle)marqueeBox);
+				marqueePen.Dispose();
 			}
 
 			if (this.WorkspaceRC.Intersect(this.lastMousePt)) {
@@ -1870,9 +1871,14 @@ namespace Valvilio {
 				format.Alignment = StringAlignment.Center;
 				format.LineAlignment = StringAlignment.Center;
 				r.DrawString(labelText2, labelFont2, new SolidBrush(Color.White), labelRC2, format);
+				labelFont2.Dispose();
 			}
 
 			pe.Graphics.DrawImage(bmp, new Point(0, 0));
+			labelFont.Dispose();
+			format.Dispose();
+			r.Dispose();
+			bmp.Dispose();
 		}
 
 		protected override void OnPaintBackground(PaintEventArgs pevent) {
