@@ -107,7 +107,7 @@ namespace Valvilio
                 Log.Warning("Could not find section: header");
             }
             for (var i = 0; i < nodecount; ++i)
-                Nodes.Add(new Node());
+                Nodes.Add(new Node { ModelNodeId = i });
 
 
             if (tok.SeekToLine("section: markers"))
@@ -171,7 +171,7 @@ namespace Valvilio
                         node.Entries.Add(e);
                     }
                     while (nodeid > Nodes.Count - 1)
-                        Nodes.Add(new Node());
+                        Nodes.Add(new Node { ModelNodeId = Nodes.Count });
                     Nodes[nodeid] = node;
                 }
             }

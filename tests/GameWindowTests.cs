@@ -51,12 +51,13 @@ namespace Valvilio.Tests
 
 		ValvilioMain NewForm(params string[] args)
 		{
-			// Program.Main opens the program's own asset archive and starts audio before any
-			// window.
+			// Program.Main opens the program's own asset archive, starts audio and the text
+			// generator before any window.
 			if (Program.valvilioAssetsGOB == null)
 				Program.valvilioAssetsGOB = new GOB(true, Program.AssetsGOBPath);
 			if (Audio.fmod == null)
 				Audio.Init();
+			TextGenerator.Initialize();
 			ValvilioMain form = new ValvilioMain(new[] { "valvilio.exe" }.Concat(args).ToArray());
 			forms.Add(form);
 			Program.MainForm = form;
@@ -337,6 +338,8 @@ namespace Valvilio.Tests
 			Assert.Equal(10, drawn.Count);
 			Assert.Equal(12, vertices);
 			Thing.Create(null, level, 0, new Vec3(1, 1.5, 0.5), Orient.Zero, "crate", form.worldRenderer1.renderer);
+			// The main loop runs until it places the camera that the Blender script writes.
+			Pump(() => { form.worldRenderer1.Process(); return form.worldRenderer1.Camera != null; });
 
 			string target = Path.Combine(dir, "out", "level.prj");
 			Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -413,6 +416,24 @@ namespace Valvilio.Tests
 			AnimTimeline.Keyframe marker = timeline.Tracks.First(t => t.Name == "Markers").Single();
 			Assert.Equal(Animation.MarkerType.FireProjectile, marker.MarkerId);
 			Assert.Equal(0.3, marker.Time, 6);
+		}
+
+		/// <summary>
+		/// A KEY whose header names more joints than it has nodes saves and reloads with node 0's
+		/// keyframes kept.
+		/// </summary>
+		[Fact]
+		public void KeyWithMoreJointsThanNodesKeepsNodeZeroThroughSave()
+		{
+			string text = "SECTION: HEADER\nFLAGS 0x0000\nTYPE 0x0000\nFRAMES 2\nFPS 10.000\nJOINTS 2\n\nSECTION: KEYFRAME NODES\nNODES 1\n" +
+				"NODE 0\nMESH NAME torso\nENTRIES 1\n0: 0 0x0000 1 2 3 0 0 0\n0 0 0 0 0 0\n";
+			Animation anim = new Animation("two.key", new MemoryStream(System.Text.Encoding.ASCII.GetBytes(text)));
+			string file = Path.Combine(dir, "two.key");
+			anim.Save(file, null, null);
+			using (Stream st = File.OpenRead(file))
+				anim = new Animation("two.key", st);
+			Assert.Equal("torso", anim.Nodes[0].Name);
+			Assert.Single(anim.Nodes[0].Entries);
 		}
 
 		/// <summary>
