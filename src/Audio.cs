@@ -141,13 +141,13 @@ namespace Valvilio
 
 			exinfo.cbsize = Marshal.SizeOf( typeof( FMOD.CREATESOUNDEXINFO ) );
 
-			// bitDepth/2 is used as the bytes per sample here. Example: 2 channels, bitDepth 16,
-			// 44100 Hz gives 2 * 8 * 44100 = 705600.
-			int bytesPerSecond = numChannels * (bitDepth/2) * rate;
+			// bitDepth/8 is used as the bytes per sample here. Example: 2 channels, bitDepth 16,
+			// 44100 Hz gives 2 * 2 * 44100 = 176400.
+			int bytesPerSecond = numChannels * (bitDepth/8) * rate;
 			int bytesPerFrame = ( int )Math.Ceiling( bytesPerSecond / fps );
 
-			// The total stream length in bytes is rounded up. Example: 705600 bytes/s over 2.5 s
-			// gives 1764000.
+			// The total stream length in bytes is rounded up. Example: 176400 bytes/s over 2.5 s
+			// gives 441000.
 			exinfo.length = ( uint )Math.Ceiling( bytesPerSecond * duration );
 			exinfo.fileoffset = 0;
 			exinfo.numchannels = numChannels;
