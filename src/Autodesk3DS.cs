@@ -340,6 +340,12 @@ namespace Valvilio
 
                 case ChunkID.MATINFO:
                     break;
+                case ChunkID.LIGHT:
+                    // The light position precedes its subchunks.
+                    zip.ReadFloat();
+                    zip.ReadFloat();
+                    zip.ReadFloat();
+                    break;
             }
 
             // Subchunks are read until the stream reaches this chunk's end offset; a subchunk

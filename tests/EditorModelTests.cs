@@ -445,6 +445,24 @@ namespace Valvilio.Tests
 			Assert.Equal(1, back.hnodes[2].parent);
 			Assert.Null(JKModel.Load3DO(Path.Combine(dir, "missing.3do")));
 		}
+
+		/// <summary>
+		/// A 3DS scene with a light at the origin before a mesh object loads to its end: the
+		/// light's position is not taken for a subchunk header.
+		/// </summary>
+		[Fact]
+		public void Autodesk3DSReadsTheMeshAfterALightAtTheOrigin()
+		{
+			Func<ushort, byte[], byte[]> chunk = (id, body) => BitConverter.GetBytes(id).Concat(BitConverter.GetBytes(6 + body.Length)).Concat(body).ToArray();
+			byte[] verts = chunk(0x4110, BitConverter.GetBytes((ushort)1).Concat(new[] { 1f, 2f, 3f }.SelectMany(BitConverter.GetBytes)).ToArray());
+			byte[] lamp = chunk(0x4000, Encoding.ASCII.GetBytes("lamp\0").Concat(chunk(0x4600, new byte[12])).ToArray());
+			byte[] box = chunk(0x4000, Encoding.ASCII.GetBytes("box\0").Concat(chunk(0x4100, verts)).ToArray());
+			byte[] file = chunk(0x4D4D, chunk(0x3D3D, lamp.Concat(box).ToArray()));
+			Autodesk3DS scene = null;
+			Assert.True(System.Threading.Tasks.Task.Run(() => scene = new Autodesk3DS("lamp.3ds", new MemoryStream(file))).Wait(5000), "load did not finish");
+			Assert.Equal(new[] { "lamp", "box" }, scene.EditorObjects.Select(o => o.Name));
+			Assert.Single(scene.EditorObjects[1].TriMeshes[0].Vertices);
+		}
 	
 		[Fact]
 		public void ModGobHoldsTheLevelAndEveryResourceItUses()
