@@ -68,13 +68,14 @@ namespace Valvilio {
         /// </summary>
         public void GetPlanes(bool outward, out Plane3 left, out Plane3 back, out Plane3 bottom, out Plane3 right, out Plane3 front, out Plane3 top) {
             // With outward set, each normal points away from the box interior. Otherwise each
-            // normal points inward, and the distance is always the raw bound value.
-            left = new Plane3(outward ? Vec3.NegX : Vec3.PosX, Left);
-            back = new Plane3(outward ? Vec3.NegY : Vec3.PosY, Back);
-            bottom = new Plane3(outward ? Vec3.NegZ : Vec3.PosZ, Bottom);
-            right = new Plane3(outward ? Vec3.PosX : Vec3.NegX, Right);
-            front = new Plane3(outward ? Vec3.PosY : Vec3.NegY, Front);
-            top = new Plane3(outward ? Vec3.PosZ : Vec3.NegZ, Top);
+            // normal points inward. The distance is the bound value, negated when the normal
+            // points toward a negative axis.
+            left = new Plane3(outward ? Vec3.NegX : Vec3.PosX, outward ? -Left : Left);
+            back = new Plane3(outward ? Vec3.NegY : Vec3.PosY, outward ? -Back : Back);
+            bottom = new Plane3(outward ? Vec3.NegZ : Vec3.PosZ, outward ? -Bottom : Bottom);
+            right = new Plane3(outward ? Vec3.PosX : Vec3.NegX, outward ? Right : -Right);
+            front = new Plane3(outward ? Vec3.PosY : Vec3.NegY, outward ? Front : -Front);
+            top = new Plane3(outward ? Vec3.PosZ : Vec3.NegZ, outward ? Top : -Top);
         }
 
         /// <summary>
