@@ -420,9 +420,9 @@ namespace Valvilio
                             return Flex.False;
                         }
                         int position = args[0].AsInt;
-                        if (position < 0 || position >= sc.cog.Heap.Length)
+                        if (sc.cog.Heap == null || position < 0 || position >= sc.cog.Heap.Length)
                         {
-                            CogLogError(sc, "Heapget index " + position + " out of bounds, heap length " + sc.cog.Heap.Length);
+                            CogLogError(sc, "Heapget index " + position + " out of bounds, heap length " + (sc.cog.Heap == null ? 0 : sc.cog.Heap.Length));
                             return Flex.False;
                         }
                         return sc.cog.Heap[position];
@@ -437,9 +437,9 @@ namespace Valvilio
                             return Flex.False;
                         }
                         int position = args[0].AsInt;
-                        if (position < 0 || position >= sc.cog.Heap.Length)
+                        if (sc.cog.Heap == null || position < 0 || position >= sc.cog.Heap.Length)
                         {
-                            CogLogError(sc, "Heapset index " + position + " out of bounds, heap length " + sc.cog.Heap.Length);
+                            CogLogError(sc, "Heapset index " + position + " out of bounds, heap length " + (sc.cog.Heap == null ? 0 : sc.cog.Heap.Length));
                             return Flex.False;
                         }
                         sc.cog.Heap[position] = args[1];
@@ -1509,7 +1509,7 @@ namespace Valvilio
                     {
                         if (!CheckArgs(sc, args, 1))
                             return Flex.False;
-                        if ((Thing)args[0] == null)
+                        if (args[0] == null)
                             return Flex.False;
                         Animation anim = Resource.GetAnimation(args[0].Text);
                         if (anim == null)
@@ -4004,7 +4004,7 @@ namespace Valvilio
                         Surface pSurface = args[0].AsSurface;
                         if (pSurface == null)
                             return Flex.False;
-                        pSurface.Flags = (Surface.Flag)args[1].AsInt;
+                        pSurface.Flags = (Surface.Flag)((int)pSurface.Flags | (int)args[1].AsInt);
                         return Flex.True;
                     }
                 case "clearsurfaceflags":
@@ -4042,7 +4042,7 @@ namespace Valvilio
                         Surface p = args[0].AsSurface;
                         if (p == null)
                             return Flex.False;
-                        p.FaceFlags = (Surface.FaceFlag)(args[1].AsInt);
+                        p.FaceFlags = (Surface.FaceFlag)((int)p.FaceFlags | (int)args[1].AsInt);
                         return Flex.True;
                     }
                 case "getsurfacecel":

@@ -159,6 +159,13 @@ namespace Valvilio.Tests
 		}
 
 		[Fact]
+		public void HeapGetAndSetBeforeHeapNewFailQuietly()
+		{
+			COG cog = Startup("a = HeapGet(0); b = HeapSet(0, 5); after = 1;");
+			Assert.Equal(new int[] { 0, 0, 1 }, new int[] { Int(cog, "a"), Int(cog, "b"), Int(cog, "after") });
+		}
+
+		[Fact]
 		public void SyscallArgumentsReachMessagesAndSleepWaits()
 		{
 			COG sender = Load("sender.cog",

@@ -137,6 +137,16 @@ namespace Valvilio.Tests
 		}
 
 		[Fact]
+		public void SetSurfaceFlagsAndSetFaceTypeKeepTheFlagsAlreadySet()
+		{
+			string text = "symbols\nmessage startup\nend\ncode\nstartup:\n" +
+				"	SetSurfaceFlags(0, 0x1000); SetFaceType(0, 0x1); SetFaceType(0, 0x2);\n	return;\nend\n";
+			new COG("flags.cog", new MemoryStream(System.Text.Encoding.ASCII.GetBytes(text)), COG.Flag.Local, new Flex[0]).Message("startup");
+			Assert.Equal(Surface.Flag.Floor | Surface.Flag.Icy, level.Surfaces[0].Flags);
+			Assert.Equal(Surface.FaceFlag.TwoSided | Surface.FaceFlag.Transparent, level.Surfaces[0].FaceFlags);
+		}
+
+		[Fact]
 		public void WalkingThroughTheAdjoinSendsTheCogEntered()
 		{
 			Thing player = level.Things[0];
