@@ -47,11 +47,11 @@ namespace Valvilio {
         /// </summary>
         public Vec3 ClosestToPoint(Vec3 pt) {
             // The point beyond the capsule is pulled toward the segment until its distance is
-            // Radius. A point already within Radius gets the segment point.
+            // Radius. A point already within Radius is returned as it is.
             Vec3 closestOnRay = MathLib.ClosestPointOnLineToPoint(pt, Start, End);
             Vec3 towardsPoint = pt - closestOnRay;
             double iTowardsPoint = (double)towardsPoint.Magnitude;
-            if (iTowardsPoint <= Radius) return closestOnRay;
+            if (iTowardsPoint <= Radius) return pt;
             return closestOnRay + towardsPoint * (Radius / iTowardsPoint);
         }
 
@@ -78,10 +78,10 @@ namespace Valvilio {
                 return true;
             }
             Contract.Assert(thisCap == false && otherCap == false);
-            // If the lines have no closest pair, fall back to Start and the other capsule's
-            // nearest point.
+            // If the lines have no closest pair, fall back to Start and the nearest point on the
+            // other capsule's segment.
             if (!MathLib.ClosestPointsOnTwoLines(Start, End, o.Start, o.End, out closestThis, out closestOther)) {
-                closestThis = Start; closestOther = o.ClosestToPoint(Start);
+                closestThis = Start; closestOther = MathLib.ClosestPointOnLineToPoint(Start, o.Start, o.End);
             }
             // The capsules touch when the gap between the closest points is at most the sum of the
             // radii.
