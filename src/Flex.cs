@@ -114,11 +114,14 @@ namespace Valvilio
 						// check for overflow. this is not the same
 						// type resolution as how it used to be.. 
 						// this could break some stuff or who knows, it doesnt seem to. 
-						double v = double.Parse(s, CultureInfo.InvariantCulture);
+						double v;
+						bool isNumber = double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v);
+						if (!isNumber)
+							type = NativeType.String; // signs only or an expression: keep as text
 						// The upper bound is uint.MaxValue, not int.MaxValue. So 3000000000 still
 						// resolves to Int, and only values outside that range become Double.
 						bool isOutOfRange = v < int.MinValue || v > uint.MaxValue;
-						if (isOutOfRange)
+						if (isNumber && isOutOfRange)
 							type = NativeType.Double; //number too big to be int? store as double
 					}
 
