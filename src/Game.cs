@@ -175,12 +175,13 @@ namespace Valvilio
                 {
                     if (cog == null) continue;
                     if (!cog.HasMessage("trigger")) continue;
-                    // COGs found in this pass are not added to the found list, so a COG captured
-                    // by several things is queued once per thing.
+                    // COGs found in this pass are added to the found list, so a COG captured
+                    // by several things is queued once.
                     if (uniqueCOGsFound.Contains(cog)) continue;
                     var trigger = ms.Clone();
                     Log.Info("Adding NEW THING trigger  to cog ID " + cog.ID.ToString());
                     cog.Triggers.Add(trigger);
+                    uniqueCOGsFound.Add(cog);
                 }
 
                 // do the same for COGs in Inventory
@@ -199,6 +200,7 @@ namespace Valvilio
                                 Log.Info("Adding NEW INV trigger  to cog ID " + inv.ID.ToString());
 
                                 inv.Triggers.Add(trigger);
+                                uniqueCOGsFound.Add(inv);
                             }
                         }
                     }
