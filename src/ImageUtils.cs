@@ -90,8 +90,8 @@ namespace Valvilio
 					}
 					if (w <= 0 || h <= 0)
 						return null;
-					// 64 bit align rows
-					long rowBytes = ((long)w * 4 + 7) & ~7L;
+					// 32-bit rows are already 4-byte aligned
+					long rowBytes = (long)w * 4;
 					if (rowBytes * h > int.MaxValue)
 						return null;
 					int stride = (int)rowBytes;

@@ -139,6 +139,36 @@ namespace Valvilio.Tests
 		}
 
 		/// <summary>
+		/// A 32-bit bitmap of odd width has rows of width × 4 bytes with no extra padding; every
+		/// pixel lands in its place (file row 0 is the bottom row).
+		/// </summary>
+		[Fact]
+		public void OddWidth32BitBitmapLoadsEveryPixelInPlace()
+		{
+			byte[] f = new byte[54 + 3 * 2 * 4];
+			f[0] = (byte)'B';
+			f[1] = (byte)'M';
+			BitConverter.GetBytes(f.Length).CopyTo(f, 2);
+			BitConverter.GetBytes(54).CopyTo(f, 10);
+			BitConverter.GetBytes(40).CopyTo(f, 14);
+			BitConverter.GetBytes(3).CopyTo(f, 18);
+			BitConverter.GetBytes(2).CopyTo(f, 22);
+			BitConverter.GetBytes((short)1).CopyTo(f, 26);
+			BitConverter.GetBytes((short)32).CopyTo(f, 28);
+			for (int i = 0; i < 6; i++)
+			{
+				f[54 + i * 4] = (byte)(i * 40);
+				f[54 + i * 4 + 3] = 255;
+			}
+			using (System.Drawing.Bitmap bmp = ImageUtils.LoadBMP32(new MemoryStream(f)))
+			{
+				Assert.NotNull(bmp);
+				for (int i = 0; i < 6; i++)
+					Assert.Equal(i * 40, bmp.GetPixel(i % 3, 1 - i / 3).B);
+			}
+		}
+
+		/// <summary>
 		/// On Mono the game loop's message pump runs the Windows Forms queue instead of the Win32
 		/// one, and returns.
 		/// </summary>
