@@ -631,8 +631,10 @@ namespace Valvilio
                         Net.Host();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error("JK initialization failed: " + ex.Message);
+                this.Visible = true;
             }
             finally
             {
@@ -1815,6 +1817,7 @@ namespace Valvilio
             this.debugGUICheckbox.TabIndex = 11;
             this.debugGUICheckbox.Text = "Debug GUI";
             this.debugGUICheckbox.UseVisualStyleBackColor = true;
+            this.debugGUICheckbox.CheckedChanged += new System.EventHandler(this.debugGUICheckbox_CheckedChanged);
             // 
             // enginePerformanceInfo
             // 
