@@ -151,6 +151,7 @@ namespace Valvilio
 			/// </summary>
 			public void GenerateBuffers(VBOHelper vbo, Renderer r, string colormapName)
 			{
+				faceBatches.Clear();
 				foreach (Face face in Faces)
 				{
 					if (face.GeoMode == GeoModeType.NotVisible)

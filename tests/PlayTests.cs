@@ -370,6 +370,7 @@ namespace Valvilio.Tests
 			Frame();
 			c = middle(eye, Orient.Zero);
 			Assert.True(c.R > c.G && c.R > c.B, "the crate lost its texture: " + c);
+			Assert.Single(crate.Model.Geosets[0].Meshes[0].faceBatches);
 			crate.Destroy();
 
 			// an explosion's sprite adds its material's colour
