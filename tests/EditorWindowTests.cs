@@ -108,6 +108,26 @@ namespace Valvilio.Tests
 			Assert.True(Screen.FromControl(ned).WorkingArea.Contains(ned.Bounds));
 		}
 
+		/// <summary>
+		/// Refreshing the cogs (as adding one does) keeps the values of a cog whose file is not found.
+		/// </summary>
+		[Fact]
+		public void CogRefreshKeepsTheValuesOfACogWhoseFileIsMissing()
+		{
+			OpenEditor();
+			JKCOG gone = new JKCOG();
+			gone.name = "gone.cog";
+			COGValue v = new COGValue();
+			v.name = "speed";
+			v.cogType = COGType.Double;
+			v.vType = VType.Double;
+			v.Val("2.5");
+			gone.vals.Add(v);
+			ned.Level.cogs.Add(gone);
+			GlobalVars.CogForm.AddCOG("gone.cog");
+			Assert.Equal("2.5", Assert.Single(gone.vals).AsString);
+		}
+
 		[Fact]
 		public void SelectionFollowsTheMapModeAndWrapsAround()
 		{

@@ -158,6 +158,15 @@ namespace Valvilio.NED
                     List<String> vals = new List<string>();
                     List<String> names = new List<string>();
 
+                    CogFile f = new CogFile();
+                    // Re-reads the parameter declarations from the cog file. Parameters take the
+                    // file's order, and values carry over by case-insensitive name. Parameters new
+                    // to the file get the file's default, and ones no longer declared are dropped.
+                    f.LoadNoLocals(cog.name);
+                    // A missing or empty file declares nothing, so the cog keeps its values.
+                    if (f.Count == 0)
+                        continue;
+
                     // Walks backwards so RemoveAt(i) does not shift entries still to be read. The
                     // saved names and values end up in reverse order. That is harmless because
                     // lookup is by name, but with duplicate names the last one in the old list
@@ -170,11 +179,6 @@ namespace Valvilio.NED
                         cog.vals.RemoveAt(i);
                     }
 
-                    CogFile f = new CogFile();
-                    // Re-reads the parameter declarations from the cog file. Parameters take the
-                    // file's order, and values carry over by case-insensitive name. Parameters new
-                    // to the file get the file's default, and ones no longer declared are dropped.
-                    f.LoadNoLocals(cog.name);
                     for (int i = 0; i < f.Count; i++)
                     {
                         COGValue newval = new COGValue();
@@ -208,8 +212,8 @@ namespace Valvilio.NED
             }
             finally
             {
-                // Runs even if a file fails to load. The cog being processed then keeps only the
-                // values added so far, later cogs are untouched, and the exception still
+                // Runs even if a file fails to load. The cog being processed then keeps its
+                // existing values, later cogs are untouched, and the exception still
                 // propagates after the list is rebuilt.
                 RefreshList();
             }
@@ -322,8 +326,9 @@ namespace Valvilio.NED
                     break;
                 case COGType.COG:
                     // A COG value is an index into Level.cogs, and a negative index means none.
-                    // int.Parse throws if the cell is not an integer.
-                    int a = int.Parse(val);
+                    // Text that is not an integer is ignored.
+                    int a;
+                    if (!int.TryParse(val, out a)) return;
                     if (a < 0)
                     {
                         string s = string.Empty;
@@ -331,7 +336,14 @@ namespace Valvilio.NED
                         // cancelling leaves the value unchanged.
                         ResPicker.PickCOG(ref s);
                         if (!string.IsNullOrEmpty(s))
+                        {
                             val = AddCOG(s).ToString();
+                            // AddCOG rebuilds the list and grid, so the value is stored in the
+                            // cog directly and the cog is selected again.
+                            cog.vals[(int)row.Tag].JedVal(val);
+                            GotoCOG(cogIndex);
+                            return;
+                        }
                     }
                     else
                     {
@@ -348,7 +360,8 @@ namespace Valvilio.NED
                     ResPicker.Pick3DO(ref val);
                     break;
                 case COGType.Sector:
-                    int index = int.Parse(val);
+                    int index;
+                    if (!int.TryParse(val, out index)) return;
                     if (index >= 0)
                     {
                         GlobalVars.NedMain.GotoSC(index);
@@ -365,8 +378,8 @@ namespace Valvilio.NED
                         string[] split = val.Split(new char[] {' ', '\t'}, StringSplitOptions.RemoveEmptyEntries);
                         if (split.Length == 2)
                         {
-                            int a0 = int.Parse(split[0]);
-                            int a1 = int.Parse(split[1]);
+                            int a0, a1;
+                            if (!int.TryParse(split[0], out a0) || !int.TryParse(split[1], out a1)) return;
 
                             if (a0 >= 0)
                             {
@@ -380,7 +393,8 @@ namespace Valvilio.NED
                     break;
                 case COGType.Thing:
                     {
-                        int index_th = int.Parse(val);
+                        int index_th;
+                        if (!int.TryParse(val, out index_th)) return;
                         if (index_th >= 0)
                         {
                             GlobalVars.NedMain.GotoTH(index_th);
