@@ -113,7 +113,7 @@ namespace Valvilio.NED
         {
             if (!string.IsNullOrEmpty(d) && !Dirs.Contains(d))
                 return false;
-            CurDir = d;
+            CurDir = d ?? string.Empty;
             return true;
         }
 
