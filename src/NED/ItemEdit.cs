@@ -219,8 +219,8 @@ namespace Valvilio.NED
 
         /// <summary>
         /// Expects three space-separated components in 0..1. Each is scaled by 255 and truncated,
-        /// so "0.5 1 0" gives (127, 255, 0). Components must stay in 0..1, since a result outside
-        /// 0..255 makes Color.FromArgb throw ArgumentException.
+        /// so "0.5 1 0" gives (127, 255, 0). A component outside 0..1 gives null, since a result
+        /// outside 0..255 would make Color.FromArgb throw ArgumentException.
         /// </summary>
         public static System.Drawing.Color? ParseColor(string s)
         {
@@ -230,6 +230,8 @@ namespace Valvilio.NED
 
             double r, g, b;
             if (!double.TryParse(parts[0], out r) || !double.TryParse(parts[1], out g) || !double.TryParse(parts[2], out b))
+                return null;
+            if (r < 0 || r > 1 || g < 0 || g > 1 || b < 0 || b > 1)
                 return null;
 
             return Color.FromArgb((int)(r * 255), (int)(g * 255), (int)(b * 255));
