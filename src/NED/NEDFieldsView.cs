@@ -11,7 +11,11 @@ namespace Valvilio.NED
 		public override DataObject GetClipboardContent()
 		{
 			DataObject obj = new DataObject();
-			obj.SetText(this.CurrentRow?.Cells[1].Value as string ?? string.Empty);
+			string text = this.CurrentRow?.Cells[1].Value as string;
+			if (!string.IsNullOrEmpty(text))
+			{
+				obj.SetText(text);
+			}
 			return obj;
 		}
 	}
