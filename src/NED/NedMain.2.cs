@@ -91,9 +91,9 @@ namespace Valvilio.NED {
             }
             else {
                 wantCalcLight = false;
-                // Only the reference is dropped here. The running thread stops on its own after
-                // its current sleep, once it sees wantCalcLight is false.
-                if (calcLightThread != null)
+                // The reference is dropped here only once the thread has ended. A running thread
+                // stops on its own after its current sleep, once it sees wantCalcLight is false.
+                if (calcLightThread != null && !calcLightThread.IsAlive)
                     calcLightThread = null;
                 if (!string.IsNullOrEmpty(PNEDStatus.Text))
                     PNEDStatus.Text = string.Empty;
