@@ -242,12 +242,12 @@ namespace Valvilio.NED
             else t.vals[ind].Val(num.ToString());
             fr = t.vals.IndexOf(new_v);
             fr = -1;
-            // NextFrame is stepped from -1 to the end, and fr ends as one past the last frame
+            // NextFrame is stepped from -1 to the end, and fr ends as the last frame
             // index. It stays -1 when no frame is found.
             ind = t.NextFrame(-1);
             while (ind != -1)
             {
-                fr = ind + 1;
+                fr = ind;
                 ind = t.NextFrame(ind);
             }
             SetCurFR(th, fr);
@@ -521,7 +521,8 @@ namespace Valvilio.NED
                     TexVertex tv = su.texvertices[i];
                     int nn = f.AddVertex(mesh.vertices[v.mark]);
                     f.texvertices[nn].v = tv.v;
-                    f.vertNormals.AddRange(su.vertNormals);
+                    if (su.vertNormals.Count > 0)
+                        f.vertNormals.Add(su.vertNormals[i]);
                 }
                 mesh.faces.Add(f);
             }
