@@ -714,8 +714,8 @@ namespace Valvilio.NED
         public void SetGridYNormal(Vec3 v)
         {
             // Unlike SetGridXNormal, this does not check for a zero-length vector.
-            GridXVec = v.Unit;
-            GridYVec = GridNormal ^ GridXVec;
+            GridYVec = v.Unit;
+            GridXVec = GridYVec ^ GridNormal;
         }
 
         #endregion
