@@ -183,13 +183,17 @@ namespace Valvilio.NED
                 var tpl = Templates.All[tplidx];
                 tpl.desc = EBDesc.Text;
                 // Exactly six numbers are needed, otherwise the box becomes empty. A token that is
-                // not a number makes double.Parse throw.
+                // not a number also leaves the box empty.
                 var bbox = EBBBox.Text.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (bbox.Length != 6)
+                var bv = new double[6];
+                bool bboxOk = bbox.Length == 6;
+                for (int i = 0; bboxOk && i < 6; i++)
+                    bboxOk = double.TryParse(bbox[i], out bv[i]);
+                if (!bboxOk)
                     tpl.box = Box3.Empty;
                 else
-                    tpl.box = new Box3(double.Parse(bbox[0]), double.Parse(bbox[1]), double.Parse(bbox[2]),
-                        double.Parse(bbox[3]), double.Parse(bbox[4]), double.Parse(bbox[5]));
+                    tpl.box = new Box3(bv[0], bv[1], bv[2],
+                        bv[3], bv[4], bv[5]);
 
                 // Writes every loaded template, not only this one, to mots.tpl or master.tpl.
                 Templates.SaveToFile(Path.Combine(GlobalVars.ProjectDir, GlobalVars.IsMOTS ? "mots.tpl" : "master.tpl"));
