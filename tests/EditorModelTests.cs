@@ -516,6 +516,14 @@ namespace Valvilio.Tests
 				Assert.NotNull(JK.GetTemplate("+tboom"));
 			}
 		}
+
+		[Fact]
+		public void TemplateChainStopsAtAParentLoop()
+		{
+			Templates.AddFromString("tloop tloop2");
+			int i = Templates.AddFromString("tloop2 tloop");
+			Assert.Equal(new[] { "tloop2", "tloop" }, Templates.Get(i).TemplateChain.Select(t => t.Name));
+		}
 	
 		[Fact]
 		public void SavingAfterASectorIsDeletedRenumbersEveryReference()

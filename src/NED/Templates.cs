@@ -60,7 +60,7 @@ namespace Valvilio.NED
             {
                 var lst = new List<JKTemplate>();
                 JKTemplate curTpl = this;
-                while (curTpl != null)
+                while (curTpl != null && !lst.Contains(curTpl))
                 {
                     lst.Insert(lst.Count, curTpl);
                     int tplidx = Templates.IndexOfName(curTpl.Parent);
