@@ -200,6 +200,11 @@ namespace Valvilio.NED
 				case COGType.Surface:
 					{
 						string[] split = s.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+						if (split.Length == 1 && split[0] == "-1")
+						{
+							obj = null;
+							return true;
+						}
 						if (split.Length != 2)
 							return false;
 
