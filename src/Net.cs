@@ -188,7 +188,10 @@ namespace Valvilio
 
             public override void Process(double dt, double truedt)
             {
-                Game.WorldRenderer.Shutdown();
+                if (Game.WorldRenderer != null)
+                {
+                    Game.WorldRenderer.Shutdown();
+                }
                 Log.Info("Net.MsgLoadLevel gob " + GOB);
                 GOB gob = Resource.GetGOB(GOB, true, "Net.MsgLoadLevel");
                 Program.MainForm.LoadLevel(gob, JKLFile, EpisodeType);
@@ -287,7 +290,7 @@ namespace Valvilio
                 foreach (PeerEntry pe in Peers)
                 {
                     Peer peer = new Peer();
-                    peer.IsUs = true;
+                    peer.IsUs = false;
                     peer.PlayerThingId = -1;
                     if (Game.Level != null)
                     {
@@ -297,7 +300,15 @@ namespace Valvilio
                             peer.PlayerThingId = t.ID;
                         }
                     }
+                    if (localpeer != null && peer.PlayerThingId != -1 && Game.LocalPlayer != null && peer.PlayerThingId == Game.LocalPlayer.ID)
+                    {
+                        peer = localpeer;
+                    }
                     Net.Peers.Add(peer);
+                }
+                if (localpeer != null && !Net.Peers.Contains(localpeer))
+                {
+                    Net.Peers.Add(localpeer);
                 }
             }
 
