@@ -186,6 +186,8 @@ namespace Valvilio
         // wrap-around at both ends.
         if (edgeFlag == false)
         {
+          if ((v - vTemp0).Magnitude < (v - vTemp1).Magnitude)
+            nTemp = (nTemp == 0) ? Count - 1 : nTemp - 1;
           int en = nTemp - 1;
           if (en < 0) en = Count - 1;
           int ep = nTemp + 1;
