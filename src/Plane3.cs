@@ -153,9 +153,8 @@ namespace Valvilio
 		{
 			Vec3 nearest = this.NearestPointToPoint(pt);
 
-			// Tests the magnitude of the nearest point itself (its distance from the origin), not
-			// its distance from pt.
-			if (nearest.Magnitude > rad) { return false; }
+			// Tests the distance from pt to its nearest point on the plane.
+			if ((nearest - pt).Magnitude > rad) { return false; }
 
 			// The reported point is the sphere's surface point along -n, whichever side the center
 			// is on.
@@ -255,8 +254,10 @@ namespace Valvilio
 							cAdd++;
 						}
 
-						clip.Add(ptEnd);
-						cAdd++;
+						if ((i != a - 1) || (clip[0] != ptEnd)) {
+							clip.Add(ptEnd);
+							cAdd++;
+						}
 					}
 				}
 			}

@@ -75,6 +75,10 @@ namespace Valvilio.Tests
 			Assert.True(cam.RightPlane.Halfspace(ahead + ori.Right * 100) < 0);
 			Assert.True(cam.TopPlane.Halfspace(ahead + ori.Up * 100) < 0);
 			Assert.True(cam.BottomPlane.Halfspace(ahead - ori.Up * 100) < 0);
+
+			// Clipping keeps the last vertex once when the closing edge is kept.
+			Poly3 square = new Poly3(new[] { new Vec3(0, 0, 0), new Vec3(2, 0, 0), new Vec3(2, 2, 0), new Vec3(0, 2, 0) });
+			Assert.Equal(new[] { new Vec3(0, 2, 0), new Vec3(0, 0, 0), new Vec3(1, 0, 0), new Vec3(1, 2, 0) }, new Plane3(new Vec3(-1, 0, 0), -1).Clip(square));
 		}
 
 		[Fact]
