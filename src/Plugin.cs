@@ -116,14 +116,20 @@ namespace Valvilio
         // Prototypes of Spew calls
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void dExecuteCOG(string szCOGScript, string szSourceRef,
-            string szSenderRef, string szSenderID, string szParam0, string szParam1, string szParam2, string szParam3, [Out] string szReturn);
+            string szSenderRef, string szSenderID, string szParam0, string szParam1, string szParam2, string szParam3, IntPtr szReturn);
         /// <summary>
         /// This is the native entry point, which forwards to the managed ExecuteCOG.
         /// </summary>
         private static void _ExecuteCOG(string szCOGScript, string szSourceRef,
-            string szSenderRef, string szSenderID, string szParam0, string szParam1, string szParam2, string szParam3, [Out] string szReturn)
+            string szSenderRef, string szSenderID, string szParam0, string szParam1, string szParam2, string szParam3, IntPtr szReturn)
         {
-            ExecuteCOG(szCOGScript, szSourceRef, szSenderRef, szSenderID, szParam0, szParam1, szParam2, szParam3, ref szReturn);
+            string ret = string.Empty;
+            ExecuteCOG(szCOGScript, szSourceRef, szSenderRef, szSenderID, szParam0, szParam1, szParam2, szParam3, ref ret);
+            if (szReturn == IntPtr.Zero)
+                return;
+            byte[] retBytes = Encoding.Default.GetBytes(ret ?? string.Empty);
+            Marshal.Copy(retBytes, 0, szReturn, retBytes.Length);
+            Marshal.WriteByte(szReturn, retBytes.Length, 0);
         }
 
         /// <summary>
@@ -645,6 +651,7 @@ namespace Valvilio
                 _pValvilioCalls = IntPtr.Zero;
             }
             valvilioCallsInstance = null;
+            _Initialized = false;
         }
 
         /// <summary>
