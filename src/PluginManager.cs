@@ -251,8 +251,10 @@ namespace Valvilio
 						Plugins.RemoveAt(index--);
 					}
 				}
-				catch
+				catch ( Exception e )
 				{
+					Log.Error("Could not initialize plugin " + p.info.name + " due to exception " + e.Message);
+					Plugins.RemoveAt(index--);
 				}
 			}
 		}
