@@ -461,7 +461,7 @@ namespace Valvilio
 				     after  = GetAt_Safe(i + 1) - value;
 				if (dist < before.Magnitude) Insert_Safe(i++, value + before.Unit * dist);
 				if (dist < after .Magnitude) Insert_Safe(i + 1, value + after .Unit * dist);
-				RemoveAt_Safe(i);
+				RemoveAt_Safe(dist < after .Magnitude ? i : i--);
 			}
 		}
 		/// <summary>
