@@ -66,12 +66,14 @@ namespace Valvilio
 			}
 		}
 		/// <summary>
-		/// Plane.Value throws when Plane is null, for example when all vertices are collinear.
+		/// When Plane is null, for example when all vertices are collinear, the vertices count as planar.
 		/// </summary>
 		public bool Planar {
 			get {
 				if (Count <= 3) return true;
-				Plane3 p = Plane.Value;
+				Plane3? plane = Plane;
+				if (plane == null) return true;
+				Plane3 p = plane.Value;
 				foreach (var v in this)
 					if (MathLib.CompareScalar(p.Halfspace(v), 0) != 0) return false;
 				return true;
