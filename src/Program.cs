@@ -550,14 +550,11 @@ cleanup_plugins:
 				TextGenerator.Shutdown();
 				cp.Shutdown();
 
-				// The VR timestamp below is assigned after Save, so it is persisted only if a
-				// later Save occurs.
-				Settings.Default.Save();
-
 				// An explicit -vr run leaves the stored timestamp unchanged unless an update was
 				// forced.
 				if( !Environment.CommandLine.Contains("-vr") || ForceUpdateVRRequest)
 					Settings.Default.VRRequestTimestamp = ( ForceUpdateVRRequest || (VR && !Environment.CommandLine.Contains("-novr")) ) ? DateTime.Now : new DateTime();
+				Settings.Default.Save();
 				
 				valvilioAssetsGOB.Dispose();
 			}
