@@ -58,14 +58,14 @@ namespace Valvilio
 
                 double cos_theta = (v1 * v2) / (m1 * m2);
 
-                angle += cos_theta;
+                angle += Math.Acos(cos_theta);
             }
 
             return angle;
         }
         public static bool Poly3HitTest(Vec3 q, Poly3 p)
         {
-            return CalcAngleSum(q, p) >= 2 * Math.PI;
+            return MathLib.CompareScalar(CalcAngleSum(q, p), 2 * Math.PI) >= 0;
         }
 
         // Returns the plane of the triangle
@@ -453,10 +453,10 @@ namespace Valvilio
             {
                 double t;
                 Vec3 q;
-                if (RTCD.IntersectRaySphere(p[j], p[i] - p[j], s, out t, out q))
+                if (RTCD.IntersectRaySphere(p[j], (p[i] - p[j]).Unit, s, out t, out q))
                 {
                     // There's a collision, so we're done
-                    if (t <= 1.0)
+                    if (t <= (p[i] - p[j]).Magnitude)
                         return true;
                 }
             }
