@@ -541,7 +541,7 @@ namespace Valvilio
                         {
                             bool reachedEnd = false;
                             // Cursors only move forward; looping in AdvanceTrack zeroes them.
-                            int index = track.nodes[node2.ModelNodeId];
+                            int index = track.nodes[j];
                             if (index != node2.Entries.Count - 1)
                             {
                                 int num6 = index + 1;
