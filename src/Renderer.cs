@@ -957,6 +957,10 @@ namespace Valvilio {
 					if (!BMPDimensionsFit(width, height, int.MaxValue, out rowStride)) {
 						return 0;
 					}
+					long skip = (long)header->bfOffBits - headerSize;
+					if (skip > int.MaxValue || (skip > 0 && reader.ReadBytes((int)skip).Length < skip)) {
+						return 0;
+					}
 					byte[] pixels = reader.ReadBytes(rowStride * height);
 					// A short read means the pixel data is truncated, so no texture is made.
 					if ((long)pixels.Length < (long)rowStride * height) {
@@ -1004,7 +1008,7 @@ namespace Valvilio {
 			}
 		}
 		/// <summary>
-		/// Rows are padded to a multiple of 8 bytes: width 3 gives 12 bytes, rounded to 16. Fails
+		/// Rows are padded to a multiple of 4 bytes, which 32-bit pixels always meet: width 3 gives 12 bytes. Fails
 		/// if the padded rows exceed the available bytes or the unpadded total exceeds
 		/// int.MaxValue.
 		/// </summary>
@@ -1013,7 +1017,7 @@ namespace Valvilio {
 			if (width < 0 || height < 0) {
 				return false;
 			}
-			long stride = ((long)width * 4 + 7) & ~7L;
+			long stride = (long)width * 4;
 			if (stride * height > available || (long)width * height * 4 > int.MaxValue) {
 				return false;
 			}
@@ -1105,7 +1109,7 @@ namespace Valvilio {
 			MATEntryIdentifier ident = new MATEntryIdentifier();
 			// Only the file name is set, so the key has cel 0 and a null colormap and matches the
 			// empty colormap used when storing.
-			ident.MaterialName = diffuseFilename;
+			ident.MaterialName = Path.GetFileName(diffuseFilename).ToLower();
 			if (Textures.ContainsKey(ident)) {
 				return Textures[ident];
 			}
