@@ -89,6 +89,8 @@ namespace Valvilio
 		const uint GL_MAJOR_VERSION = 0x821B;
 		const uint GL_MINOR_VERSION = 0x821C;
 		const uint GL_DEPTH_STENCIL = 0x84F9;
+		const uint GL_UNSIGNED_INT_24_8 = 0x84FA;
+		const uint GL_DEPTH24_STENCIL8 = 0x88F0;
 		const uint GL_MAX_TEXTURE_MAX_ANISOTROPY = 0x84FF;
 		const uint GL_TEXTURE_CUBE_MAP = 0x8513;
 		const uint GL_TEXTURE_CUBE_MAP_POSITIVE_X = 0x8515;
@@ -478,7 +480,7 @@ namespace Valvilio
 				gl.GenRenderbuffers(1, new IntPtr(&x));
 				RenderDepthStencilRBO = x;
 				gl.BindRenderbuffer(GL_RENDERBUFFER, RenderDepthStencilRBO);
-				gl.RenderbufferStorageMultisample(GL_RENDERBUFFER, samples, GL_DEPTH_STENCIL, width, height);
+				gl.RenderbufferStorageMultisample(GL_RENDERBUFFER, samples, GL_DEPTH24_STENCIL8, width, height);
 
 				gl.GenFramebuffers(1, new IntPtr(&x));
 				RenderFBO = x;
@@ -495,7 +497,7 @@ namespace Valvilio
 				gl.GenTextures(1, new IntPtr(&x));
 				ResolveDepthStencil = x;
 				r.BindTexture(ResolveDepthStencil);
-				gl.TexImage2D(GL_TEXTURE_2D, 0, (int)GL_DEPTH_COMPONENT, width, height, 0, GL_DEPTH_COMPONENT, GL_FLOAT, IntPtr.Zero);
+				gl.TexImage2D(GL_TEXTURE_2D, 0, (int)GL_DEPTH24_STENCIL8, width, height, 0, GL_DEPTH_STENCIL, GL_UNSIGNED_INT_24_8, IntPtr.Zero);
 				gl.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MIN_FILTER, (int)GL_NEAREST);
 				gl.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MAG_FILTER, (int)GL_NEAREST);
 				gl.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_WRAP_S, (int)GL_REPEAT);
@@ -1476,10 +1478,11 @@ namespace Valvilio
                 }
 
 				Box2 newText = TextGenerator.BuildRenderRectMM(rc, rstFinder.SizeMM, hAlign, vAlign);
+				DestroyTexture(rstFinder.Texture);
 
 				if (newText.Width > rc.Width)
 				{
-					return currentIndex - 1;
+					return Math.Max(currentIndex - 1, startIndex + 1);
 				}
 			}
 
@@ -1496,6 +1499,7 @@ namespace Valvilio
 			{
 				return;
 			}
+			DestroyTexture(cachedTex.Texture);
 
 			int startIndex = 0;
 			int endIndex = 0;
@@ -2398,6 +2402,8 @@ namespace Valvilio
 			if (!AllocatedTextureIDs.Contains(texID))
 				return;
 			TextureSizesMap.Remove(texID);
+			if (BoundTexture == texID)
+				BoundTexture = uint.MaxValue;
 			using (Context)
 			{
 				gl.DeleteTextures(1, new IntPtr(&texID));
