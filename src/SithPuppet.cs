@@ -140,6 +140,12 @@ namespace Valvilio
                 return -1;
             }
 
+            if (anim != AnimClass.FindSubModeIndex("fidget") &&
+                anim != AnimClass.FindSubModeIndex("fidget2"))
+            {
+                currentTrack = startKey;
+            }
+
             return startKey;
         }
 
