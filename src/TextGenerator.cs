@@ -130,7 +130,7 @@ namespace Valvilio
 					return null;
 				// Font size is set in pixels, matching the Graphics PageUnit of Pixel, so its em
 				// height is the character height at this DPI.
-				font = new Font(td.Font, (float)(td.CharacterHeightMM / 25.4 * dpi.y), td.Style);
+				font = new Font(td.Font, (float)(td.CharacterHeightMM / 25.4 * dpi.y), td.Style, GraphicsUnit.Pixel);
 				FontGenMap.Add(fd, font);
 			}
 
@@ -230,6 +230,8 @@ namespace Valvilio
 			else
 			{
 				int lineCount = 0;
+				double yLoc = 0.0;
+				double accum = 0.0;
 
 				int jStart = 0, jEnd;
 				while (jStart < td.Text.Length)
@@ -241,10 +243,10 @@ namespace Valvilio
 						ranges[i] = new CharacterRange(i, 1);
 					sf.SetMeasurableCharacterRanges(ranges);
 
-					double yLoc = 0.0;
+					double startAccum = accum;
 					// Each new line starts at the bottom of the last character placed, so lines
 					// stack downward.
-					if (lineCount > 0) yLoc = ret[jStart - 1].Bottom;
+					if (lineCount > 0 && startAccum == 0.0) yLoc = ret[jStart - 1].Bottom;
 
 					string s = td.Text.Substring(jStart);
 					Region[] regions = DummyGraphics.MeasureCharacterRanges(s, font, Box2.At(Vec2.Zero, texRC.Size), sf);
@@ -252,15 +254,16 @@ namespace Valvilio
 					for (int i = 0; i < regions.Length; i++)
 					{
 						Box2 rMM = new Box2(regions[i].GetBounds(DummyGraphics)).PixToMM(dpi).Offsetted(renderRC.UL);
-						rMM = Box2.At(new Vec2(rMM.Left, yLoc), rMM.Size);
+						rMM = Box2.At(new Vec2(rMM.Left + startAccum, yLoc), rMM.Size);
 
-						if (rMM.Right > trc.Right ||
+						if ((rMM.Right > trc.Right && (i > 0 || startAccum > 0.0)) ||
 							td.Text.Substring(ridx, 1) == "\n")
 						{
 							// Wrapping restarts the next batch at the character that overflowed,
 							// so it is measured again from the left of a new line.
 							jEnd = jStart + i;
 							lineCount++;
+							accum = 0.0;
 							if (td.Text.Substring(ridx, 1) == "\n")
 							{
 								// A newline gets a zero-width box at the left edge so every
@@ -272,6 +275,7 @@ namespace Valvilio
 						}
 
 						ret[ridx++] = rMM;
+						accum += rMM.Width;
 					}
 
 					jStart = jEnd;
@@ -355,7 +359,7 @@ namespace Valvilio
 					// 32-character batches. Note that rMM.Left already includes the offset.
 					rMM = Box2.At(new Vec2(rMM.Left + startAccum, refx), rMM.Size);
 
-					if (rMM.Right > trc.Right ||
+					if ((rMM.Right > trc.Right && (i > 0 || startAccum > 0.0)) ||
 						td.Text.Substring(ridx, 1) == "\n")
 					{
 						jEnd = jStart + i;
