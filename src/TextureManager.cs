@@ -169,6 +169,7 @@ namespace Valvilio
 					{
 						gl.DeleteTextures(1, new IntPtr(&texID));
 						OwnerRenderer.AllocatedTextureIDs.Remove(texID);
+						OwnerRenderer.TextureSizesMap.Remove(texID);
 						Textures.Remove(fileKey);
 					}
 				}
@@ -187,6 +188,7 @@ namespace Valvilio
 						{
 							gl.DeleteTextures(1, new IntPtr(&texID));
 							OwnerRenderer.AllocatedTextureIDs.Remove(texID);
+							OwnerRenderer.TextureSizesMap.Remove(texID);
 							Textures.Remove(kvp.Key);
 						}
 					}
@@ -208,6 +210,7 @@ namespace Valvilio
 				{
 					gl.DeleteTextures(1, new IntPtr(&texID));
 					OwnerRenderer.AllocatedTextureIDs.Remove(texID);
+					OwnerRenderer.TextureSizesMap.Remove(texID);
 				}
 			}
 			Textures.Clear();
