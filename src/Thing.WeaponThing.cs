@@ -139,9 +139,9 @@ namespace Valvilio
 						bool fleshHit = false;
 						if (hit.Thing != null)
 						{
-							// A thing that is not an Actor counts as a flesh hit through the Droid
-							// default; an Actor counts only when its Droid flag is set.
-							fleshHit = (((hit.Thing as Actor)?.ActorFlags ?? Actor.ActorFlag.Droid) & Actor.ActorFlag.Droid) != (Actor.ActorFlag)0;
+							// A thing that is not an Actor is never a flesh hit through the Droid
+							// default; an Actor counts only when its Droid flag is clear.
+							fleshHit = (((hit.Thing as Actor)?.ActorFlags ?? Actor.ActorFlag.Droid) & Actor.ActorFlag.Droid) == (Actor.ActorFlag)0;
 							// Damage is credited to the owner rather than to the projectile.
 							hit.Thing.Damage(new DamageInfo(Owner, Damage, DamageClass, Game.Level.TotalTime));
 						}
