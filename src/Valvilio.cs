@@ -463,9 +463,9 @@ namespace Valvilio
                 Animations.Add(null);
             }
             var anim_inst = Animations[trackID];
-            // An existing instance in this slot is reused, and its Animation is not replaced by
-            // anim. Only its flags, priorities and start time are refreshed.
-            if (anim_inst == null)
+            // An existing instance of the same animation in this slot is reused. Only its flags,
+            // priorities and start time are refreshed.
+            if (anim_inst == null || anim_inst.Animation != anim)
             {
                 anim_inst = new AnimationInstance(Model, anim);
             }
