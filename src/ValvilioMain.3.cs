@@ -408,6 +408,12 @@ namespace Valvilio
 					}
 				}
 			}
+			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+			{
+				progressPopup.Dispose();
+				MessageBox.Show(ex.Message, "Export OBJ", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
+			}
 			catch
 			{
 			}
