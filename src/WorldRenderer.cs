@@ -2824,7 +2824,7 @@ namespace Valvilio
 			if (renderer.Brightness < 0)
 			{
 				gl.BlendFunc(gl.GL_SRC_ALPHA, gl.GL_ONE_MINUS_SRC_ALPHA);
-				renderer.FillRectangle(new Box2(visCam.ClientRectangle), Color4.black(1.0 - renderer.Brightness));
+				renderer.FillRectangle(new Box2(visCam.ClientRectangle), Color4.black(-renderer.Brightness));
 			}
 			Color4 ColorAdd = renderer.ColorAdd_Final;
 			if (ColorAdd.r > 0 || ColorAdd.g > 0 || ColorAdd.b > 0)
