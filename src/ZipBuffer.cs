@@ -7,7 +7,7 @@ namespace Valvilio
 		public ZipBuffer() : base(new System.IO.MemoryStream())
 		{
 		}
-		public ZipBuffer(byte[] buffer) : base(new System.IO.MemoryStream(buffer))
+		public ZipBuffer(byte[] buffer) : base(new System.IO.MemoryStream(buffer, 0, buffer.Length, true, true))
 		{
 		}
 		public byte[] Buffer {
