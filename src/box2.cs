@@ -175,7 +175,7 @@ namespace Valvilio {
 		}
 
 		public Box2 PointBoxAt( Vec2 ulPoint, Vec2 size ) {
-			return Box2.At( ulPoint, size.MultComps( this.Size ) );
+			return Box2.At( Point( ulPoint ), size.MultComps( this.Size ) );
 		}
 
 		public Poly2 Polygon {
