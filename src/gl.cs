@@ -1922,6 +1922,8 @@ namespace Valvilio
         static dglGetObjectParameterivARB pglGetObjectParameterivARB;
         static dglGetShaderiv pglGetShaderiv;
         static dglGetInfoLogARB pglGetInfoLogARB;
+        static dglGetInfoLogARB pglGetShaderInfoLog;
+        static dglGetInfoLogARB pglGetProgramInfoLog;
         static dglCreateProgram pglCreateProgram;
         static dglDeleteProgram pglDeleteProgram;
         static dglAttachShader pglAttachShader;
@@ -2004,11 +2006,13 @@ namespace Valvilio
             // shader functions
             pglCreateShader = (dglCreateShader)GetFunction("glCreateShader", typeof(dglCreateShader));
             pglDeleteShader = (dglDeleteShader)GetFunction("glDeleteShader", typeof(dglDeleteShader));
-            pglShaderSourceARB = (dglShaderSourceARB)GetFunction("glShaderSourceARB", typeof(dglShaderSourceARB));
-            pglCompileShaderARB = (dglCompileShaderARB)GetFunction("glCompileShaderARB", typeof(dglCompileShaderARB));
+            pglShaderSourceARB = (dglShaderSourceARB)(GetFunction("glShaderSourceARB", typeof(dglShaderSourceARB)) ?? GetFunction("glShaderSource", typeof(dglShaderSourceARB)));
+            pglCompileShaderARB = (dglCompileShaderARB)(GetFunction("glCompileShaderARB", typeof(dglCompileShaderARB)) ?? GetFunction("glCompileShader", typeof(dglCompileShaderARB)));
             pglGetObjectParameterivARB = (dglGetObjectParameterivARB)GetFunction("glGetObjectParameterivARB", typeof(dglGetObjectParameterivARB));
             pglGetShaderiv = (dglGetShaderiv)GetFunction("glGetShaderiv",typeof(dglGetShaderiv));
             pglGetInfoLogARB = (dglGetInfoLogARB)GetFunction("glGetInfoLogARB", typeof(dglGetInfoLogARB));
+            pglGetShaderInfoLog = (dglGetInfoLogARB)GetFunction("glGetShaderInfoLog", typeof(dglGetInfoLogARB));
+            pglGetProgramInfoLog = (dglGetInfoLogARB)GetFunction("glGetProgramInfoLog", typeof(dglGetInfoLogARB));
             pglCreateProgram = (dglCreateProgram)GetFunction("glCreateProgram", typeof(dglCreateProgram));
             pglDeleteProgram = (dglDeleteProgram)GetFunction("glDeleteProgram", typeof(dglDeleteProgram));
             pglAttachShader = (dglAttachShader)GetFunction("glAttachShader", typeof(dglAttachShader));
@@ -2213,7 +2217,7 @@ namespace Valvilio
             pglLinkProgram(hObject);
 
             // print info log            
-            pglGetObjectParameterivARB(hObject, LINK_STATUS, (IntPtr)(&linked));
+            pglGetProgramiv(hObject, LINK_STATUS, (IntPtr)(&linked));
             int infoLen;
 
             pglGetProgramiv(hObject, INFO_LOG_LENGTH, (IntPtr)(&infoLen));
@@ -2228,7 +2232,7 @@ namespace Valvilio
                     fixed (byte* infoLog = new byte[infoLen])
                     {
                         int charsWritten;
-                        pglGetInfoLogARB(hObject, infoLen, (IntPtr)(&charsWritten), (IntPtr)infoLog);
+                        (pglGetInfoLogARB ?? pglGetProgramInfoLog)(hObject, infoLen, (IntPtr)(&charsWritten), (IntPtr)infoLog);
                         str = Marshal.PtrToStringAnsi((IntPtr)infoLog);
                     }
             }
@@ -2290,7 +2294,7 @@ namespace Valvilio
                 Marshal.FreeHGlobal(filep);
 
                 int compiled;
-                pglGetObjectParameterivARB(hObject, COMPILE_STATUS, (IntPtr)(&compiled));
+                pglGetShaderiv(hObject, COMPILE_STATUS, (IntPtr)(&compiled));
                 int infoLen;
                 pglGetShaderiv(hObject, INFO_LOG_LENGTH, (IntPtr)(&infoLen));
                 string str;
@@ -2300,7 +2304,7 @@ namespace Valvilio
                     fixed (byte* infoLog = new byte[infoLen])
                     {
                         int charsWritten;
-                        pglGetInfoLogARB(hObject, infoLen, (IntPtr)(&charsWritten), (IntPtr)infoLog);
+                        (pglGetInfoLogARB ?? pglGetShaderInfoLog)(hObject, infoLen, (IntPtr)(&charsWritten), (IntPtr)infoLog);
                         str = Marshal.PtrToStringAnsi((IntPtr)infoLog);
                     }
 
