@@ -570,9 +570,8 @@ public partial class NedMain : BaseForm {
 				int org = whole ? 0 : stay;
 				Vertex orgv = surf.vertices[org];
 				Vec2 orgtv = surf.texvertices[org].v;
-				JKSurface s2 = surf;
 				Vec3 un2 = whole ? dir(un).Unit : un, vn2 = whole ? dir(vn).Unit : vn;
-				relay.Add(() => s2.ArrangeTextureBy(un2, vn2, orgv.v, orgtv));
+				relay.Add(() => surf.ArrangeTextureBy(un2, vn2, orgv.v, orgtv));
 			}
 		}
 		foreach (Vertex v in moved)
@@ -648,7 +647,7 @@ public partial class NedMain : BaseForm {
 			Utils.PanMessage(Utils.MessageType.Error, "The scale factor must be above 0");
 			return;
 		}
-		bool tx = (axis & ToolAxis.TX) != 0;
+		bool keepUV = (axis & ToolAxis.TX) != 0;
 		ToolAxis dirs = axis & (ToolAxis.X | ToolAxis.Y | ToolAxis.Z | ToolAxis.Grid);
 		Vec3 pivot = Pivot(dirs);
 		Func<Vec3, Vec3> scale;
@@ -659,7 +658,7 @@ public partial class NedMain : BaseForm {
 			Vec3 n = AxisVector(dirs);
 			scale = d => d + n * ((factor - 1) * (d * n));
 		}
-		ApplyTransform("Scale", pivot, Mat4.Identity, p => pivot + scale(p - pivot), scale, tx, false);
+		ApplyTransform("Scale", pivot, Mat4.Identity, p => pivot + scale(p - pivot), scale, keepUV, false);
 	}
 
 	/// <summary>
