@@ -35,7 +35,7 @@ namespace Valvilio.NED
 		public readonly List<Problem> Problems = new List<Problem>();
 
 		/// <summary>Distance below which points count as equal, and off-plane distance allowed.</summary>
-		public const double Epsilon = 0.0001;
+		public const double Epsilon = Utils.Eps;
 
 		ListBox LBProblems;
 		Button BNCheck, BNResources, BNGoto;

@@ -541,7 +541,7 @@ public partial class NedMain : BaseForm {
 			foreach (JKSurface surf in v.Sector.surfaces) {
 				if (surf.adjoin == null || !surf.vertices.Contains(v)) continue;
 				foreach (Vertex w in surf.adjoin.vertices)
-					if (!moved.Contains(w) && (w.v - v.v).Magnitude < 1e-6) {
+					if (!moved.Contains(w) && (w.v - v.v).Magnitude < MathLib.ScalarComparisonThreshold) {
 						moved.Add(w);
 						queue.Enqueue((JKVertex)w);
 					}

@@ -1039,8 +1039,8 @@ namespace Valvilio.NED
 			dst.surfaces.Clear();
 			Func<Vec3, Vec3> place = v => { Vec3 r = v - org; return org + dest + x * r.x + y * r.y + z * r.z; };
 			bool mirrored = (x ^ y) * z < 0;
-			bool rigid = Math.Abs(x.Magnitude - 1) < 1e-6 && Math.Abs(y.Magnitude - 1) < 1e-6 && Math.Abs(z.Magnitude - 1) < 1e-6
-				&& Math.Abs(x * y) < 1e-6 && Math.Abs(y * z) < 1e-6 && Math.Abs(x * z) < 1e-6;
+			bool rigid = Math.Abs(x.Magnitude - 1) < MathLib.ScalarComparisonThreshold && Math.Abs(y.Magnitude - 1) < MathLib.ScalarComparisonThreshold && Math.Abs(z.Magnitude - 1) < MathLib.ScalarComparisonThreshold
+				&& Math.Abs(x * y) < MathLib.ScalarComparisonThreshold && Math.Abs(y * z) < MathLib.ScalarComparisonThreshold && Math.Abs(x * z) < MathLib.ScalarComparisonThreshold;
 			Dictionary<Vertex, JKVertex> map = new Dictionary<Vertex, JKVertex>();
 			foreach (JKVertex v in src.vertices)
 				map[v] = dst.NewVertex(place(v.v));
