@@ -42,26 +42,26 @@ namespace Valvilio
 			string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(saveFileDialog.FileName);
 			// All output goes into a folder named after the chosen file without its extension. For
 			// example, choosing C:\out\lvl.prj produces C:\out\lvl\lvl.obj, lvl.mtl and lvl.py.
-			string text = Path.Combine(directoryName, fileNameWithoutExtension);
+			string exportFolder = Path.Combine(directoryName, fileNameWithoutExtension);
 			// The folder is cleared and recreated only when the path is rooted (a drive letter on
 			// Windows). Any existing folder there is removed together with everything in it.
-			if (!string.IsNullOrEmpty(text) && Path.IsPathRooted(text))
+			if (!string.IsNullOrEmpty(exportFolder) && Path.IsPathRooted(exportFolder))
 			{
 				try
 				{
-					if (Directory.Exists(text))
+					if (Directory.Exists(exportFolder))
 					{
-						Directory.Delete(text, true);
+						Directory.Delete(exportFolder, true);
 					}
 				}
 				catch
 				{
 				}
-				Directory.CreateDirectory(text);
+				Directory.CreateDirectory(exportFolder);
 			}
-			string text2 = fileNameWithoutExtension + ".obj";
-			string text3 = fileNameWithoutExtension + ".mtl";
-			string text4 = fileNameWithoutExtension + ".py";
+			string objFileName = fileNameWithoutExtension + ".obj";
+			string mtlFileName = fileNameWithoutExtension + ".mtl";
+			string scriptFileName = fileNameWithoutExtension + ".py";
 			JKL level = Game.Level;
 			ValvilioMain.ExportOBJBuilder exportOBJBuilder = new ValvilioMain.ExportOBJBuilder();
 			ProgressPopup progressPopup = new ProgressPopup("(1/3) Collecting level geometry...", Game.Level.Surfaces.Count);
@@ -70,63 +70,63 @@ namespace Valvilio
 			exportOBJBuilder.PushMatrix();
 			// Scaling is applied first, then rotation about X, Y and Z. Reordering these factors
 			// changes the result.
-			Mat4 mat = Mat4.Scaling(ExportOBJOptions.ScaleVal) * Mat4.RotationX(MathLib.ToRad(ExportOBJOptions.RotX)) * Mat4.RotationY(MathLib.ToRad(ExportOBJOptions.RotY)) * Mat4.RotationZ(MathLib.ToRad(ExportOBJOptions.RotZ));
-			exportOBJBuilder.MultMatrix(mat);
+			Mat4 exportTransform = Mat4.Scaling(ExportOBJOptions.ScaleVal) * Mat4.RotationX(MathLib.ToRad(ExportOBJOptions.RotX)) * Mat4.RotationY(MathLib.ToRad(ExportOBJOptions.RotY)) * Mat4.RotationZ(MathLib.ToRad(ExportOBJOptions.RotZ));
+			exportOBJBuilder.MultMatrix(exportTransform);
 			bool singleSidedAdjoins = ExportOBJOptions.SingleSidedAdjoins;
-			using (List<Surface>.Enumerator enumerator = Game.Level.Surfaces.GetEnumerator())
+			using (List<Surface>.Enumerator surfaceEnumerator = Game.Level.Surfaces.GetEnumerator())
 			{
-				while (enumerator.MoveNext())
+				while (surfaceEnumerator.MoveNext())
 				{
-					Surface i = enumerator.Current;
+					Surface surface = surfaceEnumerator.Current;
 					progressPopup.ProgressTick();
 					// Surfaces with GeoMode 0 are skipped, as are those flagged Horizon or
 					// Ceiling.
-					if ((int)i.GeoMode != 0 && (i.Flags & (Surface.Flag.Horizon | Surface.Flag.Ceiling)) == 0)
+					if ((int)surface.GeoMode != 0 && (surface.Flags & (Surface.Flag.Horizon | Surface.Flag.Ceiling)) == 0)
 					{
-						if (singleSidedAdjoins && i.AdjoinId >= 0 && i.AdjoinId < level.Adjoins.Count)
+						if (singleSidedAdjoins && surface.AdjoinId >= 0 && surface.AdjoinId < level.Adjoins.Count)
 						{
-							Adjoin adjoin = level.Adjoins[i.AdjoinId];
-							bool flag = true;
-							using (List<Surface>.Enumerator enumerator2 = level.Surfaces.GetEnumerator())
+							Adjoin adjoin = level.Adjoins[surface.AdjoinId];
+							bool keepSurface = true;
+							using (List<Surface>.Enumerator otherSurfaceEnumerator = level.Surfaces.GetEnumerator())
 							{
-								while (enumerator2.MoveNext())
+								while (otherSurfaceEnumerator.MoveNext())
 								{
-									Surface current = enumerator2.Current;
+									Surface otherSurface = otherSurfaceEnumerator.Current;
 									// Of two surfaces joined by mirrored adjoins, only the lower
 									// ID is kept. For example, if surfaces 10 and 42 mirror each
 									// other, 42 is skipped and 10 is exported.
-									if (current.AdjoinId == adjoin.MirrorAdjoinId && i.ID > current.ID)
+									if (otherSurface.AdjoinId == adjoin.MirrorAdjoinId && surface.ID > otherSurface.ID)
 									{
-										flag = false;
+										keepSurface = false;
 										break;
 									}
 								}
 							}
-							if (!flag)
+							if (!keepSurface)
 							{
 								continue;
 							}
 						}
-						List<Vec3> list = new List<Vec3>();
-						List<Vec3> list2 = new List<Vec3>();
-						List<Vec2> list3 = new List<Vec2>();
-						foreach (Surface.Vertex vertex in i.Vertices)
+						List<Vec3> polyVertices = new List<Vec3>();
+						List<Vec3> polyNormals = new List<Vec3>();
+						List<Vec2> polyTexVertices = new List<Vec2>();
+						foreach (Surface.Vertex vertex in surface.Vertices)
 						{
-							list.Add(Game.Level.Vertices[vertex.VertexId]);
-							list2.Add(i.Normal);
+							polyVertices.Add(Game.Level.Vertices[vertex.VertexId]);
+							polyNormals.Add(surface.Normal);
 							if (vertex.TexVertexId == -1)
 							{
 								// Vec2.Infinity is passed when a vertex has no texture vertex.
-								list3.Add(Vec2.Infinity);
+								polyTexVertices.Add(Vec2.Infinity);
 							}
 							else
 							{
-								list3.Add(Game.Level.TextureVertices[vertex.TexVertexId]);
+								polyTexVertices.Add(Game.Level.TextureVertices[vertex.TexVertexId]);
 							}
 						}
 						// This alpha is written to the MTL as "d", so transparent faces get 0.5.
-						double num = (i.FaceFlags & Surface.FaceFlag.Transparent) != 0 ? 0.5 : 1.0;
-						exportOBJBuilder.AddPolygon(list, list2, list3, true, "LEVEL", string.Format("Sector{0}", i.Sector.ID), i.MaterialName, i.Sector.ColormapName, i.Cel, num);
+						double faceAlpha = (surface.FaceFlags & Surface.FaceFlag.Transparent) != 0 ? 0.5 : 1.0;
+						exportOBJBuilder.AddPolygon(polyVertices, polyNormals, polyTexVertices, true, "LEVEL", string.Format("Sector{0}", surface.Sector.ID), surface.MaterialName, surface.Sector.ColormapName, surface.Cel, faceAlpha);
 					}
 				}
 			}
@@ -159,15 +159,15 @@ namespace Valvilio
 			bool combineLevelAndThings = ExportOBJOptions.CombineLevelAndThings;
 			try
 			{
-				using (StreamWriter streamWriter = File.CreateText(Path.Combine(text, text3)))
+				using (StreamWriter mtlWriter = File.CreateText(Path.Combine(exportFolder, mtlFileName)))
 				{
-					streamWriter.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
+					mtlWriter.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
 					Colormap colormap = null;
-					using (List<ValvilioMain.ExportOBJBuilder.MaterialEntry>.Enumerator enumerator5 = exportOBJBuilder.Materials.GetEnumerator())
+					using (List<ValvilioMain.ExportOBJBuilder.MaterialEntry>.Enumerator materialEnumerator = exportOBJBuilder.Materials.GetEnumerator())
 					{
-						while (enumerator5.MoveNext())
+						while (materialEnumerator.MoveNext())
 						{
-							ValvilioMain.ExportOBJBuilder.MaterialEntry materialEntry = enumerator5.Current;
+							ValvilioMain.ExportOBJBuilder.MaterialEntry materialEntry = materialEnumerator.Current;
 							progressPopup.ProgressTick();
 							// Consecutive materials sharing a colormap reuse it. The name
 							// comparison ignores case.
@@ -187,224 +187,224 @@ namespace Valvilio
 										// unscaled bitmap is kept.
 										bitmap = (xBR.Filter(bitmap, 3) ?? bitmap);
 									}
-									string text5 = materialEntry.MTLName + ".tga";
-									ZipUtil_File zipUtil_File = new ZipUtil_File(Path.Combine(text, text5), ZipUtil_File.Mode.Create);
+									string tgaFileName = materialEntry.MTLName + ".tga";
+									ZipUtil_File tgaFile = new ZipUtil_File(Path.Combine(exportFolder, tgaFileName), ZipUtil_File.Mode.Create);
 									int width = bitmap.Width;
 									int height = bitmap.Height;
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(2);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
-									zipUtil_File.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(2);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
+									tgaFile.WriteByte(0);
 									// Width and height are written as 16-bit little-endian values.
 									// For example, a width of 640 becomes the bytes 0x80 and 0x02,
 									// so sizes above 65535 do not fit.
-									zipUtil_File.WriteByte((byte)(width & 0xFF));
-									zipUtil_File.WriteByte((byte)((width & 0xFF00) / 256));
-									zipUtil_File.WriteByte((byte)(height & 0xFF));
-									zipUtil_File.WriteByte((byte)((height & 0xFF00) / 256));
-									zipUtil_File.WriteByte(32);
-									zipUtil_File.WriteByte(0);
+									tgaFile.WriteByte((byte)(width & 0xFF));
+									tgaFile.WriteByte((byte)((width & 0xFF00) / 256));
+									tgaFile.WriteByte((byte)(height & 0xFF));
+									tgaFile.WriteByte((byte)((height & 0xFF00) / 256));
+									tgaFile.WriteByte(32);
+									tgaFile.WriteByte(0);
 									BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-									byte[] array = new byte[width * height * 4];
-									fixed (byte* value = array)
+									byte[] tgaPixels = new byte[width * height * 4];
+									fixed (byte* pinnedPixels = tgaPixels)
 									{
-										int* ptr = (int*)value;
+										int* destPixel = (int*)pinnedPixels;
 										for (int j = 0; j < height; j++)
 										{
 											// Source rows are read from the last row upward, so
 											// the image is stored bottom-up. Each row start comes
 											// from Stride rather than from width times four.
-											int* ptr2 = (int*)(void*)(bitmapData.Scan0 + bitmapData.Stride * (height - j - 1));
+											int* srcPixel = (int*)(void*)(bitmapData.Scan0 + bitmapData.Stride * (height - j - 1));
 											for (int k = 0; k < width; k++)
 											{
-												*(ptr++) = *(ptr2++);
+												*(destPixel++) = *(srcPixel++);
 											}
 										}
 									}
 									bitmap.UnlockBits(bitmapData);
-									zipUtil_File.WriteBuffer(array);
-									zipUtil_File.Close();
-									streamWriter.WriteLine("newmtl " + materialEntry.MTLName);
-									streamWriter.WriteLine(string.Format("\td {0}", materialEntry.Alpha));
-									streamWriter.WriteLine("\tmap_Kd " + text5);
-									streamWriter.WriteLine();
+									tgaFile.WriteBuffer(tgaPixels);
+									tgaFile.Close();
+									mtlWriter.WriteLine("newmtl " + materialEntry.MTLName);
+									mtlWriter.WriteLine(string.Format("\td {0}", materialEntry.Alpha));
+									mtlWriter.WriteLine("\tmap_Kd " + tgaFileName);
+									mtlWriter.WriteLine();
 								}
 							}
 						}
 					}
 				}
-				using (StreamWriter streamWriter2 = File.CreateText(Path.Combine(text, text2)))
+				using (StreamWriter objWriter = File.CreateText(Path.Combine(exportFolder, objFileName)))
 				{
-					streamWriter2.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
+					objWriter.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
 					// Six decimal places are used for positions, texture coordinates and normals.
-					int num2 = 6;
-					streamWriter2.WriteLine("mtllib " + text3);
+					int decimals = 6;
+					objWriter.WriteLine("mtllib " + mtlFileName);
 					foreach (Vec3 uniqueVertex in exportOBJBuilder.UniqueVertices)
 					{
-						streamWriter2.WriteLine("v " + Utils.ostr(uniqueVertex.x, num2) + " " + Utils.ostr(uniqueVertex.y, num2) + " " + Utils.ostr(uniqueVertex.z, num2));
+						objWriter.WriteLine("v " + Utils.ostr(uniqueVertex.x, decimals) + " " + Utils.ostr(uniqueVertex.y, decimals) + " " + Utils.ostr(uniqueVertex.z, decimals));
 					}
 					foreach (Vec2 uniqueTexVertex in exportOBJBuilder.UniqueTexVertices)
 					{
-						streamWriter2.WriteLine("vt " + Utils.ostr(uniqueTexVertex.x, num2) + " " + Utils.ostr(uniqueTexVertex.y, num2));
+						objWriter.WriteLine("vt " + Utils.ostr(uniqueTexVertex.x, decimals) + " " + Utils.ostr(uniqueTexVertex.y, decimals));
 					}
 					foreach (Vec3 uniqueNormal in exportOBJBuilder.UniqueNormals)
 					{
-						streamWriter2.WriteLine("vn " + Utils.ostr(uniqueNormal.x, num2) + " " + Utils.ostr(uniqueNormal.y, num2) + " " + Utils.ostr(uniqueNormal.z, num2));
+						objWriter.WriteLine("vn " + Utils.ostr(uniqueNormal.x, decimals) + " " + Utils.ostr(uniqueNormal.y, decimals) + " " + Utils.ostr(uniqueNormal.z, decimals));
 					}
 					// In combined mode there is a single object and no per-object or per-group
 					// lines, so all faces belong to one object.
 					if (combineLevelAndThings)
 					{
-						streamWriter2.WriteLine("o Everything");
+						objWriter.WriteLine("o Everything");
 					}
 					foreach (string objectName in exportOBJBuilder.PolyEntries.ObjectNames)
 					{
-						ValvilioMain.ExportOBJBuilder.PolyEntryList polyEntryList = exportOBJBuilder.PolyEntries.ExtractObject(objectName);
+						ValvilioMain.ExportOBJBuilder.PolyEntryList objectEntries = exportOBJBuilder.PolyEntries.ExtractObject(objectName);
 						if (!combineLevelAndThings)
 						{
-							streamWriter2.WriteLine("o " + objectName);
+							objWriter.WriteLine("o " + objectName);
 						}
-						foreach (string groupName in polyEntryList.GroupNames)
+						foreach (string groupName in objectEntries.GroupNames)
 						{
-							ValvilioMain.ExportOBJBuilder.PolyEntryList polyEntryList2 = polyEntryList.ExtractGroup(groupName);
+							ValvilioMain.ExportOBJBuilder.PolyEntryList groupEntries = objectEntries.ExtractGroup(groupName);
 							if (!combineLevelAndThings)
 							{
-								streamWriter2.WriteLine("g " + groupName);
+								objWriter.WriteLine("g " + groupName);
 							}
-							foreach (string mTLName in polyEntryList2.MTLNames)
+							foreach (string mtlName in groupEntries.MTLNames)
 							{
-								streamWriter2.WriteLine("usemtl " + mTLName);
-								foreach (ValvilioMain.ExportOBJBuilder.PolyEntry item in polyEntryList2.ExtractMTL(mTLName))
+								objWriter.WriteLine("usemtl " + mtlName);
+								foreach (ValvilioMain.ExportOBJBuilder.PolyEntry polyEntry in groupEntries.ExtractMTL(mtlName))
 								{
-									string str = "f ";
-									for (int j = 0; j < item.PolyVerts.Length; j++)
+									string faceLine = "f ";
+									for (int j = 0; j < polyEntry.PolyVerts.Length; j++)
 									{
-										int num3 = item.PolyVerts[j];
-										int num4 = item.PolyTex[j];
-										int num5 = item.PolyNorms[j];
+										int vertexIndex = polyEntry.PolyVerts[j];
+										int texVertexIndex = polyEntry.PolyTex[j];
+										int normalIndex = polyEntry.PolyNorms[j];
 										// The builder's indices are zero-based, but OBJ indices
 										// start at 1. For example, vertex 0, texture 0 and normal
 										// 0 are written as "1/1/1".
-										str += string.Format("{0}/{1}/{2}", num3 + 1, num4 + 1, num5 + 1);
-										if (j < item.PolyVerts.Length - 1)
+										faceLine += string.Format("{0}/{1}/{2}", vertexIndex + 1, texVertexIndex + 1, normalIndex + 1);
+										if (j < polyEntry.PolyVerts.Length - 1)
 										{
-											str += " ";
+											faceLine += " ";
 										}
 									}
-									streamWriter2.WriteLine(str);
+									objWriter.WriteLine(faceLine);
 								}
 							}
 						}
 					}
 				}
-				using (StreamWriter streamWriter3 = File.CreateText(Path.Combine(text, text4)))
+				using (StreamWriter scriptWriter = File.CreateText(Path.Combine(exportFolder, scriptFileName)))
 				{
-					streamWriter3.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
-					streamWriter3.WriteLine("import bpy");
-					streamWriter3.WriteLine();
+					scriptWriter.WriteLine(string.Format("# Generated from Valvilio {0}.{1} on {2} from {3}", 3, 0, DateTime.Now, Game.Level.Name));
+					scriptWriter.WriteLine("import bpy");
+					scriptWriter.WriteLine();
 					// The generated script removes any object named Camera and then deletes
 					// everything selected, leaving an empty scene before the import.
-					string[] array2 = new string[7] { "# unlink existing camera;  so the new one we make will be legit default", "origCam = bpy.data.objects['Camera']", "if origCam:", "    bpy.data.objects.remove(origCam, do_unlink=True)", "", "# delete default stuff", "bpy.ops.object.select_all(action = 'SELECT')" };
-					foreach (string value2 in array2)
+					string[] sceneResetLines = new string[7] { "# unlink existing camera;  so the new one we make will be legit default", "origCam = bpy.data.objects['Camera']", "if origCam:", "    bpy.data.objects.remove(origCam, do_unlink=True)", "", "# delete default stuff", "bpy.ops.object.select_all(action = 'SELECT')" };
+					foreach (string resetLine in sceneResetLines)
 					{
-						streamWriter3.WriteLine(value2);
+						scriptWriter.WriteLine(resetLine);
 					}
-					streamWriter3.WriteLine("bpy.ops.object.delete()");
-					streamWriter3.WriteLine();
-					streamWriter3.WriteLine("# import OBJ");
+					scriptWriter.WriteLine("bpy.ops.object.delete()");
+					scriptWriter.WriteLine();
+					scriptWriter.WriteLine("# import OBJ");
 					// Backslashes become forward slashes so Windows paths are not read as escapes
 					// inside the Python string.
-					streamWriter3.WriteLine("bpy.ops.import_scene.obj(filepath = '" + Path.Combine(text, text2).Replace('\\', '/') + "', filter_glob = '*.obj;*.mtl', use_edges = True, use_smooth_groups = True, use_split_objects = True, use_split_groups = False, use_groups_as_vgroups = False, use_image_search = True, split_mode = 'ON', global_clamp_size = 0.0, axis_forward = '-Z', axis_up = 'Y')");
-					streamWriter3.WriteLine();
+					scriptWriter.WriteLine("bpy.ops.import_scene.obj(filepath = '" + Path.Combine(exportFolder, objFileName).Replace('\\', '/') + "', filter_glob = '*.obj;*.mtl', use_edges = True, use_smooth_groups = True, use_split_objects = True, use_split_groups = False, use_groups_as_vgroups = False, use_image_search = True, split_mode = 'ON', global_clamp_size = 0.0, axis_forward = '-Z', axis_up = 'Y')");
+					scriptWriter.WriteLine();
 					Vec3 position = Game.WorldRenderer.Camera.Position;
 					// The camera and lights receive only the export scale, not the rotation
 					// options applied to the geometry.
-					Vec3 vec = position.Transformed(Mat4.Scaling(ExportOBJOptions.ScaleVal));
+					Vec3 cameraLocation = position.Transformed(Mat4.Scaling(ExportOBJOptions.ScaleVal));
 					Orient orientation = Game.WorldRenderer.Camera.Orientation;
-					streamWriter3.WriteLine("# create camera");
-					streamWriter3.WriteLine("camdat = bpy.data.cameras.new(name= 'Camera')");
-					streamWriter3.WriteLine("cam = bpy.data.objects.new ('Camera', camdat)");
-					streamWriter3.WriteLine("bpy.context.scene.collection.objects.link(cam)");
-					streamWriter3.WriteLine(string.Format("cam.location = [{0},{1},{2}]", vec.x, vec.y, vec.z));
+					scriptWriter.WriteLine("# create camera");
+					scriptWriter.WriteLine("camdat = bpy.data.cameras.new(name= 'Camera')");
+					scriptWriter.WriteLine("cam = bpy.data.objects.new ('Camera', camdat)");
+					scriptWriter.WriteLine("bpy.context.scene.collection.objects.link(cam)");
+					scriptWriter.WriteLine(string.Format("cam.location = [{0},{1},{2}]", cameraLocation.x, cameraLocation.y, cameraLocation.z));
 					// Pitch is offset by 90 degrees because a Blender camera at zero rotation
 					// looks straight down. For example, a pitch of 0 becomes about 1.5708 radians,
 					// which looks toward the horizon.
-					streamWriter3.WriteLine(string.Format("cam.rotation_euler = [{0},{1},{2}]", MathLib.ToRad(orientation.pitch + 90.0), MathLib.ToRad(orientation.roll), MathLib.ToRad(orientation.yaw)));
-					streamWriter3.WriteLine("cam.data.lens = 13");
-					streamWriter3.WriteLine();
-					streamWriter3.WriteLine("# create lights");
+					scriptWriter.WriteLine(string.Format("cam.rotation_euler = [{0},{1},{2}]", MathLib.ToRad(orientation.pitch + 90.0), MathLib.ToRad(orientation.roll), MathLib.ToRad(orientation.yaw)));
+					scriptWriter.WriteLine("cam.data.lens = 13");
+					scriptWriter.WriteLine();
+					scriptWriter.WriteLine("# create lights");
 					// Energy is the light value times 100 times the scale, truncated to an
 					// integer. For example, a value of 0.5 at scale 0.1 gives 5.
-					double num6 = 100.0 * ExportOBJOptions.ScaleVal;
-					List<WorldRenderer.LightInstance> list2 = Game.WorldRenderer.DetermineLights();
-					int num7 = 0;
-					foreach (WorldRenderer.LightInstance item2 in list2)
+					double lightEnergyScale = 100.0 * ExportOBJOptions.ScaleVal;
+					List<WorldRenderer.LightInstance> lights = Game.WorldRenderer.DetermineLights();
+					int lightNumber = 0;
+					foreach (WorldRenderer.LightInstance lightInstance in lights)
 					{
-						Vec3 vec2 = item2.Position.Transformed(Mat4.Scaling(ExportOBJOptions.ScaleVal));
-						string value = string.Format("light{0}", num7++);
-						streamWriter3.WriteLine("lightdata = bpy.data.lights.new(name='" + value + "-data', type='POINT')");
-						streamWriter3.WriteLine(string.Format("lightdata.energy = {0}", (int)(item2.Value * num6)));
-						streamWriter3.WriteLine(string.Format("lightdata.color = [{0},{1},{2}]", item2.Color.r, item2.Color.g, item2.Color.b));
-						streamWriter3.WriteLine("light = bpy.data.objects.new(name='" + value + "', object_data=lightdata)");
-						streamWriter3.WriteLine("bpy.context.collection.objects.link(light)");
-						streamWriter3.WriteLine(string.Format("light.location = [{0},{1},{2}]", vec2.x, vec2.y, vec2.z));
-						streamWriter3.WriteLine();
+						Vec3 lightLocation = lightInstance.Position.Transformed(Mat4.Scaling(ExportOBJOptions.ScaleVal));
+						string lightName = string.Format("light{0}", lightNumber++);
+						scriptWriter.WriteLine("lightdata = bpy.data.lights.new(name='" + lightName + "-data', type='POINT')");
+						scriptWriter.WriteLine(string.Format("lightdata.energy = {0}", (int)(lightInstance.Value * lightEnergyScale)));
+						scriptWriter.WriteLine(string.Format("lightdata.color = [{0},{1},{2}]", lightInstance.Color.r, lightInstance.Color.g, lightInstance.Color.b));
+						scriptWriter.WriteLine("light = bpy.data.objects.new(name='" + lightName + "', object_data=lightdata)");
+						scriptWriter.WriteLine("bpy.context.collection.objects.link(light)");
+						scriptWriter.WriteLine(string.Format("light.location = [{0},{1},{2}]", lightLocation.x, lightLocation.y, lightLocation.z));
+						scriptWriter.WriteLine();
 					}
-					streamWriter3.WriteLine();
+					scriptWriter.WriteLine();
 					if (ExportOBJOptions.EnableBackfaceCulling)
 					{
-						streamWriter3.WriteLine("# enable level backface culling  (thanks JaneDoe)");
-						List<string> list3 = new List<string>();
-						foreach (ValvilioMain.ExportOBJBuilder.MaterialEntry material2 in exportOBJBuilder.Materials)
+						scriptWriter.WriteLine("# enable level backface culling  (thanks JaneDoe)");
+						List<string> levelMaterialNames = new List<string>();
+						foreach (ValvilioMain.ExportOBJBuilder.MaterialEntry exportedMaterial in exportOBJBuilder.Materials)
 						{
 							// Only level materials are collected for backface culling. Thing
 							// materials are left double-sided.
-							if (material2.IsLevel)
+							if (exportedMaterial.IsLevel)
 							{
-								list3.Add(material2.MTLName);
+								levelMaterialNames.Add(exportedMaterial.MTLName);
 							}
 						}
-						string text6 = "matnames = [";
-						for (int j = 0; j < list3.Count; j++)
+						string matNamesLine = "matnames = [";
+						for (int j = 0; j < levelMaterialNames.Count; j++)
 						{
-							text6 = text6 + "'" + list3[j] + "'";
-							if (j < list3.Count - 1)
+							matNamesLine = matNamesLine + "'" + levelMaterialNames[j] + "'";
+							if (j < levelMaterialNames.Count - 1)
 							{
-								text6 += ",";
+								matNamesLine += ",";
 								// The list breaks onto a new line after every third name.
 								if (j % 3 == 2)
 								{
-									text6 += "\n            ";
+									matNamesLine += "\n            ";
 								}
 								else
 								{
-									text6 += " ";
+									matNamesLine += " ";
 								}
 							}
 						}
-						text6 += "]";
-						streamWriter3.WriteLine(text6);
-						streamWriter3.WriteLine();
-						string[] array3 = new string[39]
+						matNamesLine += "]";
+						scriptWriter.WriteLine(matNamesLine);
+						scriptWriter.WriteLine();
+						string[] cullingScriptLines = new string[39]
 						{
 							"for matname in matnames:", "    mat = bpy.data.materials.get(matname)", "    ", "    # eevee single sided material", "    mat.use_backface_culling = True", "    ", "    # cycles single sided material", "    # skip materials that aren't using nodes", "    if mat.use_nodes is False:", "        continue", "    ",
 							"    nt = mat.node_tree", "    # materials can have multiple out nodes for eevee and cycles", "    out_nodes = [node for node in nt.nodes if node.type == \"OUTPUT_MATERIAL\"]", "    for out in out_nodes:", "        mx_node = nt.nodes.new(type=\"ShaderNodeMixShader\")", "        mx_node.location = out.location", "        ", "        tp_node = nt.nodes.new(type=\"ShaderNodeBsdfTransparent\")", "        tp_node.location = (out.location[0] - 200, out.location[1] + 100)",
 							"        ", "        gm_node = nt.nodes.new(type=\"ShaderNodeNewGeometry\")", "        gm_node.location = (out.location[0] - 200, out.location[1] + 400)", "        ", "        out.location = (out.location[0] + 200.0, out.location[1])", "        ", "        # get the original shader output and link it to the second input", "        # of the mix node", "        input = out.inputs[\"Surface\"]", "        for link in input.links:", "            nt.links.new(link.from_node.outputs[0], mx_node.inputs[1])",
 							"        ", "        # link the backfacing value from the geometry node as the factor", "        # of the new mix node", "        nt.links.new(gm_node.outputs[\"Backfacing\"], mx_node.inputs[0])", "        # link the transparent bsdf into the third input of the mix node", "        nt.links.new(tp_node.outputs[\"BSDF\"], mx_node.inputs[2])", "        # link the output of the mix node with the current material output", "        nt.links.new(mx_node.outputs[0], out.inputs[0])"
 						};
-						foreach (string value3 in array3)
+						foreach (string cullingLine in cullingScriptLines)
 						{
-							streamWriter3.WriteLine(value3);
+							scriptWriter.WriteLine(cullingLine);
 						}
-						streamWriter3.WriteLine();
+						scriptWriter.WriteLine();
 					}
 				}
 			}
@@ -421,7 +421,7 @@ namespace Valvilio
 			progressPopup = null;
 			if (ExportOBJOptions.OpenFolderWhenDone)
 			{
-				Process.Start("explorer.exe", "\"" + text + "\"");
+				Process.Start("explorer.exe", "\"" + exportFolder + "\"");
 			}
 		}
 
