@@ -608,9 +608,9 @@ namespace Valvilio
         public void SetArmedMode(int mode)
         {
             armedMode = mode;
-            int num = inWater ? 1 : 0;
+            int waterVariant = inWater ? 1 : 0;
             // Same as armedMode + 3 when in water.
-            majorMode = mode + 2 * num + num;
+            majorMode = mode + 2 * waterVariant + waterVariant;
         }
 
         /// <summary>
