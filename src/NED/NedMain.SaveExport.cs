@@ -200,13 +200,13 @@ namespace Valvilio.NED
                 v = t.AddValue("frame", FN);
             else
                 v = t.InsertValue(Cur_FR + 1, "frame", FN);
-            int num = t.nframes;
+            int frameCount = t.nframes;
             int ind = t.vals.IndexOfName("numframes");
             // The numframes value is kept equal to the frame count. It is inserted at position 0
             // when missing, which shifts later indices; for that reason Cur_FR is looked up again
             // by object instead of being reused.
-            if (ind == -1) t.InsertValue(0, "numframes", num.ToString());
-            else t.vals[ind].Val(num.ToString());
+            if (ind == -1) t.InsertValue(0, "numframes", frameCount.ToString());
+            else t.vals[ind].Val(frameCount.ToString());
             Cur_FR = t.vals.IndexOf(v);
             SetCurFR(Cur_TH, Cur_FR);
         }
@@ -229,17 +229,17 @@ namespace Valvilio.NED
                 new_v = t.vals[t.vals.Count - 1];
             else
                 new_v = t.vals[fr];
-            int num = t.nframes;
+            int frameCount = t.nframes;
             int ind = t.vals.IndexOfName("numframes");
             // When no frames are left, the numframes entry is removed rather than set to 0. The
             // method then returns without changing the current frame.
-            if (num == 0)
+            if (frameCount == 0)
             {
                 if (ind != -1) t.vals.RemoveAt(ind);
                 return;
             }
-            if (ind == -1) t.InsertValue(0, "numframes", num.ToString());
-            else t.vals[ind].Val(num.ToString());
+            if (ind == -1) t.InsertValue(0, "numframes", frameCount.ToString());
+            else t.vals[ind].Val(frameCount.ToString());
             fr = t.vals.IndexOf(new_v);
             fr = -1;
             // NextFrame is stepped from -1 to the end, and fr ends as the last frame
@@ -256,15 +256,15 @@ namespace Valvilio.NED
         public void LayerThings()
         {
             if (map_mode != MapMode.Thing) return;
-            int num = 0;
+            int layeredCount = 0;
             // The current thing is temporarily added to the selection and removed again through
             // its mark, so the selection stays as it was.
             int old_ind = thsel.AddTH(Cur_TH);
             for (int i = 0; i < thsel.Count; i++)
                 if (LayerThing(thsel.GetTH(i)))
-                    num++;
+                    layeredCount++;
             thsel.DeleteN(old_ind);
-            Utils.PanMessage(Utils.MessageType.Info, num.ToString() + " thing(s) layered");
+            Utils.PanMessage(Utils.MessageType.Info, layeredCount.ToString() + " thing(s) layered");
         }
 
         void WireframesClick(object sender, EventArgs e)
