@@ -93,7 +93,7 @@ namespace Valvilio
                 return 0;
             }
 
-            int num = 0;
+            int activeTracks = 0;
             for (int i = 0; i < 4; i++)
             {
                 Track track = tracks[i];
@@ -105,7 +105,7 @@ namespace Valvilio
                 // status 0 is the only "free slot" value; AddTrack relies on it.
                 if (track.status != 0)
                 {
-                    num++;
+                    activeTracks++;
 
                     if ((track.status & StatusFlag.Paused) == 0)
                     {
@@ -151,7 +151,7 @@ namespace Valvilio
                 }
             }
 
-            return num;
+            return activeTracks;
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace Valvilio
         /// <summary>
         /// Rewinds a track to frame 0 and keeps its keyframe, but drops end and fade bits.
         /// </summary>
-        public void unknown(int trackIndex)
+        public void RewindTrack(int trackIndex)
         {
             Track track = tracks[trackIndex];
             for (int i = 0; i < 64; i++)

@@ -165,7 +165,7 @@ namespace Valvilio
                     if (rdPuppet.tracks[index].keyframe == keyframe)
                     {
                         // Restart this track.
-                        rdPuppet.unknown(index);
+                        rdPuppet.RewindTrack(index);
                         startNewKeyframe = false;
                         break;
                     }
@@ -325,9 +325,9 @@ namespace Valvilio
                     }
                 }
 
-                int num3 = thing.RdPuppet.UpdateTracks(dt);
+                int activeTracks = thing.RdPuppet.UpdateTracks(dt);
                 // Warns once per puppet when a path-moving thing has active tracks.
-                if (num3 > 0 && thing.Move == Thing.MoveType.Path && !warnedAboutMissingPathStuff)
+                if (activeTracks > 0 && thing.Move == Thing.MoveType.Path && !warnedAboutMissingPathStuff)
                 {
                     warnedAboutMissingPathStuff = true;
                     Log.Warning("UPDATE ANIM ON PATH THING SHOULD BE DOING COLLISION STUFF");
