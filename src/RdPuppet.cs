@@ -20,7 +20,7 @@ namespace Valvilio
             RdPuppet rdPuppet = new RdPuppet();
             rdPuppet.paused = paused;
             rdPuppet.thing = newThing;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MaxTracks; i++)
             {
                 rdPuppet.tracks[i] = tracks[i].CloneForSlomo();
             }
@@ -28,7 +28,7 @@ namespace Valvilio
         }
 
         public const int MaxTracks = 4;
-        public RdPuppet.Track[] tracks = new Track[4];
+        public RdPuppet.Track[] tracks = new Track[MaxTracks];
 
         private RdPuppet()
         {
@@ -38,7 +38,7 @@ namespace Valvilio
         {
             get
             {
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < MaxTracks; i++)
                 {
                     if (this.tracks[i].CurrentlyPlaying)
                     {
@@ -59,7 +59,7 @@ namespace Valvilio
             RdPuppet puppet = new RdPuppet();
             puppet.thing = thing;
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MaxTracks; i++)
             {
                 puppet.tracks[i] = new RdPuppet.Track();
             }
@@ -94,7 +94,7 @@ namespace Valvilio
             }
 
             int activeTracks = 0;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MaxTracks; i++)
             {
                 Track track = tracks[i];
                 if (track.playSpeed < 0.0)
@@ -161,7 +161,7 @@ namespace Valvilio
         public int AddTrack(Animation keyframe, int lowPri, int highPri)
         {
             int index = 0;
-            while (index < 4)
+            while (index < MaxTracks)
             {
                 if (this.tracks[index].status == 0)
                 {
@@ -170,10 +170,10 @@ namespace Valvilio
                 index++;
             }
 
-            if (index >= 4)
+            if (index >= MaxTracks)
             {
                 index = 0;
-                while (index < 4)
+                while (index < MaxTracks)
                 {
                     if ((tracks[index].status & StatusFlag.FadeOut) != 0 &&
                         (tracks[index].status & (StatusFlag.PauseLastFrame | StatusFlag.dunno100)) == 0)
@@ -183,7 +183,7 @@ namespace Valvilio
                     index++;
                 }
 
-                if (index >= 4)
+                if (index >= MaxTracks)
                 {
                     return -1;
                 }
@@ -401,7 +401,7 @@ namespace Valvilio
         {
             paused = false;
             thing = newThing;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MaxTracks; i++)
             {
                 Track track = tracks[i];
                 track.nextFrame = 0.0;
@@ -529,7 +529,7 @@ namespace Valvilio
                 return;
             }
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MaxTracks; i++)
             {
                 Track track = tracks[i];
                 if (track.status != 0 && track.keyframe != null && track.keyframe.Nodes.Count != 0)
@@ -595,7 +595,7 @@ namespace Valvilio
                 Vec3 vec4 = Vec3.Zero;
                 Orient orient2 = Orient.Zero;
 
-                for (int l = 0; l < 4; l++)
+                for (int l = 0; l < MaxTracks; l++)
                 {
                     Track track = tracks[l];
                     Animation keyframe = track.keyframe;
