@@ -495,6 +495,14 @@ namespace Valvilio.Tests
 			arm.EndEdit(false);
 			Assert.Equal("arm", ned.Level.hnodes[1].nodename);
 			Assert.Equal("arm", arm.Text);
+
+			// Editing the mesh offsets, a node added and then moved shows its own marker.
+			((Button)urq.Controls.Find("BNEditOffsets", true).Single()).PerformClick();
+			((Button)urq.Controls.Find("BNAddNode", true).Single()).PerformClick();
+			tree.SelectedNode.EndEdit(true);
+			urq.Controls.Find("EBXYZ", true).Single().Text = "1 2 3";
+			Assert.Equal(4, ned.ExtraObjs.Count);
+			Assert.Equal(new Vec3(1, 2, 3), ((NedMain.ExtraVertex)ned.ExtraObjs[3]).v);
 		}
 
 		[Fact]

@@ -177,9 +177,9 @@ namespace Valvilio.NED
 		public void UpdateMeshOffsets()
 		{
 			// Only refreshes when the extra objects are the mesh offset vertices, so another extra
-			// list is left alone.
+			// list is left alone. After a node is added or deleted the list is built anew.
 			if (GlobalVars.NedMain.ExtraObjsName.Equals("Mesh Offset", StringComparison.InvariantCultureIgnoreCase))
-				LoadMeshOffsets(false);
+				LoadMeshOffsets(GlobalVars.NedMain.ExtraObjs.Count != GlobalVars.Level.hnodes.Count);
 		}
 
 		public void LoadMeshOffsets(bool reload)
@@ -206,7 +206,7 @@ namespace Valvilio.NED
 				else
 				{
 					// Updates in place by index. This relies on ExtraObjs having been built in
-					// hnodes order by LoadMeshOffsets(true).
+					// hnodes order by LoadMeshOffsets(true), for as many nodes as there are now.
 					var ex = GlobalVars.NedMain.ExtraObjs[i] as NedMain.ExtraVertex;
 					if (ex != null)
 						ex.v = v;
