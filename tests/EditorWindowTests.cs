@@ -581,6 +581,62 @@ namespace Valvilio.Tests
 			}
 		}
 
+		/// <summary>
+		/// Importing images into a MAT from the material picker: a later image smaller than the
+		/// first is refused with a message, and no file is written.
+		/// </summary>
+		[Fact]
+		public void MaterialPickerRefusesToImportALaterImageSmallerThanTheFirst()
+		{
+			OpenEditor();
+			GlobalVars.ProjectDir = dir;
+			Directory.CreateDirectory(Path.Combine(dir, "mat"));
+			string big = Path.Combine(dir, "a.png"), small = Path.Combine(dir, "b.png");
+			using (Bitmap b = new Bitmap(8, 8))
+				b.Save(big);
+			using (Bitmap b = new Bitmap(4, 4))
+				b.Save(small);
+			string res2 = GlobalVars.res2_gob;
+			GlobalVars.res2_gob = Path.Combine(dir, "res2.gob");
+			TestData.WriteGob(GlobalVars.res2_gob, true, ("misc\\cmp\\dflt.cmp", TestData.Cmp()));
+			List<string> boxes = new List<string>();
+			try
+			{
+				using (ResPicker picker = new ResPicker(ResPicker.PickType.Material, string.Empty))
+				using (Timer answer = new Timer { Interval = 100 })
+				{
+					// as ResPicker.PickMAT opens it, with the level's colormap
+					typeof(ResPicker).GetField("pickCmpName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(picker, "dflt.cmp");
+					picker.Show();
+					TreeView groups = (TreeView)picker.Controls.Find("TVGroups", true).Single();
+					groups.SelectedNode = groups.Nodes[@"mat\"];
+					answer.Tick += delegate
+					{
+						foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+						{
+							if (f.GetType().DeclaringType == typeof(CommonDialog))
+								GameWindowTests.AnswerFileDialog(f, "\"" + big + "\" \"" + small + "\"");
+							else if (f.GetType().Name == "MessageBoxForm")
+							{
+								boxes.Add(f.Text);
+								f.Close();
+							}
+							else if (f is ImportToMAT)
+								f.Close();
+						}
+					};
+					answer.Start();
+					((Button)picker.Controls.Find("BNImport", true).Single()).PerformClick();
+				}
+			}
+			finally
+			{
+				GlobalVars.res2_gob = res2;
+			}
+			Assert.Single(boxes);
+			Assert.False(File.Exists(Path.Combine(dir, "mat", "a.mat")));
+		}
+
 		[Fact]
 		public void FlagListsKeepBitsWithoutANameAndPickersListEachModeOnce()
 		{

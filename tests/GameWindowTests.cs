@@ -482,7 +482,7 @@ namespace Valvilio.Tests
 		/// Types the file name into Mono's managed file dialog (its only editable plain combo box)
 		/// and presses its Save or Open button.
 		/// </summary>
-		static void AnswerFileDialog(Form f, string fileName)
+		internal static void AnswerFileDialog(Form f, string fileName)
 		{
 			List<Control> all = new List<Control>();
 			Action<Control> walk = null;

@@ -1255,6 +1255,13 @@ public class ResPicker : BaseForm
 			return;
 		}
 		
+		// Every cell is locked with the first image's size, so none may be smaller.
+		if (bmps.Any(b => b.Width < bmps[0].Width || b.Height < bmps[0].Height))
+		{
+			MessageBox.Show("Every image must be at least as large as the first");
+			return;
+		}
+		
 		ImportToMAT dlg = new ImportToMAT();
 		dlg.ShowDialog();
 		
