@@ -109,7 +109,8 @@ namespace Valvilio.Tests
 		}
 
 		/// <summary>
-		/// Refreshing the cogs (as adding one does) keeps the values of a cog whose file is not found.
+		/// Refreshing the cogs (as adding one does) keeps the values of a cog whose file is not found,
+		/// and a new cog does not replace a project cog of that name unasked.
 		/// </summary>
 		[Fact]
 		public void CogRefreshKeepsTheValuesOfACogWhoseFileIsMissing()
@@ -126,6 +127,34 @@ namespace Valvilio.Tests
 			ned.Level.cogs.Add(gone);
 			GlobalVars.CogForm.AddCOG("gone.cog");
 			Assert.Equal("2.5", Assert.Single(gone.vals).AsString);
+
+			// New with the name of a cog the project has asks first; No keeps the file as it is.
+			GlobalVars.ProjectDir = dir;
+			string door = TestData.WriteFile(dir, "cog/door.cog", Encoding.ASCII.GetBytes("# my door\n"));
+			List<string> asked = new List<string>();
+			using (Timer answer = new Timer { Interval = 100 })
+			{
+				answer.Tick += delegate
+				{
+					foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+					{
+						if (f.Text == "New COG")
+						{
+							f.Controls["EBValue"].Text = "door";
+							f.AcceptButton.PerformClick();
+						}
+						else if (f.GetType().Name == "MessageBoxForm")
+						{
+							asked.Add(f.Text);
+							f.DialogResult = DialogResult.No;
+						}
+					}
+				};
+				answer.Start();
+				typeof(CogForm).GetMethod("BNNew_Click", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(GlobalVars.CogForm, new object[] { null, EventArgs.Empty });
+			}
+			Assert.Single(asked);
+			Assert.Equal("# my door\n", File.ReadAllText(door));
 		}
 
 		[Fact]

@@ -580,8 +580,10 @@ namespace Valvilio.NED
 
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
             string fname = Path.Combine(dir, s);
+            if (File.Exists(fname) && MessageBox.Show("File " + s + " already exists. Overwrite?", "Warning",
+                MessageBoxButtons.YesNo) != DialogResult.Yes) return;
 
-            // CreateText overwrites any existing file with the empty symbols/code template.
+            // CreateText writes the empty symbols/code template, over the file if it is there.
             using (StreamWriter sw = File.CreateText(fname))
             {
                 sw.WriteLine("symbols");
