@@ -1181,8 +1181,8 @@ namespace Valvilio
 							currentPoly[ 0 ] = nextMidpoint;
 						}
 
-						//remove the older points from history, since newer points are more important.
-						this.SaberScorchHistory.RemoveAt( i - 1 );
+						//remove the older point from history, since newer points are more important;
+						//the newer one stays to start the next segment.
 						this.SaberScorchHistory.RemoveAt( i - 1 );
 
 						i -= 1;
@@ -1793,8 +1793,8 @@ namespace Valvilio
                 {
                     foreach( Actor.SaberScorchPolyline p in this.scorchSystem[ side ].SaberScorchLines )
                     {
-                        // Every pushed scorch polyline ends with gl.PopAttrib, so the attribute
-                        // stack has to stay balanced with whatever the shader push does.
+                        // A polyline that is drawn pushes the current attributes (its colour and
+                        // texture coordinates) and pops them when drawn, so the stack stays balanced.
                         gl.Normal( p.normal );
 
                         Renderer.TextureEntry sst = Game.Renderer.GetTexture( "saber_burn_v1.bmp" , "saber_burn_glow_hot_v1.bmp" , false );
@@ -1833,6 +1833,7 @@ namespace Valvilio
                                 gl.Color( p.StaticLightColor.alphad( alpha ) );
                             }
 
+                            gl.PushAttrib( gl.CURRENT_BIT );
                             if( sst != null )
                             {
                                 const uint polygonMode = 9u; // GL_POLYGON

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -379,6 +380,27 @@ namespace Valvilio.Tests
 			Frame();
 			c = middle(eye, Orient.Zero);
 			Assert.True(c.R > wall.R + 50, "the sprite is not drawn: " + c);
+			boom.Destroy();
+
+			// a saber dragged along the wall leaves one unbroken scorch strip, drawn with the
+			// attribute stack kept as it was
+			Actor player = Game.LocalPlayer;
+			player.JKFlags |= Actor.JKFlag.SaberCollision;
+			Actor.SaberScorchSystem scorch = player.scorchSystem[0];
+			for (int i = 0; i < 4; i++)
+			{
+				JKL.RaycastResult hit = level.CastRay(level.Sectors[0], new Vec3(0.6 + 0.1 * i, 1, 0.5), new Vec3(0, 1, 0), false, false, false, false, true, false, false, false, false);
+				scorch.AddScorchPoint(player, new Actor.SaberScorchPoint { result = hit, hitSaberRadius = 0.01, timestamp = DateTime.Now });
+			}
+			Assert.Equal(3, Assert.Single(scorch.SaberScorchLines).polys.Count);
+			using (wr.renderer.Context)
+				while (gl.GetError() != 0) { }
+			Frame();
+			List<uint> errors = new List<uint>();
+			using (wr.renderer.Context)
+				for (uint e = gl.GetError(); e != 0; e = gl.GetError())
+					errors.Add(e);
+			Assert.DoesNotContain(0x0504u, errors);
 		}
 	}
 }
