@@ -177,6 +177,14 @@ namespace Valvilio.Tests
 			ned.SetCurED(0, 0, 4);
 			ned.SetMapMode(NedMain.MapMode.Edge);
 			Assert.Equal(0, ned.Cur_ED);
+			// Straightening the texture from an edge (the '/' key) is undone.
+			JKSurface top = level.sectors[0].surfaces[ned.Cur_SF];
+			top.texvertices[1].v = new Vec2(5, 7);
+			string uv = string.Join(" ", top.texvertices.Select(t => t.v));
+			ned.StraightenTexture(false, true);
+			Assert.NotEqual(uv, string.Join(" ", top.texvertices.Select(t => t.v)));
+			Undo.ApplyUndo();
+			Assert.Equal(uv, string.Join(" ", level.sectors[0].surfaces[ned.Cur_SF].texvertices.Select(t => t.v)));
 
 			// A frame that is not a "frame" value of the thing falls back to the thing itself.
 			ned.Cur_TH = 0;

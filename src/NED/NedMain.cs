@@ -556,6 +556,7 @@ public partial class NedMain : BaseForm
                 {
                     edsel.GetSCSFED(i, out var SC, out var SF, out var ED);
                     JKSurface surf = Level.sectors[SC].surfaces[SF];
+                    Undo.SaveSecUndo(surf.sector, Undo.Change.Changed, Undo.SectorChange.Geo);
                     Vec3 dNormal, hNormal;
                     if (rot90)
                     {
