@@ -147,10 +147,11 @@ namespace Valvilio
 						}
 
 						// A flesh hit uses FleshHitTemplate and anything else uses
-						// ExplodeThingTemplate; an empty template spawns no effect.
+						// ExplodeThingTemplate; an empty template spawns no effect. It is made at the
+						// hit point, in the sector of the surface or thing hit.
 						string templ = fleshHit ? FleshHitTemplate : ExplodeThingTemplate;
 						if (!String.IsNullOrEmpty(templ))
-							explosionThing = Create(Owner, jkl, SectorId, Position, Orientation, JK.GetTemplate(templ), Game.Renderer, false, false, false, false);
+							explosionThing = Create(Owner, jkl, hit.Surface != null ? hit.Surface.Sector.ID : hit.Thing.SectorId, hit.IntersectionPoint, Orientation, JK.GetTemplate(templ), Game.Renderer, false, false, false, false);
 					}
 
 					// The projectile is destroyed after one trace whether or not it hit, so it

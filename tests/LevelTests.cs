@@ -229,6 +229,16 @@ namespace Valvilio.Tests
 			Assert.Equal(15, ball.Health);
 			Assert.Equal("+boom", bolt.explosionThing.TemplateName);
 			Assert.InRange(bolt.explosionThing.Position.x, 0.94, 0.96);
+
+			// an instant-impact weapon explodes where its ray hits, not where it starts
+			WeaponThing shot = (WeaponThing)Thing.Create(null, level, 0, new Vec3(0.5, 1.5, 0.05), new Orient(0, -90, 0), "bolt", null, true);
+			shot.WeaponFlags |= WeaponThing.WeaponFlag.InstantImpact;
+			shot.Range = 3;
+			shot.Velocity = Vec3.Zero;
+			Run(0.02);
+			Assert.True(shot.Destroyed);
+			Assert.Equal(5, ball.Health);
+			Assert.InRange(shot.explosionThing.Position.x, 0.94, 0.96);
 		}
 	}
 }
