@@ -646,9 +646,8 @@ namespace Valvilio {
 		}
 		public void Import(Animation anim) {
 			this.Tracks.Clear();
-			// Looping is checked only when the flags are exactly this pair; any other combination
-			// leaves it unchecked.
-			Program.MainForm.animLooping.Checked = anim.Flags == (Animation.Flag.SpeedFromVelocity | Animation.Flag.NotLooping);
+			// Looping is checked unless the flags say not looping.
+			Program.MainForm.animLooping.Checked = (anim.Flags & Animation.Flag.NotLooping) == 0;
 			this.Duration = anim.Length;
 
 			// The snap step becomes one frame, so snapping keeps imported keyframes on frame
@@ -684,7 +683,7 @@ namespace Valvilio {
 			anim.Name = name;
 			anim.FPS = 1.0 / this.TimeSnap;
 			anim.NumFrames = (int)Math.Round(this.Duration * anim.FPS);
-			anim.Flags = Program.MainForm.animLooping.Checked ? (Animation.Flag.SpeedFromVelocity | Animation.Flag.NotLooping) : Animation.Flag.Looping;
+			anim.Flags = Program.MainForm.animLooping.Checked ? Animation.Flag.Looping : (Animation.Flag.SpeedFromVelocity | Animation.Flag.NotLooping);
 			// Every body part, so nodes of any type are posed.
 			anim.Type = Model.NodeType.UpperBodyMask | Model.NodeType.LowerBodyMask;
 

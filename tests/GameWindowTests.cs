@@ -411,6 +411,7 @@ namespace Valvilio.Tests
 			Animation read;
 			using (Stream st = File.OpenRead(file))
 				read = new Animation("anim.key", st);
+			Assert.Equal((Animation.Flag)0, read.Flags & Animation.Flag.NotLooping);
 			Animation.Entry first = read.Nodes[0].Entries[0];
 			Assert.InRange(Math.Abs(MathLib.SubtractDegrees(first.Orientation.yaw + first.DeltaOrientation.yaw * 2, 180)), 0, 1e-3);
 			AnimTimeline.Keyframe marker = timeline.Tracks.First(t => t.Name == "Markers").Single();
