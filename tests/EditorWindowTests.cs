@@ -557,6 +557,9 @@ namespace Valvilio.Tests
 				o.EnterDir("JKL");
 				var entries = o.Entries.Cast<FileOperations.MaskedDirectoryControl.ListEntry>().ToList();
 				Assert.Equal(new[] { "..", "test.jkl" }, entries.Select(e => e.Name));
+				// the list's columns are wide enough for the names
+				ListBox files = (ListBox)typeof(OpenFromContainer).GetField("LBFiles", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
+				Assert.True(files.ColumnWidth >= TextRenderer.MeasureText("test.jkl", files.Font).Width, "column width " + files.ColumnWidth);
 				Assert.True(o.Choose(entries[1]));
 				Assert.Equal(gob + ">jkl\\test.jkl", o.FileName);
 				Assert.False(o.Choose(entries[0]));

@@ -683,9 +683,9 @@ namespace Valvilio.NED
                 if (d == null)
                     return;
 
-                // List width divided by name column characters times font size, truncated: 400 /
-                // (13 × 8.25) gives 3.
-                LBDir.ColumnWidth = (int)((double)LBDir.Width / ((double)Dir.GetColWidth(0) * LBDir.Font.Size));
+                // Name column characters times font size, in pixels, truncated: 13 × 8.25 gives
+                // 107.
+                LBDir.ColumnWidth = (int)((double)Dir.GetColWidth(0) * LBDir.Font.Size);
             }
 
             /// <summary>
