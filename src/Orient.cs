@@ -62,9 +62,8 @@ namespace Valvilio
 
 		public Orient ClosesetDifferenceFrom(Orient src)
 		{
-			// Plain per-component subtraction with no wrapping; SubtractClosest gives the shortest
-			// signed difference.
-			return this - src;
+			// The shortest signed difference of each component, in [-180, 180].
+			return SubtractClosest(this, src);
 		}
 
 		public Vec3 Up => new Vec3(0.0, 0.0, 1.0).Transformed(Matrix);

@@ -201,6 +201,19 @@ namespace Valvilio.Tests
 		}
 
 		[Fact]
+		public void ThingMovingToAFrameTurnsTheShortWayRound()
+		{
+			Thing door = Thing.Create(null, level, 0, new Vec3(1, 1, 0.5), new Orient(0, 350, 0), "ball", null, true);
+			door.Move = Thing.MoveType.Path;
+			door.Frames.Add(new Thing.Frame { Position = door.Position, Orientation = new Orient(0, 350, 0) });
+			door.Frames.Add(new Thing.Frame { Position = door.Position, Orientation = new Orient(0, 10, 0) });
+			// 90 degrees a second: the 20 degrees through 0 take under a quarter of a second
+			door.MoveToFrame(1, 4);
+			Run(0.3);
+			Assert.Equal(10, door.Orientation.yaw, 6);
+		}
+
+		[Fact]
 		public void ProjectileDamagesAndExplodesAndASlomoCloneLeavesTheLevelAlone()
 		{
 			Thing ball = level.Things[1];
