@@ -338,7 +338,7 @@ namespace Valvilio
         private delegate void dOnLevelStartPostObject();
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate int dOnExecuteCOGVerb(string szName, int nNumParams, [In] string[] pszParams, [Out] string szReturn);
+        private delegate int dOnExecuteCOGVerb(string szName, int nNumParams, [In] string[] pszParams, [Out] StringBuilder szReturn);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate int dOnProcessTexture(IntPtr input, int inWidth, int inHeight, int inStride, IntPtr output, int outStride);
@@ -744,12 +744,13 @@ namespace Valvilio
             {
                 pass[i] = parms[i].Text;
             }
-            string rettxt = string.Empty;
+            // The plugin writes its return text into this buffer.
+            StringBuilder rettxt = new StringBuilder(1024);
 
             if (pOnExecuteCOGVerb(name, pass.Length, pass, rettxt) == 0)
                 return false;
 
-            ret = Flex.From(rettxt, Flex.NativeType.Auto);
+            ret = Flex.From(rettxt.ToString(), Flex.NativeType.Auto);
             return true;
         }
 
