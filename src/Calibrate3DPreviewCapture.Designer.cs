@@ -77,7 +77,7 @@ namespace Valvilio
             // 
             // detectButton
             // 
-            this.detectButton.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.detectButton.DialogResult = System.Windows.Forms.DialogResult.None;
             this.detectButton.Enabled = false;
             this.detectButton.Location = new System.Drawing.Point(187, 340);
             this.detectButton.Name = "detectButton";
